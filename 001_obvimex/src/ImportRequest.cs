@@ -1,0 +1,41 @@
+/// <summary>
+/// Import request with owner, name and flag accessors.
+/// </summary>
+internal sealed class ImportRequest : ImportBase
+{
+    public ImportRequest()
+    {
+    }
+    public ValueHolder GetOwner()
+    {
+        return owner;
+    }
+    public void SetOwner(ValueHolder @as)
+    {
+        owner = @as;
+    }
+    private ValueHolder owner;
+    public string GetName()
+    {
+        return name;
+    }
+    public void SetName(string @as)
+    {
+        name = @as;
+    }
+    private string name;
+    public bool IsFlagged()
+    {
+        return flag;
+    }
+    public void SetFlag(bool @as)
+    {
+        flag = @as;
+    }
+    private bool flag;
+    [System.Runtime.CompilerServices.SpecialName]
+    public override byte __nb5d4b1e1034f22452f896089()
+    {
+        return 4;
+    }
+}

@@ -1,0 +1,8 @@
+internal abstract class ByteCodeProvider
+{
+    public abstract byte GetCodeByte();
+
+    protected ByteCodeProvider()
+    {
+    }
+}

@@ -1,0 +1,10 @@
+[ValueMarker]
+internal struct IntHolder
+{
+    public readonly int Value;
+
+    public IntHolder(int value)
+    {
+        Value = value;
+    }
+}
