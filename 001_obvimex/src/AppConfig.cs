@@ -1,4 +1,4 @@
-internal sealed class AppConfig
+internal sealed partial class AppConfig
 {
     public static byte[] KeyBytes;
 

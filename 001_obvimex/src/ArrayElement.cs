@@ -40,9 +40,9 @@ internal sealed class ArrayElement : TypedBinding {
     /// Copies state from another binding of kind 24 only. Any other kind throws
     /// ArgumentOutOfRangeException after the first assignment has already run.
     /// </summary>
-    public override ValueBase __na36e830babcd32754df35d10(ValueBase other) {
-        this.biy(other.ceu());
-        if (other.biy() == 24) {
+    public override ValueBase CopyFrom(ValueBase other) {
+        this.SetTag(other.GetTag());
+        if (other.GetKind() == 24) {
             ArrayElement source = (ArrayElement)other;
             this.SetElements(source.GetElements());
             this.SetIndex(source.GetIndex());
@@ -61,7 +61,7 @@ internal sealed class ArrayElement : TypedBinding {
         copy.SetElements(this.elements);
         copy.SetIndex(this.index);
         copy.SetValueType(this.GetValueType());
-        copy.biy(this.ceu());
+        copy.SetTag(this.GetTag());
         return copy;
     }
     /// <summary>

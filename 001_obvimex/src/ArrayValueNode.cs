@@ -47,13 +47,13 @@ internal sealed class ArrayValueNode : TypedBinding
 		node.Array(Array());
 		node.Indices(Indices());
 		node.SetValueType(GetValueType());
-		node.SetState(GetState());
+		node.SetTag(GetTag());
 		return node;
 	}
 
 	public override ValueBase CopyFrom(ValueBase source)
 	{
-		this.SetState(source.GetState());
+		this.SetTag(source.GetTag());
 		if (source.GetKind() == 17)
 		{
 			ArrayValueNode other = (ArrayValueNode)source;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-internal sealed partial class ByteList : IByteBuffer, IDisposable
+internal sealed partial class ByteList : IByteStream, IDisposable
 {
 	private List<byte> bytes = new List<byte>();
 
@@ -19,7 +19,7 @@ internal sealed partial class ByteList : IByteBuffer, IDisposable
 		bytes.Clear();
 	}
 
-	public IByteBuffer CreateNew()
+	public IByteStream CreateNew()
 	{
 		return new ByteList();
 	}

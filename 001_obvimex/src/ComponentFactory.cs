@@ -6,7 +6,7 @@ internal static class ComponentFactory
     /// 创建字节缓冲区实例，优先使用安全存储。
     /// </summary>
     /// <returns>安全存储实例；若不可用则返回普通实现。</returns>
-    public static IByteBuffer CreateProvider()
+    public static IByteStream CreateProvider()
     {
         // Falls back to the plain ByteList when the secure store cannot be created or fails
         // verification.
@@ -17,7 +17,7 @@ internal static class ComponentFactory
     /// 尝试创建安全存储；若校验失败或创建过程中出现错误则返回null。
     /// </summary>
     /// <returns>安全存储实例；若创建失败则返回null。</returns>
-    private static IByteBuffer TryCreateSecureStore()
+    private static IByteStream TryCreateSecureStore()
     {
         try { 
             SecureByteStore device = new SecureByteStore();
@@ -48,7 +48,7 @@ internal static class ComponentFactory
     /// </summary>
     /// <param name="rng">要检查的存储实例。</param>
     /// <returns>若实例有效则返回true；否则返回false。</returns>
-    private static bool VerifyStore(IByteBuffer rng)
+    private static bool VerifyStore(IByteStream rng)
     {
         // Three sentinel bytes are written and the first Flush must report 3. Each byte must then
         // read back unchanged, and after two more flushes the second must report 0.

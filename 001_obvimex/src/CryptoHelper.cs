@@ -8,7 +8,7 @@ internal static class CryptoHelper
 
 	private static bool initialized;
 
-	private static readonly BlockBuffer seedBuffer = BlockBuffer.Create(65537UL);
+	private static readonly BlockBuffer seedBuffer = BlockBuffer.FromUInt64(65537UL);
 
 	private static readonly byte[] keyMaterial = LoadKeyMaterial();
 

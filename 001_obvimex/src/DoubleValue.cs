@@ -22,12 +22,12 @@ internal sealed class DoubleValue : ValueBase
         this.value = value;
     }
 
-    public override object __na36e830babcd32754df35d10()
+    public override object GetObject()
     {
         return this.GetValue();
     }
 
-    public override void __na36e830babcd32754df35d10(object value)
+    public override void SetObject(object value)
     {
         this.SetValue(Convert.ToDouble(value));
     }
@@ -37,7 +37,7 @@ internal sealed class DoubleValue : ValueBase
         // The copy gets the value and the flag read by ceu, so it starts out equal to the source.
         DoubleValue d = new DoubleValue();
         d.SetValue(this.value);
-        d.biy(this.ceu());
+        d.SetTag(this.GetTag());
         return d;
     }
 
@@ -45,29 +45,29 @@ internal sealed class DoubleValue : ValueBase
     /// Copies the source's ceu flag first, then widens its numeric payload to double according to
     /// the source type tag. Decimal or 64-bit sources can lose precision.
     /// </summary>
-    public override ValueBase __na36e830babcd32754df35d10(ValueBase val)
+    public override ValueBase CopyFrom(ValueBase val)
     {
-        this.biy(val.ceu());
-        switch (val.biy())
+        this.SetTag(val.GetTag());
+        switch (val.GetKind())
         {
             case 15:
                 this.SetValue(((DoubleValue)val).GetValue());
                 break;
                 
             case 19:
-                this.SetValue((double)((CharCell)val).aty());
+                this.SetValue((double)((CharCell)val).GetValue());
                 break;
             
             case 25:
-                this.SetValue((double)((IntegerValue)val).bkn());
+                this.SetValue((double)((IntegerValue)val).GetValue());
                 break;
             
             case 8:
-                this.SetValue((double)((ShortValue)val).mq());
+                this.SetValue((double)((ShortValue)val).GetValue());
                 break;
             
             case 20:
-                this.SetValue((double)((CounterValue)val).aun());
+                this.SetValue((double)((CounterValue)val).GetValue());
                 break;
             
             case 11:

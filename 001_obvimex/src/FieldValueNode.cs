@@ -59,7 +59,7 @@ internal sealed class FieldValueNode : UnsupportedElement
     /// </summary>
     public override ValueBase CopyFrom(ValueBase gv)
     {
-        this.SetKind(gv.GetElementKind());
+        this.SetTag(gv.GetTag());
         if (gv.GetKind() == 0)
         {
             FieldValueNode ar = (FieldValueNode)gv;
@@ -81,7 +81,7 @@ internal sealed class FieldValueNode : UnsupportedElement
         me.SetValue(GetValue());
         me.SetField(GetField());
         me.SetParent(GetParent());
-        me.SetKind(GetElementKind());
+        me.SetTag(GetTag());
         return (me);
     }
 }

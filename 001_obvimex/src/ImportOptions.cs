@@ -2,7 +2,7 @@
 /// Holds import settings. The two certificate indexes start at -1, which is distinct from every
 /// valid array index.
 /// </summary>
-internal sealed class ImportOptions : ImportBase
+internal sealed class ImportOptions : ByteCodeProvider
 {
     private string as_url;
     private bool as_no_certificado;

@@ -1,7 +1,7 @@
 /// <summary>
 /// Import request with owner, name and flag accessors.
 /// </summary>
-internal sealed class ImportRequest : ImportBase
+internal sealed class ImportRequest : ByteCodeProvider
 {
     public ImportRequest()
     {
@@ -34,7 +34,7 @@ internal sealed class ImportRequest : ImportBase
     }
     private bool flag;
     [System.Runtime.CompilerServices.SpecialName]
-    public override byte __nb5d4b1e1034f22452f896089()
+    public override byte GetCodeByte()
     {
         return 4;
     }

@@ -19,13 +19,13 @@ internal sealed class IntegerCell : UnsupportedElement
 		value = newValue;
 	}
 
-	public override ValueBase __na36e830babcd32754df35d10(ValueBase other)
+	public override ValueBase CopyFrom(ValueBase other)
 	{
 		// This runs before the kind check, so an exception from a rejected source still leaves biy
 		// already overwritten.
-		this.biy(other.ceu());
+		this.SetTag(other.GetTag());
 		// 3 is the tag this class gives its base, so the cast below is valid.
-		if (other.biy() == 3)
+		if (other.GetKind() == 3)
 		{
 			SetValue(((IntegerCell)other).GetValue());
 		}
@@ -40,7 +40,7 @@ internal sealed class IntegerCell : UnsupportedElement
 	{
 		IntegerCell copy = new IntegerCell();
 		copy.SetValue(GetValue());
-		copy.biy(ceu());
+		copy.SetTag(GetTag());
 		return copy;
 	}
 }

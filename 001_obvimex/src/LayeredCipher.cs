@@ -11,7 +11,7 @@ internal abstract class LayeredCipher
 
     public LayeredCipher(byte[] rgbKey, byte[] iv)
     {
-        bn deriver = new bn(rgbKey, iv, 1);
+        Pbkdf2KeyDerivation deriver = new Pbkdf2KeyDerivation(rgbKey, iv, 1);
         SymmetricAlgorithm[] layers = new SymmetricAlgorithm[5];
         for (int i = 0; i < 5; i++)
         {

@@ -26,11 +26,11 @@ internal sealed class NativeIntValue : ValueBase
     {
         NativeIntValue copy = new NativeIntValue();
         copy.Value(value);
-        copy.biy(ceu());
+        copy.SetTag(GetTag());
         return copy;
     }
 
-    public override object __na36e830babcd32754df35d10()
+    public override object GetObject()
     {
         return Value();
     }
@@ -38,7 +38,7 @@ internal sealed class NativeIntValue : ValueBase
     /// <summary>
     /// Unboxing requires a boxed nint. A boxed int or long throws InvalidCastException here.
     /// </summary>
-    public override void __na36e830babcd32754df35d10(object data)
+    public override void SetObject(object data)
     {
         Value((nint)data);
     }
@@ -47,10 +47,10 @@ internal sealed class NativeIntValue : ValueBase
     /// Copies the ceu setting first. An unsupported type code then throws
     /// ArgumentOutOfRangeException, leaving that setting changed.
     /// </summary>
-    public override ValueBase __na36e830babcd32754df35d10(ValueBase other)
+    public override ValueBase CopyFrom(ValueBase other)
     {
-        biy(other.ceu());
-        int typeCode = other.biy();
+        SetTag(other.GetTag());
+        int typeCode = other.GetKind();
 
         switch (typeCode)
         {
@@ -61,17 +61,17 @@ internal sealed class NativeIntValue : ValueBase
                 }
             case 25:
                 {
-                    Value((nint)((IntegerValue)other).bkn());
+                    Value((nint)((IntegerValue)other).GetValue());
                     break;
                 }
             case 8:
                 {
-                    Value((nint)((ShortValue)other).mq());
+                    Value((nint)((ShortValue)other).GetValue());
                     break;
                 }
             case 20:
                 {
-                    Value((nint)((CounterValue)other).aun());
+                    Value((nint)((CounterValue)other).GetValue());
                     break;
                 }
             case 22:
@@ -108,7 +108,7 @@ internal sealed class NativeIntValue : ValueBase
                 }
             case 19:
                 {
-                    Value((nint)(long)((CharCell)other).aty());
+                    Value((nint)(long)((CharCell)other).GetValue());
                     break;
                 }
             case 10:

@@ -24,12 +24,12 @@ internal sealed class NativeUIntValue : ValueBase
 		return copy;
 	}
 
-	public override object ObjectValue()
+	public override object GetObject()
 	{
 		return this.GetValue();
 	}
 
-	public override void ObjectValue(object newValue)
+	public override void SetObject(object newValue)
 	{
 		this.SetValue((UIntPtr)newValue);
 	}

@@ -27,12 +27,12 @@ internal sealed class NodeValue : UnsupportedElement
     #endregion
 
     #region -- Override Function --
-    public override ValueBase CopyFromSource(ValueBase source)
+    public override ValueBase CopyFrom(ValueBase source)
     {
         // The type is taken from the source before the kind check, so it has already changed when
         // the exception is thrown.
-        this.StructureType(source.EntityType());
-        switch (source.StructureType())
+        this.SetTag(source.GetTag());
+        switch (source.GetKind())
         {
             case 23:
                 Inner(((NodeValue)source).Inner());
@@ -50,7 +50,7 @@ internal sealed class NodeValue : UnsupportedElement
     {
         NodeValue theEntity = new NodeValue();
         theEntity.Inner(Inner());
-        theEntity.StructureType(EntityType());
+        theEntity.SetTag(GetTag());
         return theEntity;
     }
     #endregion

@@ -40,16 +40,14 @@ internal sealed class ObjectValue : ValueBase
         _value = value;
     }
 
-    public override object BoxedValue
+    public override object GetObject()
     {
-        get
-        {
-            return this.Value();
-        }
-        set
-        {
-            this.Value(value);
-        }
+        return this.Value();
+    }
+
+    public override void SetObject(object value)
+    {
+        this.Value(value);
     }
     #endregion
 
@@ -80,11 +78,11 @@ internal sealed class ObjectValue : ValueBase
     /// </summary>
     /// <param name="source">The source value.</param>
     /// <returns>This value.</returns>
-    public override ValueBase CopyFromSource(ValueBase source)
+    public override ValueBase CopyFrom(ValueBase source)
     {
-        this.StructureType(source.EntityType());
+        this.SetTag(source.GetTag());
 
-        switch (source.StructureType())
+        switch (source.GetKind())
         {
             case 5:
                 ObjectValue secondSrc = (ObjectValue)source;
@@ -115,9 +113,9 @@ internal sealed class ObjectValue : ValueBase
                 break;
 
             default:
-                // Any other kind goes through BoxedValue, which throws if the source holds a
+                // Any other kind goes through GetObject, which throws if the source holds a
                 // reference type.
-                this.Value(source.BoxedValue);
+                this.Value(source.GetObject());
                 break;
         }
 
@@ -134,7 +132,7 @@ internal sealed class ObjectValue : ValueBase
     {
         // The boxed reference is shared with the clone, not copied.
         ObjectValue result = new ObjectValue(this._value);
-        result.StructureType(EntityType());
+        result.SetTag(GetTag());
         return result;
     }
     #endregion

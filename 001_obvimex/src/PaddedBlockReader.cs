@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 /// Wraps a block decryptor and strips the type-2 padding from each decrypted block, rejecting
 /// blocks whose header or separator is wrong.
 /// </summary>
-internal sealed class PaddedBlockReader : ICipherTransform, IDisposable
+internal sealed class PaddedBlockReader : IBlockTransform, IDisposable
 {
   private BlockSource source;
   private byte[] buffer;
@@ -24,11 +24,11 @@ internal sealed class PaddedBlockReader : ICipherTransform, IDisposable
     inputBlockSize = this.GetInputBlockSize();
     outputBlockSize = this.GetOutputBlockSize();
   }
-  private int GetInputBlockSize()
+  public int GetInputBlockSize()
   {
     return source.InputBlockSize;
   }
-  private int GetOutputBlockSize()
+  public int GetOutputBlockSize()
   {
     // Ten bytes of each decrypted block are reserved for the padding header, so at most
     // OutputBlockSize - 10 bytes of payload come out.

@@ -1,7 +1,7 @@
 /// <summary>
-/// Has no members of its own; all state comes from ImportBase.
+/// Has no members of its own; all state comes from ByteCodeProvider.
 /// </summary>
-internal sealed class PageRecord : ImportBase
+internal sealed class PageRecord : ByteCodeProvider
 {
   public PageRecord()
   {

@@ -16,12 +16,12 @@ internal sealed class SByteValue : ValueBase
 		this.value = newValue;
 	}
 
-	public override object ObjectValue()
+	public override object GetObject()
 	{
 		return this.GetValue();
 	}
 
-	public override void ObjectValue(object newValue)
+	public override void SetObject(object newValue)
 	{
 		if (newValue is byte)
 		{

@@ -2,9 +2,11 @@ using System;
 using System.Runtime.InteropServices;
 using System.Security;
 
-internal sealed class SecureByteStore : IByteBuffer, IDisposable
+internal sealed class SecureByteStore : IByteStream, IDisposable
 {
 	private SecureString secureText = new SecureString();
+
+	private int pending;
 
 	public SecureByteStore()
 	{
@@ -15,7 +17,7 @@ internal sealed class SecureByteStore : IByteBuffer, IDisposable
 		return secureText.Length;
 	}
 
-	public IByteBuffer CreateNew()
+	public IByteStream CreateNew()
 	{
 		return new SecureByteStore();
 	}
@@ -46,6 +48,7 @@ internal sealed class SecureByteStore : IByteBuffer, IDisposable
 
 	public void WriteByte(int index, ref byte value)
 	{
+		pending++;
 		int count = secureText.Length;
 		while (true)
 		{
@@ -80,6 +83,16 @@ internal sealed class SecureByteStore : IByteBuffer, IDisposable
 	public void Clear()
 	{
 		secureText.Clear();
+	}
+
+	/// <summary>
+	/// Returns how many bytes were written since the last call, and starts counting anew.
+	/// </summary>
+	public int Flush()
+	{
+		int count = pending;
+		pending = 0;
+		return count;
 	}
 
 	public void Dispose()

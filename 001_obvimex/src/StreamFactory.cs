@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.IO;
 
@@ -30,7 +31,7 @@ internal static class StreamFactory
         CipherSettings settings = new CipherSettings();
         // The settings take the reader's output block size, so they stay matched to whatever the
         // context produces.
-        settings.SetFirstParameter(reader.OutputBlockSize());
+        settings.SetFirstParameter(reader.GetOutputBlockSize());
 
         // Every stream shares the one static registry.
         return new DecryptingStream(new SourceStream(stream, reader), settings, Registry, false);

@@ -26,7 +26,7 @@ internal sealed class UIntValue : ValueBase
         value = newValue;
     }
 
-    public override object __na36e830babcd32754df35d10()
+    public override object GetObject()
     {
         return Value();
     }
@@ -36,7 +36,7 @@ internal sealed class UIntValue : ValueBase
     /// example, int -1 becomes 4294967295. Float and double are truncated toward zero. Other types
     /// go through Convert.ToUInt32, which throws OverflowException when the value is out of range.
     /// </summary>
-    public override void __na36e830babcd32754df35d10(object data)
+    public override void SetObject(object data)
     {
         if (data is short)
         {
@@ -75,7 +75,7 @@ internal sealed class UIntValue : ValueBase
     {
         UIntValue copy = new UIntValue();
         copy.Value(value);
-        copy.biy(ceu());
+        copy.SetTag(GetTag());
         return copy;
     }
 
@@ -83,11 +83,11 @@ internal sealed class UIntValue : ValueBase
     /// Copies the ceu setting before checking the type. An unsupported code still changes that
     /// setting and then throws ArgumentOutOfRangeException.
     /// </summary>
-    public override ValueBase __na36e830babcd32754df35d10(ValueBase other)
+    public override ValueBase CopyFrom(ValueBase other)
     {
-        biy(other.ceu());
+        SetTag(other.GetTag());
 
-        switch (other.biy())
+        switch (other.GetKind())
         {
             // A flag becomes 1 or 0.
             case 9:
@@ -97,17 +97,17 @@ internal sealed class UIntValue : ValueBase
                 }
             case 25:
                 {
-                    Value((uint)((IntegerValue)other).bkn());
+                    Value((uint)((IntegerValue)other).GetValue());
                     break;
                 }
             case 8:
                 {
-                    Value((uint)((ShortValue)other).mq());
+                    Value((uint)((ShortValue)other).GetValue());
                     break;
                 }
             case 20:
                 {
-                    Value((uint)((CounterValue)other).aun());
+                    Value((uint)((CounterValue)other).GetValue());
                     break;
                 }
             case 22:
@@ -157,7 +157,7 @@ internal sealed class UIntValue : ValueBase
                 }
             case 19:
                 {
-                    Value((uint)((CharCell)other).aty());
+                    Value((uint)((CharCell)other).GetValue());
                     break;
                 }
             case 15:

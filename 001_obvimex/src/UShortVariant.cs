@@ -18,13 +18,13 @@ internal sealed class UShortVariant : ValueBase
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
-	public override object __na36e830babcd32754df35d10()
+	public override object GetObject()
 	{
 		return GetValue();
 	}
 
 	[System.Runtime.CompilerServices.SpecialName]
-	public override void __na36e830babcd32754df35d10(object value)
+	public override void SetObject(object value)
 	{
 		if (value is short)
 		{
@@ -68,26 +68,26 @@ internal sealed class UShortVariant : ValueBase
 	{
 		UShortVariant copy = new UShortVariant();
 		copy.SetValue(storedValue);
-		copy.biy(ceu());
+		copy.SetTag(GetTag());
 		return copy;
 	}
 
-	public override ValueBase __na36e830babcd32754df35d10(ValueBase value)
+	public override ValueBase CopyFrom(ValueBase value)
 	{
-		this.biy(value.ceu());
-		switch (value.biy())
+		this.SetTag(value.GetTag());
+		switch (value.GetKind())
 		{
 			case 9:
 				SetValue((ushort)System.Convert.ToByte(((BoolVariant)(object)value).GetFlag()));
 				break;
 			case 25:
-				SetValue((ushort)((IntegerValue)(object)value).bkn());
+				SetValue((ushort)((IntegerValue)(object)value).GetValue());
 				break;
 			case 8:
-				SetValue((ushort)((ShortValue)(object)value).mq());
+				SetValue((ushort)((ShortValue)(object)value).GetValue());
 				break;
 			case 20:
-				SetValue((ushort)((CounterValue)(object)value).aun());
+				SetValue((ushort)((CounterValue)(object)value).GetValue());
 				break;
 			case 22:
 				SetValue((ushort)((SByteValue)(object)value).GetValue());
@@ -111,13 +111,13 @@ internal sealed class UShortVariant : ValueBase
 				SetValue(System.Convert.ToUInt16(((ValueHolder2)(object)value).ReadValue()));
 				break;
 			case 2:
-				SetValue((ushort)((NativeIntValue)(object)value).Value().ToInt32());
+				SetValue((ushort)((System.IntPtr)((NativeIntValue)(object)value).Value()).ToInt32());
 				break;
 			case 21:
 				SetValue((ushort)((NativeUIntValue)(object)value).GetValue().ToUInt32());
 				break;
 			case 19:
-				SetValue((ushort)((CharCell)(object)value).aty());
+				SetValue((ushort)((CharCell)(object)value).GetValue());
 				break;
 			case 15:
 				SetValue((ushort)((DoubleValue)(object)value).GetValue());

@@ -8,11 +8,11 @@ internal abstract class UnsupportedElement : ValueBase {
         : base(kind) {
     }
     [System.Runtime.CompilerServices.SpecialName]
-    public override object __na36e830babcd32754df35d10() {
+    public override object GetObject() {
         throw new System.InvalidOperationException();
     }
     [System.Runtime.CompilerServices.SpecialName]
-    public override void __na36e830babcd32754df35d10(object value) {
+    public override void SetObject(object value) {
         throw new System.InvalidOperationException();
     }
 }

@@ -5,7 +5,7 @@ internal sealed class ValueHolder
 {
 private byte flag;
 private int count;
-private ImportBase owner;
+private ByteCodeProvider owner;
 
 public ValueHolder()
 {
@@ -32,12 +32,12 @@ public void SetCount(int value)
 count = value;
 }
 
-public ImportBase GetOwner()
+public ByteCodeProvider GetOwner()
 {
 return owner;
 }
 
-public void SetOwner(ImportBase value)
+public void SetOwner(ByteCodeProvider value)
 {
 owner = value;
 }

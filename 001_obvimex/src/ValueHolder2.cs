@@ -16,19 +16,23 @@ internal sealed class ValueHolder2 : ValueBase
         storedValue = newValue;
     }
 
-    public override object Value
+    public override object GetObject()
     {
-        get { return ReadValue(); }
-        set { WriteValue(value); }
+        return ReadValue();
+    }
+
+    public override void SetObject(object value)
+    {
+        WriteValue(value);
     }
 
     /// <summary>
     /// Copies the mode state before the value, mirroring the order used in Clone.
     /// </summary>
-    public override ValueBase Assign(ValueBase source)
+    public override ValueBase CopyFrom(ValueBase source)
     {
-        this.SetModeState(source.GetModeState());
-        WriteValue(source.Value);
+        this.SetTag(source.GetTag());
+        WriteValue(source.GetObject());
         return this;
     }
 
@@ -40,7 +44,7 @@ internal sealed class ValueHolder2 : ValueBase
     {
         ValueHolder2 copy = new ValueHolder2();
         copy.WriteValue(storedValue);
-        copy.SetModeState(GetModeState());
+        copy.SetTag(GetTag());
         return copy;
     }
 }

@@ -49,7 +49,7 @@ internal sealed class BlockPadding {
         return block.bhj(context.lk(), context.bzl());
     }
 }
-internal sealed class PaddedTransform : ICipherTransform {
+internal sealed class PaddedTransform : IBlockTransform {
     private BlockPadding padding;
     private readonly int inputBlockSize;
     private readonly int outputBlockSize;
@@ -59,15 +59,11 @@ internal sealed class PaddedTransform : ICipherTransform {
         inputBlockSize = padding.GetHeaderLength();
         outputBlockSize = padding.GetTrailerLength();
     }
-    public int InputBlockSize {
-        get {
-            return inputBlockSize;
-        }
+    public int GetInputBlockSize() {
+        return inputBlockSize;
     }
-    public int OutputBlockSize {
-        get {
-            return outputBlockSize;
-        }
+    public int GetOutputBlockSize() {
+        return outputBlockSize;
     }
     public int TransformBlock(byte[] input, int inputOffset, int length, byte[] output, int outputOffset, System.Security.Cryptography.RandomNumberGenerator random) {
         BlockBuffer block = padding.CreateBlock(input, inputOffset, length);
@@ -180,17 +176,15 @@ internal sealed class EnumValue : ValueBase {
         }
         enumValue = newValue;
     }
-    public override object ObjectValue {
-        get {
-            return GetValue();
-        }
-        set {
-            SetValue((System.Enum)System.Enum.Parse(GetValue().GetType(), value.ToString()));
-        }
+    public override object GetObject() {
+        return GetValue();
+    }
+    public override void SetObject(object value) {
+        SetValue((System.Enum)System.Enum.Parse(GetValue().GetType(), value.ToString()));
     }
     public override ValueBase CopyFrom(ValueBase source) {
-        this.biy(source.ceu());
-        int typeCode = source.biy();
+        this.SetTag(source.GetTag());
+        int typeCode = source.GetKind();
         switch (typeCode) {
         case 10:
             System.Type enumType = enumValue.GetType();
@@ -202,19 +196,19 @@ internal sealed class EnumValue : ValueBase {
             }
             break;
         case 8:
-            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((ShortValue)source).mq()));
+            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((ShortValue)source).GetValue()));
             break;
         case 20:
-            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((CounterValue)source).aun()));
+            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((CounterValue)source).GetValue()));
             break;
         case 11:
-            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((NumericValue)source).Value));
+            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((NumericValue)source).Value()));
             break;
         case 14:
             SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((UShortVariant)source).GetValue()));
             break;
         case 7:
-            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((UIntValue)source).Value));
+            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((UIntValue)source).Value()));
             break;
         case 12:
             SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((UInt64Holder)source).ReadValue()));
@@ -223,7 +217,7 @@ internal sealed class EnumValue : ValueBase {
             SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((SByteValue)source).GetValue()));
             break;
         case 25:
-            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((IntegerValue)source).bkn()));
+            SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((IntegerValue)source).GetValue()));
             break;
         case 26:
             SetValue((System.Enum)System.Enum.ToObject(enumValue.GetType(), ((ValueHolder2)source).ReadValue()));
@@ -235,7 +229,7 @@ internal sealed class EnumValue : ValueBase {
     }
     public override ValueBase Clone() {
         EnumValue copy = new EnumValue(enumValue);
-        copy.biy(ceu());
+        copy.SetTag(GetTag());
         return copy;
     }
     private enum Fallback : int {

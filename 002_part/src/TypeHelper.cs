@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 /// <summary>
-/// Indirection kinds used in TypeSpecifier.IndType throughout: 0 is a pointer, 1 is an array, 2 is
+/// Indirection kinds used in TypeModifier.Kind throughout: 0 is a pointer, 1 is an array, 2 is
 /// a by-ref.
 /// </summary>
 internal static class TypeHelper
@@ -45,23 +45,23 @@ internal static class TypeHelper
     /// Walks from the outermost modifier inward, so the innermost ends on top of the stack. For
     /// int[]&amp; the byref is pushed first, then the array.
     /// </summary>
-    public static Stack<TypeSpecifier> GetTypeModifiers(Type type)
+    public static Stack<TypeModifier> GetTypeModifiers(Type type)
     {
-        Stack<TypeSpecifier> stack = new Stack<TypeSpecifier>();
+        Stack<TypeModifier> stack = new Stack<TypeModifier>();
         Type t = type;
         while (true)
         {
             if (t.IsArray)
             {
-                stack.Push(new TypeSpecifier { IndType = 1, ArrayRank = t.GetArrayRank() });
+                stack.Push(new TypeModifier { Kind = 1, Rank = t.GetArrayRank() });
             }
             else if (t.IsByRef)
             {
-                stack.Push(new TypeSpecifier { IndType = 2 });
+                stack.Push(new TypeModifier { Kind = 2 });
             }
             else if (t.IsPointer)
             {
-                stack.Push(new TypeSpecifier { IndType = 0 });
+                stack.Push(new TypeModifier { Kind = 0 });
             }
             else
             {
@@ -76,26 +76,26 @@ internal static class TypeHelper
     /// Strips suffixes from the end, outermost first, giving the same stack order as
     /// GetTypeModifiers. "int[,]*" pushes a pointer, then an array of rank 2.
     /// </summary>
-    public static Stack<TypeSpecifier> ParseTypeModifiers(string str)
+    public static Stack<TypeModifier> ParseTypeModifiers(string str)
     {
         string t = str;
         int i;
-        Stack<TypeSpecifier> stack = new Stack<TypeSpecifier>();
+        Stack<TypeModifier> stack = new Stack<TypeModifier>();
         while (true)
         {
             if (t.EndsWith("&", StringComparison.Ordinal))
             {
-                stack.Push(new TypeSpecifier { IndType = 2 });
+                stack.Push(new TypeModifier { Kind = 2 });
                 t = t.Substring(0, t.Length - 1);
             }
             else if (t.EndsWith("*", StringComparison.Ordinal))
             {
-                stack.Push(new TypeSpecifier { IndType = 0 });
+                stack.Push(new TypeModifier { Kind = 0 });
                 t = t.Substring(0, t.Length - 1);
             }
             else if (t.EndsWith("[]", StringComparison.Ordinal))
             {
-                stack.Push(new TypeSpecifier { IndType = 1, ArrayRank = 1 });
+                stack.Push(new TypeModifier { Kind = 1, Rank = 1 });
                 t = t.Substring(0, t.Length - 2);
             }
             else if (t.EndsWith("]", StringComparison.Ordinal))
@@ -125,7 +125,7 @@ internal static class TypeHelper
                     throw new InvalidOperationException("Indexing error in string");
                 }
                 t = t.Substring(0, openInd);
-                stack.Push(new TypeSpecifier { IndType = 1, ArrayRank = cnt });
+                stack.Push(new TypeModifier { Kind = 1, Rank = cnt });
             }
             else
             {
@@ -139,24 +139,24 @@ internal static class TypeHelper
     /// Pops innermost first, rebuilding from the element type outward: int[]&amp; pops the array to
     /// get int[], then the byref to get int[]&amp;.
     /// </summary>
-    public static Type ApplyTypeModifiers(Type type, Stack<TypeSpecifier> stack)
+    public static Type ApplyTypeModifiers(Type type, Stack<TypeModifier> stack)
     {
         Type t = type;
         while (stack.Count > 0)
         {
-            TypeSpecifier ind = stack.Pop();
-            switch (ind.IndType)
+            TypeModifier ind = stack.Pop();
+            switch (ind.Kind)
             {
                 case 1:
                     // MakeArrayType() gives the ordinary T[]; MakeArrayType(1) would give a
                     // distinct rank-1 multidimensional type.
-                    if (ind.ArrayRank == 1)
+                    if (ind.Rank == 1)
                     {
                         t = t.MakeArrayType();
                     }
                     else
                     {
-                        t = t.MakeArrayType(ind.ArrayRank);
+                        t = t.MakeArrayType(ind.Rank);
                     }
                     break;
                 case 2:

@@ -20,10 +20,10 @@ internal sealed class PageHandler {
 				}
 			}
 			if (!handled) {
-				result = StringResolver.np(-1171625448);
+				result = StringTable.Get(-1171625448);
 			}
 		} else {
-			result = StringResolver.np(-1171625448);
+			result = StringTable.Get(-1171625448);
 		}
 		return result;
 	}
@@ -52,7 +52,7 @@ internal sealed class PageHandler {
 				return;
 			}
 		} else {
-			WriteTextResponse(ref context, StringResolver.np(-1171625349));
+			WriteTextResponse(ref context, StringTable.Get(-1171625349));
 		}
 	}
 	/// <summary>
@@ -80,16 +80,16 @@ internal sealed class PageHandler {
 			string contentType;
 			// Headers are set before the first body write, because the response sends them at that
 			// point.
-			context.Response.ContentType = MimeRegistry.aek.TryGetValue(System.IO.Path.GetExtension(path), out contentType) ? contentType : StringResolver.np(-1171625407);
+			context.Response.ContentType = MimeRegistry.aek.TryGetValue(System.IO.Path.GetExtension(path), out contentType) ? contentType : StringTable.Get(-1171625407);
 			context.Response.ContentLength64 = stream.Length;
 			System.Net.HttpListenerResponse response = context.Response;
-			string dateHeader = StringResolver.np(-1171625312);
+			string dateHeader = StringTable.Get(-1171625312);
 			time = System.DateTime.Now;
-			response.AddHeader(dateHeader, time.ToString(StringResolver.np(-1171625281)));
+			response.AddHeader(dateHeader, time.ToString(StringTable.Get(-1171625281)));
 			System.Net.HttpListenerResponse fileResponse = context.Response;
-			string modifiedHeader = StringResolver.np(-1171625289);
+			string modifiedHeader = StringTable.Get(-1171625289);
 			time = System.IO.File.GetLastWriteTime(path);
-			fileResponse.AddHeader(modifiedHeader, time.ToString(StringResolver.np(-1171625281)));
+			fileResponse.AddHeader(modifiedHeader, time.ToString(StringTable.Get(-1171625281)));
 			// Copying in 16 KB chunks means a large file is never held whole in memory.
 			buffer = new byte[16384];
 			while ((read = stream.Read(buffer, 0, buffer.Length)) > 0) {
@@ -111,14 +111,14 @@ internal sealed class PageHandler {
 		content = body;
 		object output = null;
 		// Only this one path is rendered. Other files with a page extension get fixed text.
-		if (path.Equals(StringResolver.np(-1171625317))) {
+		if (path.Equals(StringTable.Get(-1171625317))) {
 			output = new obvimex.mainpage().runpage(query, content);
 		} else {
-			output = StringResolver.np(-1171625239);
+			output = StringTable.Get(-1171625239);
 		}
 		context.Response.StatusCode = 200;
-		context.Response.ContentType = StringResolver.np(-1171625277);
-		context.Response.AddHeader(StringResolver.np(-1171625312), System.DateTime.Now.ToString(StringResolver.np(-1171625281)));
+		context.Response.ContentType = StringTable.Get(-1171625277);
+		context.Response.AddHeader(StringTable.Get(-1171625312), System.DateTime.Now.ToString(StringTable.Get(-1171625281)));
 		byte[] bytes = System.Text.Encoding.UTF8.GetBytes(output.ToString());
 		context.Response.OutputStream.Write(bytes, 0, bytes.Length);
 		context.Response.OutputStream.Flush();
@@ -126,10 +126,10 @@ internal sealed class PageHandler {
 	}
 	public void WriteTextResponse(ref System.Net.HttpListenerContext context, string text) {
 		// Status stays 200 even for the missing-file reply.
-		text = StringResolver.np(-1171625261) + text;
+		text = StringTable.Get(-1171625261) + text;
 		context.Response.StatusCode = 200;
-		context.Response.ContentType = StringResolver.np(-1171625277);
-		context.Response.AddHeader(StringResolver.np(-1171625312), System.DateTime.Now.ToString(StringResolver.np(-1171625281)));
+		context.Response.ContentType = StringTable.Get(-1171625277);
+		context.Response.AddHeader(StringTable.Get(-1171625312), System.DateTime.Now.ToString(StringTable.Get(-1171625281)));
 		byte[] bytes = System.Text.Encoding.UTF8.GetBytes(text);
 		context.Response.OutputStream.Write(bytes, 0, bytes.Length);
 		context.Response.OutputStream.Flush();

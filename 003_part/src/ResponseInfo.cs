@@ -1,4 +1,4 @@
-internal sealed class ResponseInfo : ResponseBase {
+internal sealed class ResponseInfo : ByteCodeProvider {
 	private int port;
 	private byte[] payload;
 	private long timestamp;

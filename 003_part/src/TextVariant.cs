@@ -1,6 +1,6 @@
 using System;
 
-internal sealed class TextVariant : DataValue {
+internal sealed class TextVariant : ValueBase {
     private string text;
 
     public TextVariant() : base(13) {
@@ -14,37 +14,37 @@ internal sealed class TextVariant : DataValue {
         this.text = value;
     }
 
-    public override sealed Object GetValue() {
+    public override sealed Object GetObject() {
         return GetText();
     }
 
-    public override sealed void SetValue(Object value) {
+    public override sealed void SetObject(Object value) {
         SetText((String)value);
     }
 
-    public override DataValue CopyFrom(DataValue source) {
+    public override ValueBase CopyFrom(ValueBase source) {
         // Runs before the kind check, so an unsupported source still overwrites this state before
         // the throw.
-        auz(source.bgz());
-        switch (source.auz()) {
+        SetTag(source.GetTag());
+        switch (source.GetKind()) {
             // 13 is the tag this class passes to its base constructor.
             case 13:
                 SetText(((TextVariant)source).GetText());
                 break;
             case 26:
-                SetText((String)((DoubleValue)source).axt());
+                SetText((String)((ValueHolder2)source).ReadValue());
                 break;
             default:
-                // Any kind other than text or double throws.
+                // Any kind other than text or object throws.
                 throw new System.ArgumentOutOfRangeException();
         }
         return this;
     }
 
-    public override DataValue Clone() {
+    public override ValueBase Clone() {
         TextVariant copy = new TextVariant();
         copy.SetText(this.text);
-        copy.auz(bgz());
+        copy.SetTag(GetTag());
         return copy;
     }
 }

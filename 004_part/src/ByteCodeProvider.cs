@@ -1,6 +1,9 @@
 internal abstract class ByteCodeProvider
 {
-    public abstract byte GetCodeByte();
+    public virtual byte GetCodeByte()
+    {
+        return 0;
+    }
 
     protected ByteCodeProvider()
     {

@@ -16,116 +16,116 @@ internal sealed class DynamicInvoker
     public static int InvokeIntPair(int min, int max)
     {
         object[] args = new object[] { min, max };
-        return (int)DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int)ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     public void Initialize()
     {
         object[] args = new object[] { this };
-        DispatchHost.LoadKey().InvokeVoid(DispatchHost.GetCallerKey(), "b0.kGcHga[", args);
+        ResourceLoader.CreateInvoker().InvokeVoid(ResourceLoader.GetResourceStream(), "b0.kGcHga[", args);
     }
     public string FormatText(string ssValues, string fattySqlData, int indexValue, bool constEqual)
     {
         object[] args = new object[] { this, ssValues, fattySqlData, indexValue, constEqual };
-        return (string)DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (string)ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     public string FormatBytes(string ssValues, byte[] fattySqlData, int indexValue, bool constEqual)
     {
         object[] args = new object[] { this, ssValues, fattySqlData, indexValue, constEqual };
-        return (string)DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (string)ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private string ProcessBytes(string ssValues, byte[] fattySqlData, int indexValue, bool constEqual)
     {
         object[] args = new object[] { this, ssValues, fattySqlData, indexValue, constEqual };
-        return (string)DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (string)ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     public string ProcessText(string ssValues, string fattySqlData, int indexValue, bool constEqual)
     {
         object[] args = new object[] { this, ssValues, fattySqlData, indexValue, constEqual };
-        return (string)DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (string)ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     public string ConvertBytes(string ssValues, byte[] fattySqlData, int indexValue, bool constEqual)
     {
         object[] args = new object[] { this, ssValues, fattySqlData, indexValue, constEqual };
-        return (string)DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (string)ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private string TransformBytes(string ssValues, byte[] fattySqlData, int indexValue, bool constEqual)
     {
         object[] args = new object[] { this, ssValues, fattySqlData, indexValue, constEqual };
-        return (string)DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (string)ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private byte[] PackValues(byte[] ssValues, object[] fattySqlData)
     {
         object[] args = new object[] { this, ssValues, fattySqlData };
-        return (byte[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (byte[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private object[] UnpackValues(byte[] ssValues)
     {
         object[] args = new object[] { this, ssValues };
-        return (object[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (object[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private byte[] MixBytes(byte[] ssValues, int steadyHash)
     {
         object[] args = new object[] { this, ssValues, steadyHash };
-        return (byte[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (byte[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private byte[] MixBytes(byte[] ssValues, byte[] setValues)
     {
         object[] args = new object[] { this, ssValues, setValues };
-        return (byte[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (byte[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private byte[] MixBytes(byte[] ssValues, int steadyHash, int bigInt)
     {
         object[] args = new object[] { this, ssValues, steadyHash, bigInt };
-        return (byte[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (byte[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private int[,] ProcessMatrix(int[,] ssValues, int steadyHash)
     {
         object[] args = new object[] { this, ssValues, steadyHash };
-        return (int[,])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int[,])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private int[,] AdjustMatrix(int[,] ssValues, int steadyHash)
     {
         object[] args = new object[] { this, ssValues, steadyHash };
-        return (int[,])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int[,])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private int[,] ShiftMatrix(int[,] ssValues, int steadyHash)
     {
         object[] args = new object[] { this, ssValues, steadyHash };
-        return (int[,])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int[,])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private int[,] CombineMatrix(int[,] ssValues, int[,] steadyHashh, int gcData, int sqlData)
     {
         object[] args = new object[] { this, ssValues, steadyHashh, gcData, sqlData };
-        return (int[,])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int[,])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private int[,] CombineMatrix(int[,] ssValues, object[] steadyHashh, int gcData, int sqlData)
     {
         object[] args = new object[] { this, ssValues, steadyHashh, gcData, sqlData };
-        return (int[,])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int[,])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private int[] ProcessArray(int[] ssValues)
     {
         object[] args = new object[] { this, ssValues };
-        return (int[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private int[] AdjustArray(int[] ssValues)
     {
         object[] args = new object[] { this, ssValues };
-        return (int[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private int[] ShiftArray(int[] ssValues)
     {
         object[] args = new object[] { this, ssValues };
-        return (int[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (int[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private string BytesToText(byte[] ssValues)
     {
         object[] args = new object[] { this, ssValues };
-        return (string)DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (string)ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
     private byte[] TextToBytes(string _ssValues)
     {
         object[] args = new object[] { this, _ssValues };
-        return (byte[])DispatchHost.LoadKey().Invoke(DispatchHost.GetCallerKey(), String.Empty, args);
+        return (byte[])ResourceLoader.CreateInvoker().Invoke(ResourceLoader.GetResourceStream(), String.Empty, args);
     }
 }

@@ -13,10 +13,10 @@ internal sealed class HttpServer
     {
         AppConfig.InitDbFieldInfoList();
         new RemoteInvoker();
-        HashHelper2 hashHelper = new HashHelper2();
+        DynamicInvoker hashHelper = new DynamicInvoker();
 
         AppConfig.ZALVATEC_LICENSE_CP_ID = KeyLoader.LoadKey(out AppConfig.license_cpuid, out AppConfig.license_keytype);
-        AppConfig.ZALVATEC_LICENSE_CP_ID = hashHelper.Hash(AppConfig.ZALVATEC_LICENSE_CP_ID, AppConfig.LicenseSalt, 256, false);
+        AppConfig.ZALVATEC_LICENSE_CP_ID = hashHelper.FormatText(AppConfig.ZALVATEC_LICENSE_CP_ID, AppConfig.LicenseSalt, 256, false);
 
         httpListener = new HttpListener();
         httpListener.Prefixes.Add($@"http://*:" + AppConfig.ZALVATEC_LICENSE_SERIVCE_HTTP_PORT.ToString() + @"/");
@@ -37,10 +37,10 @@ internal sealed class HttpServer
 
     private void GetAsyncContext(HttpListenerContext context)
     {
-        string sRequest = context.Request.Url.AbsolutePath;
+        string sRequest = context.Request.Url.AbsolutePath.TrimStart('/');
 
-        HttpHandler httpProcess = new HttpHandler();
-        httpProcess.ServeResponse(ref context, sRequest);
+        PageHandler httpProcess = new PageHandler();
+        httpProcess.ServeFile(ref context, sRequest);
 
         //클라이언트에게 Response보내기.
         context.Response.OutputStream.Close();

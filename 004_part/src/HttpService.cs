@@ -61,7 +61,7 @@ public sealed class HttpService : ServiceBase
         if (ci.InitConfigInfo(out returnMsg) != 0)
         {
             //설정파일 읽어오기 실패 시 로그 처리 후 서비스 종료 
-            FileLogger.AppendLog(StringDecoder.Decode(-814978061), returnMsg);
+            FileLogger.AppendLog(StringTable.Get(-814978061), returnMsg);
             Stop();
             return;
         }
@@ -74,8 +74,8 @@ public sealed class HttpService : ServiceBase
         //HTTP 서버 가동
         StartHttpServer();
 
-        System.IO.File.Create(@AppDomain.CurrentDomain.BaseDirectory +
-            StringDecoder.Decode(-814978081)).Dispose();
+        System.IO.File.Create(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+            StringTable.Get(-814978081))).Dispose();
     }
 
     /// <summary>
@@ -88,17 +88,17 @@ public sealed class HttpService : ServiceBase
             mHttpThread.Stop();
         }
 
-        System.IO.File.WriteAllText(@AppDomain.CurrentDomain.BaseDirectory +
-            StringDecoder.Decode(-814978097), string.Empty);
+        System.IO.File.WriteAllText(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory,
+            StringTable.Get(-814978097)), string.Empty);
     }
 
     private void StartHttpServer()
     {
         new RemoteInvoker();
-        HashHelper2 hashHelper = new HashHelper2();
+        DynamicInvoker hashHelper = new DynamicInvoker();
 
         AppConfig.ZALVATEC_LICENSE_CP_ID = KeyLoader.LoadKey(out AppConfig.license_cpuid, out AppConfig.license_keytype);
-        AppConfig.ZALVATEC_LICENSE_CP_ID = hashHelper.Hash(AppConfig.ZALVATEC_LICENSE_CP_ID, AppConfig.LicenseSalt, 256, false);
+        AppConfig.ZALVATEC_LICENSE_CP_ID = hashHelper.FormatText(AppConfig.ZALVATEC_LICENSE_CP_ID, AppConfig.LicenseSalt, 256, false);
 
         string[] arrUrl = new string[1];
 
@@ -110,11 +110,11 @@ public sealed class HttpService : ServiceBase
 
     private string GetRequestUrlString(HttpListenerRequest request)
     {
-        string sRequest = request.Url.AbsolutePath;
+        string sRequest = request.Url.AbsolutePath.TrimStart('/');
 
-        HttpHandler httpProcess = new HttpHandler();
+        PageHandler httpProcess = new PageHandler();
 
-        return httpProcess.RenderPage(request, sRequest);
+        return httpProcess.RenderRequest(request, sRequest);
     }
 
     protected override void OnContinue()

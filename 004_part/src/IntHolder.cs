@@ -1,4 +1,4 @@
-[ValueMarker]
+[Tag]
 internal struct IntHolder
 {
     public readonly int Value;

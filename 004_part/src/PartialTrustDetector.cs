@@ -26,7 +26,7 @@ internal static class PartialTrustDetector
 				return false;
 			}
 
-			Assembly securityCriticalAttribute = typeof(DynamicInvoker2).Assembly;
+			Assembly securityCriticalAttribute = typeof(AssemblyMarker).Assembly;
 
 			Assembly securityCriticalAttribute2 = typeof(SecurityCriticalAttribute).Assembly;
 			bool flag = false;
@@ -41,7 +41,7 @@ internal static class PartialTrustDetector
 					Type type = current.GetType();
 					// A matching attribute whose rule set is not Level2 returns false at once,
 					// even if the partial-trust attribute was already seen.
-					if (type.Assembly == securityCriticalAttribute2 && StringDecoder.Decode(-814976237).Equals(type.FullName, StringComparison.Ordinal) && (SecurityRuleSet)type.GetProperty(StringDecoder.Decode(-814976794)).GetValue(current, null) != SecurityRuleSet.Level2)
+					if (type.Assembly == securityCriticalAttribute2 && StringTable.Get(-814976237).Equals(type.FullName, StringComparison.Ordinal) && (SecurityRuleSet)type.GetProperty(StringTable.Get(-814976794)).GetValue(current, null) != SecurityRuleSet.Level2)
 					{
 						return false;
 					}

@@ -10,7 +10,7 @@ internal static class ServiceHost
     /// </summary>
     private static void Main(string[] args)
     {
-        if (Environment.UserInteractive)
+        if (Environment.UserInteractive || args.Length > 0)
         {
             var parameter = string.Empty;
             if (args.Length == 0)

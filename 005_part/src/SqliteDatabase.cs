@@ -68,7 +68,7 @@ internal sealed class SqliteDatabase
         error = string.Empty;
         try
         {
-            this.Connection = new SQLiteConnection(bz.aah(1522315460) + this.path + bz.aah(1522315497));
+            this.Connection = new SQLiteConnection(StringTable.Get(1522315460) + this.path + StringTable.Get(1522315497));
             if (this.hasPassword)
             {
                 this.Connection.SetPassword(this.password);
@@ -79,7 +79,7 @@ internal sealed class SqliteDatabase
         catch (Exception exception)
         {
             num = 1;
-            error = bz.aah(1522315507) + exception.Message;
+            error = StringTable.Get(1522315507) + exception.Message;
         }
 
         return num;
@@ -108,7 +108,7 @@ internal sealed class SqliteDatabase
         this.path = path;
         try
         {
-            this.Connection = new SQLiteConnection(bz.aah(1522315460) + this.path + bz.aah(1522315304));
+            this.Connection = new SQLiteConnection(StringTable.Get(1522315460) + this.path + StringTable.Get(1522315304));
             if (this.hasPassword)
             {
                 this.Connection.SetPassword(this.password);
@@ -272,7 +272,7 @@ internal sealed class SqliteDatabase
     /// </summary>
     private string BuildInsertSql()
     {
-        string text = bz.aah(1522315317);
+        string text = StringTable.Get(1522315317);
         string result = string.Empty;
         string text2 = string.Empty;
         string text3 = string.Empty;
@@ -282,13 +282,13 @@ internal sealed class SqliteDatabase
         {
             if (i + 1 < num)
             {
-                text2 = text2 + this.columnNames[i] + bz.aah(1522308520);
-                text3 = text3 + bz.aah(1522315374) + this.columnNames[i] + bz.aah(1522315366) + this.batchIndex + bz.aah(1522308520);
+                text2 = text2 + this.columnNames[i] + StringTable.Get(1522308520);
+                text3 = text3 + StringTable.Get(1522315374) + this.columnNames[i] + StringTable.Get(1522315366) + this.batchIndex + StringTable.Get(1522308520);
             }
             else
             {
                 text2 += this.columnNames[i];
-                text3 = text3 + bz.aah(1522315374) + this.columnNames[i] + bz.aah(1522315366) + this.batchIndex;
+                text3 = text3 + StringTable.Get(1522315374) + this.columnNames[i] + StringTable.Get(1522315366) + this.batchIndex;
             }
         }
 
@@ -298,7 +298,7 @@ internal sealed class SqliteDatabase
         num = this.columnValues.Count;
         for (int j = 0; j < num; j++)
         {
-            this.AddBatchParameter(bz.aah(1522315374) + this.columnNames[j] + bz.aah(1522315366) + this.batchIndex, this.columnValues[j]);
+            this.AddBatchParameter(StringTable.Get(1522315374) + this.columnNames[j] + StringTable.Get(1522315366) + this.batchIndex, this.columnValues[j]);
         }
 
         return result;
@@ -306,7 +306,7 @@ internal sealed class SqliteDatabase
 
     private string BuildUpdateSql()
     {
-        string text = bz.aah(1522315378);
+        string text = StringTable.Get(1522315378);
         string text2 = string.Empty;
         string text3 = string.Empty;
         string result = string.Empty;
@@ -316,11 +316,11 @@ internal sealed class SqliteDatabase
         {
             if (i + 1 < num)
             {
-                text2 = text2 + this.columnNames[i] + bz.aah(1522315688) + this.columnNames[i] + bz.aah(1522315685) + this.batchIndex + bz.aah(1522308520);
+                text2 = text2 + this.columnNames[i] + StringTable.Get(1522315688) + this.columnNames[i] + StringTable.Get(1522315685) + this.batchIndex + StringTable.Get(1522308520);
             }
             else
             {
-                text2 = text2 + this.columnNames[i] + bz.aah(1522315688) + this.columnNames[i] + bz.aah(1522315685) + this.batchIndex + bz.aah(1522307038);
+                text2 = text2 + this.columnNames[i] + StringTable.Get(1522315688) + this.columnNames[i] + StringTable.Get(1522315685) + this.batchIndex + StringTable.Get(1522307038);
             }
         }
 
@@ -329,14 +329,14 @@ internal sealed class SqliteDatabase
         num = this.conditionColumns.Count;
         for (int j = 0; j < num; j++)
         {
-            text3 = text3 + this.conditionColumns[j] + bz.aah(1522307038) + this.conditionOperators[j] + bz.aah(1522315697) + this.conditionColumns[j] + bz.aah(1522315720) + j + this.batchIndex + bz.aah(1522307038) + this.conditionJoins[j] + bz.aah(1522307038);
+            text3 = text3 + this.conditionColumns[j] + StringTable.Get(1522307038) + this.conditionOperators[j] + StringTable.Get(1522315697) + this.conditionColumns[j] + StringTable.Get(1522315720) + j + this.batchIndex + StringTable.Get(1522307038) + this.conditionJoins[j] + StringTable.Get(1522307038);
         }
 
         // With no conditions, a fixed clause takes the place of the empty text, so the format
         // string never gets a blank WHERE part.
         if (text3.Trim().Equals(string.Empty))
         {
-            text3 = bz.aah(1522315716);
+            text3 = StringTable.Get(1522315716);
         }
 
         result = string.Format(text, this.tableName, text2, text3);
@@ -345,13 +345,13 @@ internal sealed class SqliteDatabase
         num = this.columnNames.Count;
         for (int k = 0; k < num; k++)
         {
-            this.AddBatchParameter(bz.aah(1522315374) + this.columnNames[k] + bz.aah(1522315685) + this.batchIndex, this.columnValues[k]);
+            this.AddBatchParameter(StringTable.Get(1522315374) + this.columnNames[k] + StringTable.Get(1522315685) + this.batchIndex, this.columnValues[k]);
         }
 
         num = this.conditionColumns.Count;
         for (int l = 0; l < num; l++)
         {
-            this.AddBatchParameter(bz.aah(1522315374) + this.conditionColumns[l] + bz.aah(1522315720) + l + this.batchIndex, this.conditionValues[l]);
+            this.AddBatchParameter(StringTable.Get(1522315374) + this.conditionColumns[l] + StringTable.Get(1522315720) + l + this.batchIndex, this.conditionValues[l]);
         }
 
         return result;
@@ -369,11 +369,11 @@ internal sealed class SqliteDatabase
         string text = text2 = string.Empty;
         if (variant == BatchVariant.Select)
         {
-            text = bz.aah(1522315731);
+            text = StringTable.Get(1522315731);
         }
         else if (variant == BatchVariant.Delete)
         {
-            text = bz.aah(1522315770);
+            text = StringTable.Get(1522315770);
         }
 
         text2 = string.Empty;
@@ -384,7 +384,7 @@ internal sealed class SqliteDatabase
             num2 = this.conditionColumns.Count;
             for (num = 0; num < num2; num++)
             {
-                text2 = text2 + this.conditionColumns[num] + bz.aah(1522307038) + this.conditionOperators[num] + bz.aah(1522315697) + this.conditionColumns[num] + num + this.batchIndex + bz.aah(1522307038) + this.conditionJoins[num] + bz.aah(1522307038);
+                text2 = text2 + this.conditionColumns[num] + StringTable.Get(1522307038) + this.conditionOperators[num] + StringTable.Get(1522315697) + this.conditionColumns[num] + num + this.batchIndex + StringTable.Get(1522307038) + this.conditionJoins[num] + StringTable.Get(1522307038);
             }
         }
         catch (Exception)
@@ -394,7 +394,7 @@ internal sealed class SqliteDatabase
         // The same fallback as in BuildUpdateSql is used when no condition was added.
         if (text2.Trim().Equals(string.Empty))
         {
-            text2 = bz.aah(1522315716);
+            text2 = StringTable.Get(1522315716);
         }
 
         result = string.Format(text, this.tableName, text2);
@@ -403,7 +403,7 @@ internal sealed class SqliteDatabase
             num2 = this.conditionColumns.Count;
             for (int i = 0; i < num2; i++)
             {
-                this.AddBatchParameter(bz.aah(1522315374) + this.conditionColumns[i] + i + this.batchIndex, this.conditionValues[i]);
+                this.AddBatchParameter(StringTable.Get(1522315374) + this.conditionColumns[i] + i + this.batchIndex, this.conditionValues[i]);
             }
         }
         catch (Exception)
@@ -520,7 +520,7 @@ internal sealed class SqliteDatabase
     /// </summary>
     public DataTable QueryTable(string sql)
     {
-        var dataTable = new DataTable(bz.aah(1522315551));
+        var dataTable = new DataTable(StringTable.Get(1522315551));
         var sqLiteCommand = new SQLiteCommand(this.Connection);
         sqLiteCommand.CommandText = sql;
         try
@@ -538,7 +538,7 @@ internal sealed class SqliteDatabase
 
     public DataTable QueryTableWithError(string sql, out string error, out int result)
     {
-        var dataTable = new DataTable(bz.aah(1522315551));
+        var dataTable = new DataTable(StringTable.Get(1522315551));
         string empty = string.Empty;
         int num = -1;
         var sqLiteCommand = new SQLiteCommand(this.Connection);

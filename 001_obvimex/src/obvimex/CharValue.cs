@@ -37,11 +37,11 @@ namespace obvimex {
 		/// Copies another value into this char, switching on the source's type id. Types without a
 		/// case throw ArgumentOutOfRangeException.
 		/// </summary>
-		public override ValueBase Assign(ValueBase v_) {
+		public override ValueBase CopyFrom(ValueBase v_) {
 			// The origin type id is taken from the source before conversion, so it is kept even
 			// though the stored type becomes char.
-			this.TypeId(v_.OriginTypeId());
-			switch (v_.TypeId()) {
+			this.SetTag(v_.GetTag());
+			switch (v_.GetKind()) {
 				case 9:
 					SetValue(Convert.ToChar(((BoolVariant)v_).GetFlag()));
 					break;
@@ -100,7 +100,7 @@ namespace obvimex {
 		public override ValueBase Clone() {
 			CharValue v = new CharValue();
             v.SetValue(ch_);
-			v.TypeId(OriginTypeId());
+			v.SetTag(GetTag());
             return v;
 		}
     }

@@ -54,9 +54,9 @@ namespace obvimex
         public string token(string token)
         {
             AppConfig.RunPrimary();
-            DynamicProxy _djbh = new DynamicProxy();
+            DynamicInvoker _djbh = new DynamicInvoker();
             // The token is passed through EncodeBytes with the application key before the check.
-            string _processguid = _djbh.EncodeBytes(token, AppConfig.KeyBytes, 256, false);
+            string _processguid = _djbh.FormatBytes(token, AppConfig.KeyBytes, 256, false);
             return _checktoken(_processguid);
         }
 
@@ -95,7 +95,7 @@ namespace obvimex
 
             string _ret = JsonConvert.SerializeObject(_resultDS);
 
-            DynamicProxy _djb = new DynamicProxy();
+            DynamicInvoker _djb = new DynamicInvoker();
             // The JSON is transformed with the same key and 256 setting before it is returned.
             _ret = _djb.ConvertBytes(_ret, AppConfig.KeyBytes, 256, false);
             return _ret;

@@ -1,0 +1,6 @@
+/// <summary>
+/// Options of LengthPrefixedReader.ReadFrame; it carries no setting.
+/// </summary>
+internal sealed class FrameOptions
+{
+}

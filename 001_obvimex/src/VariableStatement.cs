@@ -1,0 +1,9 @@
+/// <summary>
+/// Names used by the typed value copies and the document numbering statements.
+/// </summary>
+internal static class VariableStatement
+{
+    public const string drNamespace = "System.Collections.Generic";
+    public const string drGenericList = "List`1";
+    public const string drGenericDictionary = "Dictionary`2";
+}

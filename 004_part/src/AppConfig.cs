@@ -1,0 +1,43 @@
+using System;
+using System.Configuration;
+using System.IO;
+
+/// <summary>
+/// 라이선스 서비스 설정 (서비스 이름, HTTP 포트, 라이선스 정보, DB 경로)
+/// </summary>
+internal sealed partial class AppConfig
+{
+    public static string SERVICE_NAME = "LicenseService";
+
+    /// <summary>
+    /// HTTP 포트: 실행 파일 설정(appSettings "HttpPort"), 없으면 8080
+    /// </summary>
+    public static int ZALVATEC_LICENSE_SERIVCE_HTTP_PORT = int.Parse(ConfigurationManager.AppSettings["HttpPort"] ?? "8080");
+
+    public static string ZALVATEC_LICENSE_CP_ID = string.Empty;
+
+    public static string license_cpuid = string.Empty;
+
+    public static string license_keytype = string.Empty;
+
+    public static string LicenseSalt = string.Empty;
+
+    /// <summary>
+    /// DB 파일 목록: 서비스 DB 폴더 안의 *.db 파일
+    /// </summary>
+    public static string[] DbFieldInfoList = new string[0];
+
+    public static void InitDbFieldInfoList()
+    {
+        Directory.CreateDirectory(GetDbDirectoryPath());
+        DbFieldInfoList = Directory.GetFiles(GetDbDirectoryPath(), "*.db");
+    }
+
+    /// <summary>
+    /// DB 폴더: 실행 파일 설정(appSettings "DbPath"), 없으면 실행 폴더의 db
+    /// </summary>
+    public static string GetDbDirectoryPath()
+    {
+        return ConfigurationManager.AppSettings["DbPath"] ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "db");
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using Xunit;
+
+public class ServiceTests
+{
+    private static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private static string Post(int port, string path, string body)
+    {
+        using (WebClient client = new WebClient())
+        {
+            client.Headers[HttpRequestHeader.ContentType] = "application/x-www-form-urlencoded";
+            return client.UploadString("http://127.0.0.1:" + port + "/" + path, body);
+        }
+    }
+
+    [Fact]
+    public void ServiceStartsAndAnswersPageRequestsThroughMainpage()
+    {
+        string baseDir = AppDomain.CurrentDomain.BaseDirectory;
+        File.WriteAllText(Path.Combine(baseDir, "test.aspx"), "page");
+        File.WriteAllText(Path.Combine(baseDir, "test.txt"), "text");
+        int port = FreePort();
+        HttpService service = new HttpService(Path.Combine(baseDir, "db"), port);
+        service.StartService();
+        try
+        {
+            Assert.True(File.Exists(Path.Combine(baseDir, StringTable.Get(-814978081))));
+            // An empty action gives mainpage's empty answer.
+            Assert.Equal(string.Empty, Post(port, "test.aspx", "act=&data=x"));
+            // An action that names no service gives the error text with the action.
+            Assert.Equal(TextConstants.ConcatWithSeparator(TextConstants.DefaultKey, "NoSuchService.Run"), Post(port, "test.aspx", "act=NoSuchService.Run"));
+            // A file that is no page, a missing page, and a path out of the folder get the fixed reply.
+            string fixedReply = StringTable.Get(-1171625448);
+            Assert.Equal(fixedReply, Post(port, "test.txt", "act=x"));
+            Assert.Equal(fixedReply, Post(port, "missing.aspx", "act=x"));
+            Assert.Equal(fixedReply, Post(port, "..%2F" + Path.GetFileName(baseDir.TrimEnd('/')) + "%2Ftest.aspx", "act=x"));
+        }
+        finally
+        {
+            service.Stop();
+        }
+    }
+}
