@@ -3,8 +3,8 @@ using System.Reflection;
 
 /// <summary>
 /// Runs a page action on the business services. The action names the class and the public
-/// method, as in "LedgerService.GetAccountLedgerPage"; the data is the method's request. The call
-/// runs in a database session opened for it.
+/// method, as in "LedgerService.GetAccountLedgerPage"; the data is the method's request (other
+/// parameters get their default). The call runs in a database session opened for it.
 /// </summary>
 internal sealed class CacheKey
 {

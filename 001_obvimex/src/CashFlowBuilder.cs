@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Newtonsoft.Json;

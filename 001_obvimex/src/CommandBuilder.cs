@@ -26,6 +26,10 @@ internal sealed partial class CommandBuilder {
         Custom = Execute,
         Select = Query,
         PopulateDataTable = Query,
+        CONN_JSON = Insert,
+        bqj = Insert,
+        bqk = Update,
+        bqm = Delete,
     }
     public enum TransactionMode {
         Direct,

@@ -51,24 +51,24 @@ internal sealed class CommissionCalculator
         {
             DataRow row = dtResult.Rows[0];
 
-            RateMode = ValueConverter.bzs(row["Price_type"]);
-            UnitSize = ValueConverter.bzr(row["priceRate"]);
+            RateMode = ValueConverter.ToInt(row["Price_type"]);
+            UnitSize = ValueConverter.ToDecimal(row["priceRate"]);
 
-            PeriodStart = ValueConverter.bzo(row["maxDate"]);
-            PeriodEnd = ValueConverter.bzo(row["minDate"]);
-            PreviousStart = ValueConverter.bzo(row["AfterDate"]);
-            PreviousEnd = ValueConverter.bzo(row["BeforeDate"]);
+            PeriodStart = ValueConverter.ToDateTime(row["maxDate"]);
+            PeriodEnd = ValueConverter.ToDateTime(row["minDate"]);
+            PreviousStart = ValueConverter.ToDateTime(row["AfterDate"]);
+            PreviousEnd = ValueConverter.ToDateTime(row["BeforeDate"]);
 
-            BonusRate = ValueConverter.bzr(row["decBoxRate"]);
-            DaysOffset = ValueConverter.bzs(row["holiday"]);
+            BonusRate = ValueConverter.ToDecimal(row["decBoxRate"]);
+            DaysOffset = ValueConverter.ToInt(row["holiday"]);
 
-            FirstTemplate = ValueConverter.bzp(row["exo_1"]);
-            SecondTemplate = ValueConverter.bzp(row["exo_2"]);
-            ThirdTemplate = ValueConverter.bzp(row["exo_3"]);
-            FourthTemplate = ValueConverter.bzp(row["exo_4"]);
+            FirstTemplate = ValueConverter.ToText(row["exo_1"]);
+            SecondTemplate = ValueConverter.ToText(row["exo_2"]);
+            ThirdTemplate = ValueConverter.ToText(row["exo_3"]);
+            FourthTemplate = ValueConverter.ToText(row["exo_4"]);
 
-            AllowEmptyCode = ValueConverter.bzv(row["orSat"]);
-            UseAltFlag = ValueConverter.bzv(row["orSun"]);
+            AllowEmptyCode = ValueConverter.ToBoolean(row["orSat"]);
+            UseAltFlag = ValueConverter.ToBoolean(row["orSun"]);
         }
         dtResult = null;
     }
@@ -88,7 +88,7 @@ internal sealed class CommissionCalculator
             return intexcess;
 
         if (dtResult != null && dtResult.Rows.Count > 0)
-            result = ValueConverter.bzp(dtResult.Rows[0]["itmNum"]);
+            result = ValueConverter.ToText(dtResult.Rows[0]["itmNum"]);
 
         xData = new XData(DatabaseContext.Connection);
         xData.SQLCommand = "SELECT ETaxRate FROM Dv_EsItem WHERE ITMnum = @itmNum;";
@@ -99,7 +99,7 @@ internal sealed class CommissionCalculator
             return intexcess;
 
         if (dtResult != null && dtResult.Rows.Count > 0)
-            intexcess = ValueConverter.bzr(dtResult.Rows[0]["ETaxRate"]);
+            intexcess = ValueConverter.ToDecimal(dtResult.Rows[0]["ETaxRate"]);
 
         return intexcess;
     }
@@ -276,7 +276,7 @@ internal sealed class CommissionCalculator
 
         foreach (DataRow dtrow in dtExOper.Rows)
         {
-            holidayCount = ValueConverter.bzr(dtrow["expr1"]);
+            holidayCount = ValueConverter.ToDecimal(dtrow["expr1"]);
         }
 
         dtExOper = null;
@@ -299,7 +299,7 @@ internal sealed class CommissionCalculator
         int intRate = 0;
         foreach (DataRow dtrow in dtTaxMstr.Rows)
         {
-            intRate = ValueConverter.bzs(dtrow["Rate"]);
+            intRate = ValueConverter.ToInt(dtrow["Rate"]);
         }
 
         return intRate * tTotals;

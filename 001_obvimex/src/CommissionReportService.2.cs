@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Collections;
 using System.Data;
@@ -108,7 +109,7 @@ sealed partial class CommissionReportService
 		// string.
 		foreach (DataRow doc in docheck1.Rows)
 		{
-			iDocType = ValueConverter.ToInt32(doc[StringTable.Get(1043527120)]);
+			iDocType = ValueConverter.ToInt(doc[StringTable.Get(1043527120)]);
 		}
 
 		DataTable dt_ARInvoice = ds.Tables[StringTable.Get(1043502037)];
@@ -170,10 +171,10 @@ sealed partial class CommissionReportService
 		// DocTypeNew inserts a new header and new lines. DocTypeEdit updates the stored document
 		// identified by the original number. Any other value falls through and returns an empty
 		// string.
-		if (iDocType == ValueConverter.DocTypeNew)
+		if (iDocType == ValueConverter.AddMode)
 		{
 			// Insert
-			if (iSU.HasPermission(StringTable.Get(1043478466), AccessChecker.PostingMode.Create, out sErr) == false)
+			if (iSU.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Create, out sErr) == false)
 			{
 				sRet = StringTable.Get(1043521496) + sErr;
 				return sRet;
@@ -452,9 +453,9 @@ sealed partial class CommissionReportService
 
 			sRet = sErr;
 		}
-		else if (iDocType == ValueConverter.DocTypeEdit)
+		else if (iDocType == ValueConverter.EditMode)
 		{
-			if (iSU.HasPermission(StringTable.Get(1043478466), AccessChecker.PostingMode.Modify, out sErr) == false)
+			if (iSU.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Modify, out sErr) == false)
 			{
 				sRet = StringTable.Get(1043521496) + sErr;
 				return sRet;
@@ -716,7 +717,7 @@ sealed partial class CommissionReportService
 
 					if (dOldQty != dNewQty || sOldDesc != sNewDesc || dOldAmount != dNewAmount)
 					{
-						oLedgCOA.QueueAdjustedRecord(sOldCode, sDocNo, sOldDesc, dOldQty, dOldAmount, sDocNo, sNewDesc, -1m * dNewQty, dNewAmount, sLineSBU, false, ref oTX);
+						oLedgCOA.QueueFlaggedDetailRecord(sOldCode, sDocNo, sOldDesc, dOldQty, dOldAmount, sDocNo, sNewDesc, -1m * dNewQty, dNewAmount, sLineSBU, false, ref oTX);
 						oLedgCOA.QueueDatedTypeRecord(ValueConverter.ToText(oDR[StringTable.Get(1043514087)]), sCustCode, dValueDate, sLineRef, sLineSBU, sDocNo, ValueConverter.ToText(oDR[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(oDR[StringTable.Get(1043521770)]), ValueConverter.ToText(oDR[StringTable.Get(1043522120)]), dNewAmount, ref oTX);
 					}
 				}

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Collections;
 using System.Data;
@@ -106,9 +107,9 @@ internal sealed partial class CommissionReportService
         string accessMessage = string.Empty;
 
         // Any action value other than insert or update falls through and returns the empty result.
-        if (action == ValueConverter.ActionInsert)
+        if (action == ValueConverter.AddMode)
         {
-            if (!access.HasRight(StringTable.Get(1043478466), AccessChecker.PostingMode.Create, out accessMessage))
+            if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Create, out accessMessage))
             {
                 JSONResult = StringTable.Get(1043521496) + accessMessage;
                 return JSONResult;
@@ -120,7 +121,7 @@ internal sealed partial class CommissionReportService
             pendingMessage = ValueConverter.ToText(header[StringTable.Get(1043578825)]);
             // The credit check applies only to a positive advance. A result of zero or more from
             // CompareLimit rejects the document before anything is queued.
-            if (advanceAmount > decimal.Zero && balances.CompareLimit(customerCode, advanceAmount) >= 0)
+            if (advanceAmount > decimal.Zero && balances.CompareBalance(customerCode, advanceAmount) >= 0)
             {
                 JSONResult = StringTable.Get(1043578873);
                 return JSONResult;
@@ -143,7 +144,7 @@ internal sealed partial class CommissionReportService
             DateTime documentDate = ValueConverter.ToDateTime(header[StringTable.Get(1043514035)]);
             // Holding this right replaces the client's date with the server date. The replaced
             // date is the one used for the header, stock records and journal.
-            if (access.HasRight(StringTable.Get(1043478466), AccessChecker.PostingMode.UseServerDate, out accessMessage))
+            if (access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.UseServerDate, out accessMessage))
             {
                 documentDate = sales.ReadServerDate();
             }
@@ -395,9 +396,9 @@ internal sealed partial class CommissionReportService
                 JSONResult = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, executeError);
             }
         }
-        else if (action == ValueConverter.ActionUpdate)
+        else if (action == ValueConverter.EditMode)
         {
-            if (!access.HasRight(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessMessage))
+            if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessMessage))
             {
                 JSONResult = StringTable.Get(1043521496) + accessMessage;
                 return JSONResult;
@@ -411,14 +412,14 @@ internal sealed partial class CommissionReportService
             decimal advanceAmount = ValueConverter.ToDecimal(header[StringTable.Get(1043474062)]);
             string customerCode = ValueConverter.ToText(header[StringTable.Get(1043521571)]);
             pendingMessage = ValueConverter.ToText(header[StringTable.Get(1043578825)]);
-            if (advanceAmount > decimal.Zero && balances.CompareLimit(customerCode, advanceAmount) >= 0)
+            if (advanceAmount > decimal.Zero && balances.CompareBalance(customerCode, advanceAmount) >= 0)
             {
                 JSONResult = StringTable.Get(1043578873);
                 return JSONResult;
             }
             // An update is refused when the document's outstanding amount exceeds the received
             // advance.
-            if (balances.GetOutstanding(documentNo) > advanceAmount)
+            if (balances.GetBalance(documentNo) > advanceAmount)
             {
                 JSONResult = StringTable.Get(1043577278);
                 return JSONResult;
@@ -655,7 +656,7 @@ internal sealed partial class CommissionReportService
                     {
                         // The previous values are passed alongside the negated new quantity, so
                         // the old effect and the new effect are recorded together.
-                        sales.QueueFlaggedRecordWithType(previousItem, branchCode, previousUnit, previousQuantity, previousCost, branchCode, newUnit, decimal.MinusOne * newQuantity, newCost, lineReference, false, ref command);
+                        sales.QueueFlaggedDetailRecord(previousItem, branchCode, previousUnit, previousQuantity, previousCost, branchCode, newUnit, decimal.MinusOne * newQuantity, newCost, lineReference, false, ref command);
                         sales.QueueDatedTypeRecord(ValueConverter.ToText(detail[StringTable.Get(1043514087)]), documentNo, documentDate, documentType, lineReference, branchCode, ValueConverter.ToText(detail[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(detail[StringTable.Get(1043521770)]), ValueConverter.ToText(detail[StringTable.Get(1043522120)]), newCost, ref command);
                     }
                 }
@@ -736,7 +737,7 @@ internal sealed partial class CommissionReportService
             }
             // Balances held under the original number are released as part of the same
             // transaction.
-            balances.QueueRelease(originalDocumentNo, ref command);
+            balances.QueueBalanceClear(originalDocumentNo, ref command);
 
             int journalLine = 1;
             journal.SetFields(documentNo, documentDate, branchCode, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), description);

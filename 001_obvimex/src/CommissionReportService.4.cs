@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Collections;
 using System.Data;
@@ -52,7 +53,7 @@ internal sealed partial class CommissionReportService
     // matches neither branch, and the method returns an empty result.
     foreach (DataRow actionRow in actionTable.Rows)
     {
-      action = ValueConverter.ToInt32(actionRow[StringTable.Get(1043527120)]);
+      action = ValueConverter.ToInt(actionRow[StringTable.Get(1043527120)]);
     }
 
     DataTable header = data.Tables[StringTable.Get(1043502037)];
@@ -108,10 +109,10 @@ internal sealed partial class CommissionReportService
 
     // The insert and update paths each check their own permission mode before anything else, and a
     // denial returns the access error after the common error prefix.
-    if (action == ValueConverter.InsertAction)
+    if (action == ValueConverter.AddMode)
     {
       // new document
-      if (!access.HasPermission(StringTable.Get(1043478466), AccessChecker.PostingMode.Add, out accessError))
+      if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Add, out accessError))
       {
         result = StringTable.Get(1043521496) + accessError;
         return result;
@@ -124,7 +125,7 @@ internal sealed partial class CommissionReportService
       pendingMessage = ValueConverter.ToText(head[StringTable.Get(1043578825)]);
       // A positive paid amount is checked against the customer's balance first, and a reconcile
       // result of zero or more rejects the post before any other work.
-      if (paidAmount > decimal.Zero && balances.Reconcile(customerCode, paidAmount) >= 0)
+      if (paidAmount > decimal.Zero && balances.CompareBalance(customerCode, paidAmount) >= 0)
       {
         result = StringTable.Get(1043578873);
         return result;
@@ -382,10 +383,10 @@ internal sealed partial class CommissionReportService
         result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, executeError);
       }
     }
-    else if (action == ValueConverter.UpdateAction)
+    else if (action == ValueConverter.EditMode)
     {
       // changed document
-      if (!access.HasPermission(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessError))
+      if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessError))
       {
         result = StringTable.Get(1043521496) + accessError;
         return result;
@@ -403,14 +404,14 @@ internal sealed partial class CommissionReportService
       decimal feeAmount = ValueConverter.ToDecimal(head[StringTable.Get(1043577750)]);
       decimal secondFeeAmount = ValueConverter.ToDecimal(head[StringTable.Get(1043577735)]);
       decimal thirdFeeAmount = ValueConverter.ToDecimal(head[StringTable.Get(1043577808)]);
-      if (paidAmount > decimal.Zero && balances.Reconcile(customerCode, paidAmount) >= 0)
+      if (paidAmount > decimal.Zero && balances.CompareBalance(customerCode, paidAmount) >= 0)
       {
         result = StringTable.Get(1043578873);
         return result;
       }
       // An update is refused when the amount already settled against the original document is more
       // than the new paid amount.
-      if (balances.Reconcile(documentNo) > paidAmount)
+      if (balances.GetBalance(documentNo) > paidAmount)
       {
         result = StringTable.Get(1043577278);
         return result;
@@ -638,7 +639,7 @@ internal sealed partial class CommissionReportService
             // The old quantity and unit value are passed as stored and the new quantity is
             // negated, so the stock change is the difference between the two states. For example,
             // an old quantity of 3 and a new one of 5 moves stock by 2 more units out.
-            sales.QueueChangedRecord(oldProduct, warehouse, oldGroup, oldQuantity, oldUnitValue, warehouse, newGroup, decimal.MinusOne * newQuantity, newUnitValue, lineSalesman, false, ref command);
+            sales.QueueFlaggedDetailRecord(oldProduct, warehouse, oldGroup, oldQuantity, oldUnitValue, warehouse, newGroup, decimal.MinusOne * newQuantity, newUnitValue, lineSalesman, false, ref command);
             sales.QueueDatedTypeRecord(ValueConverter.ToText(line[StringTable.Get(1043514087)]), documentNo, documentDate, branchCode, lineSalesman, warehouse,
                                        ValueConverter.ToText(line[StringTable.Get(1043522190)]),
                                        ValueConverter.ToDecimal(line[StringTable.Get(1043521770)]),
@@ -722,7 +723,7 @@ internal sealed partial class CommissionReportService
       }
       // Earlier settlements of the original number are reconciled inside the same transaction,
       // before the new journal lines are queued.
-      balances.Reconcile(originalNo, ref command);
+      balances.QueueBalanceClear(originalNo, ref command);
 
       // journal entries of the changed document
       int entryLine = 1;

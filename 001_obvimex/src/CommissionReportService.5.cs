@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Collections;
 using System.Data;
@@ -89,7 +90,7 @@ internal sealed partial class CommissionReportService
 
         if (transactionType == ValueConverter.AddMode)
         {
-            if (!access.HasAccess(StringTable.Get(1043572181), AccessChecker.PostingMode.Add, out accessError))
+            if (!access.biu(StringTable.Get(1043572181), AccessChecker.PostingMode.Add, out accessError))
             {
                 return StringTable.Get(1043521496) + accessError;
             }
@@ -101,7 +102,7 @@ internal sealed partial class CommissionReportService
             string walletCode = ValueConverter.ToText(row[StringTable.Get(1043521571)]);
             pendingMessage = ValueConverter.ToText(row[StringTable.Get(1043578825)]);
 
-            if (outstanding > decimal.Zero && balances.ComparePending(walletCode, outstanding) >= 0)
+            if (outstanding > decimal.Zero && balances.CompareBalance(walletCode, outstanding) >= 0)
             {
                 return StringTable.Get(1043578873);
             }
@@ -119,7 +120,7 @@ internal sealed partial class CommissionReportService
 
             DateTime documentDate = ValueConverter.ToDateTime(row[StringTable.Get(1043514035)]);
 
-            if (access.HasAccess(StringTable.Get(1043572181), AccessChecker.PostingMode.ServerDate, out accessError))
+            if (access.biu(StringTable.Get(1043572181), AccessChecker.PostingMode.ServerDate, out accessError))
             {
                 // Set to server time
                 documentDate = sales.ReadServerDate();
@@ -224,7 +225,7 @@ internal sealed partial class CommissionReportService
             commands.AddField(StringTable.Get(1043577619), ValueConverter.ToText(row[StringTable.Get(1043577619)]));
             commands.AddField(StringTable.Get(1043521896), ValueConverter.ToText(row[StringTable.Get(1043521896)]));
             commands.AddField(StringTable.Get(1043577792), ValueConverter.ToDecimal(row[StringTable.Get(1043577792)]));
-            commands.AddField(StringTable.Get(1043521814), ValueConverter.ToBool(row[StringTable.Get(1043521814)]));
+            commands.AddField(StringTable.Get(1043521814), ValueConverter.ToBoolean(row[StringTable.Get(1043521814)]));
             commands.AddField(StringTable.Get(1043577332), slotOneAmount);
             commands.EndBatch();
 
@@ -297,7 +298,7 @@ internal sealed partial class CommissionReportService
             journal.WriteAmountLine(debitAccount, StringTable.Get(1043513362), ValueConverter.ToDecimal(row[StringTable.Get(1043521932)]), ref lineCounter, ref commands);
             journal.WriteAmountLine(revenueAccount, StringTable.Get(1043513410), revenueAmount, ref lineCounter, ref commands);
             journal.WriteAmountLine(feeAccount, StringTable.Get(1043513410), ValueConverter.ToDecimal(row[StringTable.Get(1043579296)]), ref lineCounter, ref commands);
-            journal.WriteConditionalLines(conditionalAccount, conditionalOffsetAccount, StringTable.Get(1043513362), StringTable.Get(1043513410), ValueConverter.ToDecimal(row[StringTable.Get(1043579845)]), ValueConverter.ToBool(row[StringTable.Get(1043521814)]), ref lineCounter, ref commands);
+            journal.WriteConditionalLines(conditionalAccount, conditionalOffsetAccount, StringTable.Get(1043513362), StringTable.Get(1043513410), ValueConverter.ToDecimal(row[StringTable.Get(1043579845)]), ValueConverter.ToBoolean(row[StringTable.Get(1043521814)]), ref lineCounter, ref commands);
             journal.WriteAmountLine(extraAccountC, StringTable.Get(1043513410), ValueConverter.ToDecimal(row[StringTable.Get(1043577808)]), ref lineCounter, ref commands);
             journal.WriteAmountLine(extraDebitAccount, StringTable.Get(1043513362), ValueConverter.ToDecimal(row[StringTable.Get(1043577792)]), ref lineCounter, ref commands);
 
@@ -330,7 +331,7 @@ internal sealed partial class CommissionReportService
         }
         else if (transactionType == ValueConverter.EditMode)
         {
-            if (!access.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessError))
+            if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessError))
             {
                 return StringTable.Get(1043521496) + accessError;
             }
@@ -339,7 +340,7 @@ internal sealed partial class CommissionReportService
 
             string documentNo = ValueConverter.ToText(row[StringTable.Get(1043516248)]);
             string originalNo = ValueConverter.ToText(row[StringTable.Get(1043526991)]);
-            bool forceRepost = ValueConverter.ToBool(row[StringTable.Get(1043495015)]);
+            bool forceRepost = ValueConverter.ToBoolean(row[StringTable.Get(1043495015)]);
             decimal outstanding = ValueConverter.ToDecimal(row[StringTable.Get(1043474062)]);
             string walletCode = ValueConverter.ToText(row[StringTable.Get(1043521571)]);
             pendingMessage = ValueConverter.ToText(row[StringTable.Get(1043578825)]);
@@ -347,7 +348,7 @@ internal sealed partial class CommissionReportService
             decimal extraAmountB = ValueConverter.ToDecimal(row[StringTable.Get(1043577735)]);
             decimal extraAmountC = ValueConverter.ToDecimal(row[StringTable.Get(1043577808)]);
 
-            if (outstanding > decimal.Zero && balances.ComparePending(walletCode, outstanding) >= 0)
+            if (outstanding > decimal.Zero && balances.CompareBalance(walletCode, outstanding) >= 0)
             {
                 return StringTable.Get(1043578873);
             }
@@ -461,7 +462,7 @@ internal sealed partial class CommissionReportService
             commands.AddField(StringTable.Get(1043575696), receiptFormatter.CalculateCommission(startTime, ValueConverter.ToText(row[StringTable.Get(1043521571)]), ValueConverter.ToDecimal(row[StringTable.Get(1043521967)]), rateEntries));
             commands.AddField(StringTable.Get(1043521896), ValueConverter.ToText(row[StringTable.Get(1043521896)]));
             commands.AddField(StringTable.Get(1043577792), ValueConverter.ToDecimal(row[StringTable.Get(1043577792)]));
-            commands.AddField(StringTable.Get(1043521814), ValueConverter.ToBool(row[StringTable.Get(1043521814)]));
+            commands.AddField(StringTable.Get(1043521814), ValueConverter.ToBoolean(row[StringTable.Get(1043521814)]));
             commands.AddField(StringTable.Get(1043577332), slotOneAmount);
             commands.AddCondition(StringTable.Get(1043514066), StringTable.Get(1043515119), originalNo, string.Empty);
             commands.EndBatch();
@@ -486,7 +487,7 @@ internal sealed partial class CommissionReportService
                     string storedRemarks = ValueConverter.ToText(stored[StringTable.Get(1043521749)]);
                     decimal storedValue = ValueConverter.ToDecimal(stored[StringTable.Get(1043495082)]);
 
-                    if (ValueConverter.FindRowIndex(lines, StringTable.Get(1043514087), storedKey) == -1)
+                    if (ValueConverter.IndexOfRow(lines, StringTable.Get(1043514087), storedKey) == -1)
                     {
                         DataRow match = ValueConverter.FindRow(storedLines, StringTable.Get(1043514087), storedKey);
                         decimal storedQuantity = ValueConverter.ToDecimal(match[StringTable.Get(1043521770)]);
@@ -546,7 +547,7 @@ internal sealed partial class CommissionReportService
 
                     if (storedQuantity != lineQuantity || storedGroup != lineGroup || storedValue != lineValue)
                     {
-                        sales.QueueFlaggedRecordWithType(storedProduct, warehouse, storedGroup, storedQuantity, storedValue, warehouse, lineGroup, decimal.MinusOne * lineQuantity, lineValue, lineRemarks, false, ref commands);
+                        sales.QueueFlaggedDetailRecord(storedProduct, warehouse, storedGroup, storedQuantity, storedValue, warehouse, lineGroup, decimal.MinusOne * lineQuantity, lineValue, lineRemarks, false, ref commands);
                         sales.QueueDatedTypeRecord(ValueConverter.ToText(line[StringTable.Get(1043514087)]), documentNo, documentDate, lineTypeCode, lineRemarks, warehouse, ValueConverter.ToText(line[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(line[StringTable.Get(1043521770)]), ValueConverter.ToText(line[StringTable.Get(1043522120)]), lineValue, ref commands);
                     }
                 }
@@ -614,7 +615,7 @@ internal sealed partial class CommissionReportService
                 revenueAmount = default(decimal);
             }
 
-            balances.QueueReset(originalNo, ref commands);
+            balances.QueueBalanceClear(originalNo, ref commands);
 
             int lineCounter = 1;
 
@@ -631,7 +632,7 @@ internal sealed partial class CommissionReportService
             journal.WriteAmountLine(debitAccount, StringTable.Get(1043513362), ValueConverter.ToDecimal(row[StringTable.Get(1043521932)]), ref lineCounter, ref commands);
             journal.WriteAmountLine(revenueAccount, StringTable.Get(1043513410), revenueAmount, ref lineCounter, ref commands);
             journal.WriteAmountLine(feeAccount, StringTable.Get(1043513410), ValueConverter.ToDecimal(row[StringTable.Get(1043579296)]), ref lineCounter, ref commands);
-            journal.WriteConditionalLines(conditionalAccount, conditionalOffsetAccount, StringTable.Get(1043513362), StringTable.Get(1043513410), ValueConverter.ToDecimal(row[StringTable.Get(1043579845)]), ValueConverter.ToBool(row[StringTable.Get(1043521814)]), ref lineCounter, ref commands);
+            journal.WriteConditionalLines(conditionalAccount, conditionalOffsetAccount, StringTable.Get(1043513362), StringTable.Get(1043513410), ValueConverter.ToDecimal(row[StringTable.Get(1043579845)]), ValueConverter.ToBoolean(row[StringTable.Get(1043521814)]), ref lineCounter, ref commands);
 
             decimal deduction = ValueConverter.ToDecimal(row[StringTable.Get(1043577235)]);
             if (outstanding == decimal.Zero)

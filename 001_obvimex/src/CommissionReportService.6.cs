@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 
@@ -44,21 +45,21 @@ internal sealed partial class CommissionReportService
         // order.
         foreach (System.Data.DataRow dr in gd.Rows)
         {
-            string lsItemId = ValueConverter.bzp(dr[StringTable.att(1043527328)]);
-            ls_lnea_incl_com = ValueConverter.bzp(dr[StringTable.att(1043522239)]);
-            ln_prcntje_trfa = ValueConverter.bzr(dr[StringTable.att(1043513866)]);
-            decimal ln_vlor_bse_clclo = ValueConverter.bzr(dr[StringTable.att(1043495082)]);
+            string lsItemId = ValueConverter.ToText(dr[StringTable.att(1043527328)]);
+            ls_lnea_incl_com = ValueConverter.ToText(dr[StringTable.att(1043522239)]);
+            ln_prcntje_trfa = ValueConverter.ToDecimal(dr[StringTable.att(1043513866)]);
+            decimal ln_vlor_bse_clclo = ValueConverter.ToDecimal(dr[StringTable.att(1043495082)]);
 
-            ar.QueueTransferEntries(ValueConverter.bzp(dr[StringTable.att(1043582398)]), ValueConverter.bzp(dr[StringTable.att(1043579021)]), ls_lnea_incl_com, ValueConverter.bzr(dr[StringTable.att(1043582376)]), ln_prcntje_trfa, Decimal.Zero, ref ib);
+            ar.QueueTransferEntries(ValueConverter.ToText(dr[StringTable.att(1043582398)]), ValueConverter.ToText(dr[StringTable.att(1043579021)]), ls_lnea_incl_com, ValueConverter.ToDecimal(dr[StringTable.att(1043582376)]), ln_prcntje_trfa, Decimal.Zero, ref ib);
 
             ar.QueueZeroedStatusRecord(lsItemId, as_QUOTE, ls_lnea_incl_com, ref ib);
 
-            ar.QueueFlaggedRecord(ls_lnea_incl_com, ValueConverter.bzp(dr[StringTable.att(1043495049)]), ValueConverter.bzp(dr[StringTable.att(1043522171)]), ln_prcntje_trfa, ln_vlor_bse_clclo, ValueConverter.bzp(dr[StringTable.att(1043521749)]), false, ref ib);
+            ar.QueueFlaggedRecord(ls_lnea_incl_com, ValueConverter.ToText(dr[StringTable.att(1043495049)]), ValueConverter.ToText(dr[StringTable.att(1043522171)]), ln_prcntje_trfa, ln_vlor_bse_clclo, ValueConverter.ToText(dr[StringTable.att(1043521749)]), false, ref ib);
 
             // Both values are overwritten on every row, so after the loop they hold the last row's
             // values only. They are not a running total.
-            ln_vrte_id = ValueConverter.bzp(dr[StringTable.att(1043579021)]);
-            ln_dife = ValueConverter.bzr(dr[StringTable.att(1043521717)]);
+            ln_vrte_id = ValueConverter.ToText(dr[StringTable.att(1043579021)]);
+            ln_dife = ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]);
         }
         // With no rows, or a last-row difference of zero, no rate record is queued. Otherwise the
         // queued value has the opposite sign, e.g. a difference of 12.50 queues -12.50.
@@ -113,9 +114,9 @@ internal sealed partial class CommissionReportService
 
         foreach (System.Data.DataRow dr in jObject_nota.Rows)
         {
-            string ls_pbl_vrbls_cmpos_id = ValueConverter.bzp(dr[StringTable.att(1043516248)]);
+            string ls_pbl_vrbls_cmpos_id = ValueConverter.ToText(dr[StringTable.att(1043516248)]);
             string ls_proceso = StringTable.att(1043498218);
-            string ls_cdgo_clnte = ValueConverter.bzp(dr[StringTable.att(1043527082)]);
+            string ls_cdgo_clnte = ValueConverter.ToText(dr[StringTable.att(1043527082)]);
             string ls_dcmnto_tpo_nvel = StringTable.att(1043498218);
 
             // The first non-empty message from either builder stops the whole request. Rows

@@ -12,6 +12,7 @@ internal sealed partial class CommissionReportService
     private decimal slotTwoAmount;
     private decimal slotThreeAmount;
     private decimal slotFourAmount;
+    private decimal runningTotal;
     private int slotOneBasis;
     private int slotTwoBasis;
     private int slotThreeBasis;
@@ -49,8 +50,8 @@ internal sealed partial class CommissionReportService
         string keyword = string.Empty;
         foreach (DataRow row in requestTable.Rows)
         {
-            keyword = ValueConverter.bzp(row[StringTable.att(1043517217)]);
-            pageIndex = ValueConverter.bzs(row[StringTable.att(1043515603)]);
+            keyword = ValueConverter.ToText(row[StringTable.att(1043517217)]);
+            pageIndex = ValueConverter.ToInt(row[StringTable.att(1043515603)]);
         }
 
         string whereText = string.Empty;
@@ -163,8 +164,8 @@ internal sealed partial class CommissionReportService
         string node = string.Empty;
         foreach (DataRow row in requestTable.Rows)
         {
-            node = ValueConverter.bzp(row[StringTable.att(1043527082)]);
-            seri = ValueConverter.bzp(row[StringTable.att(1043502192)]);
+            node = ValueConverter.ToText(row[StringTable.att(1043527082)]);
+            seri = ValueConverter.ToText(row[StringTable.att(1043502192)]);
         }
         string simpanErrMsg = string.Empty;
 
@@ -201,8 +202,8 @@ internal sealed partial class CommissionReportService
         string node = string.Empty;
         foreach (DataRow row in requestTable.Rows)
         {
-            eid = ValueConverter.bzp(row[StringTable.att(1043483248)]);
-            node = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+            eid = ValueConverter.ToText(row[StringTable.att(1043483248)]);
+            node = ValueConverter.ToText(row[StringTable.att(1043522239)]);
         }
         string simpanErrMsg = string.Empty;
 
@@ -248,7 +249,7 @@ internal sealed partial class CommissionReportService
 
         foreach (DataRow row in requestTable.Rows)
         {
-            documentNo = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+            documentNo = ValueConverter.ToText(row[StringTable.att(1043516248)]);
         }
         sqlText = StringTable.att(1043576036);
         query = new XData(DatabaseContext.Connection);
@@ -351,8 +352,8 @@ internal sealed partial class CommissionReportService
         DataTable requestTable = JsonConvert.DeserializeObject<DataSet>(decrypted).Tables[StringTable.att(1043516561)];
         foreach (DataRow row in requestTable.Rows)
         {
-            documentNo = ValueConverter.bzp(row[StringTable.att(1043516248)]);
-            printMode = ValueConverter.bzp(row[StringTable.att(1043504206)]);
+            documentNo = ValueConverter.ToText(row[StringTable.att(1043516248)]);
+            printMode = ValueConverter.ToText(row[StringTable.att(1043504206)]);
         }
 
         sqlText = StringTable.att(1043576036);
@@ -404,9 +405,9 @@ internal sealed partial class CommissionReportService
         // query below.
         foreach (DataRow row in tablDetailJurnal.Rows)
         {
-            templateCode = ValueConverter.bzp(row[StringTable.att(1043521571)]);
-            decimal amount = ValueConverter.bzr(row[StringTable.att(1043575696)]);
-            DateTime docDate = ValueConverter.bzo(row[StringTable.att(1043514035)]);
+            templateCode = ValueConverter.ToText(row[StringTable.att(1043521571)]);
+            decimal amount = ValueConverter.ToDecimal(row[StringTable.att(1043575696)]);
+            DateTime docDate = ValueConverter.ToDateTime(row[StringTable.att(1043514035)]);
             CommissionCalculator calculator = new CommissionCalculator();
             string rendered = calculator.RenderTemplate(docDate, amount, templateCode);
             // RateMode is read from the class rather than from the calculator instance, after
@@ -582,7 +583,7 @@ internal sealed partial class CommissionReportService
             {
                 if (slotOneRateMode == 1)
                 {
-                    slotOneAmount += slotOneRate / 100m * ValueConverter.bzr(row[StringTable.att(1043516129)]);
+                    slotOneAmount += slotOneRate / 100m * ValueConverter.ToDecimal(row[StringTable.att(1043516129)]);
                 }
                 else if (slotOneRateMode == 2)
                 {
@@ -593,7 +594,7 @@ internal sealed partial class CommissionReportService
             {
                 if (slotTwoRateMode == 1)
                 {
-                    slotTwoAmount += slotTwoRate / 100m * ValueConverter.bzr(row[StringTable.att(1043516129)]);
+                    slotTwoAmount += slotTwoRate / 100m * ValueConverter.ToDecimal(row[StringTable.att(1043516129)]);
                 }
                 else if (slotTwoRateMode == 2)
                 {
@@ -604,7 +605,7 @@ internal sealed partial class CommissionReportService
             {
                 if (slotThreeRateMode == 1)
                 {
-                    slotThreeAmount += slotThreeRate / 100m * ValueConverter.bzr(row[StringTable.att(1043516129)]);
+                    slotThreeAmount += slotThreeRate / 100m * ValueConverter.ToDecimal(row[StringTable.att(1043516129)]);
                 }
                 else if (slotThreeRateMode == 2)
                 {
@@ -615,7 +616,7 @@ internal sealed partial class CommissionReportService
             {
                 if (slotFourRateMode == 1)
                 {
-                    slotFourAmount += slotFourRate / 100m * ValueConverter.bzr(row[StringTable.att(1043516129)]);
+                    slotFourAmount += slotFourRate / 100m * ValueConverter.ToDecimal(row[StringTable.att(1043516129)]);
                 }
                 else if (slotFourRateMode == 2)
                 {
@@ -627,19 +628,19 @@ internal sealed partial class CommissionReportService
             // this basis.
             if (slotOneBasis == 3)
             {
-                slotOneAmount += GetRateValue(ValueConverter.bzp(row[StringTable.att(1043522239)]), ValueConverter.bzp(row[StringTable.att(1043522171)]), ValueConverter.bzr(row[StringTable.att(1043513866)]));
+                slotOneAmount += GetRateValue(ValueConverter.ToText(row[StringTable.att(1043522239)]), ValueConverter.ToText(row[StringTable.att(1043522171)]), ValueConverter.ToDecimal(row[StringTable.att(1043513866)]));
             }
             if (slotTwoBasis == 3)
             {
-                slotTwoAmount += GetRateValue(ValueConverter.bzp(row[StringTable.att(1043522239)]), ValueConverter.bzp(row[StringTable.att(1043522171)]), ValueConverter.bzr(row[StringTable.att(1043513866)]));
+                slotTwoAmount += GetRateValue(ValueConverter.ToText(row[StringTable.att(1043522239)]), ValueConverter.ToText(row[StringTable.att(1043522171)]), ValueConverter.ToDecimal(row[StringTable.att(1043513866)]));
             }
             if (slotThreeBasis == 3)
             {
-                slotThreeAmount += GetRateValue(ValueConverter.bzp(row[StringTable.att(1043522239)]), ValueConverter.bzp(row[StringTable.att(1043522171)]), ValueConverter.bzr(row[StringTable.att(1043513866)]));
+                slotThreeAmount += GetRateValue(ValueConverter.ToText(row[StringTable.att(1043522239)]), ValueConverter.ToText(row[StringTable.att(1043522171)]), ValueConverter.ToDecimal(row[StringTable.att(1043513866)]));
             }
             if (slotFourBasis == 3)
             {
-                slotFourAmount += GetRateValue(ValueConverter.bzp(row[StringTable.att(1043522239)]), ValueConverter.bzp(row[StringTable.att(1043522171)]), ValueConverter.bzr(row[StringTable.att(1043513866)]));
+                slotFourAmount += GetRateValue(ValueConverter.ToText(row[StringTable.att(1043522239)]), ValueConverter.ToText(row[StringTable.att(1043522171)]), ValueConverter.ToDecimal(row[StringTable.att(1043513866)]));
             }
         }
     }
@@ -744,7 +745,7 @@ internal sealed partial class CommissionReportService
         decimal rate = decimal.Zero;
         foreach (DataRow row in rateTable.Rows)
         {
-            rate = ValueConverter.bzr(row[StringTable.att(1043500495)]);
+            rate = ValueConverter.ToDecimal(row[StringTable.att(1043500495)]);
         }
         return rate * quantity;
     }
@@ -814,8 +815,8 @@ internal sealed partial class CommissionReportService
         }
         foreach (DataRow row in levelTable.Rows)
         {
-            amount = ValueConverter.bzr(row[StringTable.att(1043490056)]);
-            targetCode = ValueConverter.bzp(row[StringTable.att(1043490105)]);
+            amount = ValueConverter.ToDecimal(row[StringTable.att(1043490056)]);
+            targetCode = ValueConverter.ToText(row[StringTable.att(1043490105)]);
             // For these two level kinds, the amount comes from the repository instead of the row,
             // and only positive results are journalled. Only the first kind adds to deductedTotal,
             // which later lowers the basis-5 slot percentages. A negative commission is still
@@ -851,7 +852,7 @@ internal sealed partial class CommissionReportService
                         // the discount has been taken off.
                         if (markupRate > decimal.Zero)
                         {
-                            markup = ValueConverter.bzr(row[StringTable.att(1043521932)]);
+                            markup = ValueConverter.ToDecimal(row[StringTable.att(1043521932)]);
                             decimal markupPart = repository.CalculateNetOfMarkup(amount, markup);
                             if (markup > decimal.Zero)
                             {
@@ -887,21 +888,21 @@ internal sealed partial class CommissionReportService
             // so the status loop then fails on a null table.
             if (checkKind == StringTable.att(1043495124))
             {
-                itemCode = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+                itemCode = ValueConverter.ToText(row[StringTable.att(1043522239)]);
                 sqlText = StringTable.att(1043495196);
                 query.SQLCommand = sqlText;
                 query.AddParameter(StringTable.att(1043503529), itemCode);
             }
             else if (checkKind == StringTable.att(1043495646))
             {
-                documentNo = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+                documentNo = ValueConverter.ToText(row[StringTable.att(1043516248)]);
                 sqlText = StringTable.att(1043495626);
                 query.SQLCommand = sqlText;
                 query.AddParameter(StringTable.att(1043529131), documentNo);
             }
             else if (checkKind == StringTable.att(1043495111))
             {
-                documentNo = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+                documentNo = ValueConverter.ToText(row[StringTable.att(1043516248)]);
                 sqlText = StringTable.att(1043495550);
                 query.SQLCommand = sqlText;
                 query.AddParameter(StringTable.att(1043529131), documentNo);
@@ -910,7 +911,7 @@ internal sealed partial class CommissionReportService
             query.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref statusTable, true);
             foreach (DataRow statusRow in statusTable.Rows)
             {
-                if (ValueConverter.bzp(statusRow[StringTable.att(1043497247)]) == StringTable.att(1043513850))
+                if (ValueConverter.ToText(statusRow[StringTable.att(1043497247)]) == StringTable.att(1043513850))
                 {
                     message = StringTable.att(1043495821) + checkKind + StringTable.att(1043495865);
                     return message;

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Newtonsoft.Json;
@@ -21,7 +22,7 @@ internal sealed class DataRequestService
 		foreach (DataRow dataRow in dataTable.Rows)
 		{
 			text2 = ValueConverter.ToText(dataRow[StringTable.Get(1043517217)]);
-			this.pageNo = ValueConverter.ToInt32(dataRow[StringTable.Get(1043515603)]);
+			this.pageNo = ValueConverter.ToInt(dataRow[StringTable.Get(1043515603)]);
 		}
 		string condition = string.Empty;
 		text = StringTable.Get(1043481477);
@@ -122,7 +123,7 @@ internal sealed class DataRequestService
 		foreach (object obj in dataTable.Rows)
 		{
 			DataRow dataRow = (DataRow)obj;
-			num = ValueConverter.ToInt32(dataRow[StringTable.Get(1043527120)]);
+			num = ValueConverter.ToInt(dataRow[StringTable.Get(1043527120)]);
 		}
 		DataTable dataTable2 = dataSet.Tables[StringTable.Get(1043497235)];
 		if (dataTable2.Rows.Count == 0)

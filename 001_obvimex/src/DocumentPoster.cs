@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Pelvonor.Database;
@@ -59,8 +60,8 @@ sealed class DocumentPoster {
 
   string _searchText = String.Empty;
   foreach (DataRow _dr in _dtPass.Rows) {
-   _searchText = ValueConverter.bzp(_dr[StringTable.att(1043517217)]);
-   pageCurr = ValueConverter.bzs(_dr[StringTable.att(1043515603)]);
+   _searchText = ValueConverter.ToText(_dr[StringTable.att(1043517217)]);
+   pageCurr = ValueConverter.ToInt(_dr[StringTable.att(1043515603)]);
   }
 
   _strQuery = StringTable.att(1043490755);
@@ -161,8 +162,8 @@ sealed class DocumentPoster {
   _docNo = String.Empty;
   _qryType = String.Empty;
   foreach (DataRow _dr in _dtPass.Rows) {
-   _docNo = ValueConverter.bzp(_dr[StringTable.att(1043516248)]);
-   _qryType = ValueConverter.bzp(_dr[StringTable.att(1043504206)]);
+   _docNo = ValueConverter.ToText(_dr[StringTable.att(1043516248)]);
+   _qryType = ValueConverter.ToText(_dr[StringTable.att(1043504206)]);
   }
 
   _strQuery = StringTable.att(1043488922);
@@ -188,7 +189,7 @@ sealed class DocumentPoster {
   }
 
   foreach (DataRow _dr in _dtSAL.Rows) {
-   string _goodCode = ValueConverter.bzp(_dr[StringTable.att(1043522239)]);
+   string _goodCode = ValueConverter.ToText(_dr[StringTable.att(1043522239)]);
    _dr[StringTable.att(1043498304)] = JsonQueryService.ExportTableAsJson(_goodCode);
   }
 
@@ -260,8 +261,8 @@ sealed class DocumentPoster {
   }
 
   foreach (DataRow _dr in _dt.Rows) {
-   _fAmount = ValueConverter.bzr(_dr[StringTable.att(1043490056)]);
-   _account = ValueConverter.bzp(_dr[StringTable.att(1043490105)]);
+   _fAmount = ValueConverter.ToDecimal(_dr[StringTable.att(1043490056)]);
+   _account = ValueConverter.ToText(_dr[StringTable.att(1043490105)]);
    if (t_docType.Equals(StringTable.att(1043489494))) {
     _account = _clhm.bks(t_partnerCode);
    }
@@ -302,7 +303,7 @@ sealed class DocumentPoster {
   DataTable _dtPass = _dsPass.Tables[StringTable.att(1043516561)];
   _reqMode = -1;
   foreach (DataRow _dr in _dtPass.Rows) {
-   _reqMode = ValueConverter.bzs(_dr[StringTable.att(1043527120)]);
+   _reqMode = ValueConverter.ToInt(_dr[StringTable.att(1043527120)]);
   }
 
   _dtJH = _dsPass.Tables[StringTable.att(1043488832)];
@@ -318,11 +319,11 @@ sealed class DocumentPoster {
   _ret = StringTable.att(1043489603) + _dtJH.Rows.Count.ToString() + StringTable.att(1043521293) + _dtJD.Rows.Count.ToString();
 
   AccountLookup _clhm = new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
-  if (_reqMode == ValueConverter.ls) {
+  if (_reqMode == ValueConverter.AddMode) {
    _drHead = _dtJH.Rows[0];
-   _strDocNo = ValueConverter.bzp(_drHead[StringTable.att(1043516248)]);
-   string _auditKey = ValueConverter.bzp(_drHead[StringTable.att(1043521749)]);
-   string _remark = ValueConverter.bzp(_drHead[StringTable.att(1043527082)]);
+   _strDocNo = ValueConverter.ToText(_drHead[StringTable.att(1043516248)]);
+   string _auditKey = ValueConverter.ToText(_drHead[StringTable.att(1043521749)]);
+   string _remark = ValueConverter.ToText(_drHead[StringTable.att(1043527082)]);
    if (_strDocNo.Trim().Equals(StringTable.att(1043527165))) {
     _strDocNo = _chx.BuildNumber();
    }
@@ -331,57 +332,57 @@ sealed class DocumentPoster {
     _ret = StringTable.att(1043489641) + _strDocNo + StringTable.att(1043489542);
     return _ret;
    }
-   _docDate = ValueConverter.bzo(_drHead[StringTable.att(1043514035)]);
-   _partnerCode = ValueConverter.bzp(_drHead[StringTable.att(1043529480)]);
-   string _memo = ValueConverter.bzp(_drHead[StringTable.att(1043514025)]);
+   _docDate = ValueConverter.ToDateTime(_drHead[StringTable.att(1043514035)]);
+   _partnerCode = ValueConverter.ToText(_drHead[StringTable.att(1043529480)]);
+   string _memo = ValueConverter.ToText(_drHead[StringTable.att(1043514025)]);
    _account = _clhm.bkt(StringTable.att(1043492035));
-   _fAmount = ValueConverter.bzr(_drHead[StringTable.att(1043521976)]);
+   _fAmount = ValueConverter.ToDecimal(_drHead[StringTable.att(1043521976)]);
 
    _iParam = new CommandBuilder();
    _iParam.BeginTransaction();
    _iParam.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043488832));
    _iParam.AddField(StringTable.att(1043514066), _strDocNo);
-   _iParam.AddField(StringTable.att(1043529535), ValueConverter.bzp(_drHead[StringTable.att(1043529535)]));
-   _iParam.AddField(StringTable.att(1043521627), ValueConverter.bzp(_drHead[StringTable.att(1043521627)]));
-   _iParam.AddField(StringTable.att(1043529518), ValueConverter.bzo(_drHead[StringTable.att(1043529518)]));
-   _iParam.AddField(StringTable.att(1043521749), ValueConverter.bzp(_drHead[StringTable.att(1043521749)]));
-   _iParam.AddField(StringTable.att(1043492064), ValueConverter.bzp(_drHead[StringTable.att(1043492064)]));
-   _iParam.AddField(StringTable.att(1043521730), ValueConverter.bzr(_drHead[StringTable.att(1043521730)]));
-   _iParam.AddField(StringTable.att(1043521743), ValueConverter.bzp(_drHead[StringTable.att(1043521743)]));
-   _iParam.AddField(StringTable.att(1043522003), ValueConverter.bzr(_drHead[StringTable.att(1043522003)]));
-   _iParam.AddField(StringTable.att(1043521943), ValueConverter.bzr(_drHead[StringTable.att(1043521943)]));
-   _iParam.AddField(StringTable.att(1043521976), ValueConverter.bzr(_drHead[StringTable.att(1043521976)]));
-   _iParam.AddField(StringTable.att(1043521790), ValueConverter.bzp(_drHead[StringTable.att(1043521790)]));
+   _iParam.AddField(StringTable.att(1043529535), ValueConverter.ToText(_drHead[StringTable.att(1043529535)]));
+   _iParam.AddField(StringTable.att(1043521627), ValueConverter.ToText(_drHead[StringTable.att(1043521627)]));
+   _iParam.AddField(StringTable.att(1043529518), ValueConverter.ToDateTime(_drHead[StringTable.att(1043529518)]));
+   _iParam.AddField(StringTable.att(1043521749), ValueConverter.ToText(_drHead[StringTable.att(1043521749)]));
+   _iParam.AddField(StringTable.att(1043492064), ValueConverter.ToText(_drHead[StringTable.att(1043492064)]));
+   _iParam.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521730)]));
+   _iParam.AddField(StringTable.att(1043521743), ValueConverter.ToText(_drHead[StringTable.att(1043521743)]));
+   _iParam.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(_drHead[StringTable.att(1043522003)]));
+   _iParam.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521943)]));
+   _iParam.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521976)]));
+   _iParam.AddField(StringTable.att(1043521790), ValueConverter.ToText(_drHead[StringTable.att(1043521790)]));
    _iParam.AddField(StringTable.att(1043526518), DateTime.Now);
    _iParam.AddField(StringTable.att(1043495096), _account);
    _iParam.EndBatch();
 
    _lineCount = 0;
-   _customerCode = ValueConverter.bzp(_drHead[StringTable.att(1043527441)]);
+   _customerCode = ValueConverter.ToText(_drHead[StringTable.att(1043527441)]);
    foreach (DataRow _drd in _dtJD.Rows) {
     _lineCount++;
-    _goodGroup = ValueConverter.bzp(_drd[StringTable.att(1043522190)]);
-    _unit = ValueConverter.bzp(_drd[StringTable.att(1043522120)]);
-    decimal _qty = ValueConverter.bzr(_drd[StringTable.att(1043521770)]);
-    string _lineAuditKey = ValueConverter.bzp(_drd[StringTable.att(1043521749)]);
+    _goodGroup = ValueConverter.ToText(_drd[StringTable.att(1043522190)]);
+    _unit = ValueConverter.ToText(_drd[StringTable.att(1043522120)]);
+    decimal _qty = ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]);
+    string _lineAuditKey = ValueConverter.ToText(_drd[StringTable.att(1043521749)]);
     _rate = _clak.FetchScaledValue(_goodGroup, _unit, decimal.One, ref _iParam);
     _lineKey = _strDocNo + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + _lineCount.ToString();
     _iParam.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043489061));
     _iParam.AddField(StringTable.att(1043514087), _lineKey);
     _iParam.AddField(StringTable.att(1043527925), _lineCount);
     _iParam.AddField(StringTable.att(1043514066), _strDocNo);
-    _iParam.AddField(StringTable.att(1043522190), ValueConverter.bzp(_drd[StringTable.att(1043522190)]));
-    _iParam.AddField(StringTable.att(1043521770), ValueConverter.bzr(_drd[StringTable.att(1043521770)]));
-    _iParam.AddField(StringTable.att(1043522120), ValueConverter.bzp(_drd[StringTable.att(1043522120)]));
-    _iParam.AddField(StringTable.att(1043522150), ValueConverter.bzr(_drd[StringTable.att(1043522150)]));
-    _iParam.AddField(StringTable.att(1043516129), ValueConverter.bzr(_drd[StringTable.att(1043516129)]));
-    _iParam.AddField(StringTable.att(1043521920), ValueConverter.bzr(_drd[StringTable.att(1043521920)]));
+    _iParam.AddField(StringTable.att(1043522190), ValueConverter.ToText(_drd[StringTable.att(1043522190)]));
+    _iParam.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]));
+    _iParam.AddField(StringTable.att(1043522120), ValueConverter.ToText(_drd[StringTable.att(1043522120)]));
+    _iParam.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]));
+    _iParam.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(_drd[StringTable.att(1043516129)]));
+    _iParam.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(_drd[StringTable.att(1043521920)]));
     _iParam.AddField(StringTable.att(1043526518), DateTime.Now);
-    _iParam.AddField(StringTable.att(1043522084), ValueConverter.bzp(_drd[StringTable.att(1043522084)]));
+    _iParam.AddField(StringTable.att(1043522084), ValueConverter.ToText(_drd[StringTable.att(1043522084)]));
     _iParam.AddField(StringTable.att(1043495082), _rate);
     _iParam.EndBatch();
-    decimal _price = ValueConverter.bzr(_drd[StringTable.att(1043522150)]);
-    _clak.QueueSaleRecord(_lineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.bzp(_drd[StringTable.att(1043522239)]), ValueConverter.bzr(_drd[StringTable.att(1043521770)]), ValueConverter.bzp(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _rate, ref _iParam);
+    decimal _price = ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]);
+    _clak.QueueSaleRecord(_lineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.ToText(_drd[StringTable.att(1043522239)]), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]), ValueConverter.ToText(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _rate, ref _iParam);
     _clak.QueueFlaggedRecord(_goodGroup, _partnerCode, _unit, _rate, _qty, _lineAuditKey, false, ref _iParam);
    }
 
@@ -427,19 +428,19 @@ sealed class DocumentPoster {
   foreach (DataRow _dr in t_dt.Rows) {
    _cx = new Pelvonor.Database.XData(DatabaseContext.Connection);
    if (t_kind == StringTable.att(1043495124)) {
-    _goodCode = ValueConverter.bzp(_dr[StringTable.att(1043522239)]);
+    _goodCode = ValueConverter.ToText(_dr[StringTable.att(1043522239)]);
     _strQry = StringTable.att(1043495196);
     _cx.SQLCommand = _strQry;
     _cx.AddParameter(StringTable.att(1043503529), _goodCode);
    }
    else if (t_kind == StringTable.att(1043495646)) {
-    _strDocNo = ValueConverter.bzp(_dr[StringTable.att(1043516248)]);
+    _strDocNo = ValueConverter.ToText(_dr[StringTable.att(1043516248)]);
     _strQry = StringTable.att(1043492008);
     _cx.SQLCommand = _strQry;
     _cx.AddParameter(StringTable.att(1043529131), _strDocNo);
    }
    else if (t_kind == StringTable.att(1043495111)) {
-    _strDocNo = ValueConverter.bzp(_dr[StringTable.att(1043516248)]);
+    _strDocNo = ValueConverter.ToText(_dr[StringTable.att(1043516248)]);
     _strQry = StringTable.att(1043492316);
     _cx.SQLCommand = _strQry;
     _cx.AddParameter(StringTable.att(1043529131), _strDocNo);
@@ -447,7 +448,7 @@ sealed class DocumentPoster {
    DataTable _dtFound = null;
    _cx.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref _dtFound, true);
    foreach (DataRow _drFound in _dtFound.Rows) {
-    if (ValueConverter.bzp(_drFound[StringTable.att(1043497247)]) == StringTable.att(1043513850)) {
+    if (ValueConverter.ToText(_drFound[StringTable.att(1043497247)]) == StringTable.att(1043513850)) {
      _ret = StringTable.att(1043495821) + t_kind + StringTable.att(1043495865);
      return _ret;
     }
@@ -493,7 +494,7 @@ sealed class DocumentPoster {
   DataTable _dtPass = _dsPass.Tables[StringTable.att(1043516561)];
   _reqMode = -1;
   foreach (DataRow _dr in _dtPass.Rows) {
-   _reqMode = ValueConverter.bzs(_dr[StringTable.att(1043527120)]);
+   _reqMode = ValueConverter.ToInt(_dr[StringTable.att(1043527120)]);
   }
 
   _dtJH = _dsPass.Tables[StringTable.att(1043488832)];
@@ -521,14 +522,14 @@ sealed class DocumentPoster {
   _access = new AccessChecker();
   _accessMsg = string.Empty;
 
-  if (_reqMode == ValueConverter.ls) {
+  if (_reqMode == ValueConverter.AddMode) {
    //new document
    if (!_access.biu(StringTable.att(1043492115), AccessChecker.PostingMode.Create, out _accessMsg)) {
     _ret = StringTable.att(1043521496) + _accessMsg;
     return _ret;
    }
    DataRow _drHead = _dtJH.Rows[0];
-   string _strDocNo = ValueConverter.bzp(_drHead[StringTable.att(1043516248)]);
+   string _strDocNo = ValueConverter.ToText(_drHead[StringTable.att(1043516248)]);
    if (_strDocNo.Trim().Equals(StringTable.att(1043527165))) {
     _strDocNo = _chx.BuildNumber();
    }
@@ -537,62 +538,62 @@ sealed class DocumentPoster {
     _ret = StringTable.att(1043489641) + _strDocNo + StringTable.att(1043489542);
     return _ret;
    }
-   DateTime _docDate = ValueConverter.bzo(_drHead[StringTable.att(1043514035)]);
+   DateTime _docDate = ValueConverter.ToDateTime(_drHead[StringTable.att(1043514035)]);
    if (_access.biu(StringTable.att(1043492115), AccessChecker.PostingMode.ServerDate, out _accessMsg)) {
     _docDate = _clak.ReadServerDate();
    }
-   string _partnerCode = ValueConverter.bzp(_drHead[StringTable.att(1043529480)]);
-   string _memo = ValueConverter.bzp(_drHead[StringTable.att(1043514025)]);
+   string _partnerCode = ValueConverter.ToText(_drHead[StringTable.att(1043529480)]);
+   string _memo = ValueConverter.ToText(_drHead[StringTable.att(1043514025)]);
    string _account = _clhm.bkt(StringTable.att(1043492035));
-   decimal _fAmount = ValueConverter.bzr(_drHead[StringTable.att(1043521976)]);
-   string _auditKey = ValueConverter.bzp(_drHead[StringTable.att(1043521749)]);
-   string _remark = ValueConverter.bzp(_drHead[StringTable.att(1043527082)]);
+   decimal _fAmount = ValueConverter.ToDecimal(_drHead[StringTable.att(1043521976)]);
+   string _auditKey = ValueConverter.ToText(_drHead[StringTable.att(1043521749)]);
+   string _remark = ValueConverter.ToText(_drHead[StringTable.att(1043527082)]);
 
    CommandBuilder _iParam = new CommandBuilder();
    _iParam.BeginTransaction();
    _iParam.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043488832));
    _iParam.AddField(StringTable.att(1043514066), _strDocNo);
-   _iParam.AddField(StringTable.att(1043529535), ValueConverter.bzp(_drHead[StringTable.att(1043529535)]));
-   _iParam.AddField(StringTable.att(1043521627), ValueConverter.bzp(_drHead[StringTable.att(1043521627)]));
+   _iParam.AddField(StringTable.att(1043529535), ValueConverter.ToText(_drHead[StringTable.att(1043529535)]));
+   _iParam.AddField(StringTable.att(1043521627), ValueConverter.ToText(_drHead[StringTable.att(1043521627)]));
    _iParam.AddField(StringTable.att(1043529518), ValueConverter.lu(_drHead[StringTable.att(1043529518)], StringTable.att(1043492098)));
-   _iParam.AddField(StringTable.att(1043521749), ValueConverter.bzp(_drHead[StringTable.att(1043521749)]));
-   _iParam.AddField(StringTable.att(1043492064), ValueConverter.bzp(_drHead[StringTable.att(1043492064)]));
-   _iParam.AddField(StringTable.att(1043521730), ValueConverter.bzr(_drHead[StringTable.att(1043521730)]));
-   _iParam.AddField(StringTable.att(1043521743), ValueConverter.bzp(_drHead[StringTable.att(1043521743)]));
-   _iParam.AddField(StringTable.att(1043522003), ValueConverter.bzr(_drHead[StringTable.att(1043522003)]));
-   _iParam.AddField(StringTable.att(1043521943), ValueConverter.bzr(_drHead[StringTable.att(1043521943)]));
-   _iParam.AddField(StringTable.att(1043521976), ValueConverter.bzr(_drHead[StringTable.att(1043521976)]));
+   _iParam.AddField(StringTable.att(1043521749), ValueConverter.ToText(_drHead[StringTable.att(1043521749)]));
+   _iParam.AddField(StringTable.att(1043492064), ValueConverter.ToText(_drHead[StringTable.att(1043492064)]));
+   _iParam.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521730)]));
+   _iParam.AddField(StringTable.att(1043521743), ValueConverter.ToText(_drHead[StringTable.att(1043521743)]));
+   _iParam.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(_drHead[StringTable.att(1043522003)]));
+   _iParam.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521943)]));
+   _iParam.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521976)]));
    _iParam.AddField(StringTable.att(1043495096), _account);
-   _iParam.AddField(StringTable.att(1043521790), ValueConverter.bzp(_drHead[StringTable.att(1043521790)]));
+   _iParam.AddField(StringTable.att(1043521790), ValueConverter.ToText(_drHead[StringTable.att(1043521790)]));
    _iParam.AddField(StringTable.att(1043526518), DateTime.Now);
    _iParam.AddField(StringTable.att(1043527082), _remark);
    _iParam.EndBatch();
 
    int _lineCount = 0;
-   string _customerCode = ValueConverter.bzp(_drHead[StringTable.att(1043527441)]);
+   string _customerCode = ValueConverter.ToText(_drHead[StringTable.att(1043527441)]);
    foreach (DataRow _drd in _dtJD.Rows) {
     _lineCount++;
-    string _goodGroup = ValueConverter.bzp(_drd[StringTable.att(1043522190)]);
-    string _unit = ValueConverter.bzp(_drd[StringTable.att(1043522120)]);
-    decimal _qty = ValueConverter.bzr(_drd[StringTable.att(1043521770)]);
-    string _lineAuditKey = ValueConverter.bzp(_drd[StringTable.att(1043521749)]);
-    decimal _rate = ValueConverter.bzr(_drd[StringTable.att(1043492152)]);
+    string _goodGroup = ValueConverter.ToText(_drd[StringTable.att(1043522190)]);
+    string _unit = ValueConverter.ToText(_drd[StringTable.att(1043522120)]);
+    decimal _qty = ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]);
+    string _lineAuditKey = ValueConverter.ToText(_drd[StringTable.att(1043521749)]);
+    decimal _rate = ValueConverter.ToDecimal(_drd[StringTable.att(1043492152)]);
     string _lineKey = _strDocNo + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + _lineCount.ToString();
     _iParam.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043489061));
     _iParam.AddField(StringTable.att(1043514087), _lineKey);
     _iParam.AddField(StringTable.att(1043527925), _lineCount);
     _iParam.AddField(StringTable.att(1043514066), _strDocNo);
-    _iParam.AddField(StringTable.att(1043522190), ValueConverter.bzp(_drd[StringTable.att(1043522190)]));
-    _iParam.AddField(StringTable.att(1043521770), ValueConverter.bzr(_drd[StringTable.att(1043521770)]));
-    _iParam.AddField(StringTable.att(1043522120), ValueConverter.bzp(_drd[StringTable.att(1043522120)]));
-    _iParam.AddField(StringTable.att(1043522150), ValueConverter.bzr(_drd[StringTable.att(1043522150)]));
-    _iParam.AddField(StringTable.att(1043516129), ValueConverter.bzr(_drd[StringTable.att(1043516129)]));
+    _iParam.AddField(StringTable.att(1043522190), ValueConverter.ToText(_drd[StringTable.att(1043522190)]));
+    _iParam.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]));
+    _iParam.AddField(StringTable.att(1043522120), ValueConverter.ToText(_drd[StringTable.att(1043522120)]));
+    _iParam.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]));
+    _iParam.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(_drd[StringTable.att(1043516129)]));
     _iParam.AddField(StringTable.att(1043526518), DateTime.Now);
-    _iParam.AddField(StringTable.att(1043522084), ValueConverter.bzp(_drd[StringTable.att(1043522084)]));
+    _iParam.AddField(StringTable.att(1043522084), ValueConverter.ToText(_drd[StringTable.att(1043522084)]));
     _iParam.AddField(StringTable.att(1043495082), _rate);
     _iParam.EndBatch();
-    decimal _price = ValueConverter.bzr(_drd[StringTable.att(1043522150)]);
-    _clak.QueueSaleRecord(_lineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.bzp(_drd[StringTable.att(1043522239)]), ValueConverter.bzr(_drd[StringTable.att(1043521770)]), ValueConverter.bzp(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _rate, ref _iParam);
+    decimal _price = ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]);
+    _clak.QueueSaleRecord(_lineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.ToText(_drd[StringTable.att(1043522239)]), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]), ValueConverter.ToText(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _rate, ref _iParam);
     _clak.QueueFlaggedRecord(_goodGroup, _partnerCode, _unit, _qty, _rate, _lineAuditKey, false, ref _iParam);
    }
 
@@ -615,7 +616,7 @@ sealed class DocumentPoster {
     _ret = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, t_errTxt);
    }
   }
-  else if (_reqMode == ValueConverter.lt) {
+  else if (_reqMode == ValueConverter.EditMode) {
    //changed document
    if (!_access.biu(StringTable.att(1043492115), AccessChecker.PostingMode.Edit, out _accessMsg)) {
     _ret = StringTable.att(1043521496) + _accessMsg;
@@ -623,42 +624,42 @@ sealed class DocumentPoster {
    }
    JsonQueryService _query = new JsonQueryService(DatabaseContext.Connection);
    DataRow _drHead = _dtJH.Rows[0];
-   string _strDocNo = ValueConverter.bzp(_drHead[StringTable.att(1043516248)]);
-   string _orgDocNo = ValueConverter.bzp(_drHead[StringTable.att(1043526991)]);
-   bool _statusPending = ValueConverter.bzv(_drHead[StringTable.att(1043495015)]);
-   DateTime _docDate = ValueConverter.bzo(_drHead[StringTable.att(1043514035)]);
-   string _partnerCode = ValueConverter.bzp(_drHead[StringTable.att(1043529480)]);
-   string _memo = ValueConverter.bzp(_drHead[StringTable.att(1043514025)]);
+   string _strDocNo = ValueConverter.ToText(_drHead[StringTable.att(1043516248)]);
+   string _orgDocNo = ValueConverter.ToText(_drHead[StringTable.att(1043526991)]);
+   bool _statusPending = ValueConverter.ToBoolean(_drHead[StringTable.att(1043495015)]);
+   DateTime _docDate = ValueConverter.ToDateTime(_drHead[StringTable.att(1043514035)]);
+   string _partnerCode = ValueConverter.ToText(_drHead[StringTable.att(1043529480)]);
+   string _memo = ValueConverter.ToText(_drHead[StringTable.att(1043514025)]);
    _ret = _query.FindPriorEntry(_orgDocNo, _docDate);
    if (_ret != string.Empty) {
     return _ret;
    }
    string _account = _clhm.bkt(StringTable.att(1043492035));
-   decimal _fAmount = ValueConverter.bzr(_drHead[StringTable.att(1043521976)]);
-   string _auditKey = ValueConverter.bzp(_drHead[StringTable.att(1043521749)]);
-   string _remark = ValueConverter.bzp(_drHead[StringTable.att(1043527082)]);
+   decimal _fAmount = ValueConverter.ToDecimal(_drHead[StringTable.att(1043521976)]);
+   string _auditKey = ValueConverter.ToText(_drHead[StringTable.att(1043521749)]);
+   string _remark = ValueConverter.ToText(_drHead[StringTable.att(1043527082)]);
 
    CommandBuilder _iParam = new CommandBuilder();
    _iParam.BeginTransaction();
    _iParam.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043488832));
    _iParam.AddField(StringTable.att(1043514066), _strDocNo);
-   _iParam.AddField(StringTable.att(1043529535), ValueConverter.bzp(_drHead[StringTable.att(1043529535)]));
-   _iParam.AddField(StringTable.att(1043521627), ValueConverter.bzp(_drHead[StringTable.att(1043521627)]));
+   _iParam.AddField(StringTable.att(1043529535), ValueConverter.ToText(_drHead[StringTable.att(1043529535)]));
+   _iParam.AddField(StringTable.att(1043521627), ValueConverter.ToText(_drHead[StringTable.att(1043521627)]));
    _iParam.AddField(StringTable.att(1043529518), ValueConverter.lu(_drHead[StringTable.att(1043529518)], StringTable.att(1043492098)));
-   _iParam.AddField(StringTable.att(1043521749), ValueConverter.bzp(_drHead[StringTable.att(1043521749)]));
-   _iParam.AddField(StringTable.att(1043492064), ValueConverter.bzp(_drHead[StringTable.att(1043492064)]));
-   _iParam.AddField(StringTable.att(1043521730), ValueConverter.bzr(_drHead[StringTable.att(1043521730)]));
-   _iParam.AddField(StringTable.att(1043521743), ValueConverter.bzp(_drHead[StringTable.att(1043521743)]));
-   _iParam.AddField(StringTable.att(1043522003), ValueConverter.bzr(_drHead[StringTable.att(1043522003)]));
-   _iParam.AddField(StringTable.att(1043521943), ValueConverter.bzr(_drHead[StringTable.att(1043521943)]));
+   _iParam.AddField(StringTable.att(1043521749), ValueConverter.ToText(_drHead[StringTable.att(1043521749)]));
+   _iParam.AddField(StringTable.att(1043492064), ValueConverter.ToText(_drHead[StringTable.att(1043492064)]));
+   _iParam.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521730)]));
+   _iParam.AddField(StringTable.att(1043521743), ValueConverter.ToText(_drHead[StringTable.att(1043521743)]));
+   _iParam.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(_drHead[StringTable.att(1043522003)]));
+   _iParam.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521943)]));
    _iParam.AddField(StringTable.att(1043495096), _account);
-   _iParam.AddField(StringTable.att(1043521976), ValueConverter.bzr(_drHead[StringTable.att(1043521976)]));
-   _iParam.AddField(StringTable.att(1043521886), ValueConverter.bzp(_drHead[StringTable.att(1043521886)]));
+   _iParam.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521976)]));
+   _iParam.AddField(StringTable.att(1043521886), ValueConverter.ToText(_drHead[StringTable.att(1043521886)]));
    _iParam.AddField(StringTable.att(1043526518), DateTime.Now);
    _iParam.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), _orgDocNo, string.Empty);
    _iParam.EndBatch();
 
-   string _customerCode = ValueConverter.bzp(_drHead[StringTable.att(1043527441)]);
+   string _customerCode = ValueConverter.ToText(_drHead[StringTable.att(1043527441)]);
    Pelvonor.Database.XData _cxOld = new Pelvonor.Database.XData(DatabaseContext.Connection) { SQLCommand = StringTable.att(1043492142) };
    _cxOld.AddParameter(StringTable.att(1043515707), _orgDocNo);
    DataTable _dtOld = null;
@@ -669,11 +670,11 @@ sealed class DocumentPoster {
    //lines that are no longer sent are reversed and removed
    if (_dtOld != null) {
     foreach (DataRow _drOld in _dtOld.Rows) {
-     string _oldLineKey = ValueConverter.bzp(_drOld[StringTable.att(1043514087)]);
-     if (ValueConverter.lu(_dtJD, StringTable.att(1043514087), _oldLineKey) == -1) {
-      string _oldAuditKey = ValueConverter.bzp(_drOld[StringTable.att(1043521749)]);
-      decimal _oldRate = ValueConverter.bzr(_drOld[StringTable.att(1043495082)]);
-      _clak.QueueFlaggedRecord(ValueConverter.bzp(_drOld[StringTable.att(1043522190)]), _partnerCode, ValueConverter.bzp(_drOld[StringTable.att(1043522120)]), decimal.MinusOne * ValueConverter.bzr(_drOld[StringTable.att(1043521770)]), _oldRate, _oldAuditKey, false, ref _iParam);
+     string _oldLineKey = ValueConverter.ToText(_drOld[StringTable.att(1043514087)]);
+     if (ValueConverter.IndexOfRow(_dtJD, StringTable.att(1043514087), _oldLineKey) == -1) {
+      string _oldAuditKey = ValueConverter.ToText(_drOld[StringTable.att(1043521749)]);
+      decimal _oldRate = ValueConverter.ToDecimal(_drOld[StringTable.att(1043495082)]);
+      _clak.QueueFlaggedRecord(ValueConverter.ToText(_drOld[StringTable.att(1043522190)]), _partnerCode, ValueConverter.ToText(_drOld[StringTable.att(1043522120)]), decimal.MinusOne * ValueConverter.ToDecimal(_drOld[StringTable.att(1043521770)]), _oldRate, _oldAuditKey, false, ref _iParam);
       _clak.QueueRemovalByKind(_oldLineKey, _strDocNo, _customerCode, SalesRepository.LookupKind.Line, ref _iParam);
       _iParam.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043489061));
       _iParam.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), _oldLineKey, string.Empty);
@@ -684,59 +685,59 @@ sealed class DocumentPoster {
 
    int _lineCount = 1;
    foreach (DataRow _drd in _dtJD.Rows) {
-    string _lineKey = ValueConverter.bzp(_drd[StringTable.att(1043527328)]);
-    if (ValueConverter.bzp(_drd[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260))) {
+    string _lineKey = ValueConverter.ToText(_drd[StringTable.att(1043527328)]);
+    if (ValueConverter.ToText(_drd[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260))) {
      //changed line
-     DataRow _drOld = ValueConverter.bzx(_dtOld, StringTable.att(1043514087), _lineKey);
-     string _oldGoodGroup = ValueConverter.bzp(_drOld[StringTable.att(1043522190)]);
-     string _oldUnit = ValueConverter.bzp(_drOld[StringTable.att(1043522120)]);
-     string _newUnit = ValueConverter.bzp(_drd[StringTable.att(1043522120)]);
-     decimal _oldQty = ValueConverter.bzr(_drOld[StringTable.att(1043521770)]);
-     decimal _newQty = ValueConverter.bzr(_drd[StringTable.att(1043521770)]);
-     string _lineAuditKey = ValueConverter.bzp(_drd[StringTable.att(1043521749)]);
-     decimal _newRate = ValueConverter.bzr(_drd[StringTable.att(1043495082)]);
-     decimal _oldRate = ValueConverter.bzr(_drOld[StringTable.att(1043495082)]);
+     DataRow _drOld = ValueConverter.FindRow(_dtOld, StringTable.att(1043514087), _lineKey);
+     string _oldGoodGroup = ValueConverter.ToText(_drOld[StringTable.att(1043522190)]);
+     string _oldUnit = ValueConverter.ToText(_drOld[StringTable.att(1043522120)]);
+     string _newUnit = ValueConverter.ToText(_drd[StringTable.att(1043522120)]);
+     decimal _oldQty = ValueConverter.ToDecimal(_drOld[StringTable.att(1043521770)]);
+     decimal _newQty = ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]);
+     string _lineAuditKey = ValueConverter.ToText(_drd[StringTable.att(1043521749)]);
+     decimal _newRate = ValueConverter.ToDecimal(_drd[StringTable.att(1043495082)]);
+     decimal _oldRate = ValueConverter.ToDecimal(_drOld[StringTable.att(1043495082)]);
      _iParam.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043489061));
      _iParam.AddField(StringTable.att(1043514087), _lineKey);
-     _iParam.AddField(StringTable.att(1043527925), ValueConverter.bzp(_drd[StringTable.att(1043527925)]));
+     _iParam.AddField(StringTable.att(1043527925), ValueConverter.ToText(_drd[StringTable.att(1043527925)]));
      _iParam.AddField(StringTable.att(1043514066), _strDocNo);
-     _iParam.AddField(StringTable.att(1043522190), ValueConverter.bzp(_drd[StringTable.att(1043522190)]));
-     _iParam.AddField(StringTable.att(1043521770), ValueConverter.bzr(_drd[StringTable.att(1043521770)]));
-     _iParam.AddField(StringTable.att(1043522120), ValueConverter.bzp(_drd[StringTable.att(1043522120)]));
-     _iParam.AddField(StringTable.att(1043522150), ValueConverter.bzr(_drd[StringTable.att(1043522150)]));
-     _iParam.AddField(StringTable.att(1043516129), ValueConverter.bzr(_drd[StringTable.att(1043516129)]));
+     _iParam.AddField(StringTable.att(1043522190), ValueConverter.ToText(_drd[StringTable.att(1043522190)]));
+     _iParam.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]));
+     _iParam.AddField(StringTable.att(1043522120), ValueConverter.ToText(_drd[StringTable.att(1043522120)]));
+     _iParam.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]));
+     _iParam.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(_drd[StringTable.att(1043516129)]));
      _iParam.AddField(StringTable.att(1043526518), DateTime.Now);
-     _iParam.AddField(StringTable.att(1043522084), ValueConverter.bzp(_drd[StringTable.att(1043522084)]));
-     _iParam.AddField(StringTable.att(1043495082), ValueConverter.bzr(_drd[StringTable.att(1043495082)]));
+     _iParam.AddField(StringTable.att(1043522084), ValueConverter.ToText(_drd[StringTable.att(1043522084)]));
+     _iParam.AddField(StringTable.att(1043495082), ValueConverter.ToDecimal(_drd[StringTable.att(1043495082)]));
      _iParam.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), _lineKey, string.Empty);
      _iParam.EndBatch();
-     decimal _price = ValueConverter.bzr(_drd[StringTable.att(1043522150)]);
-     _clak.QueueTaxedSaleRecord(_lineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.bzp(_drd[StringTable.att(1043522239)]), ValueConverter.bzr(_drd[StringTable.att(1043521770)]), ValueConverter.bzp(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _newRate, ref _iParam);
-     _clak.QueueFlaggedRecordWithType(_oldGoodGroup, _partnerCode, _oldUnit, decimal.MinusOne * _oldQty, _oldRate, _partnerCode, _newUnit, _newQty, _newRate, _lineAuditKey, false, ref _iParam);
+     decimal _price = ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]);
+     _clak.QueueTaxedSaleRecord(_lineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.ToText(_drd[StringTable.att(1043522239)]), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]), ValueConverter.ToText(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _newRate, ref _iParam);
+     _clak.QueueFlaggedDetailRecord(_oldGoodGroup, _partnerCode, _oldUnit, decimal.MinusOne * _oldQty, _oldRate, _partnerCode, _newUnit, _newQty, _newRate, _lineAuditKey, false, ref _iParam);
     }
-    else if (ValueConverter.bzp(_drd[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240))) {
+    else if (ValueConverter.ToText(_drd[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240))) {
      //added line
-     string _goodGroup = ValueConverter.bzp(_drd[StringTable.att(1043522190)]);
-     string _unit = ValueConverter.bzp(_drd[StringTable.att(1043522120)]);
-     decimal _qty = ValueConverter.bzr(_drd[StringTable.att(1043521770)]);
-     string _lineAuditKey = ValueConverter.bzp(_drd[StringTable.att(1043521749)]);
-     decimal _rate = ValueConverter.bzr(_drd[StringTable.att(1043495082)]);
+     string _goodGroup = ValueConverter.ToText(_drd[StringTable.att(1043522190)]);
+     string _unit = ValueConverter.ToText(_drd[StringTable.att(1043522120)]);
+     decimal _qty = ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]);
+     string _lineAuditKey = ValueConverter.ToText(_drd[StringTable.att(1043521749)]);
+     decimal _rate = ValueConverter.ToDecimal(_drd[StringTable.att(1043495082)]);
      string _newLineKey = _strDocNo + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + _lineCount.ToString();
      _iParam.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043489061));
      _iParam.AddField(StringTable.att(1043514087), _newLineKey);
      _iParam.AddField(StringTable.att(1043527925), _lineCount);
      _iParam.AddField(StringTable.att(1043514066), _strDocNo);
-     _iParam.AddField(StringTable.att(1043522190), ValueConverter.bzp(_drd[StringTable.att(1043522190)]));
-     _iParam.AddField(StringTable.att(1043521770), ValueConverter.bzr(_drd[StringTable.att(1043521770)]));
-     _iParam.AddField(StringTable.att(1043522120), ValueConverter.bzp(_drd[StringTable.att(1043522120)]));
-     _iParam.AddField(StringTable.att(1043522150), ValueConverter.bzr(_drd[StringTable.att(1043522150)]));
-     _iParam.AddField(StringTable.att(1043516129), ValueConverter.bzr(_drd[StringTable.att(1043516129)]));
+     _iParam.AddField(StringTable.att(1043522190), ValueConverter.ToText(_drd[StringTable.att(1043522190)]));
+     _iParam.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]));
+     _iParam.AddField(StringTable.att(1043522120), ValueConverter.ToText(_drd[StringTable.att(1043522120)]));
+     _iParam.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]));
+     _iParam.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(_drd[StringTable.att(1043516129)]));
      _iParam.AddField(StringTable.att(1043526518), DateTime.Now);
-     _iParam.AddField(StringTable.att(1043522084), ValueConverter.bzp(_drd[StringTable.att(1043522084)]));
+     _iParam.AddField(StringTable.att(1043522084), ValueConverter.ToText(_drd[StringTable.att(1043522084)]));
      _iParam.AddField(StringTable.att(1043495082), _rate);
      _iParam.EndBatch();
-     decimal _price = ValueConverter.bzr(_drd[StringTable.att(1043522150)]);
-     _clak.QueueSaleRecord(_newLineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.bzp(_drd[StringTable.att(1043522239)]), ValueConverter.bzr(_drd[StringTable.att(1043521770)]), ValueConverter.bzp(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _rate, ref _iParam);
+     decimal _price = ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]);
+     _clak.QueueSaleRecord(_newLineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.ToText(_drd[StringTable.att(1043522239)]), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]), ValueConverter.ToText(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _rate, ref _iParam);
      _clak.QueueFlaggedRecord(_goodGroup, _partnerCode, _unit, _qty, _rate, _lineAuditKey, false, ref _iParam);
     }
     else {
@@ -746,7 +747,7 @@ sealed class DocumentPoster {
      _iParam.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), _lineKey, string.Empty);
      _iParam.EndBatch();
      if (_statusPending) {
-      _clak.QueueStatusRecord(_docDate, _lineKey, _strDocNo, ref _iParam);
+      _clak.QueueDateUpdate(_docDate, _lineKey, _strDocNo, ref _iParam);
       _statusPending = false;
      }
     }
@@ -795,10 +796,10 @@ sealed class DocumentPoster {
    return;
   }
   foreach (DataRow _dr in _dt.Rows) {
-   string _refGoodCode = ValueConverter.bzp(_dr[StringTable.att(1043522239)]);
-   decimal _fQty = ValueConverter.bzr(_dr[StringTable.att(1043513866)]);
-   decimal _rate = ValueConverter.bzr(_dr[StringTable.att(1043495082)]);
-   _clak.QueueFlaggedRecord(_refGoodCode, ValueConverter.bzp(_dr[StringTable.att(1043521608)]), ValueConverter.bzp(_dr[StringTable.att(1043522171)]), decimal.MinusOne * _fQty, _rate, ValueConverter.bzp(_dr[StringTable.att(1043521749)]), false, ref iParam);
+   string _refGoodCode = ValueConverter.ToText(_dr[StringTable.att(1043522239)]);
+   decimal _fQty = ValueConverter.ToDecimal(_dr[StringTable.att(1043513866)]);
+   decimal _rate = ValueConverter.ToDecimal(_dr[StringTable.att(1043495082)]);
+   _clak.QueueFlaggedRecord(_refGoodCode, ValueConverter.ToText(_dr[StringTable.att(1043521608)]), ValueConverter.ToText(_dr[StringTable.att(1043522171)]), decimal.MinusOne * _fQty, _rate, ValueConverter.ToText(_dr[StringTable.att(1043521749)]), false, ref iParam);
   }
  }
 
@@ -829,10 +830,10 @@ sealed class DocumentPoster {
    return _ret;
   }
   foreach (DataRow _dr in _dtDoc.Rows) {
-   _strDocNo = ValueConverter.bzp(_dr[StringTable.att(1043516248)]);
+   _strDocNo = ValueConverter.ToText(_dr[StringTable.att(1043516248)]);
    _numberKey = StringTable.att(1043489669);
-   string _remark = ValueConverter.bzp(_dr[StringTable.att(1043527082)]);
-   _ret = _clak.ValidateDeletion(string.Empty, _strDocNo, _numberKey, string.Empty);
+   string _remark = ValueConverter.ToText(_dr[StringTable.att(1043527082)]);
+   _ret = _clak.BuildOutstandingMessage(string.Empty, _strDocNo, _numberKey, string.Empty);
    if (_ret != string.Empty) {
     return _ret;
    }

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using Pelvonor.Database;
 using System.Data;
@@ -37,8 +38,8 @@ internal sealed class DocumentSyncService {
         // with no rows the search is empty and the page index keeps its value from the previous
         // call on this instance.
         foreach (DataRow requestRow in requestTable.Rows) {
-            searchText = ValueConverter.bzp(requestRow[StringTable.att(1043517217)]);
-            pageIndex = ValueConverter.bzs(requestRow[StringTable.att(1043515603)]);
+            searchText = ValueConverter.ToText(requestRow[StringTable.att(1043517217)]);
+            pageIndex = ValueConverter.ToInt(requestRow[StringTable.att(1043515603)]);
         }
 
         filterClause = string.Empty;
@@ -147,8 +148,8 @@ internal sealed class DocumentSyncService {
         // Only the last request row's document number and mode are used. The mode is read but
         // never used below.
         foreach (DataRow requestRow in requestTable.Rows) {
-            documentNo = ValueConverter.bzp(requestRow[StringTable.att(1043516248)]);
-            mode = ValueConverter.bzp(requestRow[StringTable.att(1043504206)]);
+            documentNo = ValueConverter.ToText(requestRow[StringTable.att(1043516248)]);
+            mode = ValueConverter.ToText(requestRow[StringTable.att(1043504206)]);
         }
 
         query = StringTable.att(1043496432);
@@ -177,7 +178,7 @@ internal sealed class DocumentSyncService {
         // Runs one export per line, so the cost grows with the number of lines. The target column
         // must already exist in the line query's result.
         foreach (DataRow lineRow in table.Rows) {
-            string itemCode = ValueConverter.bzp(lineRow[StringTable.att(1043522239)]);
+            string itemCode = ValueConverter.ToText(lineRow[StringTable.att(1043522239)]);
             lineRow[StringTable.att(1043498304)] = JsonQueryService.ExportTableAsJson(itemCode);
         }
 
@@ -259,7 +260,7 @@ internal sealed class DocumentSyncService {
         // branch, and the method returns an empty string.
         action = -1;
         foreach (DataRow actionRow in actionTable.Rows) {
-            action = ValueConverter.bzs(actionRow[StringTable.att(1043527120)]);
+            action = ValueConverter.ToInt(actionRow[StringTable.att(1043527120)]);
         }
 
         headerTable = requestSet.Tables[StringTable.att(1043502037)];
@@ -294,14 +295,14 @@ internal sealed class DocumentSyncService {
         new JsonQueryService(DatabaseContext.Connection);
         accessChecker = new AccessChecker();
         accessError = string.Empty;
-        if (action == ValueConverter.ls) {
+        if (action == ValueConverter.AddMode) {
             if (!accessChecker.biu(StringTable.att(1043495157), AccessChecker.PostingMode.NewInvoice, out accessError)) {
                 result = StringTable.att(1043521496) + accessError;
                 return result;
             }
 
             newHeader = headerTable.Rows[0];
-            documentNo = ValueConverter.bzp(newHeader[StringTable.att(1043516248)]);
+            documentNo = ValueConverter.ToText(newHeader[StringTable.att(1043516248)]);
             // The client sends this placeholder to ask for a server-assigned number; any other
             // value is used as given.
             if (documentNo.Trim().Equals(StringTable.att(1043527165))) {
@@ -316,17 +317,17 @@ internal sealed class DocumentSyncService {
                 return result;
             }
 
-            documentDate = ValueConverter.bzo(newHeader[StringTable.att(1043514035)]);
+            documentDate = ValueConverter.ToDateTime(newHeader[StringTable.att(1043514035)]);
             // When this permission is granted, the client's date is replaced by the server date.
             if (accessChecker.biu(StringTable.att(1043495157), AccessChecker.PostingMode.Peritaan, out accessError)) {
                 documentDate = repository.ReadServerDate();
             }
 
-            accountCode = ValueConverter.bzp(newHeader[StringTable.att(1043529480)]);
-            string memo = ValueConverter.bzp(newHeader[StringTable.att(1043514025)]);
+            accountCode = ValueConverter.ToText(newHeader[StringTable.att(1043529480)]);
+            string memo = ValueConverter.ToText(newHeader[StringTable.att(1043514025)]);
             postingAccount = accountLookup.bkt(StringTable.att(1043495147));
-            branchCode = ValueConverter.bzp(newHeader[StringTable.att(1043521749)]);
-            referenceText = ValueConverter.bzp(newHeader[StringTable.att(1043527082)]);
+            branchCode = ValueConverter.ToText(newHeader[StringTable.att(1043521749)]);
+            referenceText = ValueConverter.ToText(newHeader[StringTable.att(1043527082)]);
             addBatch = new CommandBuilder();
             // The transaction opens here and is only committed by Execute below; any return before
             // that leaves the batch unexecuted.
@@ -334,50 +335,50 @@ internal sealed class DocumentSyncService {
             addBatch.StartNamedBatch(CommandBuilder.CommandKind.AddNew, StringTable.att(1043502037));
             addBatch.AddField(StringTable.att(1043514066), documentNo);
             addBatch.AddField(StringTable.att(1043529535), accountCode);
-            addBatch.AddField(StringTable.att(1043495066), ValueConverter.bzp(newHeader[StringTable.att(1043495049)]));
+            addBatch.AddField(StringTable.att(1043495066), ValueConverter.ToText(newHeader[StringTable.att(1043495049)]));
             addBatch.AddField(StringTable.att(1043529518), documentDate);
             addBatch.AddField(StringTable.att(1043521749), branchCode);
-            addBatch.AddField(StringTable.att(1043513930), ValueConverter.bzp(newHeader[StringTable.att(1043513930)]));
-            addBatch.AddField(StringTable.att(1043521730), ValueConverter.bzr(newHeader[StringTable.att(1043513885)]));
-            addBatch.AddField(StringTable.att(1043521743), ValueConverter.bzp(newHeader[StringTable.att(1043514025)]));
-            addBatch.AddField(StringTable.att(1043522003), ValueConverter.bzr(newHeader[StringTable.att(1043521987)]));
-            addBatch.AddField(StringTable.att(1043521943), ValueConverter.bzr(newHeader[StringTable.att(1043527896)]));
-            addBatch.AddField(StringTable.att(1043521976), ValueConverter.bzr(newHeader[StringTable.att(1043521967)]));
-            addBatch.AddField(StringTable.att(1043521790), ValueConverter.bzp(newHeader[StringTable.att(1043527881)]));
+            addBatch.AddField(StringTable.att(1043513930), ValueConverter.ToText(newHeader[StringTable.att(1043513930)]));
+            addBatch.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(newHeader[StringTable.att(1043513885)]));
+            addBatch.AddField(StringTable.att(1043521743), ValueConverter.ToText(newHeader[StringTable.att(1043514025)]));
+            addBatch.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(newHeader[StringTable.att(1043521987)]));
+            addBatch.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(newHeader[StringTable.att(1043527896)]));
+            addBatch.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(newHeader[StringTable.att(1043521967)]));
+            addBatch.AddField(StringTable.att(1043521790), ValueConverter.ToText(newHeader[StringTable.att(1043527881)]));
             addBatch.AddField(StringTable.att(1043526518), DateTime.Now);
             addBatch.AddField(StringTable.att(1043527082), referenceText);
             addBatch.AddField(StringTable.att(1043495096), postingAccount);
             addBatch.EndBatch();
             lineNo = 0;
-            string reference = ValueConverter.bzp(newHeader[StringTable.att(1043527441)]);
+            string reference = ValueConverter.ToText(newHeader[StringTable.att(1043527441)]);
             foreach (DataRow detailRow in detailTable.Rows) {
                 lineNo++;
                 // The line id joins the document number, user name, clock ticks and the 1-based
                 // line position, so two lines in the same request still differ through the
                 // position.
                 newLineId = documentNo + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + lineNo.ToString();
-                string itemCode = ValueConverter.bzp(detailRow[StringTable.att(1043522190)]);
-                string unitCode = ValueConverter.bzp(detailRow[StringTable.att(1043522120)]);
-                decimal quantity = ValueConverter.bzr(detailRow[StringTable.att(1043521770)]);
-                lineBranch = ValueConverter.bzp(detailRow[StringTable.att(1043521749)]);
-                lineExtra = ValueConverter.bzr(detailRow[StringTable.att(1043495082)]);
+                string itemCode = ValueConverter.ToText(detailRow[StringTable.att(1043522190)]);
+                string unitCode = ValueConverter.ToText(detailRow[StringTable.att(1043522120)]);
+                decimal quantity = ValueConverter.ToDecimal(detailRow[StringTable.att(1043521770)]);
+                lineBranch = ValueConverter.ToText(detailRow[StringTable.att(1043521749)]);
+                lineExtra = ValueConverter.ToDecimal(detailRow[StringTable.att(1043495082)]);
                 addBatch.StartNamedBatch(CommandBuilder.CommandKind.AddNew, StringTable.att(1043496764));
                 addBatch.AddField(StringTable.att(1043514087), newLineId);
                 addBatch.AddField(StringTable.att(1043527925), lineNo);
                 addBatch.AddField(StringTable.att(1043514066), documentNo);
-                addBatch.AddField(StringTable.att(1043522190), ValueConverter.bzp(detailRow[StringTable.att(1043522239)]));
-                addBatch.AddField(StringTable.att(1043521770), ValueConverter.bzr(detailRow[StringTable.att(1043513866)]));
-                addBatch.AddField(StringTable.att(1043522120), ValueConverter.bzp(detailRow[StringTable.att(1043522171)]));
-                addBatch.AddField(StringTable.att(1043522150), ValueConverter.bzr(detailRow[StringTable.att(1043522066)]));
-                addBatch.AddField(StringTable.att(1043516129), ValueConverter.bzr(detailRow[StringTable.att(1043522104)]));
-                addBatch.AddField(StringTable.att(1043522084), ValueConverter.bzp(detailRow[StringTable.att(1043522084)]));
+                addBatch.AddField(StringTable.att(1043522190), ValueConverter.ToText(detailRow[StringTable.att(1043522239)]));
+                addBatch.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(detailRow[StringTable.att(1043513866)]));
+                addBatch.AddField(StringTable.att(1043522120), ValueConverter.ToText(detailRow[StringTable.att(1043522171)]));
+                addBatch.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(detailRow[StringTable.att(1043522066)]));
+                addBatch.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(detailRow[StringTable.att(1043522104)]));
+                addBatch.AddField(StringTable.att(1043522084), ValueConverter.ToText(detailRow[StringTable.att(1043522084)]));
                 addBatch.AddField(StringTable.att(1043527911), DateTime.Now);
                 addBatch.AddField(StringTable.att(1043495082), lineExtra);
                 addBatch.EndBatch();
                 // The movement quantity is negated, so selling 5 units queues minus 5 for the
                 // item. Each line queues its movement and dated record right after its insert.
                 repository.QueueFlaggedRecord(itemCode, accountCode, unitCode, (Decimal.MinusOne * quantity), lineExtra, lineBranch, false, ref addBatch);
-                repository.QueueDatedTypeRecord(newLineId, documentNo, documentDate, reference, lineBranch, accountCode, ValueConverter.bzp(detailRow[StringTable.att(1043522190)]), ValueConverter.bzr(detailRow[StringTable.att(1043521770)]), ValueConverter.bzp(detailRow[StringTable.att(1043522120)]), lineExtra, ref addBatch);
+                repository.QueueDatedTypeRecord(newLineId, documentNo, documentDate, reference, lineBranch, accountCode, ValueConverter.ToText(detailRow[StringTable.att(1043522190)]), ValueConverter.ToDecimal(detailRow[StringTable.att(1043521770)]), ValueConverter.ToText(detailRow[StringTable.att(1043522120)]), lineExtra, ref addBatch);
             }
 
             {
@@ -411,44 +412,44 @@ internal sealed class DocumentSyncService {
         // In an edit, the header is matched by the original number, so the number itself can
         // change. Lines missing from the request are reversed and deleted first, then each request
         // line is applied according to its status.
-        if (action == ValueConverter.lt) {
+        if (action == ValueConverter.EditMode) {
             if (!accessChecker.biu(StringTable.att(1043495157), AccessChecker.PostingMode.InvoiceEdit, out accessError)) {
                 result = StringTable.att(1043521496) + accessError;
                 return result;
             }
 
             editHeader = headerTable.Rows[0];
-            editDocumentNo = ValueConverter.bzp(editHeader[StringTable.att(1043516248)]);
-            originalDocumentNo = ValueConverter.bzp(editHeader[StringTable.att(1043526991)]);
-            bool forceRepost = ValueConverter.bzv(editHeader[StringTable.att(1043495015)]);
-            editDate = ValueConverter.bzo(editHeader[StringTable.att(1043514035)]);
-            editAccount = ValueConverter.bzp(editHeader[StringTable.att(1043529480)]);
-            string editMemo = ValueConverter.bzp(editHeader[StringTable.att(1043514025)]);
+            editDocumentNo = ValueConverter.ToText(editHeader[StringTable.att(1043516248)]);
+            originalDocumentNo = ValueConverter.ToText(editHeader[StringTable.att(1043526991)]);
+            bool forceRepost = ValueConverter.ToBoolean(editHeader[StringTable.att(1043495015)]);
+            editDate = ValueConverter.ToDateTime(editHeader[StringTable.att(1043514035)]);
+            editAccount = ValueConverter.ToText(editHeader[StringTable.att(1043529480)]);
+            string editMemo = ValueConverter.ToText(editHeader[StringTable.att(1043514025)]);
             editPostingAccount = accountLookup.bkt(StringTable.att(1043495147));
-            editBranch = ValueConverter.bzp(editHeader[StringTable.att(1043521749)]);
-            string editReferenceText = ValueConverter.bzp(editHeader[StringTable.att(1043527082)]);
+            editBranch = ValueConverter.ToText(editHeader[StringTable.att(1043521749)]);
+            string editReferenceText = ValueConverter.ToText(editHeader[StringTable.att(1043527082)]);
             editBatch = new CommandBuilder();
             editBatch.BeginTransaction();
             editBatch.StartNamedBatch(CommandBuilder.CommandKind.EditCurrent, StringTable.att(1043502037));
             editBatch.AddField(StringTable.att(1043514066), editDocumentNo);
             editBatch.AddField(StringTable.att(1043529535), editAccount);
-            editBatch.AddField(StringTable.att(1043495066), ValueConverter.bzp(editHeader[StringTable.att(1043495049)]));
+            editBatch.AddField(StringTable.att(1043495066), ValueConverter.ToText(editHeader[StringTable.att(1043495049)]));
             editBatch.AddField(StringTable.att(1043529518), editDate);
             editBatch.AddField(StringTable.att(1043521749), editBranch);
-            editBatch.AddField(StringTable.att(1043513930), ValueConverter.bzp(editHeader[StringTable.att(1043513930)]));
-            editBatch.AddField(StringTable.att(1043521730), ValueConverter.bzr(editHeader[StringTable.att(1043513885)]));
-            editBatch.AddField(StringTable.att(1043521743), ValueConverter.bzp(editHeader[StringTable.att(1043514025)]));
-            editBatch.AddField(StringTable.att(1043522003), ValueConverter.bzr(editHeader[StringTable.att(1043521987)]));
-            editBatch.AddField(StringTable.att(1043521943), ValueConverter.bzr(editHeader[StringTable.att(1043527896)]));
-            editBatch.AddField(StringTable.att(1043521976), ValueConverter.bzr(editHeader[StringTable.att(1043521967)]));
-            editBatch.AddField(StringTable.att(1043521886), ValueConverter.bzp(editHeader[StringTable.att(1043527689)]));
+            editBatch.AddField(StringTable.att(1043513930), ValueConverter.ToText(editHeader[StringTable.att(1043513930)]));
+            editBatch.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(editHeader[StringTable.att(1043513885)]));
+            editBatch.AddField(StringTable.att(1043521743), ValueConverter.ToText(editHeader[StringTable.att(1043514025)]));
+            editBatch.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(editHeader[StringTable.att(1043521987)]));
+            editBatch.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(editHeader[StringTable.att(1043527896)]));
+            editBatch.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(editHeader[StringTable.att(1043521967)]));
+            editBatch.AddField(StringTable.att(1043521886), ValueConverter.ToText(editHeader[StringTable.att(1043527689)]));
             editBatch.AddField(StringTable.att(1043526518), DateTime.Now);
             editBatch.AddField(StringTable.att(1043495096), editPostingAccount);
             // The header update is limited to rows with the original document number; the new
             // number is written as a field.
             editBatch.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), originalDocumentNo, string.Empty);
             editBatch.EndBatch();
-            editReference = ValueConverter.bzp(editHeader[StringTable.att(1043527441)]);
+            editReference = ValueConverter.ToText(editHeader[StringTable.att(1043527441)]);
             XData linesData = new XData(DatabaseContext.Connection);
             {
                 string linesQuery = StringTable.att(1043494939);
@@ -463,15 +464,15 @@ internal sealed class DocumentSyncService {
 
                 if (existingLines != null) {
                     foreach (DataRow existingRow in existingLines.Rows) {
-                        existingLineId = ValueConverter.bzp(existingRow[StringTable.att(1043514087)]);
-                        string existingBranch = ValueConverter.bzp(existingRow[StringTable.att(1043521749)]);
-                        decimal existingExtra = ValueConverter.bzr(existingRow[StringTable.att(1043495082)]);
+                        existingLineId = ValueConverter.ToText(existingRow[StringTable.att(1043514087)]);
+                        string existingBranch = ValueConverter.ToText(existingRow[StringTable.att(1043521749)]);
+                        decimal existingExtra = ValueConverter.ToDecimal(existingRow[StringTable.att(1043495082)]);
                         // A stored line whose id is not in the request is treated as removed. Its
                         // stock is restored with a positive quantity, its status record is zeroed,
                         // and the line is deleted.
-                        if (ValueConverter.lu(detailTable, StringTable.att(1043514087), existingLineId) == -1) {
-                            repository.QueueFlaggedRecord(ValueConverter.bzp(existingRow[StringTable.att(1043522190)]), editAccount, ValueConverter.bzp(existingRow[StringTable.att(1043522120)]), ValueConverter.bzr(existingRow[StringTable.att(1043521770)]), existingExtra, existingBranch, false, ref editBatch);
-                            repository.QueueZeroedStatusRecord(existingLineId, ValueConverter.bzp(existingRow[StringTable.att(1043514066)]), ValueConverter.bzp(existingRow[StringTable.att(1043522190)]), ref editBatch);
+                        if (ValueConverter.IndexOfRow(detailTable, StringTable.att(1043514087), existingLineId) == -1) {
+                            repository.QueueFlaggedRecord(ValueConverter.ToText(existingRow[StringTable.att(1043522190)]), editAccount, ValueConverter.ToText(existingRow[StringTable.att(1043522120)]), ValueConverter.ToDecimal(existingRow[StringTable.att(1043521770)]), existingExtra, existingBranch, false, ref editBatch);
+                            repository.QueueZeroedStatusRecord(existingLineId, ValueConverter.ToText(existingRow[StringTable.att(1043514066)]), ValueConverter.ToText(existingRow[StringTable.att(1043522190)]), ref editBatch);
                             editBatch.StartNamedBatch(CommandBuilder.CommandKind.DeleteCurrent, StringTable.att(1043496764));
                             editBatch.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), existingLineId, string.Empty);
                             editBatch.EndBatch();
@@ -483,30 +484,30 @@ internal sealed class DocumentSyncService {
             // Line numbers are renumbered from 1 in request order, whatever status each line has.
             editLineNo = 1;
             foreach (DataRow editRow in detailTable.Rows) {
-                lineId = ValueConverter.bzp(editRow[StringTable.att(1043527328)]);
+                lineId = ValueConverter.ToText(editRow[StringTable.att(1043527328)]);
                 // A changed line must exist among the stored lines, because its old item, unit,
                 // quantity and extra are read from that stored row.
-                if (ValueConverter.bzp(editRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260))) {
-                    DataRow previousRow = ValueConverter.bzx(existingLines, StringTable.att(1043514087), lineId);
-                    string oldItemCode = ValueConverter.bzp(previousRow[StringTable.att(1043522190)]);
-                    oldUnit = ValueConverter.bzp(previousRow[StringTable.att(1043522120)]);
-                    newUnit = ValueConverter.bzp(editRow[StringTable.att(1043522120)]);
-                    oldQuantity = ValueConverter.bzr(previousRow[StringTable.att(1043521770)]);
-                    newQuantity = ValueConverter.bzr(editRow[StringTable.att(1043521770)]);
-                    changedBranch = ValueConverter.bzp(editRow[StringTable.att(1043521749)]);
-                    newExtra = ValueConverter.bzr(editRow[StringTable.att(1043495082)]);
-                    oldExtra = ValueConverter.bzr(previousRow[StringTable.att(1043495082)]);
+                if (ValueConverter.ToText(editRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260))) {
+                    DataRow previousRow = ValueConverter.FindRow(existingLines, StringTable.att(1043514087), lineId);
+                    string oldItemCode = ValueConverter.ToText(previousRow[StringTable.att(1043522190)]);
+                    oldUnit = ValueConverter.ToText(previousRow[StringTable.att(1043522120)]);
+                    newUnit = ValueConverter.ToText(editRow[StringTable.att(1043522120)]);
+                    oldQuantity = ValueConverter.ToDecimal(previousRow[StringTable.att(1043521770)]);
+                    newQuantity = ValueConverter.ToDecimal(editRow[StringTable.att(1043521770)]);
+                    changedBranch = ValueConverter.ToText(editRow[StringTable.att(1043521749)]);
+                    newExtra = ValueConverter.ToDecimal(editRow[StringTable.att(1043495082)]);
+                    oldExtra = ValueConverter.ToDecimal(previousRow[StringTable.att(1043495082)]);
                     editBatch.StartNamedBatch(CommandBuilder.CommandKind.EditCurrent, StringTable.att(1043496764));
                     editBatch.AddField(StringTable.att(1043514087), lineId);
                     editBatch.AddField(StringTable.att(1043514066), editDocumentNo);
                     editBatch.AddField(StringTable.att(1043527925), editLineNo);
-                    editBatch.AddField(StringTable.att(1043522190), ValueConverter.bzp(editRow[StringTable.att(1043522239)]));
-                    editBatch.AddField(StringTable.att(1043521770), ValueConverter.bzr(editRow[StringTable.att(1043513866)]));
-                    editBatch.AddField(StringTable.att(1043522120), ValueConverter.bzp(editRow[StringTable.att(1043522171)]));
-                    editBatch.AddField(StringTable.att(1043522150), ValueConverter.bzr(editRow[StringTable.att(1043522066)]));
-                    editBatch.AddField(StringTable.att(1043516129), ValueConverter.bzr(editRow[StringTable.att(1043522104)]));
+                    editBatch.AddField(StringTable.att(1043522190), ValueConverter.ToText(editRow[StringTable.att(1043522239)]));
+                    editBatch.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(editRow[StringTable.att(1043513866)]));
+                    editBatch.AddField(StringTable.att(1043522120), ValueConverter.ToText(editRow[StringTable.att(1043522171)]));
+                    editBatch.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(editRow[StringTable.att(1043522066)]));
+                    editBatch.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(editRow[StringTable.att(1043522104)]));
                     editBatch.AddField(StringTable.att(1043526518), DateTime.Now);
-                    editBatch.AddField(StringTable.att(1043522084), ValueConverter.bzp(editRow[StringTable.att(1043522084)]));
+                    editBatch.AddField(StringTable.att(1043522084), ValueConverter.ToText(editRow[StringTable.att(1043522084)]));
                     editBatch.AddField(StringTable.att(1043495082), newExtra);
                     editBatch.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), lineId, string.Empty);
                     editBatch.EndBatch();
@@ -514,40 +515,40 @@ internal sealed class DocumentSyncService {
                     // values are reversed and the new quantity is applied negated, so changing 5
                     // units to 3 results in a net return of 2.
                     if (oldQuantity != newQuantity || oldUnit != newUnit || oldExtra != newExtra) {
-                        repository.qp(oldItemCode, editAccount, oldUnit, oldQuantity, oldExtra, editAccount, newUnit, (Decimal.MinusOne * newQuantity), newExtra, changedBranch, false, ref editBatch);
-                        repository.QueueDatedTypeRecord(ValueConverter.bzp(editRow[StringTable.att(1043514087)]), editDocumentNo, editDate, editReference, changedBranch, editAccount, ValueConverter.bzp(editRow[StringTable.att(1043522190)]), ValueConverter.bzr(editRow[StringTable.att(1043521770)]), ValueConverter.bzp(editRow[StringTable.att(1043522120)]), newExtra, ref editBatch);
+                        repository.QueueFlaggedDetailRecord(oldItemCode, editAccount, oldUnit, oldQuantity, oldExtra, editAccount, newUnit, (Decimal.MinusOne * newQuantity), newExtra, changedBranch, false, ref editBatch);
+                        repository.QueueDatedTypeRecord(ValueConverter.ToText(editRow[StringTable.att(1043514087)]), editDocumentNo, editDate, editReference, changedBranch, editAccount, ValueConverter.ToText(editRow[StringTable.att(1043522190)]), ValueConverter.ToDecimal(editRow[StringTable.att(1043521770)]), ValueConverter.ToText(editRow[StringTable.att(1043522120)]), newExtra, ref editBatch);
                     }
-                } else if (ValueConverter.bzp(editRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240))) {
+                } else if (ValueConverter.ToText(editRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240))) {
                     // A new line gets an id built the same way as on the add path, using the new
                     // document number.
                     addedLineId = editDocumentNo + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + editLineNo.ToString();
-                    string addedItemCode = ValueConverter.bzp(editRow[StringTable.att(1043522190)]);
-                    string addedUnitCode = ValueConverter.bzp(editRow[StringTable.att(1043522120)]);
-                    decimal addedQuantity = ValueConverter.bzr(editRow[StringTable.att(1043521770)]);
-                    addedBranch = ValueConverter.bzp(editRow[StringTable.att(1043521749)]);
-                    addedExtra = ValueConverter.bzr(editRow[StringTable.att(1043495082)]);
+                    string addedItemCode = ValueConverter.ToText(editRow[StringTable.att(1043522190)]);
+                    string addedUnitCode = ValueConverter.ToText(editRow[StringTable.att(1043522120)]);
+                    decimal addedQuantity = ValueConverter.ToDecimal(editRow[StringTable.att(1043521770)]);
+                    addedBranch = ValueConverter.ToText(editRow[StringTable.att(1043521749)]);
+                    addedExtra = ValueConverter.ToDecimal(editRow[StringTable.att(1043495082)]);
                     editBatch.StartNamedBatch(CommandBuilder.CommandKind.AddNew, StringTable.att(1043496764));
                     editBatch.AddField(StringTable.att(1043514087), addedLineId);
                     editBatch.AddField(StringTable.att(1043514066), editDocumentNo);
                     editBatch.AddField(StringTable.att(1043527925), editLineNo);
-                    editBatch.AddField(StringTable.att(1043522190), ValueConverter.bzp(editRow[StringTable.att(1043522239)]));
-                    editBatch.AddField(StringTable.att(1043521770), ValueConverter.bzr(editRow[StringTable.att(1043513866)]));
-                    editBatch.AddField(StringTable.att(1043522120), ValueConverter.bzp(editRow[StringTable.att(1043522171)]));
-                    editBatch.AddField(StringTable.att(1043522150), ValueConverter.bzr(editRow[StringTable.att(1043522066)]));
-                    editBatch.AddField(StringTable.att(1043516129), ValueConverter.bzr(editRow[StringTable.att(1043522104)]));
-                    editBatch.AddField(StringTable.att(1043522084), ValueConverter.bzp(editRow[StringTable.att(1043522084)]));
+                    editBatch.AddField(StringTable.att(1043522190), ValueConverter.ToText(editRow[StringTable.att(1043522239)]));
+                    editBatch.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(editRow[StringTable.att(1043513866)]));
+                    editBatch.AddField(StringTable.att(1043522120), ValueConverter.ToText(editRow[StringTable.att(1043522171)]));
+                    editBatch.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(editRow[StringTable.att(1043522066)]));
+                    editBatch.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(editRow[StringTable.att(1043522104)]));
+                    editBatch.AddField(StringTable.att(1043522084), ValueConverter.ToText(editRow[StringTable.att(1043522084)]));
                     editBatch.AddField(StringTable.att(1043495082), addedExtra);
                     editBatch.AddField(StringTable.att(1043526518), DateTime.Now);
                     editBatch.EndBatch();
                     repository.QueueFlaggedRecord(addedItemCode, editAccount, addedUnitCode, (Decimal.MinusOne * addedQuantity), addedExtra, addedBranch, false, ref editBatch);
-                    repository.QueueDatedTypeRecord(addedLineId, editDocumentNo, editDate, editReference, addedBranch, editAccount, ValueConverter.bzp(editRow[StringTable.att(1043522190)]), ValueConverter.bzr(editRow[StringTable.att(1043521770)]), ValueConverter.bzp(editRow[StringTable.att(1043522120)]), addedExtra, ref editBatch);
+                    repository.QueueDatedTypeRecord(addedLineId, editDocumentNo, editDate, editReference, addedBranch, editAccount, ValueConverter.ToText(editRow[StringTable.att(1043522190)]), ValueConverter.ToDecimal(editRow[StringTable.att(1043521770)]), ValueConverter.ToText(editRow[StringTable.att(1043522120)]), addedExtra, ref editBatch);
                 } else {
                     editBatch.StartNamedBatch(CommandBuilder.CommandKind.EditCurrent, StringTable.att(1043496764));
                     editBatch.AddField(StringTable.att(1043527925), editLineNo);
                     editBatch.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), lineId, string.Empty);
                     editBatch.EndBatch();
                     if (editDocumentNo != originalDocumentNo || forceRepost) {
-                        repository.QueueDatedTypeRecord(ValueConverter.bzp(editRow[StringTable.att(1043514087)]), editDocumentNo, editDate, editReference, ValueConverter.bzp(editRow[StringTable.att(1043521749)]), editAccount, ValueConverter.bzp(editRow[StringTable.att(1043522190)]), ValueConverter.bzr(editRow[StringTable.att(1043521770)]), ValueConverter.bzp(editRow[StringTable.att(1043522120)]), ValueConverter.bzr(editRow[StringTable.att(1043495082)]), ref editBatch);
+                        repository.QueueDatedTypeRecord(ValueConverter.ToText(editRow[StringTable.att(1043514087)]), editDocumentNo, editDate, editReference, ValueConverter.ToText(editRow[StringTable.att(1043521749)]), editAccount, ValueConverter.ToText(editRow[StringTable.att(1043522190)]), ValueConverter.ToDecimal(editRow[StringTable.att(1043521770)]), ValueConverter.ToText(editRow[StringTable.att(1043522120)]), ValueConverter.ToDecimal(editRow[StringTable.att(1043495082)]), ref editBatch);
                     }
                 }
 
@@ -607,19 +608,19 @@ internal sealed class DocumentSyncService {
             // error-checked, so a failed query leaves the table null, and the loop below then
             // throws.
             if (checkType == StringTable.att(1043495124)) {
-                itemCode = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+                itemCode = ValueConverter.ToText(row[StringTable.att(1043522239)]);
                 query = StringTable.att(1043495196);
                 data.SQLCommand = query;
                 data.AddParameter(StringTable.att(1043503529), itemCode);
             }
             else if (checkType == StringTable.att(1043495646)) { 
-                documentNo = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+                documentNo = ValueConverter.ToText(row[StringTable.att(1043516248)]);
                 query = StringTable.att(1043495626);
                 data.SQLCommand = query;
                 data.AddParameter(StringTable.att(1043529131), documentNo);
             }
             else if (checkType == StringTable.att(1043495111)) { 
-                documentNo = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+                documentNo = ValueConverter.ToText(row[StringTable.att(1043516248)]);
                 query = StringTable.att(1043495550);
                 data = new XData(DatabaseContext.Connection);
                 data.SQLCommand = query;
@@ -631,7 +632,7 @@ internal sealed class DocumentSyncService {
 
             foreach (DataRow checkRow in checkTable.Rows) {
                 // A row fails the check when the flag column holds this marker value.
-                if (ValueConverter.bzp(checkRow[StringTable.att(1043497247)]) == StringTable.att(1043513850)) {
+                if (ValueConverter.ToText(checkRow[StringTable.att(1043497247)]) == StringTable.att(1043513850)) {
                     message = StringTable.att(1043495821) + checkType + StringTable.att(1043495865);
                     return message;
                 }
@@ -695,11 +696,11 @@ internal sealed class DocumentSyncService {
         }
 
         foreach (DataRow line in lines.Rows) {
-            amount = ValueConverter.bzr(line[StringTable.att(1043490056)]);
+            amount = ValueConverter.ToDecimal(line[StringTable.att(1043490056)]);
             // Amounts are rounded half away from zero to the configured precision: 2.345 becomes
             // 2.35 at two places.
             amount = Math.Round(amount, AppConfig.ThreadCount, MidpointRounding.AwayFromZero);
-            accountCode = ValueConverter.bzp(line[StringTable.att(1043490105)]);
+            accountCode = ValueConverter.ToText(line[StringTable.att(1043490105)]);
             // For these two kinds the amount is taken again per account from the payload; for the
             // other kinds the rounded column value is used. Zero or negative amounts are not
             // posted.
@@ -747,9 +748,9 @@ internal sealed class DocumentSyncService {
         }
 
         foreach (DataRow documentRow in documents.Rows) {
-            documentNo = ValueConverter.bzp(documentRow[StringTable.att(1043516248)]);
+            documentNo = ValueConverter.ToText(documentRow[StringTable.att(1043516248)]);
             string moduleCode = StringTable.att(1043496749);
-            string referenceText = ValueConverter.bzp(documentRow[StringTable.att(1043527082)]);
+            string referenceText = ValueConverter.ToText(documentRow[StringTable.att(1043527082)]);
 
             // A non-empty label blocks deletion and returns at once; documents already deleted in
             // earlier loop passes stay deleted.
@@ -813,14 +814,14 @@ internal sealed class DocumentSyncService {
         }
 
         foreach (DataRow line in lines.Rows) {
-            string lineId = ValueConverter.bzp(line[StringTable.att(1043527328)]);
-            itemCode = ValueConverter.bzp(line[StringTable.att(1043522239)]);
-            decimal quantity = ValueConverter.bzr(line[StringTable.att(1043513866)]);
-            decimal extra = ValueConverter.bzr(line[StringTable.att(1043495082)]);
+            string lineId = ValueConverter.ToText(line[StringTable.att(1043527328)]);
+            itemCode = ValueConverter.ToText(line[StringTable.att(1043522239)]);
+            decimal quantity = ValueConverter.ToDecimal(line[StringTable.att(1043513866)]);
+            decimal extra = ValueConverter.ToDecimal(line[StringTable.att(1043495082)]);
             // Restores stock with the stored positive quantity, the reverse of the negated
             // quantity queued when the line was created.
             repository.QueueZeroedStatusRecord(lineId, documentNo, itemCode, ref batch);
-            repository.QueueFlaggedRecord(itemCode, ValueConverter.bzp(line[StringTable.att(1043495049)]), ValueConverter.bzp(line[StringTable.att(1043522171)]), quantity, extra, ValueConverter.bzp(line[StringTable.att(1043521749)]), false, ref batch);
+            repository.QueueFlaggedRecord(itemCode, ValueConverter.ToText(line[StringTable.att(1043495049)]), ValueConverter.ToText(line[StringTable.att(1043522171)]), quantity, extra, ValueConverter.ToText(line[StringTable.att(1043521749)]), false, ref batch);
         }
     }
 }

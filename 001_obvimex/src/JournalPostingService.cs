@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 
@@ -84,10 +85,10 @@ internal sealed class JournalPostingService
     outlet = string.Empty;
     foreach (DataRow row in requestTable.Rows)
     {
-      reportType = ValueConverter.bzp(row[StringTable.att(1043582323)]);
-      reportDate = ValueConverter.bzp(row[StringTable.att(1043517217)]);
-      outlet = ValueConverter.bzp(row[StringTable.att(1043582305)]);
-      this.pageIndex = ValueConverter.bzs(row[StringTable.att(1043515603)]);
+      reportType = ValueConverter.ToText(row[StringTable.att(1043582323)]);
+      reportDate = ValueConverter.ToText(row[StringTable.att(1043517217)]);
+      outlet = ValueConverter.ToText(row[StringTable.att(1043582305)]);
+      this.pageIndex = ValueConverter.ToInt(row[StringTable.att(1043515603)]);
     }
     filterClause = string.Empty;
     dataQuery = StringTable.att(1043551640);
@@ -182,7 +183,7 @@ internal sealed class JournalPostingService
     productCode = string.Empty;
     foreach (DataRow row in requestTable.Rows)
     {
-      productCode = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+      productCode = ValueConverter.ToText(row[StringTable.att(1043516248)]);
     }
     query = StringTable.att(1043552211);
     XData actionData = new XData(DatabaseContext.Connection);
@@ -228,8 +229,8 @@ internal sealed class JournalPostingService
     string outlet = string.Empty;
     foreach (DataRow row in requestTable.Rows)
     {
-      productCode = ValueConverter.bzp(row[StringTable.att(1043516248)]);
-      outlet = ValueConverter.bzp(row[StringTable.att(1043504206)]);
+      productCode = ValueConverter.ToText(row[StringTable.att(1043516248)]);
+      outlet = ValueConverter.ToText(row[StringTable.att(1043504206)]);
     }
     query = StringTable.att(1043550574);
     XData actionData = new XData(DatabaseContext.Connection);
@@ -243,7 +244,7 @@ internal sealed class JournalPostingService
     string actionCode = string.Empty;
     foreach (DataRow actionRow in resultTable.Rows)
     {
-      actionCode = ValueConverter.bzp(actionRow[StringTable.att(1043521571)]);
+      actionCode = ValueConverter.ToText(actionRow[StringTable.att(1043521571)]);
       actionRow[StringTable.att(1043551090)] = this.GetAmountByReference(productCode);
     }
     resultSet.Tables.Add(resultTable);
@@ -293,7 +294,7 @@ internal sealed class JournalPostingService
     xData.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref dataTable, true);
     foreach (DataRow row in dataTable.Rows)
     {
-      total = ValueConverter.bzr(row[StringTable.att(1043553667)]);
+      total = ValueConverter.ToDecimal(row[StringTable.att(1043553667)]);
     }
     return total;
   }
@@ -370,7 +371,7 @@ internal sealed class JournalPostingService
       {
         if (this.valueType1 == 1)
         {
-          this.amount1 += this.rate1 / new decimal(100) * ValueConverter.bzr(row[StringTable.att(1043516129)]);
+          this.amount1 += this.rate1 / new decimal(100) * ValueConverter.ToDecimal(row[StringTable.att(1043516129)]);
         }
         else if (this.valueType1 == 2)
         {
@@ -381,7 +382,7 @@ internal sealed class JournalPostingService
       {
         if (this.valueType2 == 1)
         {
-          this.amount2 += this.rate2 / new decimal(100) * ValueConverter.bzr(row[StringTable.att(1043516129)]);
+          this.amount2 += this.rate2 / new decimal(100) * ValueConverter.ToDecimal(row[StringTable.att(1043516129)]);
         }
         else if (this.valueType2 == 2)
         {
@@ -392,7 +393,7 @@ internal sealed class JournalPostingService
       {
         if (this.valueType3 == 1)
         {
-          this.amount3 += this.rate3 / new decimal(100) * ValueConverter.bzr(row[StringTable.att(1043516129)]);
+          this.amount3 += this.rate3 / new decimal(100) * ValueConverter.ToDecimal(row[StringTable.att(1043516129)]);
         }
         else if (this.valueType3 == 2)
         {
@@ -403,7 +404,7 @@ internal sealed class JournalPostingService
       {
         if (this.valueType4 == 1)
         {
-          this.amount4 += this.rate4 / new decimal(100) * ValueConverter.bzr(row[StringTable.att(1043516129)]);
+          this.amount4 += this.rate4 / new decimal(100) * ValueConverter.ToDecimal(row[StringTable.att(1043516129)]);
         }
         else if (this.valueType4 == 2)
         {
@@ -412,19 +413,19 @@ internal sealed class JournalPostingService
       }
       if (this.mode1 == 3)
       {
-        this.amount1 += this.GetScaledValue(ValueConverter.bzp(row[StringTable.att(1043522239)]), ValueConverter.bzp(row[StringTable.att(1043522171)]), ValueConverter.bzr(row[StringTable.att(1043513866)]));
+        this.amount1 += this.GetScaledValue(ValueConverter.ToText(row[StringTable.att(1043522239)]), ValueConverter.ToText(row[StringTable.att(1043522171)]), ValueConverter.ToDecimal(row[StringTable.att(1043513866)]));
       }
       if (this.mode2 == 3)
       {
-        this.amount2 += this.GetScaledValue(ValueConverter.bzp(row[StringTable.att(1043522239)]), ValueConverter.bzp(row[StringTable.att(1043522171)]), ValueConverter.bzr(row[StringTable.att(1043513866)]));
+        this.amount2 += this.GetScaledValue(ValueConverter.ToText(row[StringTable.att(1043522239)]), ValueConverter.ToText(row[StringTable.att(1043522171)]), ValueConverter.ToDecimal(row[StringTable.att(1043513866)]));
       }
       if (this.mode3 == 3)
       {
-        this.amount3 += this.GetScaledValue(ValueConverter.bzp(row[StringTable.att(1043522239)]), ValueConverter.bzp(row[StringTable.att(1043522171)]), ValueConverter.bzr(row[StringTable.att(1043513866)]));
+        this.amount3 += this.GetScaledValue(ValueConverter.ToText(row[StringTable.att(1043522239)]), ValueConverter.ToText(row[StringTable.att(1043522171)]), ValueConverter.ToDecimal(row[StringTable.att(1043513866)]));
       }
       if (this.mode4 == 3)
       {
-        this.amount4 += this.GetScaledValue(ValueConverter.bzp(row[StringTable.att(1043522239)]), ValueConverter.bzp(row[StringTable.att(1043522171)]), ValueConverter.bzr(row[StringTable.att(1043513866)]));
+        this.amount4 += this.GetScaledValue(ValueConverter.ToText(row[StringTable.att(1043522239)]), ValueConverter.ToText(row[StringTable.att(1043522171)]), ValueConverter.ToDecimal(row[StringTable.att(1043513866)]));
       }
     }
   }
@@ -443,7 +444,7 @@ internal sealed class JournalPostingService
     decimal price = new decimal();
     foreach (DataRow row in dataTable.Rows)
     {
-      price = ValueConverter.bzr(row[StringTable.att(1043500495)]);
+      price = ValueConverter.ToDecimal(row[StringTable.att(1043500495)]);
     }
     return price * quantity;
   }
@@ -505,7 +506,7 @@ internal sealed class JournalPostingService
     transactionType = -1;
     foreach (DataRow infoRow in infoTable.Rows)
     {
-      transactionType = ValueConverter.bzs(infoRow[StringTable.att(1043527120)]);
+      transactionType = ValueConverter.ToInt(infoRow[StringTable.att(1043527120)]);
     }
     string executeError;
     decimal lineAmount;
@@ -534,7 +535,7 @@ internal sealed class JournalPostingService
     queryService = new JsonQueryService(DatabaseContext.Connection);
     accessChecker = new AccessChecker();
     accessMessage = string.Empty;
-    if (transactionType == ValueConverter.ls)
+    if (transactionType == ValueConverter.AddMode)
     {
       if (!accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.Insert, out accessMessage))
       {
@@ -542,7 +543,7 @@ internal sealed class JournalPostingService
         return result;
       }
       addRow = headerTable.Rows[0];
-      code = ValueConverter.bzp(addRow[StringTable.att(1043516248)]);
+      code = ValueConverter.ToText(addRow[StringTable.att(1043516248)]);
       if (code.Trim().Equals(StringTable.att(1043527165)))
       {
         code = sequenceNumbering.BuildNumber();
@@ -553,72 +554,72 @@ internal sealed class JournalPostingService
         result = string.Concat(StringTable.att(1043529490), code, StringTable.att(1043527066));
         return result;
       }
-      recordDate = ValueConverter.bzo(addRow[StringTable.att(1043514035)]);
-      customer = ValueConverter.bzp(addRow[StringTable.att(1043529480)]);
-      reference = ValueConverter.bzp(addRow[StringTable.att(1043514025)]);
+      recordDate = ValueConverter.ToDateTime(addRow[StringTable.att(1043514035)]);
+      customer = ValueConverter.ToText(addRow[StringTable.att(1043529480)]);
+      reference = ValueConverter.ToText(addRow[StringTable.att(1043514025)]);
       serverTime = accountLookup.bkt(StringTable.att(1043553719));
       accountLookup.bkt(StringTable.att(1043578649));
       accountLookup.bkt(StringTable.att(1043579329));
-      description = ValueConverter.bzp(addRow[StringTable.att(1043521669)]);
-      grandTotal = ValueConverter.bzr(addRow[StringTable.att(1043521717)]);
-      auditUser = ValueConverter.bzp(addRow[StringTable.att(1043521749)]);
-      auditStore = ValueConverter.bzp(addRow[StringTable.att(1043527082)]);
+      description = ValueConverter.ToText(addRow[StringTable.att(1043521669)]);
+      grandTotal = ValueConverter.ToDecimal(addRow[StringTable.att(1043521717)]);
+      auditUser = ValueConverter.ToText(addRow[StringTable.att(1043521749)]);
+      auditStore = ValueConverter.ToText(addRow[StringTable.att(1043527082)]);
       queryService.AccumulateTotals(this.code1, this.code2, this.code3, this.code4, ref this.rate1, ref this.rate2, ref this.rate3, ref this.rate4, ref this.mode1, ref this.mode2, ref this.mode3, ref this.mode4, ref this.valueType1, ref this.valueType2, ref this.valueType3, ref this.valueType4);
-      this.CalculateAmounts(headerTable, ValueConverter.bzr(addRow[StringTable.att(1043521967)]));
+      this.CalculateAmounts(headerTable, ValueConverter.ToDecimal(addRow[StringTable.att(1043521967)]));
       insertCommand = new CommandBuilder();
       insertCommand.StartNamedBatch(CommandBuilder.CommandKind.INSERT, StringTable.att(1043521701));
       insertCommand.AddField(StringTable.att(1043514066), code);
       insertCommand.AddField(StringTable.att(1043529535), customer);
-      insertCommand.AddField(StringTable.att(1043521627), ValueConverter.bzp(addRow[StringTable.att(1043521608)]));
+      insertCommand.AddField(StringTable.att(1043521627), ValueConverter.ToText(addRow[StringTable.att(1043521608)]));
       insertCommand.AddField(StringTable.att(1043529518), recordDate);
-      insertCommand.AddField(StringTable.att(1043521749), ValueConverter.bzp(addRow[StringTable.att(1043527441)]));
-      insertCommand.AddField(StringTable.att(1043521661), ValueConverter.bzp(addRow[StringTable.att(1043521554)]));
-      insertCommand.AddField(StringTable.att(1043521543), ValueConverter.bzp(addRow[StringTable.att(1043514045)]));
-      insertCommand.AddField(StringTable.att(1043521587), ValueConverter.bzp(addRow[StringTable.att(1043521571)]));
-      if (!ValueConverter.bzp(addRow[StringTable.att(1043578825)]).Trim().Equals(string.Empty))
+      insertCommand.AddField(StringTable.att(1043521749), ValueConverter.ToText(addRow[StringTable.att(1043527441)]));
+      insertCommand.AddField(StringTable.att(1043521661), ValueConverter.ToText(addRow[StringTable.att(1043521554)]));
+      insertCommand.AddField(StringTable.att(1043521543), ValueConverter.ToText(addRow[StringTable.att(1043514045)]));
+      insertCommand.AddField(StringTable.att(1043521587), ValueConverter.ToText(addRow[StringTable.att(1043521571)]));
+      if (!ValueConverter.ToText(addRow[StringTable.att(1043578825)]).Trim().Equals(string.Empty))
       {
-        insertCommand.AddField(StringTable.att(1043576901), ValueConverter.bzp(addRow[StringTable.att(1043578825)]));
+        insertCommand.AddField(StringTable.att(1043576901), ValueConverter.ToText(addRow[StringTable.att(1043578825)]));
       }
-      insertCommand.AddField(StringTable.att(1043513930), ValueConverter.bzp(addRow[StringTable.att(1043513930)]));
-      insertCommand.AddField(StringTable.att(1043521730), ValueConverter.bzr(addRow[StringTable.att(1043513885)]));
-      insertCommand.AddField(StringTable.att(1043521743), ValueConverter.bzp(addRow[StringTable.att(1043514025)]));
-      insertCommand.AddField(StringTable.att(1043522003), ValueConverter.bzr(addRow[StringTable.att(1043521987)]));
-      insertCommand.AddField(StringTable.att(1043522035), ValueConverter.bzr(addRow[StringTable.att(1043522017)]));
-      insertCommand.AddField(StringTable.att(1043521943), ValueConverter.bzr(addRow[StringTable.att(1043527896)]));
-      insertCommand.AddField(StringTable.att(1043579240), ValueConverter.bzr(addRow[StringTable.att(1043579160)]));
-      insertCommand.AddField(StringTable.att(1043579198), ValueConverter.bzr(addRow[StringTable.att(1043579198)]));
+      insertCommand.AddField(StringTable.att(1043513930), ValueConverter.ToText(addRow[StringTable.att(1043513930)]));
+      insertCommand.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(addRow[StringTable.att(1043513885)]));
+      insertCommand.AddField(StringTable.att(1043521743), ValueConverter.ToText(addRow[StringTable.att(1043514025)]));
+      insertCommand.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(addRow[StringTable.att(1043521987)]));
+      insertCommand.AddField(StringTable.att(1043522035), ValueConverter.ToDecimal(addRow[StringTable.att(1043522017)]));
+      insertCommand.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(addRow[StringTable.att(1043527896)]));
+      insertCommand.AddField(StringTable.att(1043579240), ValueConverter.ToDecimal(addRow[StringTable.att(1043579160)]));
+      insertCommand.AddField(StringTable.att(1043579198), ValueConverter.ToDecimal(addRow[StringTable.att(1043579198)]));
       insertCommand.AddField(StringTable.att(1043521717), grandTotal);
-      insertCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(addRow[StringTable.att(1043521932)]));
-      insertCommand.AddField(StringTable.att(1043521976), ValueConverter.bzr(addRow[StringTable.att(1043521967)]));
-      insertCommand.AddField(StringTable.att(1043521790), ValueConverter.bzp(addRow[StringTable.att(1043527881)]));
+      insertCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(addRow[StringTable.att(1043521932)]));
+      insertCommand.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(addRow[StringTable.att(1043521967)]));
+      insertCommand.AddField(StringTable.att(1043521790), ValueConverter.ToText(addRow[StringTable.att(1043527881)]));
       insertCommand.AddField(StringTable.att(1043526518), DateTime.Now);
-      insertCommand.AddField(StringTable.att(1043521866), ValueConverter.bzr(addRow[StringTable.att(1043521866)]));
-      insertCommand.AddField(StringTable.att(1043579603), ValueConverter.bzr(addRow[StringTable.att(1043579845)]));
+      insertCommand.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(addRow[StringTable.att(1043521866)]));
+      insertCommand.AddField(StringTable.att(1043579603), ValueConverter.ToDecimal(addRow[StringTable.att(1043579845)]));
       insertCommand.AddField(StringTable.att(1043521908), serverTime);
       insertCommand.AddField(StringTable.att(1043521669), description);
-      insertCommand.AddField(StringTable.att(1043521896), ValueConverter.bzp(addRow[StringTable.att(1043521896)]));
-      insertCommand.AddField(StringTable.att(1043521814), ValueConverter.bzv(addRow[StringTable.att(1043521814)]));
+      insertCommand.AddField(StringTable.att(1043521896), ValueConverter.ToText(addRow[StringTable.att(1043521896)]));
+      insertCommand.AddField(StringTable.att(1043521814), ValueConverter.ToBoolean(addRow[StringTable.att(1043521814)]));
       insertCommand.AddField(StringTable.att(1043577332), this.amount1);
       insertCommand.EndBatch();
       lineNumber = 0;
       foreach (DataRow lineRow in lineTable.Rows)
       {
         lineNumber++;
-        lineAmount = ValueConverter.bzr(lineRow[StringTable.att(1043492152)]);
+        lineAmount = ValueConverter.ToDecimal(lineRow[StringTable.att(1043492152)]);
         newLineCode = string.Concat(new string[] { code, StringTable.att(1043514111), AppConfig.SystemUserName, StringTable.att(1043514111), DateTime.Now.Ticks.ToString(), StringTable.att(1043514111), lineNumber.ToString() });
         insertCommand.StartNamedBatch(CommandBuilder.CommandKind.INSERT, StringTable.att(1043522200));
         insertCommand.AddField(StringTable.att(1043514087), newLineCode);
         insertCommand.AddField(StringTable.att(1043527925), lineNumber);
         insertCommand.AddField(StringTable.att(1043514066), code);
-        insertCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(lineRow[StringTable.att(1043522239)]));
-        insertCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(lineRow[StringTable.att(1043513866)]));
-        insertCommand.AddField(StringTable.att(1043522216), ValueConverter.bzr(lineRow[StringTable.att(1043522136)]));
-        insertCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(lineRow[StringTable.att(1043522171)]));
-        insertCommand.AddField(StringTable.att(1043522150), ValueConverter.bzr(lineRow[StringTable.att(1043522066)]));
-        insertCommand.AddField(StringTable.att(1043522078), ValueConverter.bzr(lineRow[StringTable.att(1043522063)]));
-        insertCommand.AddField(StringTable.att(1043516129), ValueConverter.bzr(lineRow[StringTable.att(1043522104)]));
-        insertCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(lineRow[StringTable.att(1043521932)]));
-        insertCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(lineRow[StringTable.att(1043522084)]));
+        insertCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(lineRow[StringTable.att(1043522239)]));
+        insertCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(lineRow[StringTable.att(1043513866)]));
+        insertCommand.AddField(StringTable.att(1043522216), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522136)]));
+        insertCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(lineRow[StringTable.att(1043522171)]));
+        insertCommand.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522066)]));
+        insertCommand.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522063)]));
+        insertCommand.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522104)]));
+        insertCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(lineRow[StringTable.att(1043521932)]));
+        insertCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(lineRow[StringTable.att(1043522084)]));
         insertCommand.AddField(StringTable.att(1043495082), lineAmount);
         insertCommand.AddField(StringTable.att(1043527911), DateTime.Now);
         insertCommand.EndBatch();
@@ -643,7 +644,7 @@ internal sealed class JournalPostingService
         result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, executeError);
       }
     }
-    else if (transactionType == ValueConverter.lt)
+    else if (transactionType == ValueConverter.EditMode)
     {
       if (!accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.Update, out accessMessage))
       {
@@ -651,57 +652,57 @@ internal sealed class JournalPostingService
         return result;
       }
       editRow = headerTable.Rows[0];
-      editCode = ValueConverter.bzp(editRow[StringTable.att(1043516248)]);
-      originalCode = ValueConverter.bzp(editRow[StringTable.att(1043526991)]);
-      editDate = ValueConverter.bzo(editRow[StringTable.att(1043514035)]);
-      editCustomer = ValueConverter.bzp(editRow[StringTable.att(1043529480)]);
-      editReference = ValueConverter.bzp(editRow[StringTable.att(1043514025)]);
+      editCode = ValueConverter.ToText(editRow[StringTable.att(1043516248)]);
+      originalCode = ValueConverter.ToText(editRow[StringTable.att(1043526991)]);
+      editDate = ValueConverter.ToDateTime(editRow[StringTable.att(1043514035)]);
+      editCustomer = ValueConverter.ToText(editRow[StringTable.att(1043529480)]);
+      editReference = ValueConverter.ToText(editRow[StringTable.att(1043514025)]);
       editServerTime = accountLookup.bkt(StringTable.att(1043553719));
-      editDescription = ValueConverter.bzp(editRow[StringTable.att(1043521669)]);
+      editDescription = ValueConverter.ToText(editRow[StringTable.att(1043521669)]);
       accountLookup.bkt(StringTable.att(1043578649));
       accountLookup.bkt(StringTable.att(1043579329));
-      editGrandTotal = ValueConverter.bzr(editRow[StringTable.att(1043521717)]);
-      editAuditUser = ValueConverter.bzp(editRow[StringTable.att(1043521749)]);
-      editAuditStore = ValueConverter.bzp(editRow[StringTable.att(1043527082)]);
+      editGrandTotal = ValueConverter.ToDecimal(editRow[StringTable.att(1043521717)]);
+      editAuditUser = ValueConverter.ToText(editRow[StringTable.att(1043521749)]);
+      editAuditStore = ValueConverter.ToText(editRow[StringTable.att(1043527082)]);
       queryService.AccumulateTotals(this.code1, this.code2, this.code3, this.code4, ref this.rate1, ref this.rate2, ref this.rate3, ref this.rate4, ref this.mode1, ref this.mode2, ref this.mode3, ref this.mode4, ref this.valueType1, ref this.valueType2, ref this.valueType3, ref this.valueType4);
-      this.CalculateAmounts(headerTable, ValueConverter.bzr(editRow[StringTable.att(1043521967)]));
+      this.CalculateAmounts(headerTable, ValueConverter.ToDecimal(editRow[StringTable.att(1043521967)]));
       updateCommand = new CommandBuilder();
       updateCommand.StartNamedBatch(CommandBuilder.CommandKind.UPDATE, StringTable.att(1043521701));
       updateCommand.AddField(StringTable.att(1043514066), editCode);
       updateCommand.AddField(StringTable.att(1043529535), editCustomer);
-      updateCommand.AddField(StringTable.att(1043521627), ValueConverter.bzp(editRow[StringTable.att(1043521608)]));
+      updateCommand.AddField(StringTable.att(1043521627), ValueConverter.ToText(editRow[StringTable.att(1043521608)]));
       updateCommand.AddField(StringTable.att(1043529518), editDate);
-      updateCommand.AddField(StringTable.att(1043521749), ValueConverter.bzp(editRow[StringTable.att(1043527441)]));
-      updateCommand.AddField(StringTable.att(1043521661), ValueConverter.bzp(editRow[StringTable.att(1043521554)]));
-      updateCommand.AddField(StringTable.att(1043521543), ValueConverter.bzp(editRow[StringTable.att(1043514045)]));
-      updateCommand.AddField(StringTable.att(1043521587), ValueConverter.bzp(editRow[StringTable.att(1043521571)]));
-      if (!ValueConverter.bzp(editRow[StringTable.att(1043578825)]).Trim().Equals(string.Empty))
+      updateCommand.AddField(StringTable.att(1043521749), ValueConverter.ToText(editRow[StringTable.att(1043527441)]));
+      updateCommand.AddField(StringTable.att(1043521661), ValueConverter.ToText(editRow[StringTable.att(1043521554)]));
+      updateCommand.AddField(StringTable.att(1043521543), ValueConverter.ToText(editRow[StringTable.att(1043514045)]));
+      updateCommand.AddField(StringTable.att(1043521587), ValueConverter.ToText(editRow[StringTable.att(1043521571)]));
+      if (!ValueConverter.ToText(editRow[StringTable.att(1043578825)]).Trim().Equals(string.Empty))
       {
-        updateCommand.AddField(StringTable.att(1043576901), ValueConverter.bzp(editRow[StringTable.att(1043578825)]));
+        updateCommand.AddField(StringTable.att(1043576901), ValueConverter.ToText(editRow[StringTable.att(1043578825)]));
       }
       else
       {
         updateCommand.AddField(StringTable.att(1043576901), null);
       }
-      updateCommand.AddField(StringTable.att(1043513930), ValueConverter.bzp(editRow[StringTable.att(1043513930)]));
-      updateCommand.AddField(StringTable.att(1043521730), ValueConverter.bzr(editRow[StringTable.att(1043513885)]));
-      updateCommand.AddField(StringTable.att(1043521743), ValueConverter.bzp(editRow[StringTable.att(1043514025)]));
-      updateCommand.AddField(StringTable.att(1043522003), ValueConverter.bzr(editRow[StringTable.att(1043521987)]));
-      updateCommand.AddField(StringTable.att(1043522035), ValueConverter.bzr(editRow[StringTable.att(1043522017)]));
-      updateCommand.AddField(StringTable.att(1043521943), ValueConverter.bzr(editRow[StringTable.att(1043527896)]));
-      updateCommand.AddField(StringTable.att(1043579240), ValueConverter.bzr(editRow[StringTable.att(1043579160)]));
-      updateCommand.AddField(StringTable.att(1043579198), ValueConverter.bzr(editRow[StringTable.att(1043579198)]));
+      updateCommand.AddField(StringTable.att(1043513930), ValueConverter.ToText(editRow[StringTable.att(1043513930)]));
+      updateCommand.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(editRow[StringTable.att(1043513885)]));
+      updateCommand.AddField(StringTable.att(1043521743), ValueConverter.ToText(editRow[StringTable.att(1043514025)]));
+      updateCommand.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(editRow[StringTable.att(1043521987)]));
+      updateCommand.AddField(StringTable.att(1043522035), ValueConverter.ToDecimal(editRow[StringTable.att(1043522017)]));
+      updateCommand.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(editRow[StringTable.att(1043527896)]));
+      updateCommand.AddField(StringTable.att(1043579240), ValueConverter.ToDecimal(editRow[StringTable.att(1043579160)]));
+      updateCommand.AddField(StringTable.att(1043579198), ValueConverter.ToDecimal(editRow[StringTable.att(1043579198)]));
       updateCommand.AddField(StringTable.att(1043521717), editGrandTotal);
-      updateCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(editRow[StringTable.att(1043521932)]));
-      updateCommand.AddField(StringTable.att(1043521976), ValueConverter.bzr(editRow[StringTable.att(1043521967)]));
-      updateCommand.AddField(StringTable.att(1043521886), ValueConverter.bzp(editRow[StringTable.att(1043527881)]));
+      updateCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(editRow[StringTable.att(1043521932)]));
+      updateCommand.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(editRow[StringTable.att(1043521967)]));
+      updateCommand.AddField(StringTable.att(1043521886), ValueConverter.ToText(editRow[StringTable.att(1043527881)]));
       updateCommand.AddField(StringTable.att(1043526518), DateTime.Now);
-      updateCommand.AddField(StringTable.att(1043521866), ValueConverter.bzr(editRow[StringTable.att(1043521866)]));
-      updateCommand.AddField(StringTable.att(1043579603), ValueConverter.bzr(editRow[StringTable.att(1043579845)]));
+      updateCommand.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(editRow[StringTable.att(1043521866)]));
+      updateCommand.AddField(StringTable.att(1043579603), ValueConverter.ToDecimal(editRow[StringTable.att(1043579845)]));
       updateCommand.AddField(StringTable.att(1043521908), editServerTime);
       updateCommand.AddField(StringTable.att(1043521669), editDescription);
-      updateCommand.AddField(StringTable.att(1043521896), ValueConverter.bzp(editRow[StringTable.att(1043521896)]));
-      updateCommand.AddField(StringTable.att(1043521814), ValueConverter.bzv(editRow[StringTable.att(1043521814)]));
+      updateCommand.AddField(StringTable.att(1043521896), ValueConverter.ToText(editRow[StringTable.att(1043521896)]));
+      updateCommand.AddField(StringTable.att(1043521814), ValueConverter.ToBoolean(editRow[StringTable.att(1043521814)]));
       updateCommand.AddField(StringTable.att(1043577332), this.amount1);
       updateCommand.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), originalCode, string.Empty);
       updateCommand.EndBatch();
@@ -719,8 +720,8 @@ internal sealed class JournalPostingService
       {
         foreach (DataRow existingRow in existingLines.Rows)
         {
-          existingLineCode = ValueConverter.bzp(existingRow[StringTable.att(1043514087)]);
-          if (ValueConverter.lu(lineTable, StringTable.att(1043514087), existingLineCode) == -1)
+          existingLineCode = ValueConverter.ToText(existingRow[StringTable.att(1043514087)]);
+          if (ValueConverter.IndexOfRow(lineTable, StringTable.att(1043514087), existingLineCode) == -1)
           {
             updateCommand.StartNamedBatch(CommandBuilder.CommandKind.DELETE, StringTable.att(1043522200));
             updateCommand.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), existingLineCode, string.Empty);
@@ -731,44 +732,44 @@ internal sealed class JournalPostingService
       sequence = 1;
       foreach (DataRow lineRow in lineTable.Rows)
       {
-        lineCode = ValueConverter.bzp(lineRow[StringTable.att(1043527328)]);
-        editLineAmount = ValueConverter.bzr(lineRow[StringTable.att(1043492152)]);
-        if (ValueConverter.bzp(lineRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
+        lineCode = ValueConverter.ToText(lineRow[StringTable.att(1043527328)]);
+        editLineAmount = ValueConverter.ToDecimal(lineRow[StringTable.att(1043492152)]);
+        if (ValueConverter.ToText(lineRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
         {
           updateCommand.StartNamedBatch(CommandBuilder.CommandKind.UPDATE, StringTable.att(1043522200));
           updateCommand.AddField(StringTable.att(1043514087), lineCode);
           updateCommand.AddField(StringTable.att(1043514066), editCode);
           updateCommand.AddField(StringTable.att(1043527925), sequence);
-          updateCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(lineRow[StringTable.att(1043522239)]));
-          updateCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(lineRow[StringTable.att(1043513866)]));
-          updateCommand.AddField(StringTable.att(1043522216), ValueConverter.bzr(lineRow[StringTable.att(1043522136)]));
-          updateCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(lineRow[StringTable.att(1043522171)]));
-          updateCommand.AddField(StringTable.att(1043522150), ValueConverter.bzr(lineRow[StringTable.att(1043522066)]));
-          updateCommand.AddField(StringTable.att(1043522078), ValueConverter.bzr(lineRow[StringTable.att(1043522063)]));
-          updateCommand.AddField(StringTable.att(1043516129), ValueConverter.bzr(lineRow[StringTable.att(1043522104)]));
-          updateCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(lineRow[StringTable.att(1043521932)]));
+          updateCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(lineRow[StringTable.att(1043522239)]));
+          updateCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(lineRow[StringTable.att(1043513866)]));
+          updateCommand.AddField(StringTable.att(1043522216), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522136)]));
+          updateCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(lineRow[StringTable.att(1043522171)]));
+          updateCommand.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522066)]));
+          updateCommand.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522063)]));
+          updateCommand.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522104)]));
+          updateCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(lineRow[StringTable.att(1043521932)]));
           updateCommand.AddField(StringTable.att(1043526518), DateTime.Now);
-          updateCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(lineRow[StringTable.att(1043522084)]));
+          updateCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(lineRow[StringTable.att(1043522084)]));
           updateCommand.AddField(StringTable.att(1043495082), editLineAmount);
           updateCommand.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), lineCode, string.Empty);
           updateCommand.EndBatch();
         }
-        else if (ValueConverter.bzp(lineRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
+        else if (ValueConverter.ToText(lineRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
         {
           editNewLineCode = string.Concat(new string[] { editCode, StringTable.att(1043514111), AppConfig.SystemUserName, StringTable.att(1043514111), DateTime.Now.Ticks.ToString(), StringTable.att(1043514111), sequence.ToString() });
           updateCommand.StartNamedBatch(CommandBuilder.CommandKind.INSERT, StringTable.att(1043522200));
           updateCommand.AddField(StringTable.att(1043514087), editNewLineCode);
           updateCommand.AddField(StringTable.att(1043514066), editCode);
           updateCommand.AddField(StringTable.att(1043527925), sequence);
-          updateCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(lineRow[StringTable.att(1043522239)]));
-          updateCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(lineRow[StringTable.att(1043513866)]));
-          updateCommand.AddField(StringTable.att(1043522216), ValueConverter.bzr(lineRow[StringTable.att(1043522136)]));
-          updateCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(lineRow[StringTable.att(1043522171)]));
-          updateCommand.AddField(StringTable.att(1043522150), ValueConverter.bzr(lineRow[StringTable.att(1043522066)]));
-          updateCommand.AddField(StringTable.att(1043522078), ValueConverter.bzr(lineRow[StringTable.att(1043522063)]));
-          updateCommand.AddField(StringTable.att(1043516129), ValueConverter.bzr(lineRow[StringTable.att(1043522104)]));
-          updateCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(lineRow[StringTable.att(1043521932)]));
-          updateCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(lineRow[StringTable.att(1043522084)]));
+          updateCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(lineRow[StringTable.att(1043522239)]));
+          updateCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(lineRow[StringTable.att(1043513866)]));
+          updateCommand.AddField(StringTable.att(1043522216), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522136)]));
+          updateCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(lineRow[StringTable.att(1043522171)]));
+          updateCommand.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522066)]));
+          updateCommand.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522063)]));
+          updateCommand.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522104)]));
+          updateCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(lineRow[StringTable.att(1043521932)]));
+          updateCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(lineRow[StringTable.att(1043522084)]));
           updateCommand.AddField(StringTable.att(1043495082), editLineAmount);
           updateCommand.AddField(StringTable.att(1043526518), DateTime.Now);
           updateCommand.EndBatch();
@@ -864,7 +865,7 @@ internal sealed class JournalPostingService
     transactionType = -1;
     foreach (DataRow infoRow in infoTable.Rows)
     {
-      transactionType = ValueConverter.bzs(infoRow[StringTable.att(1043527120)]);
+      transactionType = ValueConverter.ToInt(infoRow[StringTable.att(1043527120)]);
     }
     string executeError;
     decimal lineAmount;
@@ -893,7 +894,7 @@ internal sealed class JournalPostingService
     queryService = new JsonQueryService(DatabaseContext.Connection);
     accessChecker = new AccessChecker();
     accessMessage = string.Empty;
-    if (transactionType == ValueConverter.ls)
+    if (transactionType == ValueConverter.AddMode)
     {
       if (!accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.Insert, out accessMessage))
       {
@@ -901,7 +902,7 @@ internal sealed class JournalPostingService
         return result;
       }
       addRow = headerTable.Rows[0];
-      code = ValueConverter.bzp(addRow[StringTable.att(1043516248)]);
+      code = ValueConverter.ToText(addRow[StringTable.att(1043516248)]);
       if (code.Trim().Equals(StringTable.att(1043527165)))
       {
         code = sequenceNumbering.BuildNumber();
@@ -912,76 +913,76 @@ internal sealed class JournalPostingService
         result = string.Concat(StringTable.att(1043529490), code, StringTable.att(1043527066));
         return result;
       }
-      recordDate = ValueConverter.bzo(addRow[StringTable.att(1043514035)]);
+      recordDate = ValueConverter.ToDateTime(addRow[StringTable.att(1043514035)]);
       if (accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.UseServerDate, out accessMessage))
       {
         recordDate = salesRepository.ReadServerDate();
       }
-      customer = ValueConverter.bzp(addRow[StringTable.att(1043529480)]);
-      reference = ValueConverter.bzp(addRow[StringTable.att(1043514025)]);
+      customer = ValueConverter.ToText(addRow[StringTable.att(1043529480)]);
+      reference = ValueConverter.ToText(addRow[StringTable.att(1043514025)]);
       serverTime = accountLookup.bkt(StringTable.att(1043553719));
       accountLookup.bkt(StringTable.att(1043578649));
       accountLookup.bkt(StringTable.att(1043579329));
-      description = ValueConverter.bzp(addRow[StringTable.att(1043521669)]);
-      grandTotal = ValueConverter.bzr(addRow[StringTable.att(1043521717)]);
-      auditUser = ValueConverter.bzp(addRow[StringTable.att(1043521749)]);
-      auditStore = ValueConverter.bzp(addRow[StringTable.att(1043527082)]);
+      description = ValueConverter.ToText(addRow[StringTable.att(1043521669)]);
+      grandTotal = ValueConverter.ToDecimal(addRow[StringTable.att(1043521717)]);
+      auditUser = ValueConverter.ToText(addRow[StringTable.att(1043521749)]);
+      auditStore = ValueConverter.ToText(addRow[StringTable.att(1043527082)]);
       queryService.AccumulateTotals(this.code1, this.code2, this.code3, this.code4, ref this.rate1, ref this.rate2, ref this.rate3, ref this.rate4, ref this.mode1, ref this.mode2, ref this.mode3, ref this.mode4, ref this.valueType1, ref this.valueType2, ref this.valueType3, ref this.valueType4);
-      this.CalculateAmounts(headerTable, ValueConverter.bzr(addRow[StringTable.att(1043521967)]));
+      this.CalculateAmounts(headerTable, ValueConverter.ToDecimal(addRow[StringTable.att(1043521967)]));
       insertCommand = new CommandBuilder();
       insertCommand.StartNamedBatch(CommandBuilder.CommandKind.INSERT, StringTable.att(1043521701));
       insertCommand.AddField(StringTable.att(1043514066), code);
       insertCommand.AddField(StringTable.att(1043529535), customer);
-      insertCommand.AddField(StringTable.att(1043521627), ValueConverter.bzp(addRow[StringTable.att(1043521608)]));
+      insertCommand.AddField(StringTable.att(1043521627), ValueConverter.ToText(addRow[StringTable.att(1043521608)]));
       insertCommand.AddField(StringTable.att(1043529518), recordDate);
-      insertCommand.AddField(StringTable.att(1043521749), ValueConverter.bzp(addRow[StringTable.att(1043527441)]));
-      insertCommand.AddField(StringTable.att(1043521661), ValueConverter.bzp(addRow[StringTable.att(1043521554)]));
-      insertCommand.AddField(StringTable.att(1043521543), ValueConverter.bzp(addRow[StringTable.att(1043514045)]));
-      insertCommand.AddField(StringTable.att(1043521587), ValueConverter.bzp(addRow[StringTable.att(1043521571)]));
-      if (!ValueConverter.bzp(addRow[StringTable.att(1043578825)]).Trim().Equals(string.Empty))
+      insertCommand.AddField(StringTable.att(1043521749), ValueConverter.ToText(addRow[StringTable.att(1043527441)]));
+      insertCommand.AddField(StringTable.att(1043521661), ValueConverter.ToText(addRow[StringTable.att(1043521554)]));
+      insertCommand.AddField(StringTable.att(1043521543), ValueConverter.ToText(addRow[StringTable.att(1043514045)]));
+      insertCommand.AddField(StringTable.att(1043521587), ValueConverter.ToText(addRow[StringTable.att(1043521571)]));
+      if (!ValueConverter.ToText(addRow[StringTable.att(1043578825)]).Trim().Equals(string.Empty))
       {
-        insertCommand.AddField(StringTable.att(1043576901), ValueConverter.bzp(addRow[StringTable.att(1043578825)]));
+        insertCommand.AddField(StringTable.att(1043576901), ValueConverter.ToText(addRow[StringTable.att(1043578825)]));
       }
-      insertCommand.AddField(StringTable.att(1043513930), ValueConverter.bzp(addRow[StringTable.att(1043513930)]));
-      insertCommand.AddField(StringTable.att(1043521730), ValueConverter.bzr(addRow[StringTable.att(1043513885)]));
-      insertCommand.AddField(StringTable.att(1043521743), ValueConverter.bzp(addRow[StringTable.att(1043514025)]));
-      insertCommand.AddField(StringTable.att(1043522003), ValueConverter.bzr(addRow[StringTable.att(1043521987)]));
-      insertCommand.AddField(StringTable.att(1043522035), ValueConverter.bzr(addRow[StringTable.att(1043522017)]));
-      insertCommand.AddField(StringTable.att(1043521943), ValueConverter.bzr(addRow[StringTable.att(1043527896)]));
-      insertCommand.AddField(StringTable.att(1043579240), ValueConverter.bzr(addRow[StringTable.att(1043579160)]));
-      insertCommand.AddField(StringTable.att(1043579198), ValueConverter.bzr(addRow[StringTable.att(1043579198)]));
+      insertCommand.AddField(StringTable.att(1043513930), ValueConverter.ToText(addRow[StringTable.att(1043513930)]));
+      insertCommand.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(addRow[StringTable.att(1043513885)]));
+      insertCommand.AddField(StringTable.att(1043521743), ValueConverter.ToText(addRow[StringTable.att(1043514025)]));
+      insertCommand.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(addRow[StringTable.att(1043521987)]));
+      insertCommand.AddField(StringTable.att(1043522035), ValueConverter.ToDecimal(addRow[StringTable.att(1043522017)]));
+      insertCommand.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(addRow[StringTable.att(1043527896)]));
+      insertCommand.AddField(StringTable.att(1043579240), ValueConverter.ToDecimal(addRow[StringTable.att(1043579160)]));
+      insertCommand.AddField(StringTable.att(1043579198), ValueConverter.ToDecimal(addRow[StringTable.att(1043579198)]));
       insertCommand.AddField(StringTable.att(1043521717), grandTotal);
-      insertCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(addRow[StringTable.att(1043521932)]));
-      insertCommand.AddField(StringTable.att(1043521976), ValueConverter.bzr(addRow[StringTable.att(1043521967)]));
-      insertCommand.AddField(StringTable.att(1043521790), ValueConverter.bzp(addRow[StringTable.att(1043527881)]));
+      insertCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(addRow[StringTable.att(1043521932)]));
+      insertCommand.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(addRow[StringTable.att(1043521967)]));
+      insertCommand.AddField(StringTable.att(1043521790), ValueConverter.ToText(addRow[StringTable.att(1043527881)]));
       insertCommand.AddField(StringTable.att(1043526518), DateTime.Now);
-      insertCommand.AddField(StringTable.att(1043521866), ValueConverter.bzr(addRow[StringTable.att(1043521866)]));
-      insertCommand.AddField(StringTable.att(1043579603), ValueConverter.bzr(addRow[StringTable.att(1043579845)]));
+      insertCommand.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(addRow[StringTable.att(1043521866)]));
+      insertCommand.AddField(StringTable.att(1043579603), ValueConverter.ToDecimal(addRow[StringTable.att(1043579845)]));
       insertCommand.AddField(StringTable.att(1043521908), serverTime);
       insertCommand.AddField(StringTable.att(1043521669), description);
-      insertCommand.AddField(StringTable.att(1043521896), ValueConverter.bzp(addRow[StringTable.att(1043521896)]));
-      insertCommand.AddField(StringTable.att(1043521814), ValueConverter.bzv(addRow[StringTable.att(1043521814)]));
+      insertCommand.AddField(StringTable.att(1043521896), ValueConverter.ToText(addRow[StringTable.att(1043521896)]));
+      insertCommand.AddField(StringTable.att(1043521814), ValueConverter.ToBoolean(addRow[StringTable.att(1043521814)]));
       insertCommand.AddField(StringTable.att(1043577332), this.amount1);
       insertCommand.EndBatch();
       lineNumber = 0;
       foreach (DataRow lineRow in lineTable.Rows)
       {
         lineNumber++;
-        lineAmount = ValueConverter.bzr(lineRow[StringTable.att(1043492152)]);
+        lineAmount = ValueConverter.ToDecimal(lineRow[StringTable.att(1043492152)]);
         newLineCode = string.Concat(new string[] { code, StringTable.att(1043514111), AppConfig.SystemUserName, StringTable.att(1043514111), DateTime.Now.Ticks.ToString(), StringTable.att(1043514111), lineNumber.ToString() });
         insertCommand.StartNamedBatch(CommandBuilder.CommandKind.INSERT, StringTable.att(1043522200));
         insertCommand.AddField(StringTable.att(1043514087), newLineCode);
         insertCommand.AddField(StringTable.att(1043527925), lineNumber);
         insertCommand.AddField(StringTable.att(1043514066), code);
-        insertCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(lineRow[StringTable.att(1043522239)]));
-        insertCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(lineRow[StringTable.att(1043513866)]));
-        insertCommand.AddField(StringTable.att(1043522216), ValueConverter.bzr(lineRow[StringTable.att(1043522136)]));
-        insertCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(lineRow[StringTable.att(1043522171)]));
-        insertCommand.AddField(StringTable.att(1043522150), ValueConverter.bzr(lineRow[StringTable.att(1043522066)]));
-        insertCommand.AddField(StringTable.att(1043522078), ValueConverter.bzr(lineRow[StringTable.att(1043522063)]));
-        insertCommand.AddField(StringTable.att(1043516129), ValueConverter.bzr(lineRow[StringTable.att(1043522104)]));
-        insertCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(lineRow[StringTable.att(1043521932)]));
-        insertCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(lineRow[StringTable.att(1043522084)]));
+        insertCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(lineRow[StringTable.att(1043522239)]));
+        insertCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(lineRow[StringTable.att(1043513866)]));
+        insertCommand.AddField(StringTable.att(1043522216), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522136)]));
+        insertCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(lineRow[StringTable.att(1043522171)]));
+        insertCommand.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522066)]));
+        insertCommand.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522063)]));
+        insertCommand.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522104)]));
+        insertCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(lineRow[StringTable.att(1043521932)]));
+        insertCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(lineRow[StringTable.att(1043522084)]));
         insertCommand.AddField(StringTable.att(1043495082), lineAmount);
         insertCommand.AddField(StringTable.att(1043527911), DateTime.Now);
         insertCommand.EndBatch();
@@ -1006,7 +1007,7 @@ internal sealed class JournalPostingService
         result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, executeError);
       }
     }
-    else if (transactionType == ValueConverter.lt)
+    else if (transactionType == ValueConverter.EditMode)
     {
       if (!accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.Update, out accessMessage))
       {
@@ -1014,57 +1015,57 @@ internal sealed class JournalPostingService
         return result;
       }
       editRow = headerTable.Rows[0];
-      editCode = ValueConverter.bzp(editRow[StringTable.att(1043516248)]);
-      originalCode = ValueConverter.bzp(editRow[StringTable.att(1043526991)]);
-      editDate = ValueConverter.bzo(editRow[StringTable.att(1043514035)]);
-      editCustomer = ValueConverter.bzp(editRow[StringTable.att(1043529480)]);
-      editReference = ValueConverter.bzp(editRow[StringTable.att(1043514025)]);
+      editCode = ValueConverter.ToText(editRow[StringTable.att(1043516248)]);
+      originalCode = ValueConverter.ToText(editRow[StringTable.att(1043526991)]);
+      editDate = ValueConverter.ToDateTime(editRow[StringTable.att(1043514035)]);
+      editCustomer = ValueConverter.ToText(editRow[StringTable.att(1043529480)]);
+      editReference = ValueConverter.ToText(editRow[StringTable.att(1043514025)]);
       editServerTime = accountLookup.bkt(StringTable.att(1043553719));
-      editDescription = ValueConverter.bzp(editRow[StringTable.att(1043521669)]);
+      editDescription = ValueConverter.ToText(editRow[StringTable.att(1043521669)]);
       accountLookup.bkt(StringTable.att(1043578649));
       accountLookup.bkt(StringTable.att(1043579329));
-      editGrandTotal = ValueConverter.bzr(editRow[StringTable.att(1043521717)]);
-      editAuditUser = ValueConverter.bzp(editRow[StringTable.att(1043521749)]);
-      editAuditStore = ValueConverter.bzp(editRow[StringTable.att(1043527082)]);
+      editGrandTotal = ValueConverter.ToDecimal(editRow[StringTable.att(1043521717)]);
+      editAuditUser = ValueConverter.ToText(editRow[StringTable.att(1043521749)]);
+      editAuditStore = ValueConverter.ToText(editRow[StringTable.att(1043527082)]);
       queryService.AccumulateTotals(this.code1, this.code2, this.code3, this.code4, ref this.rate1, ref this.rate2, ref this.rate3, ref this.rate4, ref this.mode1, ref this.mode2, ref this.mode3, ref this.mode4, ref this.valueType1, ref this.valueType2, ref this.valueType3, ref this.valueType4);
-      this.CalculateAmounts(headerTable, ValueConverter.bzr(editRow[StringTable.att(1043521967)]));
+      this.CalculateAmounts(headerTable, ValueConverter.ToDecimal(editRow[StringTable.att(1043521967)]));
       updateCommand = new CommandBuilder();
       updateCommand.StartNamedBatch(CommandBuilder.CommandKind.UPDATE, StringTable.att(1043521701));
       updateCommand.AddField(StringTable.att(1043514066), editCode);
       updateCommand.AddField(StringTable.att(1043529535), editCustomer);
-      updateCommand.AddField(StringTable.att(1043521627), ValueConverter.bzp(editRow[StringTable.att(1043521608)]));
+      updateCommand.AddField(StringTable.att(1043521627), ValueConverter.ToText(editRow[StringTable.att(1043521608)]));
       updateCommand.AddField(StringTable.att(1043529518), editDate);
-      updateCommand.AddField(StringTable.att(1043521749), ValueConverter.bzp(editRow[StringTable.att(1043527441)]));
-      updateCommand.AddField(StringTable.att(1043521661), ValueConverter.bzp(editRow[StringTable.att(1043521554)]));
-      updateCommand.AddField(StringTable.att(1043521543), ValueConverter.bzp(editRow[StringTable.att(1043514045)]));
-      updateCommand.AddField(StringTable.att(1043521587), ValueConverter.bzp(editRow[StringTable.att(1043521571)]));
-      if (!ValueConverter.bzp(editRow[StringTable.att(1043578825)]).Trim().Equals(string.Empty))
+      updateCommand.AddField(StringTable.att(1043521749), ValueConverter.ToText(editRow[StringTable.att(1043527441)]));
+      updateCommand.AddField(StringTable.att(1043521661), ValueConverter.ToText(editRow[StringTable.att(1043521554)]));
+      updateCommand.AddField(StringTable.att(1043521543), ValueConverter.ToText(editRow[StringTable.att(1043514045)]));
+      updateCommand.AddField(StringTable.att(1043521587), ValueConverter.ToText(editRow[StringTable.att(1043521571)]));
+      if (!ValueConverter.ToText(editRow[StringTable.att(1043578825)]).Trim().Equals(string.Empty))
       {
-        updateCommand.AddField(StringTable.att(1043576901), ValueConverter.bzp(editRow[StringTable.att(1043578825)]));
+        updateCommand.AddField(StringTable.att(1043576901), ValueConverter.ToText(editRow[StringTable.att(1043578825)]));
       }
       else
       {
         updateCommand.AddField(StringTable.att(1043576901), null);
       }
-      updateCommand.AddField(StringTable.att(1043513930), ValueConverter.bzp(editRow[StringTable.att(1043513930)]));
-      updateCommand.AddField(StringTable.att(1043521730), ValueConverter.bzr(editRow[StringTable.att(1043513885)]));
-      updateCommand.AddField(StringTable.att(1043521743), ValueConverter.bzp(editRow[StringTable.att(1043514025)]));
-      updateCommand.AddField(StringTable.att(1043522003), ValueConverter.bzr(editRow[StringTable.att(1043521987)]));
-      updateCommand.AddField(StringTable.att(1043522035), ValueConverter.bzr(editRow[StringTable.att(1043522017)]));
-      updateCommand.AddField(StringTable.att(1043521943), ValueConverter.bzr(editRow[StringTable.att(1043527896)]));
-      updateCommand.AddField(StringTable.att(1043579240), ValueConverter.bzr(editRow[StringTable.att(1043579160)]));
-      updateCommand.AddField(StringTable.att(1043579198), ValueConverter.bzr(editRow[StringTable.att(1043579198)]));
+      updateCommand.AddField(StringTable.att(1043513930), ValueConverter.ToText(editRow[StringTable.att(1043513930)]));
+      updateCommand.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(editRow[StringTable.att(1043513885)]));
+      updateCommand.AddField(StringTable.att(1043521743), ValueConverter.ToText(editRow[StringTable.att(1043514025)]));
+      updateCommand.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(editRow[StringTable.att(1043521987)]));
+      updateCommand.AddField(StringTable.att(1043522035), ValueConverter.ToDecimal(editRow[StringTable.att(1043522017)]));
+      updateCommand.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(editRow[StringTable.att(1043527896)]));
+      updateCommand.AddField(StringTable.att(1043579240), ValueConverter.ToDecimal(editRow[StringTable.att(1043579160)]));
+      updateCommand.AddField(StringTable.att(1043579198), ValueConverter.ToDecimal(editRow[StringTable.att(1043579198)]));
       updateCommand.AddField(StringTable.att(1043521717), editGrandTotal);
-      updateCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(editRow[StringTable.att(1043521932)]));
-      updateCommand.AddField(StringTable.att(1043521976), ValueConverter.bzr(editRow[StringTable.att(1043521967)]));
-      updateCommand.AddField(StringTable.att(1043521886), ValueConverter.bzp(editRow[StringTable.att(1043527689)]));
+      updateCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(editRow[StringTable.att(1043521932)]));
+      updateCommand.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(editRow[StringTable.att(1043521967)]));
+      updateCommand.AddField(StringTable.att(1043521886), ValueConverter.ToText(editRow[StringTable.att(1043527689)]));
       updateCommand.AddField(StringTable.att(1043526518), DateTime.Now);
-      updateCommand.AddField(StringTable.att(1043521866), ValueConverter.bzr(editRow[StringTable.att(1043521866)]));
-      updateCommand.AddField(StringTable.att(1043579603), ValueConverter.bzr(editRow[StringTable.att(1043579845)]));
+      updateCommand.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(editRow[StringTable.att(1043521866)]));
+      updateCommand.AddField(StringTable.att(1043579603), ValueConverter.ToDecimal(editRow[StringTable.att(1043579845)]));
       updateCommand.AddField(StringTable.att(1043521908), editServerTime);
       updateCommand.AddField(StringTable.att(1043521669), editDescription);
-      updateCommand.AddField(StringTable.att(1043521896), ValueConverter.bzp(editRow[StringTable.att(1043521896)]));
-      updateCommand.AddField(StringTable.att(1043521814), ValueConverter.bzv(editRow[StringTable.att(1043521814)]));
+      updateCommand.AddField(StringTable.att(1043521896), ValueConverter.ToText(editRow[StringTable.att(1043521896)]));
+      updateCommand.AddField(StringTable.att(1043521814), ValueConverter.ToBoolean(editRow[StringTable.att(1043521814)]));
       updateCommand.AddField(StringTable.att(1043577332), this.amount1);
       updateCommand.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), originalCode, string.Empty);
       updateCommand.EndBatch();
@@ -1082,8 +1083,8 @@ internal sealed class JournalPostingService
       {
         foreach (DataRow existingRow in existingLines.Rows)
         {
-          existingLineCode = ValueConverter.bzp(existingRow[StringTable.att(1043514087)]);
-          if (ValueConverter.lu(lineTable, StringTable.att(1043514087), existingLineCode) == -1)
+          existingLineCode = ValueConverter.ToText(existingRow[StringTable.att(1043514087)]);
+          if (ValueConverter.IndexOfRow(lineTable, StringTable.att(1043514087), existingLineCode) == -1)
           {
             updateCommand.StartNamedBatch(CommandBuilder.CommandKind.DELETE, StringTable.att(1043522200));
             updateCommand.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), existingLineCode, string.Empty);
@@ -1094,44 +1095,44 @@ internal sealed class JournalPostingService
       sequence = 1;
       foreach (DataRow lineRow in lineTable.Rows)
       {
-        lineCode = ValueConverter.bzp(lineRow[StringTable.att(1043527328)]);
-        editLineAmount = ValueConverter.bzr(lineRow[StringTable.att(1043492152)]);
-        if (ValueConverter.bzp(lineRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
+        lineCode = ValueConverter.ToText(lineRow[StringTable.att(1043527328)]);
+        editLineAmount = ValueConverter.ToDecimal(lineRow[StringTable.att(1043492152)]);
+        if (ValueConverter.ToText(lineRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
         {
           updateCommand.StartNamedBatch(CommandBuilder.CommandKind.UPDATE, StringTable.att(1043522200));
           updateCommand.AddField(StringTable.att(1043514087), lineCode);
           updateCommand.AddField(StringTable.att(1043514066), editCode);
           updateCommand.AddField(StringTable.att(1043527925), sequence);
-          updateCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(lineRow[StringTable.att(1043522239)]));
-          updateCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(lineRow[StringTable.att(1043513866)]));
-          updateCommand.AddField(StringTable.att(1043522216), ValueConverter.bzr(lineRow[StringTable.att(1043522136)]));
-          updateCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(lineRow[StringTable.att(1043522171)]));
-          updateCommand.AddField(StringTable.att(1043522150), ValueConverter.bzr(lineRow[StringTable.att(1043522066)]));
-          updateCommand.AddField(StringTable.att(1043522078), ValueConverter.bzr(lineRow[StringTable.att(1043522063)]));
-          updateCommand.AddField(StringTable.att(1043516129), ValueConverter.bzr(lineRow[StringTable.att(1043522104)]));
-          updateCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(lineRow[StringTable.att(1043521932)]));
+          updateCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(lineRow[StringTable.att(1043522239)]));
+          updateCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(lineRow[StringTable.att(1043513866)]));
+          updateCommand.AddField(StringTable.att(1043522216), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522136)]));
+          updateCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(lineRow[StringTable.att(1043522171)]));
+          updateCommand.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522066)]));
+          updateCommand.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522063)]));
+          updateCommand.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522104)]));
+          updateCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(lineRow[StringTable.att(1043521932)]));
           updateCommand.AddField(StringTable.att(1043526518), DateTime.Now);
-          updateCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(lineRow[StringTable.att(1043522084)]));
+          updateCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(lineRow[StringTable.att(1043522084)]));
           updateCommand.AddField(StringTable.att(1043495082), editLineAmount);
           updateCommand.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), lineCode, string.Empty);
           updateCommand.EndBatch();
         }
-        else if (ValueConverter.bzp(lineRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
+        else if (ValueConverter.ToText(lineRow[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
         {
           editNewLineCode = string.Concat(new string[] { editCode, StringTable.att(1043514111), AppConfig.SystemUserName, StringTable.att(1043514111), DateTime.Now.Ticks.ToString(), StringTable.att(1043514111), sequence.ToString() });
           updateCommand.StartNamedBatch(CommandBuilder.CommandKind.INSERT, StringTable.att(1043522200));
           updateCommand.AddField(StringTable.att(1043514087), editNewLineCode);
           updateCommand.AddField(StringTable.att(1043514066), editCode);
           updateCommand.AddField(StringTable.att(1043527925), sequence);
-          updateCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(lineRow[StringTable.att(1043522239)]));
-          updateCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(lineRow[StringTable.att(1043513866)]));
-          updateCommand.AddField(StringTable.att(1043522216), ValueConverter.bzr(lineRow[StringTable.att(1043522136)]));
-          updateCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(lineRow[StringTable.att(1043522171)]));
-          updateCommand.AddField(StringTable.att(1043522150), ValueConverter.bzr(lineRow[StringTable.att(1043522066)]));
-          updateCommand.AddField(StringTable.att(1043522078), ValueConverter.bzr(lineRow[StringTable.att(1043522063)]));
-          updateCommand.AddField(StringTable.att(1043516129), ValueConverter.bzr(lineRow[StringTable.att(1043522104)]));
-          updateCommand.AddField(StringTable.att(1043521920), ValueConverter.bzr(lineRow[StringTable.att(1043521932)]));
-          updateCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(lineRow[StringTable.att(1043522084)]));
+          updateCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(lineRow[StringTable.att(1043522239)]));
+          updateCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(lineRow[StringTable.att(1043513866)]));
+          updateCommand.AddField(StringTable.att(1043522216), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522136)]));
+          updateCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(lineRow[StringTable.att(1043522171)]));
+          updateCommand.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522066)]));
+          updateCommand.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522063)]));
+          updateCommand.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(lineRow[StringTable.att(1043522104)]));
+          updateCommand.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(lineRow[StringTable.att(1043521932)]));
+          updateCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(lineRow[StringTable.att(1043522084)]));
           updateCommand.AddField(StringTable.att(1043495082), editLineAmount);
           updateCommand.AddField(StringTable.att(1043526518), DateTime.Now);
           updateCommand.EndBatch();
@@ -1186,9 +1187,9 @@ internal sealed class JournalPostingService
     failureTable.Columns.Add(StringTable.att(1043527210));
     foreach (DataRow row in recordTable.Rows)
     {
-      code = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+      code = ValueConverter.ToText(row[StringTable.att(1043516248)]);
       string actionName = StringTable.att(1043553672);
-      string store = ValueConverter.bzp(row[StringTable.att(1043527082)]);
+      string store = ValueConverter.ToText(row[StringTable.att(1043527082)]);
       command = new CommandBuilder();
       command.StartNamedBatch(CommandBuilder.CommandKind.DELETE, StringTable.att(1043522200));
       command.AddCondition(StringTable.att(1043516248), StringTable.att(1043515119), code, string.Empty);
@@ -1251,9 +1252,9 @@ internal sealed class JournalPostingService
     string encrypted;
     foreach (DataRow row in recordTable.Rows)
     {
-      code = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+      code = ValueConverter.ToText(row[StringTable.att(1043516248)]);
       string actionName = StringTable.att(1043553672);
-      string store = ValueConverter.bzp(row[StringTable.att(1043527082)]);
+      string store = ValueConverter.ToText(row[StringTable.att(1043527082)]);
       queryError = string.Empty;
       executeError = string.Empty;
       count = new decimal();
@@ -1267,7 +1268,7 @@ internal sealed class JournalPostingService
       }
       foreach (DataRow countRow in countTable.Rows)
       {
-        count = ValueConverter.bzr(countRow[StringTable.att(1043522017)]);
+        count = ValueConverter.ToDecimal(countRow[StringTable.att(1043522017)]);
       }
       command = new CommandBuilder();
       if (count <= decimal.Zero)

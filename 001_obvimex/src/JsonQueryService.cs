@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using System.Reflection;
@@ -30,8 +31,8 @@ internal sealed class JsonQueryService
         string strLtID = string.Empty;
         foreach (DataRow dr in dt.Rows)
         {
-            strLtID = ValueConverter.bzp(dr[StringTable.att(1043513544)]);
-            strPdsk = ValueConverter.bzp(dr[StringTable.att(1043532607)]);
+            strLtID = ValueConverter.ToText(dr[StringTable.att(1043513544)]);
+            strPdsk = ValueConverter.ToText(dr[StringTable.att(1043532607)]);
             XData Qdt = new XData(DatabaseContext.Connection);
             DataTable DtTbl = null;
             Qdt.SQLCommand = strPdsk;
@@ -90,11 +91,11 @@ internal sealed class JsonQueryService
         {
             intRslt = 0;
             DataRow row = dtTkinsdl.Rows[0];
-            decJumlahMsk = ValueConverter.bzr(row[StringTable.att(1043532584)]);
-            decJumlahKlr = ValueConverter.bzr(row[StringTable.att(1043543253)]);
-            decJumlahPMsk = ValueConverter.bzr(row[StringTable.att(1043543234)]);
-            decJumlahPklr = ValueConverter.bzr(row[StringTable.att(1043543247)]);
-            strKet = ValueConverter.bzp(row[StringTable.att(1043527441)]);
+            decJumlahMsk = ValueConverter.ToDecimal(row[StringTable.att(1043532584)]);
+            decJumlahKlr = ValueConverter.ToDecimal(row[StringTable.att(1043543253)]);
+            decJumlahPMsk = ValueConverter.ToDecimal(row[StringTable.att(1043543234)]);
+            decJumlahPklr = ValueConverter.ToDecimal(row[StringTable.att(1043543247)]);
+            strKet = ValueConverter.ToText(row[StringTable.att(1043527441)]);
         }
         dtTkinsdl = null;
         return intRslt;
@@ -153,60 +154,60 @@ internal sealed class JsonQueryService
 
         foreach (DataRow row in dtTmpTkin.Rows)
         {
-            switch (ValueConverter.bzs(row[StringTable.att(1043543551)]))
+            switch (ValueConverter.ToInt(row[StringTable.att(1043543551)]))
             {
                 case 1:
-                    intJm_wkt_msk = ValueConverter.bzs(row[StringTable.att(1043494796)]);
-                    intSt_JM = ValueConverter.bzs(row[StringTable.att(1043494737)]);
+                    intJm_wkt_msk = ValueConverter.ToInt(row[StringTable.att(1043494796)]);
+                    intSt_JM = ValueConverter.ToInt(row[StringTable.att(1043494737)]);
                     if (intSt_JM == 1)
                     {
-                        decJm_wkt_msk = ValueConverter.bzr(row[StringTable.att(1043494775)]);
+                        decJm_wkt_msk = ValueConverter.ToDecimal(row[StringTable.att(1043494775)]);
                     }
                     else if (intSt_JM == 2)
                     {
-                        decJm_wkt_msk = ValueConverter.bzr(row[StringTable.att(1043494672)]);
+                        decJm_wkt_msk = ValueConverter.ToDecimal(row[StringTable.att(1043494672)]);
                     }
 
                     break;
 
                 case 2:
-                    intJm_wkt_klr = ValueConverter.bzs(row[StringTable.att(1043494796)]);
-                    intSt_JK = ValueConverter.bzs(row[StringTable.att(1043494737)]);
+                    intJm_wkt_klr = ValueConverter.ToInt(row[StringTable.att(1043494796)]);
+                    intSt_JK = ValueConverter.ToInt(row[StringTable.att(1043494737)]);
                     if (intSt_JK == 1)
                     {
-                        decJm_wkt_klr = ValueConverter.bzr(row[StringTable.att(1043494775)]);
+                        decJm_wkt_klr = ValueConverter.ToDecimal(row[StringTable.att(1043494775)]);
                     }
                     else if (intSt_JK == 2)
                     {
-                        decJm_wkt_klr = ValueConverter.bzr(row[StringTable.att(1043494672)]);
+                        decJm_wkt_klr = ValueConverter.ToDecimal(row[StringTable.att(1043494672)]);
                     }
 
                     break;
 
                 case 3:
-                    intJm_wkt_pn_msk = ValueConverter.bzs(row[StringTable.att(1043494796)]);
-                    intSt_JPM = ValueConverter.bzs(row[StringTable.att(1043494737)]);
+                    intJm_wkt_pn_msk = ValueConverter.ToInt(row[StringTable.att(1043494796)]);
+                    intSt_JPM = ValueConverter.ToInt(row[StringTable.att(1043494737)]);
                     if (intSt_JPM == 1)
                     {
-                        decJm_wkt_knrr = ValueConverter.bzr(row[StringTable.att(1043494775)]);
+                        decJm_wkt_knrr = ValueConverter.ToDecimal(row[StringTable.att(1043494775)]);
                     }
                     else if (intSt_JPM == 2)
                     {
-                        decJm_wkt_knrr = ValueConverter.bzr(row[StringTable.att(1043494672)]);
+                        decJm_wkt_knrr = ValueConverter.ToDecimal(row[StringTable.att(1043494672)]);
                     }
 
                     break;
 
                 case 4:
-                    intJm_wkt_pnlnrn = ValueConverter.bzs(row[StringTable.att(1043494796)]);
-                    intSt_JPK = ValueConverter.bzs(row[StringTable.att(1043494737)]);
+                    intJm_wkt_pnlnrn = ValueConverter.ToInt(row[StringTable.att(1043494796)]);
+                    intSt_JPK = ValueConverter.ToInt(row[StringTable.att(1043494737)]);
                     if (intSt_JPK == 1)
                     {
-                        decJm_wkt_pnlnrn = ValueConverter.bzr(row[StringTable.att(1043494775)]);
+                        decJm_wkt_pnlnrn = ValueConverter.ToDecimal(row[StringTable.att(1043494775)]);
                     }
                     else if (intSt_JPK == 2)
                     {
-                        decJm_wkt_pnlnrn = ValueConverter.bzr(row[StringTable.att(1043494672)]);
+                        decJm_wkt_pnlnrn = ValueConverter.ToDecimal(row[StringTable.att(1043494672)]);
                     }
 
                     break;
@@ -248,7 +249,7 @@ internal sealed class JsonQueryService
         intRslt = 0;
         foreach (DataRow dr in dtTbl.Rows)
         {
-            strID_srfddbs = strID_srfddbs + StringTable.att(1043543402) + ValueConverter.bzp(dr[StringTable.att(1043543320)]) + StringTable.att(1043543307);
+            strID_srfddbs = strID_srfddbs + StringTable.att(1043543402) + ValueConverter.ToText(dr[StringTable.att(1043543320)]) + StringTable.att(1043543307);
             intRslt++;
         }
 
@@ -325,8 +326,8 @@ internal sealed class JsonQueryService
 
         foreach (DataRow dr in dt.Rows)
         {
-            strOldver = ValueConverter.bzp(dr[StringTable.att(1043529480)]);
-            strConn = ValueConverter.bzp(dr[StringTable.att(1043543320)]);
+            strOldver = ValueConverter.ToText(dr[StringTable.att(1043529480)]);
+            strConn = ValueConverter.ToText(dr[StringTable.att(1043543320)]);
         }
 
         connection = new XConnection(strConn, AppConfig.ServerPath, AppConfig.ServerPort, AppConfig.ServerHost, AppConfig.RetryDelay, false);
@@ -352,7 +353,7 @@ internal sealed class JsonQueryService
         }
         foreach (DataRow dr in DtTbl.Rows)
         {
-            strDbVer = ValueConverter.bzp(dr[StringTable.att(1043529480)]);
+            strDbVer = ValueConverter.ToText(dr[StringTable.att(1043529480)]);
         }
 
         if (strOldver.Equals(strDbVer))
@@ -388,7 +389,7 @@ internal sealed class JsonQueryService
 
         foreach (DataRow row in dt.Rows)
         {
-            strID_dpk = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+            strID_dpk = ValueConverter.ToText(row[StringTable.att(1043522239)]);
         }
 
         strID_UsrAPP_ = StringTable.att(1043543653);
@@ -423,10 +424,10 @@ internal sealed class JsonQueryService
         decJmAk = 0;
         foreach (DataRow row in dt.Rows)
         {
-            strID_dpk = ValueConverter.bzp(row[StringTable.att(1043522239)]);
-            strBkaid = ValueConverter.bzp(row[StringTable.att(1043544061)]);
-            strBsntID = ValueConverter.bzp(row[StringTable.att(1043522171)]);
-            decJmAk = ValueConverter.bzr(row[StringTable.att(1043513866)]);
+            strID_dpk = ValueConverter.ToText(row[StringTable.att(1043522239)]);
+            strBkaid = ValueConverter.ToText(row[StringTable.att(1043544061)]);
+            strBsntID = ValueConverter.ToText(row[StringTable.att(1043522171)]);
+            decJmAk = ValueConverter.ToDecimal(row[StringTable.att(1043513866)]);
         }
 
         strSQL = StringTable.att(1043543953);
@@ -465,7 +466,7 @@ internal sealed class JsonQueryService
         string strID_pkj = string.Empty;
         foreach (DataRow row in dt.Rows)
         {
-            strID_pkj = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+            strID_pkj = ValueConverter.ToText(row[StringTable.att(1043522239)]);
         }
 
         string strJstr = string.Empty;
@@ -485,7 +486,7 @@ internal sealed class JsonQueryService
 
         foreach (DataRow row in DtTbl.Rows)
         {
-            strJstr = ValueConverter.bzp(row[StringTable.att(1043497138)]);
+            strJstr = ValueConverter.ToText(row[StringTable.att(1043497138)]);
         }
 
         strRslt = strJstr;
@@ -538,7 +539,7 @@ internal sealed class JsonQueryService
         string strID_pkj = string.Empty;
         foreach (DataRow row in dt.Rows)
         {
-            strID_pkj = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+            strID_pkj = ValueConverter.ToText(row[StringTable.att(1043522239)]);
         }
 
         string strJstr = string.Empty;
@@ -556,7 +557,7 @@ internal sealed class JsonQueryService
         }
         foreach (DataRow row in DtTbl.Rows)
         {
-            strJstr = ValueConverter.bzp(row[StringTable.att(1043497138)]);
+            strJstr = ValueConverter.ToText(row[StringTable.att(1043497138)]);
         }
 
         ds.Tables.Add(DtTbl);
@@ -609,9 +610,9 @@ internal sealed class JsonQueryService
          
         foreach (DataRow row in dt.Rows)
         {
-            strBln_Msk_ = ValueConverter.bzp(row[StringTable.att(1043522239)]);
-            strHRD = ValueConverter.bzp(row[StringTable.att(1043500792)]);
-            strThn_Ajrn_ = ValueConverter.bzp(row[StringTable.att(1043527082)]);
+            strBln_Msk_ = ValueConverter.ToText(row[StringTable.att(1043522239)]);
+            strHRD = ValueConverter.ToText(row[StringTable.att(1043500792)]);
+            strThn_Ajrn_ = ValueConverter.ToText(row[StringTable.att(1043527082)]);
         }
 
         XData Qry = new XData(DatabaseContext.Connection);
@@ -624,7 +625,7 @@ internal sealed class JsonQueryService
             {
                 strSQL = StringTable.att(1043544634);
                 Qry.SQLCommand = strSQL;
-                Qry.AddParameter(StringTable.att(1043545062), ValueConverter.bzr(row[StringTable.att(1043497618)]));
+                Qry.AddParameter(StringTable.att(1043545062), ValueConverter.ToDecimal(row[StringTable.att(1043497618)]));
                 Qry.AddParameter(StringTable.att(1043503529), strBln_Msk_);
             }
         }
@@ -641,8 +642,8 @@ internal sealed class JsonQueryService
             intI = 0;
             foreach (DataRow row in DTBE.Rows)
             {
-                Qry.AddParameter(StringTable.att(1043545062) + intI.ToString(), ValueConverter.bzr(row[StringTable.att(1043497618)]));
-                Qry.AddParameter(StringTable.att(1043469472) + intI.ToString(), ValueConverter.bzp(row[StringTable.att(1043527328)]));
+                Qry.AddParameter(StringTable.att(1043545062) + intI.ToString(), ValueConverter.ToDecimal(row[StringTable.att(1043497618)]));
+                Qry.AddParameter(StringTable.att(1043469472) + intI.ToString(), ValueConverter.ToText(row[StringTable.att(1043527328)]));
                 intI++;
             }
             Qry.AddParameter(StringTable.att(1043544600), strHRD);
@@ -678,7 +679,7 @@ internal sealed class JsonQueryService
         string strIid_pgwi = string.Empty;
         foreach (DataRow row in dt.Rows)
         {
-            strIid_pgwi = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+            strIid_pgwi = ValueConverter.ToText(row[StringTable.att(1043522239)]);
         }
 
         strSQL = StringTable.att(1043544861);
@@ -714,7 +715,7 @@ internal sealed class JsonQueryService
         string strId_KryVrs = string.Empty;
         foreach (DataRow row in dt.Rows)
         {
-            strId_KryVrs = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+            strId_KryVrs = ValueConverter.ToText(row[StringTable.att(1043522239)]);
         }
 
         DateTime dtDtMsk_ = new DateTime(AppConfig.PeriodYear, AppConfig.FirstPeriod, 1);
@@ -753,8 +754,8 @@ internal sealed class JsonQueryService
         DateTime dtDtMsk_ = System.DateTime.Now;
         foreach (DataRow row in dt.Rows)
         {
-            strId_KryVrs = ValueConverter.bzp(row[StringTable.att(1043522239)]);
-            dtDtMsk_ = ValueConverter.bzo(row[StringTable.att(1043502818)]);
+            strId_KryVrs = ValueConverter.ToText(row[StringTable.att(1043522239)]);
+            dtDtMsk_ = ValueConverter.ToDateTime(row[StringTable.att(1043502818)]);
         }
 
         DateTime dtDtscn = new DateTime(AppConfig.PeriodYear, AppConfig.FirstPeriod, 1);
@@ -796,7 +797,7 @@ internal sealed class JsonQueryService
         if (dt != null
             && dt.Rows.Count > 0)
         {
-            decWkt = ValueConverter.bzr(dt.Rows[0][StringTable.att(1043557445)]);
+            decWkt = ValueConverter.ToDecimal(dt.Rows[0][StringTable.att(1043557445)]);
         }
         dt = null;
 
@@ -821,9 +822,9 @@ internal sealed class JsonQueryService
 
         foreach (DataRow dr in dt.Rows)
         {
-            DateTime dtsbln = ValueConverter.bzo(dr[StringTable.att(1043514035)]);
-            string strBnom = ValueConverter.bzp(dr[StringTable.att(1043522239)]);
-            string strID_pkjbln = ValueConverter.bzp(dr[StringTable.att(1043516248)]);
+            DateTime dtsbln = ValueConverter.ToDateTime(dr[StringTable.att(1043514035)]);
+            string strBnom = ValueConverter.ToText(dr[StringTable.att(1043522239)]);
+            string strID_pkjbln = ValueConverter.ToText(dr[StringTable.att(1043516248)]);
 
             if (dtsbln < pa_dmskn)
             {
@@ -864,10 +865,10 @@ internal sealed class JsonQueryService
         string strPrss = string.Empty, strId_dpk = string.Empty, strThBn = string.Empty;
         foreach (DataRow row in dt.Rows)
         {
-            strPrss = ValueConverter.bzp(row[StringTable.att(1043539784)]);
-            strId_dpk = ValueConverter.bzp(row[StringTable.att(1043516248)]);
-            strThBn = ValueConverter.bzp(row[StringTable.att(1043515296)]);
-            strSQL = ValueConverter.bzp(row[StringTable.att(1043539832)]);
+            strPrss = ValueConverter.ToText(row[StringTable.att(1043539784)]);
+            strId_dpk = ValueConverter.ToText(row[StringTable.att(1043516248)]);
+            strThBn = ValueConverter.ToText(row[StringTable.att(1043515296)]);
+            strSQL = ValueConverter.ToText(row[StringTable.att(1043539832)]);
         }
         
         if (IsFlagEnabled())
@@ -907,9 +908,9 @@ internal sealed class JsonQueryService
 
             foreach (DataRow dr in DtTbl.Rows)
             {
-                bool boolAbs_ = ValueConverter.bzv(dr[StringTable.att(1043538363)]);
-                string strBulan = ValueConverter.bzp(dr[StringTable.att(1043538351)]);
-                string strThn = ValueConverter.bzp(dr[StringTable.att(1043538241)]);
+                bool boolAbs_ = ValueConverter.ToBoolean(dr[StringTable.att(1043538363)]);
+                string strBulan = ValueConverter.ToText(dr[StringTable.att(1043538351)]);
+                string strThn = ValueConverter.ToText(dr[StringTable.att(1043538241)]);
                 if (boolAbs_ == true)
                 {
                     if (strBulan.Equals(strThBn) && strThn.Equals(strSQL))
@@ -942,7 +943,7 @@ internal sealed class JsonQueryService
 
         foreach (DataRow dr in DtTbl.Rows)
         {
-            if (ValueConverter.bzp(dr[StringTable.att(1043501362)]) == StringTable.att(1043517263))
+            if (ValueConverter.ToText(dr[StringTable.att(1043501362)]) == StringTable.att(1043517263))
             {
                 return true;
             }
@@ -970,7 +971,7 @@ internal sealed class JsonQueryService
         if (dt != null
             && dt.Rows.Count > 0)
         {
-            resultStr = ValueConverter.bzp(dt.Rows[0][StringTable.att(1043501362)]);
+            resultStr = ValueConverter.ToText(dt.Rows[0][StringTable.att(1043501362)]);
         }
         dt = null;
 
@@ -996,13 +997,13 @@ internal sealed class JsonQueryService
         string string_IDrbn = string.Empty, strID_dpkb = string.Empty, strThBn = string.Empty;
         foreach (DataRow row in dt.Rows)
         {
-            string_IDrbn = ValueConverter.bzp(row[StringTable.att(1043539784)]);
-            strID_dpkb = ValueConverter.bzp(row[StringTable.att(1043516248)]);
-            boolAbs = ValueConverter.bzv(row[StringTable.att(1043527249)]);
+            string_IDrbn = ValueConverter.ToText(row[StringTable.att(1043539784)]);
+            strID_dpkb = ValueConverter.ToText(row[StringTable.att(1043516248)]);
+            boolAbs = ValueConverter.ToBoolean(row[StringTable.att(1043527249)]);
             if (boolAbs)
             {
-                strThBn = ValueConverter.bzp(row[StringTable.att(1043515296)]);
-                strSQL = ValueConverter.bzp(row[StringTable.att(1043539832)]);
+                strThBn = ValueConverter.ToText(row[StringTable.att(1043515296)]);
+                strSQL = ValueConverter.ToText(row[StringTable.att(1043539832)]);
             }
         }
 
@@ -1040,13 +1041,13 @@ internal sealed class JsonQueryService
         string strPrss = string.Empty, strId_dpk = string.Empty, strThBn = string.Empty, strKet = string.Empty;
         foreach (DataRow row in dt.Rows)
         {
-            strPrss = ValueConverter.bzp(row[StringTable.att(1043539784)]);
-            strId_dpk = ValueConverter.bzp(row[StringTable.att(1043516248)]);
-            boolAbs = ValueConverter.bzv(row[StringTable.att(1043527249)]);
+            strPrss = ValueConverter.ToText(row[StringTable.att(1043539784)]);
+            strId_dpk = ValueConverter.ToText(row[StringTable.att(1043516248)]);
+            boolAbs = ValueConverter.ToBoolean(row[StringTable.att(1043527249)]);
             if (boolAbs)
             {
-                strThBn = ValueConverter.bzp(row[StringTable.att(1043515296)]);
-                strKet = ValueConverter.bzp(row[StringTable.att(1043539832)]);
+                strThBn = ValueConverter.ToText(row[StringTable.att(1043515296)]);
+                strKet = ValueConverter.ToText(row[StringTable.att(1043539832)]);
             }
         }
 
@@ -1118,12 +1119,12 @@ internal sealed class JsonQueryService
         
         foreach (DataRow dr in pa_dtTkin_.Rows)
         {
-            strStatus = ValueConverter.bzp(dr[StringTable.att(1043468940)]);
+            strStatus = ValueConverter.ToText(dr[StringTable.att(1043468940)]);
 
             if (strStatus.Equals(StringTable.att(1043538715))) continue;
 
-            strStatus = ValueConverter.bzp(dr[StringTable.att(1043468940)]);
-            strIID = ValueConverter.bzp(dr[StringTable.att(1043595023)]);
+            strStatus = ValueConverter.ToText(dr[StringTable.att(1043468940)]);
+            strIID = ValueConverter.ToText(dr[StringTable.att(1043595023)]);
             decWktMsk3 = GetBaseAmount(strIID, pa_clsQry_);
             if (refDtTkinDtl_stWkt.Select(StringTable.att(1043595089) + strIID + StringTable.att(1043519236)).Length == 0)
             {
@@ -1131,7 +1132,7 @@ internal sealed class JsonQueryService
                 decWktMsk4 = 0;
                 if (drWkts.Length > 0)
                 {
-                    foreach (DataRow drWktMsk4 in drWkts) { decWktMsk4 = decWktMsk4 + ValueConverter.bzr(drWktMsk4[StringTable.att(1043583307)]); }
+                    foreach (DataRow drWktMsk4 in drWkts) { decWktMsk4 = decWktMsk4 + ValueConverter.ToDecimal(drWktMsk4[StringTable.att(1043583307)]); }
                 }
 
                 dRow = refDtTkinDtl_stWkt.NewRow();
@@ -1144,13 +1145,13 @@ internal sealed class JsonQueryService
 
         foreach (DataRow dr in pa_dtTkin_.Rows)
         {
-            strStatus = ValueConverter.bzp(dr[StringTable.att(1043468940)]);
+            strStatus = ValueConverter.ToText(dr[StringTable.att(1043468940)]);
 
             if (strStatus.Equals(StringTable.att(1043538715))) continue;
 
-            strIID = ValueConverter.bzp(dr[StringTable.att(1043595023)]);
-            decWkt = ValueConverter.bzr(dr[StringTable.att(1043538694)]);
-            decTtl = ValueConverter.bzr(dr[StringTable.att(1043516129)]);
+            strIID = ValueConverter.ToText(dr[StringTable.att(1043595023)]);
+            decWkt = ValueConverter.ToDecimal(dr[StringTable.att(1043538694)]);
+            decTtl = ValueConverter.ToDecimal(dr[StringTable.att(1043516129)]);
             decWktLbh = decTtl - ((pa_decDedMskWkt / 100) * decTtl);
             decPjg = decTtl - ((pa_decDedMskWkt / 100) * decTtl) + ((pa_decLbhLbhWkt / 100) * decWktLbh);
 
@@ -1158,14 +1159,14 @@ internal sealed class JsonQueryService
             {
                 if (strStatus.Equals(StringTable.att(1043527260)))
                 {
-                    decWktMsk2 = ValueConverter.bzr(row[StringTable.att(1043583307)]) + decWkt;
+                    decWktMsk2 = ValueConverter.ToDecimal(row[StringTable.att(1043583307)]) + decWkt;
                 }
                 else
                 {
-                    decWktMsk2 = ValueConverter.bzr(row[StringTable.att(1043583307)]);
+                    decWktMsk2 = ValueConverter.ToDecimal(row[StringTable.att(1043583307)]);
                 }
 
-                decPjgMsk = ValueConverter.bzr(row[StringTable.att(1043593181)]);
+                decPjgMsk = ValueConverter.ToDecimal(row[StringTable.att(1043593181)]);
                 if (decPjg > decWktMsk2 - decPjgMsk)
                 {
                     dr[StringTable.att(1043573404)] = decWktMsk2 - decPjgMsk;
@@ -1196,7 +1197,7 @@ internal sealed class JsonQueryService
         if (dt != null
             && dt.Rows.Count > 0)
         {
-            decWkt = ValueConverter.bzr(dt.Rows[0][StringTable.att(1043557445)]);
+            decWkt = ValueConverter.ToDecimal(dt.Rows[0][StringTable.att(1043557445)]);
         }
         dt = null;
 
@@ -1224,12 +1225,12 @@ internal sealed class JsonQueryService
         if (pa_dtTkin_ == null) return;
         foreach (DataRow dr in pa_dtTkin_.Rows)
         {
-            strStatus = ValueConverter.bzp(dr[StringTable.att(1043468940)]);
+            strStatus = ValueConverter.ToText(dr[StringTable.att(1043468940)]);
 
             if (strStatus.Equals(StringTable.att(1043538715))) continue;
 
-            strStatus = ValueConverter.bzp(dr[StringTable.att(1043468940)]);
-            strIID = ValueConverter.bzp(dr[StringTable.att(1043595023)]);
+            strStatus = ValueConverter.ToText(dr[StringTable.att(1043468940)]);
+            strIID = ValueConverter.ToText(dr[StringTable.att(1043595023)]);
             decWktMsk = GetAlternateBaseAmount(strIID, pa_clsQry_);
             if (refDtTkinDtl_stWkt.Select(StringTable.att(1043595089) + strIID + StringTable.att(1043519236)).Length == 0)
             {
@@ -1239,7 +1240,7 @@ internal sealed class JsonQueryService
                 {
                     foreach (DataRow drWktMsk4 in drWkts)
                     {
-                        decWktMsk4 = decWktMsk4 + ValueConverter.bzr(drWktMsk4[StringTable.att(1043583307)]);
+                        decWktMsk4 = decWktMsk4 + ValueConverter.ToDecimal(drWktMsk4[StringTable.att(1043583307)]);
                     }
                 }
 
@@ -1253,13 +1254,13 @@ internal sealed class JsonQueryService
 
         foreach (DataRow dr in pa_dtTkin_.Rows)
         {
-            strStatus = ValueConverter.bzp(dr[StringTable.att(1043468940)]);
+            strStatus = ValueConverter.ToText(dr[StringTable.att(1043468940)]);
 
             if (strStatus.Equals(StringTable.att(1043538715))) continue;
 
-            strIID = ValueConverter.bzp(dr[StringTable.att(1043595023)]);
-            decTotWktH5ri = ValueConverter.bzr(dr[StringTable.att(1043593283)]);
-            decWktLbh = ValueConverter.bzr(dr[StringTable.att(1043516129)]);
+            strIID = ValueConverter.ToText(dr[StringTable.att(1043595023)]);
+            decTotWktH5ri = ValueConverter.ToDecimal(dr[StringTable.att(1043593283)]);
+            decWktLbh = ValueConverter.ToDecimal(dr[StringTable.att(1043516129)]);
             decWktLbhemg = decWktLbh - ((pa_decDedMskWkt / 100) * decWktLbh);
             decPjg = decWktLbh - ((pa_decDedMskWkt / 100) * decWktLbh) + ((pa_decLbhLbhWkt / 100) * decWktLbhemg);
 
@@ -1268,14 +1269,14 @@ internal sealed class JsonQueryService
                 decimal decWktMsk2;
                 if (strStatus.Equals(StringTable.att(1043527260)))
                 {
-                    decWktMsk2 = ValueConverter.bzr(row[StringTable.att(1043583307)]) + decTotWktH5ri;
+                    decWktMsk2 = ValueConverter.ToDecimal(row[StringTable.att(1043583307)]) + decTotWktH5ri;
                 }
                 else
                 {
-                    decWktMsk2 = ValueConverter.bzr(row[StringTable.att(1043583307)]);
+                    decWktMsk2 = ValueConverter.ToDecimal(row[StringTable.att(1043583307)]);
                 }
 
-                decimal decPjgMsk = ValueConverter.bzr(row[StringTable.att(1043593181)]);
+                decimal decPjgMsk = ValueConverter.ToDecimal(row[StringTable.att(1043593181)]);
                 if (decPjg > decWktMsk2 - decPjgMsk)
                 {
                     dr[StringTable.att(1043595070)] = decWktMsk2 - decPjgMsk;

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 
@@ -348,9 +349,9 @@ internal sealed class LedgerPostingService
         var access = new AccessChecker();
         var accessMessage = string.Empty;
 
-        if (formStamp == ValueConverter.FormAdd)
+        if (formStamp == ValueConverter.AddMode)
         {
-            if (!access.HasAccess(accessKey, AccessChecker.PostingMode.Add, out accessMessage))
+            if (!access.biu(accessKey, AccessChecker.PostingMode.Add, out accessMessage))
             {
                 return StringTable.Get(1043521496) + accessMessage;
             }
@@ -368,8 +369,8 @@ internal sealed class LedgerPostingService
                 return StringTable.Get(1043529490) + documentId + StringTable.Get(1043527066);
             }
 
-            var documentDate = ValueConverter.ToDate(drHeader[StringTable.Get(1043514035)]);
-            if (extendedRules && access.HasAccess(accessKey, AccessChecker.PostingMode.ServerDate, out accessMessage))
+            var documentDate = ValueConverter.ToDateTime(drHeader[StringTable.Get(1043514035)]);
+            if (extendedRules && access.biu(accessKey, AccessChecker.PostingMode.ServerDate, out accessMessage))
             {
                 documentDate = sales.ReadServerDate();
             }
@@ -435,9 +436,9 @@ internal sealed class LedgerPostingService
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, saveMessage);
             }
         }
-        else if (formStamp == ValueConverter.FormEdit)
+        else if (formStamp == ValueConverter.EditMode)
         {
-            if (!access.HasAccess(accessKey, AccessChecker.PostingMode.Edit, out accessMessage))
+            if (!access.biu(accessKey, AccessChecker.PostingMode.Edit, out accessMessage))
             {
                 return StringTable.Get(1043521496) + accessMessage;
             }
@@ -445,7 +446,7 @@ internal sealed class LedgerPostingService
             var drHeader = dtHeader.Rows[0];
             var documentId = ValueConverter.ToText(drHeader[StringTable.Get(1043516248)]);
             var originalId = ValueConverter.ToText(drHeader[StringTable.Get(1043526991)]);
-            var documentDate = ValueConverter.ToDate(drHeader[StringTable.Get(1043514035)]);
+            var documentDate = ValueConverter.ToDateTime(drHeader[StringTable.Get(1043514035)]);
             var reference = ValueConverter.ToText(drHeader[StringTable.Get(1043529480)]);
             var remark = ValueConverter.ToText(drHeader[StringTable.Get(1043514025)]);
             var receivableAccount = accounts.GetAccountCode(StringTable.Get(1043473943));
@@ -484,7 +485,7 @@ internal sealed class LedgerPostingService
                 foreach (DataRow drStored in dtStored.Rows)
                 {
                     var storedLineId = ValueConverter.ToText(drStored[StringTable.Get(1043514087)]);
-                    if (ValueConverter.IndexOf(dtDetail, StringTable.Get(1043514087), storedLineId) == -1)
+                    if (ValueConverter.IndexOfRow(dtDetail, StringTable.Get(1043514087), storedLineId) == -1)
                     {
                         var storedCredit = ValueConverter.ToDecimal(drStored[StringTable.Get(1043474121)]);
                         var storedDebit = ValueConverter.ToDecimal(drStored[StringTable.Get(1043474175)]);
@@ -546,7 +547,7 @@ internal sealed class LedgerPostingService
             }
 
             accounts.PostJournalLine(ValueConverter.ToText(drHeader[StringTable.Get(1043473678)]), receivableAccount, amount, ValueConverter.ToDecimal(drHeader[StringTable.Get(1043473690)]), StringTable.Get(1043513394), status, ref command, ref postingIndex, ref journal);
-            if (IsClosedStatus(status, extendedRules) && ValueConverter.ToBool(drHeader[StringTable.Get(1043474136)]))
+            if (IsClosedStatus(status, extendedRules) && ValueConverter.ToBoolean(drHeader[StringTable.Get(1043474136)]))
             {
                 PostLinkedPayments(originalId, ref command, ref journal);
             }
@@ -598,7 +599,7 @@ internal sealed class LedgerPostingService
             headerAccount = ValueConverter.ToText(drLine[StringTable.Get(1043473678)]);
             paymentKind = ValueConverter.ToText(drLine[StringTable.Get(1043472837)]);
             headerAmount = ValueConverter.ToDecimal(drLine[StringTable.Get(1043473906)]);
-            postHeader = ValueConverter.ToBool(drLine[StringTable.Get(1043474136)]);
+            postHeader = ValueConverter.ToBoolean(drLine[StringTable.Get(1043474136)]);
 
             if (paymentKind.Equals(StringTable.Get(1043473435)) || paymentKind.Equals(StringTable.Get(1043472868)))
             {

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Pelvonor.Database;
@@ -224,10 +225,10 @@ internal sealed class LedgerReportService
         AccountLookup cuentas = new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
         new JsonQueryService(DatabaseContext.Connection);
         BalanceAccumulator saldos = new BalanceAccumulator();
-        if (operacion == ValueConverter.InsertOperation) {
+        if (operacion == ValueConverter.AddMode) {
             // ---------------------------------
             // NUEVO DOCUMENTO
-            if (!acceso.HasPermission(StringTable.Get(1043478525), AccessChecker.PostingMode.Create, out errAcceso)) {
+            if (!acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.Create, out errAcceso)) {
                 result = StringTable.Get(1043521496) + errAcceso;
                 return result;
             }
@@ -241,7 +242,7 @@ internal sealed class LedgerReportService
                 result = StringTable.Get(1043489641) + idDocumento + StringTable.Get(1043489542);
                 return result;
             }
-            DateTime fecha = ValueConverter.ToDate(cabecera[StringTable.Get(1043514035)]);
+            DateTime fecha = ValueConverter.ToDateTime(cabecera[StringTable.Get(1043514035)]);
             string entidad = ValueConverter.ToText(cabecera[StringTable.Get(1043529480)]);
             string descripcion = ValueConverter.ToText(cabecera[StringTable.Get(1043514025)]);
             string cuentaPrincipal = cuentas.GetAccount(StringTable.Get(1043473466));
@@ -326,17 +327,17 @@ internal sealed class LedgerReportService
             } else {
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, errEjecucion);
             }
-        } else if (operacion == ValueConverter.UpdateOperation) {
+        } else if (operacion == ValueConverter.EditMode) {
             // ---------------------------------
             // MODIFICAR DOCUMENTO
-            if (!acceso.HasPermission(StringTable.Get(1043478525), AccessChecker.PostingMode.Edit, out errAcceso)) {
+            if (!acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.Edit, out errAcceso)) {
                 result = StringTable.Get(1043521496) + errAcceso;
                 return result;
             }
             DataRow cabecera = dtCabecera.Rows[0];
             string idDocumento = ValueConverter.ToText(cabecera[StringTable.Get(1043516248)]);
             string idOriginal = ValueConverter.ToText(cabecera[StringTable.Get(1043526991)]);
-            DateTime fecha = ValueConverter.ToDate(cabecera[StringTable.Get(1043514035)]);
+            DateTime fecha = ValueConverter.ToDateTime(cabecera[StringTable.Get(1043514035)]);
             string entidad = ValueConverter.ToText(cabecera[StringTable.Get(1043529480)]);
             string descripcion = ValueConverter.ToText(cabecera[StringTable.Get(1043514025)]);
             string cuentaPrincipal = cuentas.GetAccount(StringTable.Get(1043473943));
@@ -473,7 +474,7 @@ internal sealed class LedgerReportService
             }
             cuentas.AddAccountEntry(ValueConverter.ToText(cabecera[StringTable.Get(1043473678)]), cuentaPrincipal, ValueConverter.ToDecimal(cabecera[StringTable.Get(1043473906)]), ValueConverter.ToDecimal(cabecera[StringTable.Get(1043473690)]), StringTable.Get(1043513442), ValueConverter.ToText(cabecera[StringTable.Get(1043473858)]), ref cmd, ref lineaDiario, ref diario);
             if (ValueConverter.ToText(cabecera[StringTable.Get(1043473858)]).Equals(StringTable.Get(1043517271))) {
-                if (ValueConverter.ToBool(cabecera[StringTable.Get(1043474136)]).Equals(true)) {
+                if (ValueConverter.ToBoolean(cabecera[StringTable.Get(1043474136)]).Equals(true)) {
                     PostLinkedEntries(fecha, idOriginal, ValueConverter.ToText(cabecera[StringTable.Get(1043514025)]), ref cmd, ref diario);
                 }
             }
@@ -543,10 +544,10 @@ internal sealed class LedgerReportService
         AccountLookup cuentas = new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
         new JsonQueryService(DatabaseContext.Connection);
         BalanceAccumulator saldos = new BalanceAccumulator();
-        if (operacion == ValueConverter.InsertOperation) {
+        if (operacion == ValueConverter.AddMode) {
             // ---------------------------------
             // NUEVO DOCUMENTO
-            if (!acceso.HasPermission(StringTable.Get(1043478525), AccessChecker.PostingMode.Create, out errAcceso)) {
+            if (!acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.Create, out errAcceso)) {
                 result = StringTable.Get(1043521496) + errAcceso;
                 return result;
             }
@@ -560,8 +561,8 @@ internal sealed class LedgerReportService
                 result = StringTable.Get(1043489641) + idDocumento + StringTable.Get(1043489542);
                 return result;
             }
-            DateTime fecha = ValueConverter.ToDate(cabecera[StringTable.Get(1043514035)]);
-            if (acceso.HasPermission(StringTable.Get(1043478525), AccessChecker.PostingMode.ServerDate, out errAcceso)) {
+            DateTime fecha = ValueConverter.ToDateTime(cabecera[StringTable.Get(1043514035)]);
+            if (acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.ServerDate, out errAcceso)) {
                 fecha = ventas.ReadServerDate();
             }
             string entidad = ValueConverter.ToText(cabecera[StringTable.Get(1043529480)]);
@@ -652,17 +653,17 @@ internal sealed class LedgerReportService
             } else {
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, errEjecucion);
             }
-        } else if (operacion == ValueConverter.UpdateOperation) {
+        } else if (operacion == ValueConverter.EditMode) {
             // ---------------------------------
             // MODIFICAR DOCUMENTO
-            if (!acceso.HasPermission(StringTable.Get(1043478525), AccessChecker.PostingMode.Edit, out errAcceso)) {
+            if (!acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.Edit, out errAcceso)) {
                 result = StringTable.Get(1043521496) + errAcceso;
                 return result;
             }
             DataRow cabecera = dtCabecera.Rows[0];
             string idDocumento = ValueConverter.ToText(cabecera[StringTable.Get(1043516248)]);
             string idOriginal = ValueConverter.ToText(cabecera[StringTable.Get(1043526991)]);
-            DateTime fecha = ValueConverter.ToDate(cabecera[StringTable.Get(1043514035)]);
+            DateTime fecha = ValueConverter.ToDateTime(cabecera[StringTable.Get(1043514035)]);
             string entidad = ValueConverter.ToText(cabecera[StringTable.Get(1043529480)]);
             string descripcion = ValueConverter.ToText(cabecera[StringTable.Get(1043514025)]);
             string cuentaPrincipal = cuentas.GetAccount(StringTable.Get(1043473943));
@@ -801,7 +802,7 @@ internal sealed class LedgerReportService
             }
             cuentas.AddAccountEntry(ValueConverter.ToText(cabecera[StringTable.Get(1043473678)]), cuentaPrincipal, ValueConverter.ToDecimal(cabecera[StringTable.Get(1043473906)]), ValueConverter.ToDecimal(cabecera[StringTable.Get(1043473690)]), StringTable.Get(1043513442), ValueConverter.ToText(cabecera[StringTable.Get(1043473858)]), ref cmd, ref lineaDiario, ref diario);
             if (ValueConverter.ToText(cabecera[StringTable.Get(1043473858)]).Equals(StringTable.Get(1043517271)) || ValueConverter.ToText(cabecera[StringTable.Get(1043473858)]).Equals(StringTable.Get(1043517250))) {
-                if (ValueConverter.ToBool(cabecera[StringTable.Get(1043474136)]).Equals(true)) {
+                if (ValueConverter.ToBoolean(cabecera[StringTable.Get(1043474136)]).Equals(true)) {
                     PostLinkedEntries(fecha, idOriginal, ValueConverter.ToText(cabecera[StringTable.Get(1043514025)]), ref cmd, ref diario);
                 }
             }
@@ -940,7 +941,7 @@ internal sealed class LedgerReportService
             cuentaPrincipal = ValueConverter.ToText(fila[StringTable.Get(1043473678)]);
             tipo = ValueConverter.ToText(fila[StringTable.Get(1043472837)]);
             montoPrincipal = ValueConverter.ToDecimal(fila[StringTable.Get(1043473906)]);
-            registrarPrincipal = ValueConverter.ToBool(fila[StringTable.Get(1043474136)]);
+            registrarPrincipal = ValueConverter.ToBoolean(fila[StringTable.Get(1043474136)]);
             if (tipo.Equals(StringTable.Get(1043473435))) {
                 cuentas.AddAccountEntry(cuentaContable, decimal.Zero, monto, StringTable.Get(1043513442), formaPago, ref cmd, ref lineaDiario, ref diario);
             } else if (tipo.Equals(StringTable.Get(1043472868))) {

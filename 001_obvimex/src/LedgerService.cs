@@ -1,3 +1,4 @@
+using obvimex;
 #region using
 
 using System;
@@ -99,8 +100,8 @@ internal sealed class LedgerService
         string str_acct_number = string.Empty;
         foreach (DataRow dr2 in dtbl_ledger_data.Rows)
         {
-            str_acct_number = ValueConverter.ToString(dr2[StringTable.Get(1043517217)]);
-            this.m_maxPageNo = ValueConverter.ToInteger(dr2[StringTable.Get(1043515603)]);
+            str_acct_number = ValueConverter.ToText(dr2[StringTable.Get(1043517217)]);
+            this.m_maxPageNo = ValueConverter.ToInt(dr2[StringTable.Get(1043515603)]);
         }
 
         strAccntCode = string.Empty;
@@ -197,7 +198,7 @@ internal sealed class LedgerService
         }
         DataRow dr = tb.Rows[0];
         p_dBalAmt = ValueConverter.ToDecimal(dr[StringTable.Get(1043513866)]);
-        p_strBalType = ValueConverter.ToString(dr[StringTable.Get(1043522171)]);
+        p_strBalType = ValueConverter.ToText(dr[StringTable.Get(1043522171)]);
     }
 
     public string GetAccountDetails(string json_string)
@@ -219,7 +220,7 @@ internal sealed class LedgerService
         str_acct_number = string.Empty;
         foreach (DataRow dr2 in dtbl_ledger_data.Rows)
         {
-            str_acct_number = ValueConverter.ToString(dr2[StringTable.Get(1043516248)]);
+            str_acct_number = ValueConverter.ToText(dr2[StringTable.Get(1043516248)]);
         }
 
         strQry = StringTable.Get(1043580431);
@@ -253,9 +254,9 @@ internal sealed class LedgerService
         iRowIndex = 0;
         foreach (DataRow dr3 in dtblCounter.Rows)
         {
-            if (ValueConverter.ToString(dr3[StringTable.Get(1043591337)]) != string.Empty && ValueConverter.ToString(dr3[StringTable.Get(1043591337)]) != null)
+            if (ValueConverter.ToText(dr3[StringTable.Get(1043591337)]) != string.Empty && ValueConverter.ToText(dr3[StringTable.Get(1043591337)]) != null)
             {
-                GetAccountBalance(ValueConverter.ToString(dr3[StringTable.Get(1043591337)]), ref bal_amt, ref str_bal_type);
+                GetAccountBalance(ValueConverter.ToText(dr3[StringTable.Get(1043591337)]), ref bal_amt, ref str_bal_type);
                 dtblCounter.Rows[iRowIndex][StringTable.Get(1043591304)] = str_bal_type;
                 dtblCounter.Rows[iRowIndex][StringTable.Get(1043591359)] = bal_amt;
             }
@@ -302,15 +303,15 @@ internal sealed class LedgerService
         str_ref_number = string.Empty;
         foreach (DataRow dr2 in dtbl_ledger_data.Rows)
         {
-            str_type_code = ValueConverter.ToString(dr2[StringTable.Get(1043591256)]);
-            str_search_text = ValueConverter.ToString(dr2[StringTable.Get(1043517217)]);
-            this.m_maxPageNo = ValueConverter.ToInteger(dr2[StringTable.Get(1043515603)]);
-            str_branch = ValueConverter.ToString(dr2[StringTable.Get(1043527441)]);
-            str_search_to = ValueConverter.ToString(dr2[StringTable.Get(1043591241)]);
-            str_search_from = ValueConverter.ToString(dr2[StringTable.Get(1043591287)]);
-            str_status = ValueConverter.ToString(dr2[StringTable.Get(1043591267)]);
-            str_ref_number = ValueConverter.ToString(dr2[StringTable.Get(1043514066)]);
-            str_order_flag = ValueConverter.ToString(dr2[StringTable.Get(1043504206)]);
+            str_type_code = ValueConverter.ToText(dr2[StringTable.Get(1043591256)]);
+            str_search_text = ValueConverter.ToText(dr2[StringTable.Get(1043517217)]);
+            this.m_maxPageNo = ValueConverter.ToInt(dr2[StringTable.Get(1043515603)]);
+            str_branch = ValueConverter.ToText(dr2[StringTable.Get(1043527441)]);
+            str_search_to = ValueConverter.ToText(dr2[StringTable.Get(1043591241)]);
+            str_search_from = ValueConverter.ToText(dr2[StringTable.Get(1043591287)]);
+            str_status = ValueConverter.ToText(dr2[StringTable.Get(1043591267)]);
+            str_ref_number = ValueConverter.ToText(dr2[StringTable.Get(1043514066)]);
+            str_order_flag = ValueConverter.ToText(dr2[StringTable.Get(1043504206)]);
         }
 
         strFilter = string.Empty;
@@ -462,7 +463,7 @@ internal sealed class LedgerService
 
         foreach (DataRow dr2 in p_dtbl1.Rows)
         {
-            str_accnt_number = ValueConverter.ToString(dr2[StringTable.Get(1043592748)]);
+            str_accnt_number = ValueConverter.ToText(dr2[StringTable.Get(1043592748)]);
             memb_amts = ValueConverter.ToDecimal(dr2[StringTable.Get(1043593181)]);
             str_ref_number = str_accnt_number1;
 
@@ -518,10 +519,10 @@ internal sealed class LedgerService
 
         foreach (DataRow dr2 in dtbl3.Rows)
         {
-            str_accnt_number = ValueConverter.ToString(dr2[StringTable.Get(1043592748)]);
+            str_accnt_number = ValueConverter.ToText(dr2[StringTable.Get(1043592748)]);
             memb_amts = ValueConverter.ToDecimal(dr2[StringTable.Get(1043594783)]);
             str_ref_number = str_accnt_number1;
-            if (ValueConverter.IndexOf(this.m_tbAccntDtlsOriginal, StringTable.Get(1043592748), str_accnt_number) == -1)
+            if (ValueConverter.IndexOfRow(this.m_tbAccntDtlsOriginal, StringTable.Get(1043592748), str_accnt_number) == -1)
             {
                 gnLed.Accumulate(str_accnt_number, m_strDefaultBalType, memb_amts * decimal.MinusOne, decimal.Zero, ref p_ipLed);
                 p_ipLed.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.Get(1043595248));
@@ -533,7 +534,7 @@ internal sealed class LedgerService
 
         foreach (DataRow dr3 in this.m_tbAccntDtlsOriginal.Rows)
         {
-            str_accnt_number = ValueConverter.ToString(dr3[StringTable.Get(1043592748)]);
+            str_accnt_number = ValueConverter.ToText(dr3[StringTable.Get(1043592748)]);
             memb_amts = ValueConverter.ToDecimal(dr3[StringTable.Get(1043593181)]);
             str_ref_number = str_accnt_number1;
             if (!TryGetDetailBalance(str_ref_number, str_accnt_number, ref dec_old_amt))
@@ -578,7 +579,7 @@ internal sealed class LedgerService
         str_ref_number = string.Empty;
         foreach (DataRow dr2 in dtbl_ledger_data.Rows)
         {
-            str_ref_number = ValueConverter.ToString(dr2[StringTable.Get(1043516248)]);
+            str_ref_number = ValueConverter.ToText(dr2[StringTable.Get(1043516248)]);
         }
 
         strQry = StringTable.Get(1043595236);
@@ -664,7 +665,7 @@ internal sealed class LedgerService
         foreach (DataRow dr in dtbl.Rows)
         {
             dec_amount = ValueConverter.ToDecimal(dr[StringTable.Get(1043490056)]);
-            str_accnt_code = ValueConverter.ToString(dr[StringTable.Get(1043490105)]);
+            str_accnt_code = ValueConverter.ToText(dr[StringTable.Get(1043490105)]);
             if (p_strCategory.Equals(StringTable.Get(1043489494)))
             {
                 str_accnt_code = objAccounts.ResolveAccount(p_strType);
@@ -699,7 +700,7 @@ internal sealed class LedgerService
 
         foreach (DataRow dr2 in dtbl3.Rows)
         {
-            str_accnt_number = ValueConverter.ToString(dr2[StringTable.Get(1043595023)]);
+            str_accnt_number = ValueConverter.ToText(dr2[StringTable.Get(1043595023)]);
             memb_amts = ValueConverter.ToDecimal(dr2[StringTable.Get(1043595070)]);
             gnLed.Accumulate(str_accnt_number, StringTable.Get(1043513900), memb_amts * decimal.MinusOne, decimal.Zero, ref p_ipLed);
         }
@@ -733,21 +734,21 @@ internal sealed class LedgerService
 
             if (p_str == StringTable.Get(1043495124))
             {
-                str_accnt_code = ValueConverter.ToString(drNew[StringTable.Get(1043522239)]);
+                str_accnt_code = ValueConverter.ToText(drNew[StringTable.Get(1043522239)]);
                 strQry = StringTable.Get(1043495196);
                 xdsUpd.SQLCommand = strQry;
                 xdsUpd.AddParameter(StringTable.Get(1043503529), str_accnt_code);
             }
             else if (p_str == StringTable.Get(1043495646))
             {
-                str_ref_number = ValueConverter.ToString(drNew[StringTable.Get(1043516248)]);
+                str_ref_number = ValueConverter.ToText(drNew[StringTable.Get(1043516248)]);
                 strQry = StringTable.Get(1043492008);
                 xdsUpd.SQLCommand = strQry;
                 xdsUpd.AddParameter(StringTable.Get(1043529131), str_ref_number);
             }
             else if (p_str == StringTable.Get(1043495111))
             {
-                str_ref_number = ValueConverter.ToString(drNew[StringTable.Get(1043516248)]);
+                str_ref_number = ValueConverter.ToText(drNew[StringTable.Get(1043516248)]);
                 strQry = StringTable.Get(1043492316);
                 xdsUpd = new XData(DatabaseContext.Connection);
                 p_tbl = null;
@@ -759,7 +760,7 @@ internal sealed class LedgerService
             xdsUpd.ExecuteSQLQueryToDataTable(StringTable.Get(1043527350), ref tb1, true);
             foreach (DataRow dRow in tb1.Rows)
             {
-                if (ValueConverter.ToString(dRow[StringTable.Get(1043497247)]) == StringTable.Get(1043513850))
+                if (ValueConverter.ToText(dRow[StringTable.Get(1043497247)]) == StringTable.Get(1043513850))
                 {
                     NewAccount = StringTable.Get(1043495821) + p_str + StringTable.Get(1043495865);
                     return NewAccount;
@@ -810,7 +811,7 @@ internal sealed class LedgerService
         edittagcg = -1;
         foreach (DataRow dr2 in tbl.Rows)
         {
-            edittagcg = ValueConverter.ToInteger(dr2[StringTable.Get(1043527120)]);
+            edittagcg = ValueConverter.ToInt(dr2[StringTable.Get(1043527120)]);
         }
 
         tbl_header = dsDatasetFromJson.Tables[StringTable.Get(1043488832)];
@@ -849,16 +850,16 @@ internal sealed class LedgerService
         AccessChecker objLoVoucher = new AccessChecker();
         string localErrMsg = string.Empty;
 
-        if (edittagcg == ValueConverter.NewEntry)
+        if (edittagcg == ValueConverter.AddMode)
         {
-            if (!objLoVoucher.CheckPermission(StringTable.Get(1043478074), AccessChecker.PostingMode.Create, out localErrMsg))
+            if (!objLoVoucher.biu(StringTable.Get(1043478074), AccessChecker.PostingMode.Create, out localErrMsg))
             {
                 displayMsg = StringTable.Get(1043521496) + localErrMsg;
                 return displayMsg;
             }
 
             tbl_row_dtls = tbl_header.Rows[0];
-            local_reference_number = ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043516248)]);
+            local_reference_number = ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043516248)]);
             if (local_reference_number.Trim().Equals(StringTable.Get(1043527165)))
             {
                 local_reference_number = objNumbering.BuildNumber();
@@ -871,24 +872,24 @@ internal sealed class LedgerService
                 return displayMsg;
             }
 
-            DateTime dtEntryDate = ValueConverter.ToDate(tbl_row_dtls[StringTable.Get(1043514035)]);
-            string str_party_code = ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043529480)]);
-            string str_remarks = ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043514025)]);
+            DateTime dtEntryDate = ValueConverter.ToDateTime(tbl_row_dtls[StringTable.Get(1043514035)]);
+            string str_party_code = ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043529480)]);
+            string str_remarks = ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043514025)]);
             string strAccnt1 = objAccounts.GetSettingAccount(StringTable.Get(1043593328));
             string strAccnt2 = objAccounts.GetSettingAccount(StringTable.Get(1043593319));
             string strAccnt3 = objAccounts.GetSettingAccount(StringTable.Get(1043579329));
             string strAccnt4 = objAccounts.GetSettingAccount(StringTable.Get(1043593236));
             string strAccnt5 = objAccounts.GetSettingAccount(StringTable.Get(1043593231));
             string strAccnt6 = objAccounts.GetSettingAccount(StringTable.Get(1043593276));
-            string str_accnt_code = ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043579271)]);
+            string str_accnt_code = ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043579271)]);
             decimal dec_accnt_amt = ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043579319)]);
             ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521967)]);
             decimal dec_deduct_amt = ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521932)]);
-            string str_pay_accnt = ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521571)]);
+            string str_pay_accnt = ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521571)]);
             decimal dec_paid_amt = ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043579296)]);
-            string str_tsnc_type = ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521749)]);
-            string str_audit_note = ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043527082)]);
-            string str_dist_mode = ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043593680)]);
+            string str_tsnc_type = ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521749)]);
+            string str_audit_note = ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043527082)]);
+            string str_dist_mode = ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043593680)]);
             ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043579160)]);
 
             if (dec_paid_amt != decimal.Zero && !objSales.HasSufficientBalance(str_pay_accnt, dec_paid_amt, str_party_code))
@@ -901,14 +902,14 @@ internal sealed class LedgerService
             ipLed.BeginTransaction();
             ipLed.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.Get(1043488832));
             ipLed.AddField(StringTable.Get(1043514066), local_reference_number);
-            ipLed.AddField(StringTable.Get(1043529535), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043529535)]));
-            ipLed.AddField(StringTable.Get(1043521627), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521627)]));
-            ipLed.AddField(StringTable.Get(1043529518), ValueConverter.ToDate(tbl_row_dtls[StringTable.Get(1043529518)]));
-            ipLed.AddField(StringTable.Get(1043521749), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521749)]));
-            ipLed.AddField(StringTable.Get(1043521587), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521587)]));
-            ipLed.AddField(StringTable.Get(1043492064), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043492064)]));
+            ipLed.AddField(StringTable.Get(1043529535), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043529535)]));
+            ipLed.AddField(StringTable.Get(1043521627), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521627)]));
+            ipLed.AddField(StringTable.Get(1043529518), ValueConverter.ToDateTime(tbl_row_dtls[StringTable.Get(1043529518)]));
+            ipLed.AddField(StringTable.Get(1043521749), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521749)]));
+            ipLed.AddField(StringTable.Get(1043521587), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521587)]));
+            ipLed.AddField(StringTable.Get(1043492064), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043492064)]));
             ipLed.AddField(StringTable.Get(1043521730), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521730)]));
-            ipLed.AddField(StringTable.Get(1043521743), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521743)]));
+            ipLed.AddField(StringTable.Get(1043521743), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521743)]));
             ipLed.AddField(StringTable.Get(1043522003), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043522003)]));
             ipLed.AddField(StringTable.Get(1043579253), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043579253)]));
             ipLed.AddField(StringTable.Get(1043521943), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521943)]));
@@ -917,7 +918,7 @@ internal sealed class LedgerService
             ipLed.AddField(StringTable.Get(1043521920), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521920)]));
             ipLed.AddField(StringTable.Get(1043579603), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043579603)]));
             ipLed.AddField(StringTable.Get(1043521976), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521976)]));
-            ipLed.AddField(StringTable.Get(1043521790), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521790)]));
+            ipLed.AddField(StringTable.Get(1043521790), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521790)]));
             ipLed.AddField(StringTable.Get(1043526518), DateTime.Now);
             ipLed.AddField(StringTable.Get(1043579587), strAccnt1);
             ipLed.AddField(StringTable.Get(1043579632), strAccnt2);
@@ -930,7 +931,7 @@ internal sealed class LedgerService
             ipLed.AddField(StringTable.Get(1043475626), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043475626)]));
             ipLed.AddField(StringTable.Get(1043474062), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043474062)]));
             ipLed.AddField(StringTable.Get(1043521866), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521866)]));
-            ipLed.AddField(StringTable.Get(1043521896), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521896)]));
+            ipLed.AddField(StringTable.Get(1043521896), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521896)]));
             ipLed.AddField(StringTable.Get(1043521814), ValueConverter.ToBoolean(tbl_row_dtls[StringTable.Get(1043521814)]));
             ipLed.AddField(StringTable.Get(1043593664), str_dist_mode);
             ipLed.EndBatch();
@@ -946,27 +947,27 @@ internal sealed class LedgerService
             {
                 dtl_indx++;
                 string str_line_key = local_reference_number + StringTable.Get(1043514111) + AppConfig.SystemUserName + StringTable.Get(1043514111) + DateTime.Now.Ticks.ToString() + StringTable.Get(1043514111) + dtl_indx.ToString();
-                string str_line_accnt = ValueConverter.ToString(dr4[StringTable.Get(1043522190)]);
-                string str_line_side = ValueConverter.ToString(dr4[StringTable.Get(1043522120)]);
+                string str_line_accnt = ValueConverter.ToText(dr4[StringTable.Get(1043522190)]);
+                string str_line_side = ValueConverter.ToText(dr4[StringTable.Get(1043522120)]);
                 decimal dec_line_amt = ValueConverter.ToDecimal(dr4[StringTable.Get(1043521770)]);
-                string str_line_type = ValueConverter.ToString(dr4[StringTable.Get(1043521749)]);
+                string str_line_type = ValueConverter.ToText(dr4[StringTable.Get(1043521749)]);
                 decimal dec_line_rate = ValueConverter.ToDecimal(dr4[StringTable.Get(1043495082)]);
 
                 ipLed.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.Get(1043489061));
                 ipLed.AddField(StringTable.Get(1043514087), str_line_key);
                 ipLed.AddField(StringTable.Get(1043527925), dtl_indx);
                 ipLed.AddField(StringTable.Get(1043514066), local_reference_number);
-                ipLed.AddField(StringTable.Get(1043522190), ValueConverter.ToString(dr4[StringTable.Get(1043522190)]));
+                ipLed.AddField(StringTable.Get(1043522190), ValueConverter.ToText(dr4[StringTable.Get(1043522190)]));
                 ipLed.AddField(StringTable.Get(1043521770), ValueConverter.ToDecimal(dr4[StringTable.Get(1043521770)]));
                 ipLed.AddField(StringTable.Get(1043579485), ValueConverter.ToDecimal(dr4[StringTable.Get(1043579485)]));
-                ipLed.AddField(StringTable.Get(1043522120), ValueConverter.ToString(dr4[StringTable.Get(1043522120)]));
+                ipLed.AddField(StringTable.Get(1043522120), ValueConverter.ToText(dr4[StringTable.Get(1043522120)]));
                 ipLed.AddField(StringTable.Get(1043522150), ValueConverter.ToDecimal(dr4[StringTable.Get(1043522150)]));
                 ipLed.AddField(StringTable.Get(1043522078), ValueConverter.ToDecimal(dr4[StringTable.Get(1043522078)]));
                 ipLed.AddField(StringTable.Get(1043516129), ValueConverter.ToDecimal(dr4[StringTable.Get(1043516129)]));
                 ipLed.AddField(StringTable.Get(1043521920), ValueConverter.ToDecimal(dr4[StringTable.Get(1043521920)]));
                 ipLed.AddField(StringTable.Get(1043526518), DateTime.Now);
-                ipLed.AddField(StringTable.Get(1043579422), ValueConverter.ToString(dr4[StringTable.Get(1043579422)]));
-                ipLed.AddField(StringTable.Get(1043522084), ValueConverter.ToString(dr4[StringTable.Get(1043522084)]));
+                ipLed.AddField(StringTable.Get(1043579422), ValueConverter.ToText(dr4[StringTable.Get(1043579422)]));
+                ipLed.AddField(StringTable.Get(1043522084), ValueConverter.ToText(dr4[StringTable.Get(1043522084)]));
                 ipLed.AddField(StringTable.Get(1043495082), dec_line_rate);
                 if (str_dist_mode == StringTable.Get(1043513754))
                 {
@@ -975,8 +976,8 @@ internal sealed class LedgerService
                 }
                 else
                 {
-                    ipLed.AddField(StringTable.Get(1043595023), ValueConverter.ToString(dr4[StringTable.Get(1043595023)]));
-                    ipLed.AddField(StringTable.Get(1043591337), ValueConverter.ToString(dr4[StringTable.Get(1043591337)]));
+                    ipLed.AddField(StringTable.Get(1043595023), ValueConverter.ToText(dr4[StringTable.Get(1043595023)]));
+                    ipLed.AddField(StringTable.Get(1043591337), ValueConverter.ToText(dr4[StringTable.Get(1043591337)]));
                 }
                 ipLed.AddField(StringTable.Get(1043595070), ValueConverter.ToDecimal(dr4[StringTable.Get(1043595070)]));
                 ipLed.EndBatch();
@@ -984,15 +985,15 @@ internal sealed class LedgerService
                 objSales.QueueFlaggedRecord(str_line_accnt, str_party_code, str_line_side, decimal.MinusOne * dec_line_amt, dec_line_rate, str_line_type, false, ref ipLed);
                 if (str_dist_mode != StringTable.Get(1043513754))
                 {
-                    AdjustDetailAmount(ValueConverter.ToString(dr4[StringTable.Get(1043595023)]), ValueConverter.ToDecimal(dr4[StringTable.Get(1043595070)]), decimal.Zero);
+                    AdjustDetailAmount(ValueConverter.ToText(dr4[StringTable.Get(1043595023)]), ValueConverter.ToDecimal(dr4[StringTable.Get(1043595070)]), decimal.Zero);
                 }
                 if (str_dist_mode == StringTable.Get(1043513754))
                 {
-                    objSales.QueueDatedTypeRecord(str_line_key, local_reference_number, dtEntryDate, str_tsnc_type, ValueConverter.ToString(dr4[StringTable.Get(1043521749)]), str_party_code, ValueConverter.ToString(dr4[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr4[StringTable.Get(1043521770)]), ValueConverter.ToString(dr4[StringTable.Get(1043522120)]), dec_line_rate, ref ipLed);
+                    objSales.QueueDatedTypeRecord(str_line_key, local_reference_number, dtEntryDate, str_tsnc_type, ValueConverter.ToText(dr4[StringTable.Get(1043521749)]), str_party_code, ValueConverter.ToText(dr4[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr4[StringTable.Get(1043521770)]), ValueConverter.ToText(dr4[StringTable.Get(1043522120)]), dec_line_rate, ref ipLed);
                 }
                 else
                 {
-                    objSales.QueueLineRecord(str_line_key, local_reference_number, ValueConverter.ToString(dr4[StringTable.Get(1043591337)]), str_tsnc_type, str_party_code, ValueConverter.ToString(dr4[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr4[StringTable.Get(1043521770)]), ValueConverter.ToString(dr4[StringTable.Get(1043522120)]), dec_line_rate, ref ipLed);
+                    objSales.QueueLineRecord(str_line_key, local_reference_number, ValueConverter.ToText(dr4[StringTable.Get(1043591337)]), str_tsnc_type, str_party_code, ValueConverter.ToText(dr4[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr4[StringTable.Get(1043521770)]), ValueConverter.ToText(dr4[StringTable.Get(1043522120)]), dec_line_rate, ref ipLed);
                 }
             }
 
@@ -1002,7 +1003,7 @@ internal sealed class LedgerService
             }
             else
             {
-                PostDistributedDetails(ref ipLed, local_reference_number, tbl_lines, this.m_tbAccntDtlsOriginal, decimal.Zero, ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521866)]), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521896)]));
+                PostDistributedDetails(ref ipLed, local_reference_number, tbl_lines, this.m_tbAccntDtlsOriginal, decimal.Zero, ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043521866)]), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521896)]));
             }
 
             if (dec_paid_amt != decimal.Zero)
@@ -1014,11 +1015,11 @@ internal sealed class LedgerService
             objJournal.SetFields(local_reference_number, dtEntryDate, str_party_code, JournalEntryWriter.SalesJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), str_remarks);
             if (AccountLookup.CurrentMode == AccountLookup.LookupMode.Combined)
             {
-                WriteCategoryJournalLines(str_tsnc_type, local_reference_number, StringTable.Get(1043489494), StringTable.Get(1043513410), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLed);
+                WriteCategoryJournalLines(str_tsnc_type, local_reference_number, StringTable.Get(1043489494), StringTable.Get(1043513410), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLed);
             }
             else
             {
-                WriteCategoryJournalLines(str_tsnc_type, local_reference_number, StringTable.Get(1043495000), StringTable.Get(1043513362), ValueConverter.ToString(tbl_row_dtls[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLed);
+                WriteCategoryJournalLines(str_tsnc_type, local_reference_number, StringTable.Get(1043495000), StringTable.Get(1043513362), ValueConverter.ToText(tbl_row_dtls[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLed);
             }
             objJournal.WriteAmountLine(strAccnt5, StringTable.Get(1043513362), dec_deduct_amt, ref journal_line, ref ipLed);
             objJournal.WriteAmountLine(strAccnt1, StringTable.Get(1043513410), ValueConverter.ToDecimal(tbl_row_dtls[StringTable.Get(1043579198)]), ref journal_line, ref ipLed);
@@ -1043,36 +1044,36 @@ internal sealed class LedgerService
                 displayMsg = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, errTxt);
             }
         }
-        else if (edittagcg == ValueConverter.EditEntry)
+        else if (edittagcg == ValueConverter.EditMode)
         {
-            if (!objLoVoucher.CheckPermission(StringTable.Get(1043478074), AccessChecker.PostingMode.Modify, out localErrMsg))
+            if (!objLoVoucher.biu(StringTable.Get(1043478074), AccessChecker.PostingMode.Modify, out localErrMsg))
             {
                 displayMsg = StringTable.Get(1043521496) + localErrMsg;
                 return displayMsg;
             }
 
             drEditHeader = tbl_header.Rows[0];
-            edit_reference_number = ValueConverter.ToString(drEditHeader[StringTable.Get(1043516248)]);
-            string str_old_reference = ValueConverter.ToString(drEditHeader[StringTable.Get(1043526991)]);
-            DateTime dtEntryDate = ValueConverter.ToDate(drEditHeader[StringTable.Get(1043514035)]);
-            string str_party_code = ValueConverter.ToString(drEditHeader[StringTable.Get(1043529480)]);
-            string str_remarks = ValueConverter.ToString(drEditHeader[StringTable.Get(1043514025)]);
+            edit_reference_number = ValueConverter.ToText(drEditHeader[StringTable.Get(1043516248)]);
+            string str_old_reference = ValueConverter.ToText(drEditHeader[StringTable.Get(1043526991)]);
+            DateTime dtEntryDate = ValueConverter.ToDateTime(drEditHeader[StringTable.Get(1043514035)]);
+            string str_party_code = ValueConverter.ToText(drEditHeader[StringTable.Get(1043529480)]);
+            string str_remarks = ValueConverter.ToText(drEditHeader[StringTable.Get(1043514025)]);
             string strAccnt1 = objAccounts.GetSettingAccount(StringTable.Get(1043593328));
             string strAccnt2 = objAccounts.GetSettingAccount(StringTable.Get(1043593319));
             string strAccnt3 = objAccounts.GetSettingAccount(StringTable.Get(1043579329));
             string strAccnt4 = objAccounts.GetSettingAccount(StringTable.Get(1043593236));
             string strAccnt5 = objAccounts.GetSettingAccount(StringTable.Get(1043593231));
             string strAccnt6 = objAccounts.GetSettingAccount(StringTable.Get(1043593276));
-            string str_accnt_code = ValueConverter.ToString(drEditHeader[StringTable.Get(1043579271)]);
+            string str_accnt_code = ValueConverter.ToText(drEditHeader[StringTable.Get(1043579271)]);
             decimal dec_accnt_amt = ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043579319)]);
             ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521967)]);
             decimal dec_deduct_amt = ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521932)]);
-            string str_pay_accnt = ValueConverter.ToString(drEditHeader[StringTable.Get(1043521571)]);
+            string str_pay_accnt = ValueConverter.ToText(drEditHeader[StringTable.Get(1043521571)]);
             decimal dec_paid_amt = ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043579296)]);
             decimal dec_prev_paid_amt = ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043593631)]);
-            string str_tsnc_type = ValueConverter.ToString(drEditHeader[StringTable.Get(1043521749)]);
-            string str_audit_note = ValueConverter.ToString(drEditHeader[StringTable.Get(1043527082)]);
-            string str_dist_mode = ValueConverter.ToString(drEditHeader[StringTable.Get(1043593680)]);
+            string str_tsnc_type = ValueConverter.ToText(drEditHeader[StringTable.Get(1043521749)]);
+            string str_audit_note = ValueConverter.ToText(drEditHeader[StringTable.Get(1043527082)]);
+            string str_dist_mode = ValueConverter.ToText(drEditHeader[StringTable.Get(1043593680)]);
 
             if (dec_paid_amt != decimal.Zero && dec_paid_amt > dec_prev_paid_amt && !objSales.HasSufficientBalance(str_pay_accnt, dec_paid_amt, str_party_code))
             {
@@ -1084,14 +1085,14 @@ internal sealed class LedgerService
             ipLedEdit.BeginTransaction();
             ipLedEdit.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043488832));
             ipLedEdit.AddField(StringTable.Get(1043514066), edit_reference_number);
-            ipLedEdit.AddField(StringTable.Get(1043529535), ValueConverter.ToString(drEditHeader[StringTable.Get(1043529535)]));
-            ipLedEdit.AddField(StringTable.Get(1043521627), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521627)]));
-            ipLedEdit.AddField(StringTable.Get(1043529518), ValueConverter.ToDate(drEditHeader[StringTable.Get(1043529518)]));
-            ipLedEdit.AddField(StringTable.Get(1043521749), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521749)]));
-            ipLedEdit.AddField(StringTable.Get(1043521587), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521587)]));
-            ipLedEdit.AddField(StringTable.Get(1043492064), ValueConverter.ToString(drEditHeader[StringTable.Get(1043492064)]));
+            ipLedEdit.AddField(StringTable.Get(1043529535), ValueConverter.ToText(drEditHeader[StringTable.Get(1043529535)]));
+            ipLedEdit.AddField(StringTable.Get(1043521627), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521627)]));
+            ipLedEdit.AddField(StringTable.Get(1043529518), ValueConverter.ToDateTime(drEditHeader[StringTable.Get(1043529518)]));
+            ipLedEdit.AddField(StringTable.Get(1043521749), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521749)]));
+            ipLedEdit.AddField(StringTable.Get(1043521587), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521587)]));
+            ipLedEdit.AddField(StringTable.Get(1043492064), ValueConverter.ToText(drEditHeader[StringTable.Get(1043492064)]));
             ipLedEdit.AddField(StringTable.Get(1043521730), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521730)]));
-            ipLedEdit.AddField(StringTable.Get(1043521743), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521743)]));
+            ipLedEdit.AddField(StringTable.Get(1043521743), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521743)]));
             ipLedEdit.AddField(StringTable.Get(1043522003), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043522003)]));
             ipLedEdit.AddField(StringTable.Get(1043579253), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043579253)]));
             ipLedEdit.AddField(StringTable.Get(1043521943), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521943)]));
@@ -1100,7 +1101,7 @@ internal sealed class LedgerService
             ipLedEdit.AddField(StringTable.Get(1043521920), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521920)]));
             ipLedEdit.AddField(StringTable.Get(1043579603), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043579603)]));
             ipLedEdit.AddField(StringTable.Get(1043521976), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521976)]));
-            ipLedEdit.AddField(StringTable.Get(1043521790), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521790)]));
+            ipLedEdit.AddField(StringTable.Get(1043521790), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521790)]));
             ipLedEdit.AddField(StringTable.Get(1043526518), DateTime.Now);
             ipLedEdit.AddField(StringTable.Get(1043579587), strAccnt1);
             ipLedEdit.AddField(StringTable.Get(1043579632), strAccnt2);
@@ -1114,7 +1115,7 @@ internal sealed class LedgerService
             ipLedEdit.AddField(StringTable.Get(1043474062), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043474062)]));
             ipLedEdit.AddField(StringTable.Get(1043593664), str_dist_mode);
             ipLedEdit.AddField(StringTable.Get(1043521866), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521866)]));
-            ipLedEdit.AddField(StringTable.Get(1043521896), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521896)]));
+            ipLedEdit.AddField(StringTable.Get(1043521896), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521896)]));
             ipLedEdit.AddField(StringTable.Get(1043521814), ValueConverter.ToBoolean(drEditHeader[StringTable.Get(1043521814)]));
             ipLedEdit.AddCondition(StringTable.Get(1043514066), StringTable.Get(1043515119), str_old_reference, string.Empty);
             ipLedEdit.EndBatch();
@@ -1138,21 +1139,21 @@ internal sealed class LedgerService
             {
                 foreach (DataRow dr1 in tbl_voucher.Rows)
                 {
-                    string str_line_key = ValueConverter.ToString(dr1[StringTable.Get(1043514087)]);
-                    if (ValueConverter.IndexOf(tbl_lines, StringTable.Get(1043514087), str_line_key) == -1)
+                    string str_line_key = ValueConverter.ToText(dr1[StringTable.Get(1043514087)]);
+                    if (ValueConverter.IndexOfRow(tbl_lines, StringTable.Get(1043514087), str_line_key) == -1)
                     {
                         ValueConverter.ToDecimal(ValueConverter.FindRow(tbl_voucher, StringTable.Get(1043514087), str_line_key)[StringTable.Get(1043521770)]);
-                        string str_old_type = ValueConverter.ToString(dr1[StringTable.Get(1043521749)]);
+                        string str_old_type = ValueConverter.ToText(dr1[StringTable.Get(1043521749)]);
                         decimal dec_old_rate = ValueConverter.ToDecimal(dr1[StringTable.Get(1043495082)]);
-                        objSales.QueueFlaggedRecord(ValueConverter.ToString(dr1[StringTable.Get(1043522190)]), str_party_code, ValueConverter.ToString(dr1[StringTable.Get(1043522120)]), ValueConverter.ToDecimal(dr1[StringTable.Get(1043521770)]), dec_old_rate, str_old_type, false, ref ipLedEdit);
-                        QueueLineReversal(ValueConverter.ToString(dr1[StringTable.Get(1043514087)]), str_old_reference, ref ipLedEdit);
+                        objSales.QueueFlaggedRecord(ValueConverter.ToText(dr1[StringTable.Get(1043522190)]), str_party_code, ValueConverter.ToText(dr1[StringTable.Get(1043522120)]), ValueConverter.ToDecimal(dr1[StringTable.Get(1043521770)]), dec_old_rate, str_old_type, false, ref ipLedEdit);
+                        QueueLineReversal(ValueConverter.ToText(dr1[StringTable.Get(1043514087)]), str_old_reference, ref ipLedEdit);
                         if (str_dist_mode == StringTable.Get(1043513754))
                         {
-                            objSales.QueueZeroedStatusRecord(str_line_key, ValueConverter.ToString(drEditHeader[StringTable.Get(1043514066)]), ValueConverter.ToString(drEditHeader[StringTable.Get(1043522190)]), ref ipLedEdit);
+                            objSales.QueueZeroedStatusRecord(str_line_key, ValueConverter.ToText(drEditHeader[StringTable.Get(1043514066)]), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522190)]), ref ipLedEdit);
                         }
                         else
                         {
-                            objSales.QueueSimpleRecord(str_line_key, ValueConverter.ToString(dr1[StringTable.Get(1043514066)]), ValueConverter.ToString(dr1[StringTable.Get(1043591337)]), ValueConverter.ToString(dr1[StringTable.Get(1043522190)]), ref ipLedEdit);
+                            objSales.QueueSimpleRecord(str_line_key, ValueConverter.ToText(dr1[StringTable.Get(1043514066)]), ValueConverter.ToText(dr1[StringTable.Get(1043591337)]), ValueConverter.ToText(dr1[StringTable.Get(1043522190)]), ref ipLedEdit);
                         }
                         ipLedEdit.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.Get(1043489061));
                         ipLedEdit.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), str_line_key, string.Empty);
@@ -1164,18 +1165,18 @@ internal sealed class LedgerService
             int maxDTLIndex = 1;
             foreach (DataRow dr2 in tbl_lines.Rows)
             {
-                string str22 = ValueConverter.ToString(dr2[StringTable.Get(1043527328)]);
-                if (ValueConverter.ToString(dr2[StringTable.Get(1043527249)]).Equals(StringTable.Get(1043527260)))
+                string str22 = ValueConverter.ToText(dr2[StringTable.Get(1043527328)]);
+                if (ValueConverter.ToText(dr2[StringTable.Get(1043527249)]).Equals(StringTable.Get(1043527260)))
                 {
                     DataRow dr3 = ValueConverter.FindRow(tbl_voucher, StringTable.Get(1043514087), str22);
-                    ValueConverter.ToString(dr2[StringTable.Get(1043579422)]);
-                    ValueConverter.ToString(dr3[StringTable.Get(1043522190)]);
-                    string str_line_accnt = ValueConverter.ToString(dr2[StringTable.Get(1043522190)]);
-                    ValueConverter.ToString(dr3[StringTable.Get(1043522120)]);
-                    string str_line_side = ValueConverter.ToString(dr2[StringTable.Get(1043522120)]);
+                    ValueConverter.ToText(dr2[StringTable.Get(1043579422)]);
+                    ValueConverter.ToText(dr3[StringTable.Get(1043522190)]);
+                    string str_line_accnt = ValueConverter.ToText(dr2[StringTable.Get(1043522190)]);
+                    ValueConverter.ToText(dr3[StringTable.Get(1043522120)]);
+                    string str_line_side = ValueConverter.ToText(dr2[StringTable.Get(1043522120)]);
                     ValueConverter.ToDecimal(dr3[StringTable.Get(1043521770)]);
                     decimal dec_line_amt = ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]);
-                    string str_line_type = ValueConverter.ToString(dr2[StringTable.Get(1043521749)]);
+                    string str_line_type = ValueConverter.ToText(dr2[StringTable.Get(1043521749)]);
                     decimal dec_line_rate = ValueConverter.ToDecimal(dr2[StringTable.Get(1043495082)]);
                     ValueConverter.ToDecimal(dr3[StringTable.Get(1043495082)]);
 
@@ -1183,20 +1184,20 @@ internal sealed class LedgerService
                     ipLedEdit.AddField(StringTable.Get(1043514087), str22);
                     ipLedEdit.AddField(StringTable.Get(1043527925), maxDTLIndex);
                     ipLedEdit.AddField(StringTable.Get(1043514066), edit_reference_number);
-                    ipLedEdit.AddField(StringTable.Get(1043522190), ValueConverter.ToString(dr2[StringTable.Get(1043522190)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522190), ValueConverter.ToText(dr2[StringTable.Get(1043522190)]));
                     ipLedEdit.AddField(StringTable.Get(1043521770), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]));
                     ipLedEdit.AddField(StringTable.Get(1043579485), ValueConverter.ToDecimal(dr2[StringTable.Get(1043579485)]));
-                    ipLedEdit.AddField(StringTable.Get(1043522120), ValueConverter.ToString(dr2[StringTable.Get(1043522120)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522120), ValueConverter.ToText(dr2[StringTable.Get(1043522120)]));
                     ipLedEdit.AddField(StringTable.Get(1043522150), ValueConverter.ToDecimal(dr2[StringTable.Get(1043522150)]));
                     ipLedEdit.AddField(StringTable.Get(1043522078), ValueConverter.ToDecimal(dr2[StringTable.Get(1043522078)]));
                     ipLedEdit.AddField(StringTable.Get(1043516129), ValueConverter.ToDecimal(dr2[StringTable.Get(1043516129)]));
                     ipLedEdit.AddField(StringTable.Get(1043521920), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521920)]));
                     ipLedEdit.AddField(StringTable.Get(1043526518), DateTime.Now);
-                    ipLedEdit.AddField(StringTable.Get(1043579422), ValueConverter.ToString(dr2[StringTable.Get(1043579422)]));
-                    ipLedEdit.AddField(StringTable.Get(1043522084), ValueConverter.ToString(dr2[StringTable.Get(1043522084)]));
+                    ipLedEdit.AddField(StringTable.Get(1043579422), ValueConverter.ToText(dr2[StringTable.Get(1043579422)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522084), ValueConverter.ToText(dr2[StringTable.Get(1043522084)]));
                     ipLedEdit.AddField(StringTable.Get(1043495082), dec_line_rate);
-                    ipLedEdit.AddField(StringTable.Get(1043595023), ValueConverter.ToString(dr2[StringTable.Get(1043595023)]));
-                    ipLedEdit.AddField(StringTable.Get(1043591337), ValueConverter.ToString(dr2[StringTable.Get(1043591337)]));
+                    ipLedEdit.AddField(StringTable.Get(1043595023), ValueConverter.ToText(dr2[StringTable.Get(1043595023)]));
+                    ipLedEdit.AddField(StringTable.Get(1043591337), ValueConverter.ToText(dr2[StringTable.Get(1043591337)]));
                     ipLedEdit.AddField(StringTable.Get(1043595070), ValueConverter.ToDecimal(dr2[StringTable.Get(1043595070)]));
                     ipLedEdit.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), str22, string.Empty);
                     ipLedEdit.EndBatch();
@@ -1204,54 +1205,54 @@ internal sealed class LedgerService
                     objSales.QueueFlaggedRecord(str_line_accnt, str_party_code, str_line_side, decimal.MinusOne * dec_line_amt, dec_line_rate, str_line_type, false, ref ipLedEdit);
                     if (str_dist_mode != StringTable.Get(1043513754))
                     {
-                        AdjustDetailAmount(ValueConverter.ToString(dr2[StringTable.Get(1043595023)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043595070)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043593283)]));
+                        AdjustDetailAmount(ValueConverter.ToText(dr2[StringTable.Get(1043595023)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043595070)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043593283)]));
                     }
                     if (str_dist_mode == StringTable.Get(1043513754))
                     {
-                        objSales.QueueDatedTypeRecord(ValueConverter.ToString(dr2[StringTable.Get(1043514087)]), edit_reference_number, dtEntryDate, str_tsnc_type, str_line_type, str_party_code, ValueConverter.ToString(dr2[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]), ValueConverter.ToString(dr2[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
+                        objSales.QueueDatedTypeRecord(ValueConverter.ToText(dr2[StringTable.Get(1043514087)]), edit_reference_number, dtEntryDate, str_tsnc_type, str_line_type, str_party_code, ValueConverter.ToText(dr2[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]), ValueConverter.ToText(dr2[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
                     }
                     else
                     {
-                        objSales.QueueLineRecord(str22, edit_reference_number, ValueConverter.ToString(dr2[StringTable.Get(1043591337)]), str_tsnc_type, str_party_code, ValueConverter.ToString(dr2[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]), ValueConverter.ToString(dr2[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
+                        objSales.QueueLineRecord(str22, edit_reference_number, ValueConverter.ToText(dr2[StringTable.Get(1043591337)]), str_tsnc_type, str_party_code, ValueConverter.ToText(dr2[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]), ValueConverter.ToText(dr2[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
                     }
                 }
-                else if (ValueConverter.ToString(dr2[StringTable.Get(1043527249)]).Equals(StringTable.Get(1043527240)))
+                else if (ValueConverter.ToText(dr2[StringTable.Get(1043527249)]).Equals(StringTable.Get(1043527240)))
                 {
                     string str_new_key = edit_reference_number + StringTable.Get(1043514111) + AppConfig.SystemUserName + StringTable.Get(1043514111) + DateTime.Now.Ticks.ToString() + StringTable.Get(1043514111) + maxDTLIndex.ToString();
-                    string str_line_accnt = ValueConverter.ToString(dr2[StringTable.Get(1043522190)]);
-                    string str_line_side = ValueConverter.ToString(dr2[StringTable.Get(1043522120)]);
+                    string str_line_accnt = ValueConverter.ToText(dr2[StringTable.Get(1043522190)]);
+                    string str_line_side = ValueConverter.ToText(dr2[StringTable.Get(1043522120)]);
                     decimal dec_line_amt = ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]);
-                    string str_line_type = ValueConverter.ToString(dr2[StringTable.Get(1043521749)]);
+                    string str_line_type = ValueConverter.ToText(dr2[StringTable.Get(1043521749)]);
                     decimal dec_line_rate = ValueConverter.ToDecimal(dr2[StringTable.Get(1043495082)]);
 
                     ipLedEdit.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.Get(1043489061));
                     ipLedEdit.AddField(StringTable.Get(1043514087), str_new_key);
                     ipLedEdit.AddField(StringTable.Get(1043527925), maxDTLIndex);
                     ipLedEdit.AddField(StringTable.Get(1043514066), edit_reference_number);
-                    ipLedEdit.AddField(StringTable.Get(1043522190), ValueConverter.ToString(drEditHeader[StringTable.Get(1043522190)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522190), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522190)]));
                     ipLedEdit.AddField(StringTable.Get(1043521770), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521770)]));
                     ipLedEdit.AddField(StringTable.Get(1043579485), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043579485)]));
-                    ipLedEdit.AddField(StringTable.Get(1043522120), ValueConverter.ToString(drEditHeader[StringTable.Get(1043522120)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522120), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522120)]));
                     ipLedEdit.AddField(StringTable.Get(1043522150), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043522150)]));
                     ipLedEdit.AddField(StringTable.Get(1043522078), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043522078)]));
                     ipLedEdit.AddField(StringTable.Get(1043516129), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043516129)]));
                     ipLedEdit.AddField(StringTable.Get(1043521920), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521920)]));
                     ipLedEdit.AddField(StringTable.Get(1043526518), DateTime.Now);
-                    ipLedEdit.AddField(StringTable.Get(1043522084), ValueConverter.ToString(drEditHeader[StringTable.Get(1043522084)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522084), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522084)]));
                     ipLedEdit.EndBatch();
 
                     objSales.QueueFlaggedRecord(str_line_accnt, str_party_code, str_line_side, decimal.MinusOne * dec_line_amt, dec_line_rate, str_line_type, false, ref ipLedEdit);
                     if (str_dist_mode != StringTable.Get(1043513754))
                     {
-                        AdjustDetailAmount(ValueConverter.ToString(dr2[StringTable.Get(1043595023)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043595070)]), decimal.Zero);
+                        AdjustDetailAmount(ValueConverter.ToText(dr2[StringTable.Get(1043595023)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043595070)]), decimal.Zero);
                     }
                     if (str_dist_mode == StringTable.Get(1043513754))
                     {
-                        objSales.QueueDatedTypeRecord(str_new_key, edit_reference_number, dtEntryDate, str_tsnc_type, str_line_type, str_party_code, ValueConverter.ToString(drEditHeader[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521770)]), ValueConverter.ToString(drEditHeader[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
+                        objSales.QueueDatedTypeRecord(str_new_key, edit_reference_number, dtEntryDate, str_tsnc_type, str_line_type, str_party_code, ValueConverter.ToText(drEditHeader[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521770)]), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
                     }
                     else
                     {
-                        objSales.QueueLineRecord(str_new_key, edit_reference_number, ValueConverter.ToString(dr2[StringTable.Get(1043591337)]), str_tsnc_type, str_party_code, ValueConverter.ToString(dr2[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]), ValueConverter.ToString(dr2[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
+                        objSales.QueueLineRecord(str_new_key, edit_reference_number, ValueConverter.ToText(dr2[StringTable.Get(1043591337)]), str_tsnc_type, str_party_code, ValueConverter.ToText(dr2[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]), ValueConverter.ToText(dr2[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
                     }
                 }
                 else
@@ -1270,7 +1271,7 @@ internal sealed class LedgerService
             }
             else
             {
-                PostDistributedDetails(ref ipLedEdit, edit_reference_number, tbl_lines, this.m_tbAccntDtlsOriginal, decimal.Zero, ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521866)]), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521896)]));
+                PostDistributedDetails(ref ipLedEdit, edit_reference_number, tbl_lines, this.m_tbAccntDtlsOriginal, decimal.Zero, ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521866)]), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521896)]));
             }
 
             objSales.QueueRemoveEntries(edit_reference_number, str_tsnc_type, ref ipLedEdit);
@@ -1284,11 +1285,11 @@ internal sealed class LedgerService
             objJournal.WriteFooter(ref ipLedEdit);
             if (AccountLookup.CurrentMode == AccountLookup.LookupMode.Combined)
             {
-                WriteCategoryJournalLines(str_tsnc_type, edit_reference_number, StringTable.Get(1043489494), StringTable.Get(1043513410), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLedEdit);
+                WriteCategoryJournalLines(str_tsnc_type, edit_reference_number, StringTable.Get(1043489494), StringTable.Get(1043513410), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLedEdit);
             }
             else
             {
-                WriteCategoryJournalLines(str_tsnc_type, edit_reference_number, StringTable.Get(1043495000), StringTable.Get(1043513362), ValueConverter.ToString(drEditHeader[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLedEdit);
+                WriteCategoryJournalLines(str_tsnc_type, edit_reference_number, StringTable.Get(1043495000), StringTable.Get(1043513362), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLedEdit);
             }
             objJournal.WriteAmountLine(strAccnt5, StringTable.Get(1043513362), dec_deduct_amt, ref journal_line, ref ipLedEdit);
             objJournal.WriteAmountLine(strAccnt1, StringTable.Get(1043513410), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043579198)]), ref journal_line, ref ipLedEdit);
@@ -1341,9 +1342,9 @@ internal sealed class LedgerService
 
         foreach (DataRow dr2 in tbl_entries.Rows)
         {
-            str_ref_number = ValueConverter.ToString(dr2[StringTable.Get(1043516248)]);
+            str_ref_number = ValueConverter.ToText(dr2[StringTable.Get(1043516248)]);
             string str_module_code = StringTable.Get(1043514331);
-            string str_audit_note = ValueConverter.ToString(dr2[StringTable.Get(1043527082)]);
+            string str_audit_note = ValueConverter.ToText(dr2[StringTable.Get(1043527082)]);
             ipLed = new CommandBuilder();
             ipLed.BeginTransaction();
             QueueDetailRemoval(ref ipLed, str_ref_number);
@@ -1399,7 +1400,7 @@ internal sealed class LedgerService
 
         foreach (DataRow dr2 in dtbl3.Rows)
         {
-            str_accnt_number = ValueConverter.ToString(dr2[StringTable.Get(1043592748)]);
+            str_accnt_number = ValueConverter.ToText(dr2[StringTable.Get(1043592748)]);
             memb_amts = ValueConverter.ToDecimal(dr2[StringTable.Get(1043594783)]);
             gnLed.Accumulate(str_accnt_number, str_bal_type, memb_amts * decimal.MinusOne, decimal.Zero, ref p_ipLed);
         }

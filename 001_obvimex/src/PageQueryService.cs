@@ -50,7 +50,7 @@ internal sealed class PageQueryService
 			serialNo = ValueConverter.ToText(dataRow[StringTable.Get(1043472818)]);
 			companyNo = ValueConverter.ToText(dataRow[StringTable.Get(1043472802)]);
 			accessToken = ValueConverter.ToText(dataRow[StringTable.Get(1043472722)]);
-			pageNumber = ValueConverter.ToInt32(dataRow[StringTable.Get(1043515603)]);
+			pageNumber = ValueConverter.ToInt(dataRow[StringTable.Get(1043515603)]);
 		}
 		DataTable dataTable;
 		whereSql = string.Empty;
@@ -166,7 +166,7 @@ internal sealed class PageQueryService
 			serialNo = ValueConverter.ToText(dataRow[StringTable.Get(1043472818)]);
 			companyNo = ValueConverter.ToText(dataRow[StringTable.Get(1043472802)]);
 			accessToken = ValueConverter.ToText(dataRow[StringTable.Get(1043472722)]);
-			pageNumber = ValueConverter.ToInt32(dataRow[StringTable.Get(1043515603)]);
+			pageNumber = ValueConverter.ToInt(dataRow[StringTable.Get(1043515603)]);
 		}
 		DataTable dataTable;
 		whereSql = string.Empty;

@@ -1,3 +1,4 @@
+using obvimex;
 using System.Data;
 using System.Web;
 using System.Web.SessionState;
@@ -208,9 +209,9 @@ sealed class PageQueryService2
 		AccessChecker access = new AccessChecker();
 		string accessMessage = string.Empty;
 
-		if( mode == ValueConverter.ModeAdd )
+		if( mode == ValueConverter.AddMode )
 		{
-			if( !access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.Add, out accessMessage ) )
+			if( !access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.Add, out accessMessage ) )
 			{
 				return StringTable.Get(1043521496) + accessMessage;
 			}
@@ -229,7 +230,7 @@ sealed class PageQueryService2
 				return StringTable.Get(1043529490) + recordNo + StringTable.Get(1043527066);
 			}
 
-			DateTime entryDate = ValueConverter.ToDate( head[StringTable.Get(1043514035)] );
+			DateTime entryDate = ValueConverter.ToDateTime( head[StringTable.Get(1043514035)] );
 			string reference = ValueConverter.ToText( head[StringTable.Get(1043529480)] );
 			string memo = ValueConverter.ToText( head[StringTable.Get(1043514025)] );
 			string account = ValueConverter.ToText( head[StringTable.Get(1043513944)] );
@@ -298,9 +299,9 @@ sealed class PageQueryService2
 				result = TextConstants.ConcatWithSeparator( TextConstants.TertiaryKey, executeError );
 			}
 		}
-		else if( mode == ValueConverter.ModeEdit )
+		else if( mode == ValueConverter.EditMode )
 		{
-			if( !access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.Edit, out accessMessage ) )
+			if( !access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.Edit, out accessMessage ) )
 			{
 				return StringTable.Get(1043521496) + accessMessage;
 			}
@@ -309,7 +310,7 @@ sealed class PageQueryService2
 			string recordNo = ValueConverter.ToText( head[StringTable.Get(1043516248)] );
 			string originalNo = ValueConverter.ToText( head[StringTable.Get(1043526991)] );
 			string description = ValueConverter.ToText( head[StringTable.Get(1043527082)] );
-			DateTime entryDate = ValueConverter.ToDate( head[StringTable.Get(1043514035)] );
+			DateTime entryDate = ValueConverter.ToDateTime( head[StringTable.Get(1043514035)] );
 			string reference = ValueConverter.ToText( head[StringTable.Get(1043529480)] );
 			string memo = ValueConverter.ToText( head[StringTable.Get(1043514025)] );
 			string account = ValueConverter.ToText( head[StringTable.Get(1043513944)] );
@@ -354,7 +355,7 @@ sealed class PageQueryService2
 				foreach( DataRow row in existing.Rows )
 				{
 					string existingId = ValueConverter.ToText( row[StringTable.Get(1043514087)] );
-					if( ValueConverter.FindRowIndex( details, StringTable.Get(1043514087), existingId ) == -1 )
+					if( ValueConverter.IndexOfRow( details, StringTable.Get(1043514087), existingId ) == -1 )
 					{
 						command.StartNamedBatch( CommandBuilder.CommandKind.Delete, StringTable.Get(1043529537) );
 						command.AddCondition( StringTable.Get(1043514087), StringTable.Get(1043515119), existingId, string.Empty );
@@ -469,9 +470,9 @@ sealed class PageQueryService2
 		AccessChecker access = new AccessChecker();
 		string accessMessage = string.Empty;
 
-		if( mode == ValueConverter.ModeAdd )
+		if( mode == ValueConverter.AddMode )
 		{
-			if( !access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.Add, out accessMessage ) )
+			if( !access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.Add, out accessMessage ) )
 			{
 				return StringTable.Get(1043521496) + accessMessage;
 			}
@@ -490,8 +491,8 @@ sealed class PageQueryService2
 				return StringTable.Get(1043527146) + recordNo + StringTable.Get(1043527066);
 			}
 
-			DateTime entryDate = ValueConverter.ToDate( head[StringTable.Get(1043514035)] );
-			if( access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.UseServerDate, out accessMessage ) )
+			DateTime entryDate = ValueConverter.ToDateTime( head[StringTable.Get(1043514035)] );
+			if( access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.UseServerDate, out accessMessage ) )
 			{
 				entryDate = repository.ReadServerDate();
 			}
@@ -563,9 +564,9 @@ sealed class PageQueryService2
 				result = TextConstants.ConcatWithSeparator( TextConstants.TertiaryKey, executeError );
 			}
 		}
-		else if( mode == ValueConverter.ModeEdit )
+		else if( mode == ValueConverter.EditMode )
 		{
-			if( !access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.Edit, out accessMessage ) )
+			if( !access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.Edit, out accessMessage ) )
 			{
 				return StringTable.Get(1043521496) + accessMessage;
 			}
@@ -574,7 +575,7 @@ sealed class PageQueryService2
 			string recordNo = ValueConverter.ToText( head[StringTable.Get(1043516248)] );
 			string originalNo = ValueConverter.ToText( head[StringTable.Get(1043526991)] );
 			string description = ValueConverter.ToText( head[StringTable.Get(1043527082)] );
-			DateTime entryDate = ValueConverter.ToDate( head[StringTable.Get(1043514035)] );
+			DateTime entryDate = ValueConverter.ToDateTime( head[StringTable.Get(1043514035)] );
 			string reference = ValueConverter.ToText( head[StringTable.Get(1043529480)] );
 			string memo = ValueConverter.ToText( head[StringTable.Get(1043514025)] );
 			string account = ValueConverter.ToText( head[StringTable.Get(1043513944)] );
@@ -619,7 +620,7 @@ sealed class PageQueryService2
 				foreach( DataRow row in existing.Rows )
 				{
 					string existingId = ValueConverter.ToText( row[StringTable.Get(1043514087)] );
-					if( ValueConverter.FindRowIndex( details, StringTable.Get(1043514087), existingId ) == -1 )
+					if( ValueConverter.IndexOfRow( details, StringTable.Get(1043514087), existingId ) == -1 )
 					{
 						command.StartNamedBatch( CommandBuilder.CommandKind.Delete, StringTable.Get(1043529537) );
 						command.AddCondition( StringTable.Get(1043514087), StringTable.Get(1043515119), existingId, string.Empty );

@@ -35,11 +35,11 @@ internal sealed class PageReportBuilder {
         // If there are several request rows, the last one wins. If there are none, the date stays
         // at now and pageIndex keeps whatever an earlier call left.
         foreach (DataRow row in requestTable.Rows) {
-            caption = ValueConverter.bzp(row[StringTable.att(1043517217)]);
-            date = ValueConverter.bzo(row[StringTable.att(1043522341)]);
-            rangeStart = ValueConverter.bzp(row[StringTable.att(1043472802)]);
-            rangeEnd = ValueConverter.bzp(row[StringTable.att(1043472722)]);
-            this.pageIndex = ValueConverter.bzs(row[StringTable.att(1043515603)]);
+            caption = ValueConverter.ToText(row[StringTable.att(1043517217)]);
+            date = ValueConverter.ToDateTime(row[StringTable.att(1043522341)]);
+            rangeStart = ValueConverter.ToText(row[StringTable.att(1043472802)]);
+            rangeEnd = ValueConverter.ToText(row[StringTable.att(1043472722)]);
+            this.pageIndex = ValueConverter.ToInt(row[StringTable.att(1043515603)]);
         }
         string dateText = date.ToString(StringTable.att(1043502977));
         string firstSource = StringTable.att(1043476398);
@@ -147,11 +147,11 @@ internal sealed class PageReportBuilder {
         string caption = string.Empty;
         DateTime date = DateTime.Now;
         foreach (DataRow row in requestTable.Rows) {
-            caption = ValueConverter.bzp(row[StringTable.att(1043517217)]);
-            date = ValueConverter.bzo(row[StringTable.att(1043522341)]);
-            rangeStart = ValueConverter.bzp(row[StringTable.att(1043472802)]);
-            rangeEnd = ValueConverter.bzp(row[StringTable.att(1043472722)]);
-            this.pageIndex = ValueConverter.bzs(row[StringTable.att(1043515603)]);
+            caption = ValueConverter.ToText(row[StringTable.att(1043517217)]);
+            date = ValueConverter.ToDateTime(row[StringTable.att(1043522341)]);
+            rangeStart = ValueConverter.ToText(row[StringTable.att(1043472802)]);
+            rangeEnd = ValueConverter.ToText(row[StringTable.att(1043472722)]);
+            this.pageIndex = ValueConverter.ToInt(row[StringTable.att(1043515603)]);
         }
         // Same rules as BuildReport apply. The last request row wins, and an empty request keeps
         // the earlier pageIndex.

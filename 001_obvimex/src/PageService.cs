@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Newtonsoft.Json;
@@ -40,7 +41,7 @@ internal sealed class PageService
         foreach (DataRow dr1 in dt1.Rows)
         {
             docId = ValueConverter.ToText(dr1[StringTable.Get(1043517217)]);
-            basePages = ValueConverter.ToInt32(dr1[StringTable.Get(1043515603)]);
+            basePages = ValueConverter.ToInt(dr1[StringTable.Get(1043515603)]);
         }
 
         //-----------------------------------------
@@ -184,7 +185,7 @@ internal sealed class PageService
         int mode = -1;
         foreach (DataRow headerRow in header.Rows)
         {
-            mode = ValueConverter.ToInt32(headerRow[StringTable.Get(1043527120)]);
+            mode = ValueConverter.ToInt(headerRow[StringTable.Get(1043527120)]);
         }
 
         DataTable records = request.Tables[StringTable.Get(1043522171)];
@@ -199,7 +200,7 @@ internal sealed class PageService
 
         // Only the first record is used in either mode. A mode matching neither constant returns
         // an empty response.
-        if (mode == ValueConverter.InsertMode)
+        if (mode == ValueConverter.AddMode)
         {
             DataRow record = records.Rows[0];
             string code = ValueConverter.ToText(record[StringTable.Get(1043522171)]);
@@ -234,7 +235,7 @@ internal sealed class PageService
                 response = StringTable.Get(1043500245) + error;
             }
         }
-        else if (mode == ValueConverter.UpdateMode)
+        else if (mode == ValueConverter.EditMode)
         {
             DataRow record = records.Rows[0];
             string code = ValueConverter.ToText(record[StringTable.Get(1043522171)]);

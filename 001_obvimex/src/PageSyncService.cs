@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 
@@ -32,7 +33,7 @@ sealed class PageSyncService
 
         foreach (DataRow rowHeader in dtRecieved.Rows)
         {
-            backup_ID = ValueConverter.ToStr(rowHeader[StringTable.Get(1043517217)]);
+            backup_ID = ValueConverter.ToText(rowHeader[StringTable.Get(1043517217)]);
             current_page = ValueConverter.ToInt(rowHeader["current_page"]);
         }
 
@@ -119,7 +120,7 @@ sealed class PageSyncService
 
         foreach (DataRow rowHeader in dtRecieved.Rows)
         {
-            session_id = ValueConverter.ToStr(rowHeader[StringTable.Get(1043514045)]);
+            session_id = ValueConverter.ToText(rowHeader[StringTable.Get(1043514045)]);
         }
 
         sql = StringTable.Get(1043481171);
@@ -162,11 +163,11 @@ sealed class PageSyncService
 
         new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
 
-        if (operation == ValueConverter.ModeInsert)
+        if (operation == ValueConverter.AddMode)
         {
             DataRow row = dtItems.Rows[0];
-            string itemId = ValueConverter.ToStr(row[StringTable.Get(1043514045)]);
-            string description = ValueConverter.ToStr(row[StringTable.Get(1043527082)]);
+            string itemId = ValueConverter.ToText(row[StringTable.Get(1043514045)]);
+            string description = ValueConverter.ToText(row[StringTable.Get(1043527082)]);
 
             XData xData = new XData(DatabaseContext.Connection);
             if (xData.FoundOnTable(StringTable.Get(1043509513), StringTable.Get(1043514045), itemId) == 1)
@@ -177,8 +178,8 @@ sealed class PageSyncService
 
             CommandBuilder builder = new CommandBuilder();
             builder.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.Get(1043509513));
-            builder.AddField(StringTable.Get(1043514045), ValueConverter.ToStr(row[StringTable.Get(1043514045)]));
-            builder.AddField(StringTable.Get(1043481554), ValueConverter.ToStr(row[StringTable.Get(1043481554)]));
+            builder.AddField(StringTable.Get(1043514045), ValueConverter.ToText(row[StringTable.Get(1043514045)]));
+            builder.AddField(StringTable.Get(1043481554), ValueConverter.ToText(row[StringTable.Get(1043481554)]));
             builder.EndBatch();
 
             string errorMessage = string.Empty;
@@ -193,17 +194,17 @@ sealed class PageSyncService
                 result = StringTable.Get(1043500245) + errorMessage;
             }
         }
-        else if (operation == ValueConverter.ModeUpdate)
+        else if (operation == ValueConverter.EditMode)
         {
             DataRow row = dtItems.Rows[0];
-            string itemId = ValueConverter.ToStr(row[StringTable.Get(1043514045)]);
-            string originalId = ValueConverter.ToStr(row[StringTable.Get(1043481584)]);
-            string description = ValueConverter.ToStr(row[StringTable.Get(1043527082)]);
+            string itemId = ValueConverter.ToText(row[StringTable.Get(1043514045)]);
+            string originalId = ValueConverter.ToText(row[StringTable.Get(1043481584)]);
+            string description = ValueConverter.ToText(row[StringTable.Get(1043527082)]);
 
             CommandBuilder builder = new CommandBuilder();
             builder.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043509513));
-            builder.AddField(StringTable.Get(1043514045), ValueConverter.ToStr(row[StringTable.Get(1043514045)]));
-            builder.AddField(StringTable.Get(1043481554), ValueConverter.ToStr(row[StringTable.Get(1043481554)]));
+            builder.AddField(StringTable.Get(1043514045), ValueConverter.ToText(row[StringTable.Get(1043514045)]));
+            builder.AddField(StringTable.Get(1043481554), ValueConverter.ToText(row[StringTable.Get(1043481554)]));
             builder.AddCondition(StringTable.Get(1043514045), StringTable.Get(1043515119), originalId, string.Empty);
             builder.EndBatch();
 
@@ -239,8 +240,8 @@ sealed class PageSyncService
 
         foreach (DataRow row in dtItems.Rows)
         {
-            string itemId = ValueConverter.ToStr(row[StringTable.Get(1043514045)]);
-            string description = ValueConverter.ToStr(row[StringTable.Get(1043527082)]);
+            string itemId = ValueConverter.ToText(row[StringTable.Get(1043514045)]);
+            string description = ValueConverter.ToText(row[StringTable.Get(1043527082)]);
 
             CommandBuilder builder = new CommandBuilder();
             builder.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.Get(1043509513));

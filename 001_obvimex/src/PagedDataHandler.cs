@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Newtonsoft.Json;
@@ -226,9 +227,9 @@ sealed class PagedDataHandler
 
 
 			System.Data.DataRow scadaRow;
-			if (operationMode == ValueConverter.ModeAdd)
+			if (operationMode == ValueConverter.AddMode)
 			{
-				if (!set.CheckAccess(StringTable.Get(1043494904), AccessChecker.PostingMode.Insert, out  msgx))
+				if (!set.biu(StringTable.Get(1043494904), AccessChecker.PostingMode.Insert, out  msgx))
 				{
 					strJSON = StringTable.Get(1043521496) + msgx;
 					return strJSON;
@@ -289,9 +290,9 @@ sealed class PagedDataHandler
 				}
 
 			}
-			else if (operationMode == ValueConverter.ModeEdit)
+			else if (operationMode == ValueConverter.EditMode)
 			{
-				if (!set.CheckAccess(StringTable.Get(1043494904), AccessChecker.PostingMode.Update, out  msgx))
+				if (!set.biu(StringTable.Get(1043494904), AccessChecker.PostingMode.Update, out  msgx))
 				{
 					strJSON = StringTable.Get(1043521496) + msgx;
 					return strJSON;

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using System.Text.RegularExpressions;
@@ -227,7 +228,7 @@ internal sealed class PagedDataService
             viewType = ValueConverter.ToText(requestRow[StringTable.Get(1043503828)]);
             try
             {
-                restricted = ValueConverter.ToBool(requestRow[StringTable.Get(1043503812)]);
+                restricted = ValueConverter.ToBoolean(requestRow[StringTable.Get(1043503812)]);
                 restrictionType = ValueConverter.ToText(requestRow[StringTable.Get(1043503842)]);
             }
             catch (Exception)
@@ -249,8 +250,8 @@ internal sealed class PagedDataService
 
         string permissionMessage = string.Empty;
         extraColumns = string.Empty;
-        canViewAll = this.accessChecker.CheckPermission(StringTable.Get(1043503710), AccessChecker.PostingMode.View, out permissionMessage);
-        canViewOwn = this.accessChecker.CheckPermission(StringTable.Get(1043503694), AccessChecker.PostingMode.View, out permissionMessage);
+        canViewAll = this.accessChecker.biu(StringTable.Get(1043503710), AccessChecker.PostingMode.View, out permissionMessage);
+        canViewOwn = this.accessChecker.biu(StringTable.Get(1043503694), AccessChecker.PostingMode.View, out permissionMessage);
         if (restricted)
         {
             extraColumns = StringTable.Get(1043503712);
@@ -567,9 +568,9 @@ internal sealed class PagedDataService
         accountLookup = new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
         AccessChecker checker = new AccessChecker();
         string permissionMessage = string.Empty;
-        if (mode == ValueConverter.AddAction)
+        if (mode == ValueConverter.AddMode)
         {
-            if (!checker.CheckPermission(StringTable.Get(1043497354), AccessChecker.PostingMode.Add, out permissionMessage))
+            if (!checker.biu(StringTable.Get(1043497354), AccessChecker.PostingMode.Add, out permissionMessage))
             {
                 message = (StringTable.Get(1043521496) + permissionMessage);
                 return message;
@@ -644,11 +645,11 @@ internal sealed class PagedDataService
             }
             return message;
         }
-        if (mode != ValueConverter.EditAction)
+        if (mode != ValueConverter.EditMode)
         {
             return message;
         }
-        if (!checker.CheckPermission(StringTable.Get(1043497354), AccessChecker.PostingMode.Edit, out permissionMessage))
+        if (!checker.biu(StringTable.Get(1043497354), AccessChecker.PostingMode.Edit, out permissionMessage))
         {
             message = StringTable.Get(1043521496) + permissionMessage;
             return message;
@@ -748,9 +749,9 @@ internal sealed class PagedDataService
         accountLookup = new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
         AccessChecker checker = new AccessChecker();
         string permissionMessage = string.Empty;
-        if (mode == ValueConverter.AddAction)
+        if (mode == ValueConverter.AddMode)
         {
-            if (!checker.CheckPermission(StringTable.Get(1043497354), AccessChecker.PostingMode.Add, out permissionMessage))
+            if (!checker.biu(StringTable.Get(1043497354), AccessChecker.PostingMode.Add, out permissionMessage))
             {
                 message = StringTable.Get(1043521496) + permissionMessage;
                 return message;
@@ -826,11 +827,11 @@ internal sealed class PagedDataService
             }
             return message;
         }
-        if (mode != ValueConverter.EditAction)
+        if (mode != ValueConverter.EditMode)
         {
             return message;
         }
-        if (!checker.CheckPermission(StringTable.Get(1043497354), AccessChecker.PostingMode.Edit, out permissionMessage))
+        if (!checker.biu(StringTable.Get(1043497354), AccessChecker.PostingMode.Edit, out permissionMessage))
         {
             message = StringTable.Get(1043521496) + permissionMessage;
             return message;
@@ -905,7 +906,7 @@ internal sealed class PagedDataService
         code = ValueConverter.ToText(row[StringTable.Get(1043522239)]);
         originalCode = string.Empty;
         string originalKey = ValueConverter.ToText(row[StringTable.Get(1043500203)]);
-        if (mode == ValueConverter.AddAction)
+        if (mode == ValueConverter.AddMode)
         {
             originalCode = code;
             string[] keyParts = new string[6];
@@ -1084,7 +1085,7 @@ internal sealed class PagedDataService
 
         if (kind.Equals(StringTable.Get(1043497655)))
         {
-            if (mode == ValueConverter.AddAction)
+            if (mode == ValueConverter.AddMode)
             {
                 string[] keyParts = new string[6];
                 keyParts[0] = AppConfig.SystemUserName;

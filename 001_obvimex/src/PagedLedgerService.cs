@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Pelvonor.Database;
@@ -517,7 +518,7 @@ internal sealed class PagedLedgerService
             var permissionText = string.Empty;
             // The replacement happens before dateLabel and entryDate are derived, so the label,
             // the stored date and the journal date all follow the server's date.
-            if (checker.IsAllowed(StringTable.Get(1043470067), AccessChecker.PostingMode.UseServerDate, out permissionText))
+            if (checker.biu(StringTable.Get(1043470067), AccessChecker.PostingMode.UseServerDate, out permissionText))
                 recordDate = sales.ReadServerDate();
 
             dateLabel = StringTable.Get(1043469312) + recordDate.ToString(StringTable.Get(1043469362));
@@ -641,7 +642,7 @@ internal sealed class PagedLedgerService
             // already queued stay in the caller's builder.
             if (quantity > decimal.Zero)
             {
-                checkResult = sales.ValidateReversal(documentId, ownerId, StringTable.Get(1043498211), string.Empty);
+                checkResult = sales.BuildOutstandingMessage(documentId, ownerId, StringTable.Get(1043498211), string.Empty);
                 if (checkResult != string.Empty)
                 {
                     message = checkResult;

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Newtonsoft.Json;
@@ -50,8 +51,8 @@ internal sealed class PagedListService
         // number.
         foreach (DataRow drX in paramdt.Rows)
         {
-            stoken = ValueConverter.bzp(drX[StringTable.att(1043517217)]);
-            pageno = ValueConverter.bzs(drX[StringTable.att(1043515603)]);
+            stoken = ValueConverter.ToText(drX[StringTable.att(1043517217)]);
+            pageno = ValueConverter.ToInt(drX[StringTable.att(1043515603)]);
         }
 
         // ------------------------
@@ -154,7 +155,7 @@ internal sealed class PagedListService
         // When several parameter rows arrive, only the last row's key is used.
         foreach (DataRow drX in drP.Rows)
         {
-            sToken = ValueConverter.bzp(drX[StringTable.att(1043516248)]);
+            sToken = ValueConverter.ToText(drX[StringTable.att(1043516248)]);
         }
 
         // ------------------------
@@ -209,8 +210,8 @@ internal sealed class PagedListService
         // flag.
         foreach (DataRow drX in drP.Rows)
         {
-            sToken = ValueConverter.bzp(drX[StringTable.att(1043516248)]);
-            sItemsku = ValueConverter.bzp(drX[StringTable.att(1043504206)]);
+            sToken = ValueConverter.ToText(drX[StringTable.att(1043516248)]);
+            sItemsku = ValueConverter.ToText(drX[StringTable.att(1043504206)]);
         }
 
         // ------------------------
@@ -229,8 +230,8 @@ internal sealed class PagedListService
         // value and the custom table. With no master rows, both stay at their initial values.
         foreach (DataRow dr in pDt.Rows)
         {
-            sFound = ValueConverter.bzp(dr[StringTable.att(1043579021)]);
-            pDtCustom = JsonQueryService.QueryTableByKey(ValueConverter.bzp(dr[StringTable.att(1043521571)]));
+            sFound = ValueConverter.ToText(dr[StringTable.att(1043579021)]);
+            pDtCustom = JsonQueryService.QueryTableByKey(ValueConverter.ToText(dr[StringTable.att(1043521571)]));
         }
 
         // The custom table is added before the related query runs, so table order in the reply is
@@ -262,7 +263,7 @@ internal sealed class PagedListService
         // so the reply carries nested data instead of a plain reference.
         foreach (DataRow dr in pDt.Rows)
         {
-            string sTmp = ValueConverter.bzp(dr[StringTable.att(1043522239)]);
+            string sTmp = ValueConverter.ToText(dr[StringTable.att(1043522239)]);
             dr[StringTable.att(1043498304)] = JsonQueryService.ExportTableAsJson(sTmp);
         }
 
@@ -341,8 +342,8 @@ internal sealed class PagedListService
 
         foreach (DataRow drX in pDtX.Rows)
         {
-            dItemQty = ValueConverter.bzr(drX[StringTable.att(1043490056)]);
-            sFound = ValueConverter.bzp(drX[StringTable.att(1043490105)]);
+            dItemQty = ValueConverter.ToDecimal(drX[StringTable.att(1043490056)]);
+            sFound = ValueConverter.ToText(drX[StringTable.att(1043490105)]);
 
             // For this type the account comes from the location code instead of the queried row,
             // so every line for that location posts to the same account.
@@ -388,21 +389,21 @@ internal sealed class PagedListService
             // command text set in this method.
             if (DataCol1 == StringTable.att(1043495124))
             {
-                sItem = ValueConverter.bzp(pDr[StringTable.att(1043522239)]);
+                sItem = ValueConverter.ToText(pDr[StringTable.att(1043522239)]);
                 psSQL = StringTable.att(1043495196);
                 xdb.SQLCommand = psSQL;
                 xdb.AddParameter(StringTable.att(1043503529), sItem);
             }
             else if (DataCol1 == StringTable.att(1043495646))
             {
-                sKey = ValueConverter.bzp(pDr[StringTable.att(1043516248)]);
+                sKey = ValueConverter.ToText(pDr[StringTable.att(1043516248)]);
                 psSQL = StringTable.att(1043492008);
                 xdb.SQLCommand = psSQL;
                 xdb.AddParameter(StringTable.att(1043529131), sKey);
             }
             else if (DataCol1 == StringTable.att(1043495111))
             {
-                sKey = ValueConverter.bzp(pDr[StringTable.att(1043516248)]);
+                sKey = ValueConverter.ToText(pDr[StringTable.att(1043516248)]);
                 psSQL = StringTable.att(1043492316);
                 // This branch creates a second XData after the one made at the top of the loop;
                 // only the second receives the command.
@@ -419,7 +420,7 @@ internal sealed class PagedListService
             {
                 // Stops at the first flagged row, so at most one message is returned even when
                 // several rows are flagged.
-                if (ValueConverter.bzp(drChk[StringTable.att(1043497247)]) == StringTable.att(1043513850))
+                if (ValueConverter.ToText(drChk[StringTable.att(1043497247)]) == StringTable.att(1043513850))
                 {
                     str1 = StringTable.att(1043495821) + DataCol1 + StringTable.att(1043495865);
                     return str1;
@@ -464,7 +465,7 @@ internal sealed class PagedListService
         // so the method returns an empty string.
         foreach (DataRow drX1 in drP.Rows)
         {
-            iLocType = ValueConverter.bzs(drX1[StringTable.att(1043527120)]);
+            iLocType = ValueConverter.ToInt(drX1[StringTable.att(1043527120)]);
         }
 
         DataTable pDtz1 = pDs.Tables[StringTable.att(1043488832)];    // Master
@@ -505,7 +506,7 @@ internal sealed class PagedListService
 
         // Insert path. It needs the movement posting permission; without it, the checker's output
         // is returned behind the prefix.
-        if (iLocType == ValueConverter.ls)
+        if (iLocType == ValueConverter.AddMode)
         {
             if (!pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xINVMOVID, out iDocKey))
             {
@@ -514,7 +515,7 @@ internal sealed class PagedListService
             }
 
             DataRow dr = pDtz1.Rows[0];
-            string sKey = ValueConverter.bzp(dr[StringTable.att(1043516248)]);
+            string sKey = ValueConverter.ToText(dr[StringTable.att(1043516248)]);
 
             // A placeholder key is replaced with the next generated number, so callers can submit
             // new documents without choosing a key.
@@ -531,9 +532,9 @@ internal sealed class PagedListService
                 return psTmp;
             }
 
-            DateTime dtKey = ValueConverter.bzo(dr[StringTable.att(1043514035)]);
-            string sBranch = ValueConverter.bzp(dr[StringTable.att(1043529480)]);
-            string sUserDef = ValueConverter.bzp(dr[StringTable.att(1043514025)]);
+            DateTime dtKey = ValueConverter.ToDateTime(dr[StringTable.att(1043514035)]);
+            string sBranch = ValueConverter.ToText(dr[StringTable.att(1043529480)]);
+            string sUserDef = ValueConverter.ToText(dr[StringTable.att(1043514025)]);
 
             string sFld_MSTID1 = hp.bkt(StringTable.att(1043578937));
             string sFld_MSTID2 = hp.bkt(StringTable.att(1043578926));
@@ -541,15 +542,15 @@ internal sealed class PagedListService
             string sFld_MST1 = hp.bkt(StringTable.att(1043473449));
             string sFld_MST2 = hp.bkt(StringTable.att(1043579386));
             string sFld_MST3 = hp.bkt(StringTable.att(1043579373));
-            string sFld_TXT1 = ValueConverter.bzp(dr[StringTable.att(1043521908)]);
-            string sFld_TXT2 = ValueConverter.bzp(dr[StringTable.att(1043579271)]);
-            decimal sFld_SETL1 = ValueConverter.bzr(dr[StringTable.att(1043521717)]);
-            decimal sFld_SETL2 = ValueConverter.bzr(dr[StringTable.att(1043579319)]);
-            decimal sFld_BALE1 = ValueConverter.bzr(dr[StringTable.att(1043521976)]);
-            string sFld_BAL1 = ValueConverter.bzp(dr[StringTable.att(1043521571)]);
-            decimal sFld_BAL2 = ValueConverter.bzr(dr[StringTable.att(1043579296)]);
+            string sFld_TXT1 = ValueConverter.ToText(dr[StringTable.att(1043521908)]);
+            string sFld_TXT2 = ValueConverter.ToText(dr[StringTable.att(1043579271)]);
+            decimal sFld_SETL1 = ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]);
+            decimal sFld_SETL2 = ValueConverter.ToDecimal(dr[StringTable.att(1043579319)]);
+            decimal sFld_BALE1 = ValueConverter.ToDecimal(dr[StringTable.att(1043521976)]);
+            string sFld_BAL1 = ValueConverter.ToText(dr[StringTable.att(1043521571)]);
+            decimal sFld_BAL2 = ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]);
 
-            string sFld_TXT3 = ValueConverter.bzp(dr[StringTable.att(1043527441)]);
+            string sFld_TXT3 = ValueConverter.ToText(dr[StringTable.att(1043527441)]);
 
             // The balance check runs only when a balance amount is given. A zero amount skips it,
             // and no balance entry is queued later.
@@ -559,8 +560,8 @@ internal sealed class PagedListService
                 return psTmp;
             }
 
-            string CTLM01_2 = ValueConverter.bzp(dr[StringTable.att(1043521749)]);
-            string pLocSKU = ValueConverter.bzp(dr[StringTable.att(1043527082)]);
+            string CTLM01_2 = ValueConverter.ToText(dr[StringTable.att(1043521749)]);
+            string pLocSKU = ValueConverter.ToText(dr[StringTable.att(1043527082)]);
 
             CommandBuilder pSQL = new CommandBuilder();
             // Everything queued on pSQL from here on runs together in Execute below. Returning
@@ -568,32 +569,32 @@ internal sealed class PagedListService
             pSQL.BeginTransaction();
             pSQL.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043488832));
             pSQL.AddField(StringTable.att(1043514066), sKey);
-            pSQL.AddField(StringTable.att(1043529535), ValueConverter.bzp(dr[StringTable.att(1043529535)]));
-            pSQL.AddField(StringTable.att(1043521627), ValueConverter.bzp(dr[StringTable.att(1043521627)]));
+            pSQL.AddField(StringTable.att(1043529535), ValueConverter.ToText(dr[StringTable.att(1043529535)]));
+            pSQL.AddField(StringTable.att(1043521627), ValueConverter.ToText(dr[StringTable.att(1043521627)]));
             pSQL.AddField(StringTable.att(1043529518), ValueConverter.lu(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
-            pSQL.AddField(StringTable.att(1043521749), ValueConverter.bzp(dr[StringTable.att(1043521749)]));
+            pSQL.AddField(StringTable.att(1043521749), ValueConverter.ToText(dr[StringTable.att(1043521749)]));
             pSQL.AddField(StringTable.att(1043579223), ValueConverter.lu(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
-            pSQL.AddField(StringTable.att(1043521587), ValueConverter.bzp(dr[StringTable.att(1043521587)]));
-            pSQL.AddField(StringTable.att(1043579206), ValueConverter.bzp(dr[StringTable.att(1043579206)]));
-            pSQL.AddField(StringTable.att(1043492064), ValueConverter.bzp(dr[StringTable.att(1043492064)]));
-            pSQL.AddField(StringTable.att(1043521730), ValueConverter.bzr(dr[StringTable.att(1043521730)]));
-            pSQL.AddField(StringTable.att(1043521743), ValueConverter.bzp(dr[StringTable.att(1043521743)]));
-            pSQL.AddField(StringTable.att(1043522003), ValueConverter.bzr(dr[StringTable.att(1043522003)]));
-            pSQL.AddField(StringTable.att(1043579253), ValueConverter.bzr(dr[StringTable.att(1043579253)]));
-            pSQL.AddField(StringTable.att(1043521943), ValueConverter.bzr(dr[StringTable.att(1043521943)]));
+            pSQL.AddField(StringTable.att(1043521587), ValueConverter.ToText(dr[StringTable.att(1043521587)]));
+            pSQL.AddField(StringTable.att(1043579206), ValueConverter.ToText(dr[StringTable.att(1043579206)]));
+            pSQL.AddField(StringTable.att(1043492064), ValueConverter.ToText(dr[StringTable.att(1043492064)]));
+            pSQL.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(dr[StringTable.att(1043521730)]));
+            pSQL.AddField(StringTable.att(1043521743), ValueConverter.ToText(dr[StringTable.att(1043521743)]));
+            pSQL.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(dr[StringTable.att(1043522003)]));
+            pSQL.AddField(StringTable.att(1043579253), ValueConverter.ToDecimal(dr[StringTable.att(1043579253)]));
+            pSQL.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(dr[StringTable.att(1043521943)]));
             // The stored field and the source column use different names here, unlike the
             // surrounding fields, so this value is taken from a different request column.
-            pSQL.AddField(StringTable.att(1043579240), ValueConverter.bzr(dr[StringTable.att(1043579160)]));
-            pSQL.AddField(StringTable.att(1043579144), ValueConverter.bzr(dr[StringTable.att(1043579144)]));
-            pSQL.AddField(StringTable.att(1043579198), ValueConverter.bzr(dr[StringTable.att(1043579198)]));
+            pSQL.AddField(StringTable.att(1043579240), ValueConverter.ToDecimal(dr[StringTable.att(1043579160)]));
+            pSQL.AddField(StringTable.att(1043579144), ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]));
+            pSQL.AddField(StringTable.att(1043579198), ValueConverter.ToDecimal(dr[StringTable.att(1043579198)]));
             pSQL.AddField(StringTable.att(1043521717), sFld_SETL1);
-            pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(dr[StringTable.att(1043521920)]));
-            pSQL.AddField(StringTable.att(1043579603), ValueConverter.bzr(dr[StringTable.att(1043579603)]));
-            pSQL.AddField(StringTable.att(1043521976), ValueConverter.bzr(dr[StringTable.att(1043521976)]));
-            pSQL.AddField(StringTable.att(1043521790), ValueConverter.bzp(dr[StringTable.att(1043521790)]));
+            pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(dr[StringTable.att(1043521920)]));
+            pSQL.AddField(StringTable.att(1043579603), ValueConverter.ToDecimal(dr[StringTable.att(1043579603)]));
+            pSQL.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(dr[StringTable.att(1043521976)]));
+            pSQL.AddField(StringTable.att(1043521790), ValueConverter.ToText(dr[StringTable.att(1043521790)]));
             // The timestamp comes from the server clock, not from the request.
             pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-            pSQL.AddField(StringTable.att(1043521866), ValueConverter.bzr(dr[StringTable.att(1043521866)]));
+            pSQL.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(dr[StringTable.att(1043521866)]));
             pSQL.AddField(StringTable.att(1043579587), sFld_MSTID1);
             pSQL.AddField(StringTable.att(1043579632), sFld_MSTID2);
             pSQL.AddField(StringTable.att(1043579620), sFld_MSTID4);
@@ -602,11 +603,11 @@ internal sealed class PagedListService
             pSQL.AddField(StringTable.att(1043579582), sFld_TXT2);
             pSQL.AddField(StringTable.att(1043579566), sFld_MST3);
             pSQL.AddField(StringTable.att(1043521908), sFld_TXT1);
-            pSQL.AddField(StringTable.att(1043579296), ValueConverter.bzr(dr[StringTable.att(1043579296)]));
-            pSQL.AddField(StringTable.att(1043475626), ValueConverter.bzr(dr[StringTable.att(1043475626)]));
-            pSQL.AddField(StringTable.att(1043474062), ValueConverter.bzr(dr[StringTable.att(1043474062)]));
-            pSQL.AddField(StringTable.att(1043521896), ValueConverter.bzp(dr[StringTable.att(1043521896)]));
-            pSQL.AddField(StringTable.att(1043521814), ValueConverter.bzv(dr[StringTable.att(1043521814)]));
+            pSQL.AddField(StringTable.att(1043579296), ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]));
+            pSQL.AddField(StringTable.att(1043475626), ValueConverter.ToDecimal(dr[StringTable.att(1043475626)]));
+            pSQL.AddField(StringTable.att(1043474062), ValueConverter.ToDecimal(dr[StringTable.att(1043474062)]));
+            pSQL.AddField(StringTable.att(1043521896), ValueConverter.ToText(dr[StringTable.att(1043521896)]));
+            pSQL.AddField(StringTable.att(1043521814), ValueConverter.ToBoolean(dr[StringTable.att(1043521814)]));
             pSQL.AddField(StringTable.att(1043527082), pLocSKU);  // Stock Loc SKU
             pSQL.EndBatch();
 
@@ -614,17 +615,17 @@ internal sealed class PagedListService
             // part of each line key.
             int pXCount = 0;
             // process items
-            string pItemBGSKU = ValueConverter.bzp(dr[StringTable.att(1043579206)]);
-            string pLocSKU2 = ValueConverter.bzp(dr[StringTable.att(1043527441)]);
+            string pItemBGSKU = ValueConverter.ToText(dr[StringTable.att(1043579206)]);
+            string pLocSKU2 = ValueConverter.ToText(dr[StringTable.att(1043527441)]);
 
             foreach (DataRow drChild in pDtz2.Rows)
             {
                 pXCount++;
-                string pItemRef = ValueConverter.bzp(drChild[StringTable.att(1043522190)]); // ItemRef
-                string sFld_IID = ValueConverter.bzp(drChild[StringTable.att(1043522120)]);
-                decimal sFld_QTY = ValueConverter.bzr(drChild[StringTable.att(1043521770)]);
-                string sFld_BU = ValueConverter.bzp(drChild[StringTable.att(1043521749)]);
-                decimal sFld_SETL = ValueConverter.bzr(drChild[StringTable.att(1043492152)]);
+                string pItemRef = ValueConverter.ToText(drChild[StringTable.att(1043522190)]); // ItemRef
+                string sFld_IID = ValueConverter.ToText(drChild[StringTable.att(1043522120)]);
+                decimal sFld_QTY = ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]);
+                string sFld_BU = ValueConverter.ToText(drChild[StringTable.att(1043521749)]);
+                decimal sFld_SETL = ValueConverter.ToDecimal(drChild[StringTable.att(1043492152)]);
 
                 // The line key joins the document key, the user, the clock ticks and the row
                 // counter. Ticks can repeat between rows built in the same instant, so the counter
@@ -635,40 +636,40 @@ internal sealed class PagedListService
                 pSQL.AddField(StringTable.att(1043514087), sLineKey);
                 pSQL.AddField(StringTable.att(1043527925), pXCount); // line no
                 pSQL.AddField(StringTable.att(1043514066), sKey);
-                pSQL.AddField(StringTable.att(1043522190), ValueConverter.bzp(drChild[StringTable.att(1043522190)])); // ItemRef
-                pSQL.AddField(StringTable.att(1043521770), ValueConverter.bzr(drChild[StringTable.att(1043521770)]));
-                pSQL.AddField(StringTable.att(1043579485), ValueConverter.bzr(drChild[StringTable.att(1043579485)]));
-                pSQL.AddField(StringTable.att(1043522120), ValueConverter.bzp(drChild[StringTable.att(1043522120)]));
-                pSQL.AddField(StringTable.att(1043522150), ValueConverter.bzr(drChild[StringTable.att(1043522150)]));
-                pSQL.AddField(StringTable.att(1043522078), ValueConverter.bzr(drChild[StringTable.att(1043522078)]));
-                pSQL.AddField(StringTable.att(1043579470), ValueConverter.bzr(drChild[StringTable.att(1043579470)]));
-                pSQL.AddField(StringTable.att(1043579518), ValueConverter.bzr(drChild[StringTable.att(1043579518)]));
-                pSQL.AddField(StringTable.att(1043579502), ValueConverter.bzr(drChild[StringTable.att(1043579502)]));
-                pSQL.AddField(StringTable.att(1043516129), ValueConverter.bzr(drChild[StringTable.att(1043516129)]));
-                pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
+                pSQL.AddField(StringTable.att(1043522190), ValueConverter.ToText(drChild[StringTable.att(1043522190)])); // ItemRef
+                pSQL.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]));
+                pSQL.AddField(StringTable.att(1043579485), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]));
+                pSQL.AddField(StringTable.att(1043522120), ValueConverter.ToText(drChild[StringTable.att(1043522120)]));
+                pSQL.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]));
+                pSQL.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]));
+                pSQL.AddField(StringTable.att(1043579470), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]));
+                pSQL.AddField(StringTable.att(1043579518), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]));
+                pSQL.AddField(StringTable.att(1043579502), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]));
+                pSQL.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(drChild[StringTable.att(1043516129)]));
+                pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
                 pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-                pSQL.AddField(StringTable.att(1043579422), ValueConverter.bzp(drChild[StringTable.att(1043579422)]));
-                pSQL.AddField(StringTable.att(1043522084), ValueConverter.bzp(drChild[StringTable.att(1043522084)]));
+                pSQL.AddField(StringTable.att(1043579422), ValueConverter.ToText(drChild[StringTable.att(1043579422)]));
+                pSQL.AddField(StringTable.att(1043522084), ValueConverter.ToText(drChild[StringTable.att(1043522084)]));
                 pSQL.AddField(StringTable.att(1043495082), sFld_SETL);
                 pSQL.EndBatch();
 
                 // Net value: the line amount minus what CalculateNetOfMarkupIfEnabled returns for
                 // that amount and its rate.
-                decimal sFld_Temp0 = ValueConverter.bzr(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
-                decimal sFld_Temp1 = ValueConverter.bzr(drChild[StringTable.att(1043522063)]);
-                decimal sFld_Temp2 = ValueConverter.bzr(drChild[StringTable.att(1043579400)]);
-                decimal sFld_Temp3 = ValueConverter.bzr(drChild[StringTable.att(1043579448)]);
-                decimal sFld_Temp4 = ValueConverter.bzr(drChild[StringTable.att(1043579432)]);
+                decimal sFld_Temp0 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
+                decimal sFld_Temp1 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522063)]);
+                decimal sFld_Temp2 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579400)]);
+                decimal sFld_Temp3 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579448)]);
+                decimal sFld_Temp4 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579432)]);
                 // This one value comes from the master row, so every line passes the same figure.
-                decimal sFld_Temp5 = ValueConverter.bzr(dr[StringTable.att(1043579144)]);
+                decimal sFld_Temp5 = ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]);
 
                 string sFld_SKEY = sLineKey;
-                dmo.QueueSaleRecordWithTax(sFld_SKEY, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.bzp(drChild[StringTable.att(1043522239)]), ValueConverter.bzr(drChild[StringTable.att(1043521770)]),
-                    ValueConverter.bzp(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
+                dmo.QueueSaleRecordWithTax(sFld_SKEY, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.ToText(drChild[StringTable.att(1043522239)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]),
+                    ValueConverter.ToText(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
                 dmo.QueueFlaggedRecord(pItemRef, sBranch, sFld_IID, sFld_QTY, sFld_SETL, sFld_BU, false, ref pSQL);
                 // On insert there is no earlier quantity, so the old quantity is zero and the new
                 // one is the line quantity.
-                dmo.QueueTransferEntries(ValueConverter.bzp(drChild[StringTable.att(1043579422)]), pItemBGSKU, ValueConverter.bzp(drChild[StringTable.att(1043522190)]), ValueConverter.bzr(drChild[StringTable.att(1043579485)]), decimal.Zero, ValueConverter.bzr(drChild[StringTable.att(1043521770)]), ref pSQL);
+                dmo.QueueTransferEntries(ValueConverter.ToText(drChild[StringTable.att(1043579422)]), pItemBGSKU, ValueConverter.ToText(drChild[StringTable.att(1043522190)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]), decimal.Zero, ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]), ref pSQL);
             }
 
             // A rate record is queued only for a nonzero settlement amount.
@@ -691,10 +692,10 @@ internal sealed class PagedListService
                 sFld_SETL2 = sFld_BALE1 - sFld_SETL1 - sFld_BAL2;
             }
 
-            decimal sFld_PAYCASH = ValueConverter.bzr(dr[StringTable.att(1043521932)]);
+            decimal sFld_PAYCASH = ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]);
             // For the matching pay type under the matching configured title, no cash line amount
             // is posted.
-            if (ValueConverter.bzp(dr[StringTable.att(1043521896)]).Equals(StringTable.att(1043578895)) && AppConfig.WarningTitle.Equals(StringTable.att(1043513665)))
+            if (ValueConverter.ToText(dr[StringTable.att(1043521896)]).Equals(StringTable.att(1043578895)) && AppConfig.WarningTitle.Equals(StringTable.att(1043513665)))
             {
                 sFld_PAYCASH = 0;
             }
@@ -708,18 +709,18 @@ internal sealed class PagedListService
             // The single-canteen mode uses the location-based account lookup in
             // processAccountLines; otherwise the fixed-type query supplies the accounts.
             if (AccountLookup.bkr == AccountLookup.hn.xSingleCanteen)
-                processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.bzp(dr[StringTable.att(1043521896)]), ValueConverter.bzr(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
+                processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
             else
-                processAccountLines(pLocSKU2, sKey, StringTable.att(1043495000), StringTable.att(1043513410), ValueConverter.bzp(dr[StringTable.att(1043521896)]), ValueConverter.bzr(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
+                processAccountLines(pLocSKU2, sKey, StringTable.att(1043495000), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
 
-            hqp.WriteAmountLine(sFld_TXT1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043521717)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_TXT1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]), ref pRet, ref pSQL);
             hqp.WriteAmountLine(sFld_MST2, StringTable.att(1043513410), sFld_PAYCASH, ref pRet, ref pSQL);
-            hqp.WriteAmountLine(sFld_MSTID1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579198)]), ref pRet, ref pSQL);
-            hqp.WriteAmountLine(sFld_MST1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579296)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_MSTID1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579198)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_MST1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]), ref pRet, ref pSQL);
             // Writes lines for two accounts at once, on opposite sides, using the amount and a
             // flag from the master row.
-            hqp.WriteConditionalLines(sFld_MSTID2, sFld_MSTID4, StringTable.att(1043513410), StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579845)]), ValueConverter.bzv(dr[StringTable.att(1043521814)]), ref pRet, ref pSQL);
-            decimal sFld_FRK = ValueConverter.bzr(dr[StringTable.att(1043474062)]);
+            hqp.WriteConditionalLines(sFld_MSTID2, sFld_MSTID4, StringTable.att(1043513410), StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579845)]), ValueConverter.ToBoolean(dr[StringTable.att(1043521814)]), ref pRet, ref pSQL);
+            decimal sFld_FRK = ValueConverter.ToDecimal(dr[StringTable.att(1043474062)]);
             hqp.WriteAmountLine(sFld_TXT2, StringTable.att(1043513362), sFld_SETL2, ref pRet, ref pSQL);
             hqp.WriteAmountLine(sFld_MST3, StringTable.att(1043513362), sFld_FRK, ref pRet, ref pSQL);
 
@@ -743,7 +744,7 @@ internal sealed class PagedListService
                 psTmp= TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, pPayID);
             }
         }
-        else if (iLocType == ValueConverter.lt)
+        else if (iLocType == ValueConverter.EditMode)
         {
             if (!pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xPOSID, out iDocKey))
             {
@@ -753,12 +754,12 @@ internal sealed class PagedListService
 
             JsonQueryService pBS = new JsonQueryService(DatabaseContext.Connection);
             DataRow dr = pDtz1.Rows[0];
-            string sKey = ValueConverter.bzp(dr[StringTable.att(1043516248)]);
-            string sRefKey = ValueConverter.bzp(dr[StringTable.att(1043526991)]);
-            bool bAddStatus = ValueConverter.bzv(dr[StringTable.att(1043495015)]);
-            DateTime dtKey = ValueConverter.bzo(dr[StringTable.att(1043514035)]);
-            string sBranch = ValueConverter.bzp(dr[StringTable.att(1043529480)]);
-            string sUserDef = ValueConverter.bzp(dr[StringTable.att(1043514025)]);
+            string sKey = ValueConverter.ToText(dr[StringTable.att(1043516248)]);
+            string sRefKey = ValueConverter.ToText(dr[StringTable.att(1043526991)]);
+            bool bAddStatus = ValueConverter.ToBoolean(dr[StringTable.att(1043495015)]);
+            DateTime dtKey = ValueConverter.ToDateTime(dr[StringTable.att(1043514035)]);
+            string sBranch = ValueConverter.ToText(dr[StringTable.att(1043529480)]);
+            string sUserDef = ValueConverter.ToText(dr[StringTable.att(1043514025)]);
 
             // A non-empty result stops the update before anything is queued, and is returned to
             // the caller as is.
@@ -772,15 +773,15 @@ internal sealed class PagedListService
             string sFld_MST1 = hp.bkt(StringTable.att(1043473449));
             string sFld_MST2 = hp.bkt(StringTable.att(1043579386));
             string sFld_MST3 = hp.bkt(StringTable.att(1043579373));
-            string sFld_TXT1 = ValueConverter.bzp(dr[StringTable.att(1043521908)]);
-            string sFld_TXT2 = ValueConverter.bzp(dr[StringTable.att(1043579271)]);
-            decimal sFld_SETL1 = ValueConverter.bzr(dr[StringTable.att(1043521717)]);
-            decimal sFld_SETL2 = ValueConverter.bzr(dr[StringTable.att(1043579319)]);
-            decimal sFld_BALE1 = ValueConverter.bzr(dr[StringTable.att(1043521976)]);
-            string sFld_BAL1 = ValueConverter.bzp(dr[StringTable.att(1043521571)]);
-            decimal sFld_BAL2 = ValueConverter.bzr(dr[StringTable.att(1043579296)]);
+            string sFld_TXT1 = ValueConverter.ToText(dr[StringTable.att(1043521908)]);
+            string sFld_TXT2 = ValueConverter.ToText(dr[StringTable.att(1043579271)]);
+            decimal sFld_SETL1 = ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]);
+            decimal sFld_SETL2 = ValueConverter.ToDecimal(dr[StringTable.att(1043579319)]);
+            decimal sFld_BALE1 = ValueConverter.ToDecimal(dr[StringTable.att(1043521976)]);
+            string sFld_BAL1 = ValueConverter.ToText(dr[StringTable.att(1043521571)]);
+            decimal sFld_BAL2 = ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]);
 
-            string sFld_TXT3 = ValueConverter.bzp(dr[StringTable.att(1043527441)]);
+            string sFld_TXT3 = ValueConverter.ToText(dr[StringTable.att(1043527441)]);
 
             if (sFld_BAL2 != decimal.Zero && !dmo.HasSufficientBalance(sFld_BAL1, sFld_BAL2, sBranch))
             {
@@ -788,8 +789,8 @@ internal sealed class PagedListService
                 return psTmp;
             }
 
-            string CTLM01_2 = ValueConverter.bzp(dr[StringTable.att(1043521749)]);
-            string pLocSKU = ValueConverter.bzp(dr[StringTable.att(1043527082)]);
+            string CTLM01_2 = ValueConverter.ToText(dr[StringTable.att(1043521749)]);
+            string pLocSKU = ValueConverter.ToText(dr[StringTable.att(1043527082)]);
 
             CommandBuilder pSQL = new CommandBuilder();
             pSQL.BeginTransaction();
@@ -797,28 +798,28 @@ internal sealed class PagedListService
             // sKey, so a document can take a new key in this update.
             pSQL.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043488832));
             pSQL.AddField(StringTable.att(1043514066), sKey);
-            pSQL.AddField(StringTable.att(1043529535), ValueConverter.bzp(dr[StringTable.att(1043529535)]));
-            pSQL.AddField(StringTable.att(1043521627), ValueConverter.bzp(dr[StringTable.att(1043521627)]));
+            pSQL.AddField(StringTable.att(1043529535), ValueConverter.ToText(dr[StringTable.att(1043529535)]));
+            pSQL.AddField(StringTable.att(1043521627), ValueConverter.ToText(dr[StringTable.att(1043521627)]));
             pSQL.AddField(StringTable.att(1043529518), ValueConverter.lu(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
-            pSQL.AddField(StringTable.att(1043521749), ValueConverter.bzp(dr[StringTable.att(1043521749)]));
+            pSQL.AddField(StringTable.att(1043521749), ValueConverter.ToText(dr[StringTable.att(1043521749)]));
             pSQL.AddField(StringTable.att(1043579223), ValueConverter.lu(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
-            pSQL.AddField(StringTable.att(1043521587), ValueConverter.bzp(dr[StringTable.att(1043521587)]));
-            pSQL.AddField(StringTable.att(1043579206), ValueConverter.bzp(dr[StringTable.att(1043579206)]));
-            pSQL.AddField(StringTable.att(1043492064), ValueConverter.bzp(dr[StringTable.att(1043492064)]));
-            pSQL.AddField(StringTable.att(1043521730), ValueConverter.bzr(dr[StringTable.att(1043521730)]));
-            pSQL.AddField(StringTable.att(1043521743), ValueConverter.bzp(dr[StringTable.att(1043521743)]));
-            pSQL.AddField(StringTable.att(1043522003), ValueConverter.bzr(dr[StringTable.att(1043522003)]));
-            pSQL.AddField(StringTable.att(1043579253), ValueConverter.bzr(dr[StringTable.att(1043579253)]));
-            pSQL.AddField(StringTable.att(1043521943), ValueConverter.bzr(dr[StringTable.att(1043521943)]));
-            pSQL.AddField(StringTable.att(1043579144), ValueConverter.bzr(dr[StringTable.att(1043579144)]));
-            pSQL.AddField(StringTable.att(1043579198), ValueConverter.bzr(dr[StringTable.att(1043579198)]));
+            pSQL.AddField(StringTable.att(1043521587), ValueConverter.ToText(dr[StringTable.att(1043521587)]));
+            pSQL.AddField(StringTable.att(1043579206), ValueConverter.ToText(dr[StringTable.att(1043579206)]));
+            pSQL.AddField(StringTable.att(1043492064), ValueConverter.ToText(dr[StringTable.att(1043492064)]));
+            pSQL.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(dr[StringTable.att(1043521730)]));
+            pSQL.AddField(StringTable.att(1043521743), ValueConverter.ToText(dr[StringTable.att(1043521743)]));
+            pSQL.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(dr[StringTable.att(1043522003)]));
+            pSQL.AddField(StringTable.att(1043579253), ValueConverter.ToDecimal(dr[StringTable.att(1043579253)]));
+            pSQL.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(dr[StringTable.att(1043521943)]));
+            pSQL.AddField(StringTable.att(1043579144), ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]));
+            pSQL.AddField(StringTable.att(1043579198), ValueConverter.ToDecimal(dr[StringTable.att(1043579198)]));
             pSQL.AddField(StringTable.att(1043521717), sFld_SETL1);
-            pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(dr[StringTable.att(1043521920)]));
-            pSQL.AddField(StringTable.att(1043579603), ValueConverter.bzr(dr[StringTable.att(1043579603)]));
-            pSQL.AddField(StringTable.att(1043521976), ValueConverter.bzr(dr[StringTable.att(1043521976)]));
-            pSQL.AddField(StringTable.att(1043521790), ValueConverter.bzp(dr[StringTable.att(1043521790)]));
+            pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(dr[StringTable.att(1043521920)]));
+            pSQL.AddField(StringTable.att(1043579603), ValueConverter.ToDecimal(dr[StringTable.att(1043579603)]));
+            pSQL.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(dr[StringTable.att(1043521976)]));
+            pSQL.AddField(StringTable.att(1043521790), ValueConverter.ToText(dr[StringTable.att(1043521790)]));
             pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-            pSQL.AddField(StringTable.att(1043521866), ValueConverter.bzr(dr[StringTable.att(1043521866)]));
+            pSQL.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(dr[StringTable.att(1043521866)]));
             pSQL.AddField(StringTable.att(1043579587), sFld_MSTID1);
             pSQL.AddField(StringTable.att(1043579632), sFld_MSTID2);
             pSQL.AddField(StringTable.att(1043579620), sFld_MSTID4);
@@ -827,16 +828,16 @@ internal sealed class PagedListService
             pSQL.AddField(StringTable.att(1043579582), sFld_TXT2);
             pSQL.AddField(StringTable.att(1043579566), sFld_MST3);
             pSQL.AddField(StringTable.att(1043521908), sFld_TXT1);
-            pSQL.AddField(StringTable.att(1043579296), ValueConverter.bzr(dr[StringTable.att(1043579296)]));
-            pSQL.AddField(StringTable.att(1043475626), ValueConverter.bzr(dr[StringTable.att(1043475626)]));
-            pSQL.AddField(StringTable.att(1043474062), ValueConverter.bzr(dr[StringTable.att(1043474062)]));
-            pSQL.AddField(StringTable.att(1043521896), ValueConverter.bzp(dr[StringTable.att(1043521896)]));
-            pSQL.AddField(StringTable.att(1043521814), ValueConverter.bzv(dr[StringTable.att(1043521814)]));
+            pSQL.AddField(StringTable.att(1043579296), ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]));
+            pSQL.AddField(StringTable.att(1043475626), ValueConverter.ToDecimal(dr[StringTable.att(1043475626)]));
+            pSQL.AddField(StringTable.att(1043474062), ValueConverter.ToDecimal(dr[StringTable.att(1043474062)]));
+            pSQL.AddField(StringTable.att(1043521896), ValueConverter.ToText(dr[StringTable.att(1043521896)]));
+            pSQL.AddField(StringTable.att(1043521814), ValueConverter.ToBoolean(dr[StringTable.att(1043521814)]));
             pSQL.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), sRefKey, string.Empty);
             pSQL.EndBatch();
 
-            string sFld_BGSKU = ValueConverter.bzp(dr[StringTable.att(1043579206)]);
-            string pLocSKU2 = ValueConverter.bzp(dr[StringTable.att(1043527441)]);
+            string sFld_BGSKU = ValueConverter.ToText(dr[StringTable.att(1043579206)]);
+            string pLocSKU2 = ValueConverter.ToText(dr[StringTable.att(1043527441)]);
 
             Pelvonor.Database.XData xX2 = new Pelvonor.Database.XData(DatabaseContext.Connection);
             // Loads the lines stored under the reference key. They serve both to spot removed
@@ -850,20 +851,20 @@ internal sealed class PagedListService
             if (pDt != null)
                 foreach (DataRow pdr1 in pDt.Rows)
                 {
-                    string sItem1 = ValueConverter.bzp(pdr1[StringTable.att(1043514087)]);
+                    string sItem1 = ValueConverter.ToText(pdr1[StringTable.att(1043514087)]);
                     // A stored line whose key is missing from the incoming details counts as
                     // removed. Its transfer, its stock (posted as a negative quantity) and its
                     // other records are reversed before the line itself is deleted, all in the
                     // same transaction.
-                    if (ValueConverter.lu(pDtz2, StringTable.att(1043514087), sItem1) == -1)
+                    if (ValueConverter.IndexOfRow(pDtz2, StringTable.att(1043514087), sItem1) == -1)
                     {
-                        DataRow pdr2 = ValueConverter.bzx(pDt, StringTable.att(1043514087), sItem1);
-                        decimal sFB = ValueConverter.bzr(pdr2[StringTable.att(1043521770)]);
-                        string sFB_IID = ValueConverter.bzp(pdr1[StringTable.att(1043521749)]);
-                        decimal sFB_SETL1 = ValueConverter.bzr(pdr1[StringTable.att(1043495082)]);
+                        DataRow pdr2 = ValueConverter.FindRow(pDt, StringTable.att(1043514087), sItem1);
+                        decimal sFB = ValueConverter.ToDecimal(pdr2[StringTable.att(1043521770)]);
+                        string sFB_IID = ValueConverter.ToText(pdr1[StringTable.att(1043521749)]);
+                        decimal sFB_SETL1 = ValueConverter.ToDecimal(pdr1[StringTable.att(1043495082)]);
                         // The reversal moves the old quantity out with a new quantity of zero.
-                        dmo.QueueTransferEntries(ValueConverter.bzp(pdr2[StringTable.att(1043579422)]), sFld_BGSKU, ValueConverter.bzp(pdr1[StringTable.att(1043522190)]), ValueConverter.bzr(pdr2[StringTable.att(1043579485)]), sFB, decimal.Zero, ref pSQL);
-                        dmo.QueueFlaggedRecord(ValueConverter.bzp(pdr1[StringTable.att(1043522190)]), sBranch, ValueConverter.bzp(pdr1[StringTable.att(1043522120)]), decimal.MinusOne * ValueConverter.bzr(pdr1[StringTable.att(1043521770)]), sFB_SETL1, sFB_IID, false, ref pSQL);
+                        dmo.QueueTransferEntries(ValueConverter.ToText(pdr2[StringTable.att(1043579422)]), sFld_BGSKU, ValueConverter.ToText(pdr1[StringTable.att(1043522190)]), ValueConverter.ToDecimal(pdr2[StringTable.att(1043579485)]), sFB, decimal.Zero, ref pSQL);
+                        dmo.QueueFlaggedRecord(ValueConverter.ToText(pdr1[StringTable.att(1043522190)]), sBranch, ValueConverter.ToText(pdr1[StringTable.att(1043522120)]), decimal.MinusOne * ValueConverter.ToDecimal(pdr1[StringTable.att(1043521770)]), sFB_SETL1, sFB_IID, false, ref pSQL);
                         dmo.QueueRemovalByKind(sItem1, sKey, pLocSKU2, SalesRepository.LookupKind.Line, ref pSQL);
                         // DELETE ITEM
                         pSQL.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043489061));
@@ -876,72 +877,72 @@ internal sealed class PagedListService
             int pLineNo = 1;
             foreach (DataRow drChild in pDtz2.Rows)
             {
-                string sFld_ITMKEY = ValueConverter.bzp(drChild[StringTable.att(1043527328)]);
+                string sFld_ITMKEY = ValueConverter.ToText(drChild[StringTable.att(1043527328)]);
 
                 // The status column marks each incoming line as changed, new, or unchanged. A
                 // changed line reads its old values from the stored row with the same key.
-                if (ValueConverter.bzp(drChild[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
+                if (ValueConverter.ToText(drChild[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
                 {
                     // A changed line is expected to exist among the stored lines loaded above,
                     // since its old quantity, reference and promo value come from that row.
-                    DataRow pDr = ValueConverter.bzx(pDt, StringTable.att(1043514087), sFld_ITMKEY);
-                    string sOldRef = ValueConverter.bzp(pDr[StringTable.att(1043522190)]);
-                    string sOldIID = ValueConverter.bzp(pDr[StringTable.att(1043522120)]);
-                    string sFld_IID = ValueConverter.bzp(drChild[StringTable.att(1043522120)]);
-                    decimal dOldQty = ValueConverter.bzr(pDr[StringTable.att(1043521770)]);
-                    decimal dNewQty = ValueConverter.bzr(drChild[StringTable.att(1043521770)]);
-                    string sFld_ST = ValueConverter.bzp(drChild[StringTable.att(1043521749)]);
-                    decimal sFld_IIDD = ValueConverter.bzr(drChild[StringTable.att(1043495082)]);
-                    decimal dOldPromo = ValueConverter.bzr(pDr[StringTable.att(1043495082)]);
+                    DataRow pDr = ValueConverter.FindRow(pDt, StringTable.att(1043514087), sFld_ITMKEY);
+                    string sOldRef = ValueConverter.ToText(pDr[StringTable.att(1043522190)]);
+                    string sOldIID = ValueConverter.ToText(pDr[StringTable.att(1043522120)]);
+                    string sFld_IID = ValueConverter.ToText(drChild[StringTable.att(1043522120)]);
+                    decimal dOldQty = ValueConverter.ToDecimal(pDr[StringTable.att(1043521770)]);
+                    decimal dNewQty = ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]);
+                    string sFld_ST = ValueConverter.ToText(drChild[StringTable.att(1043521749)]);
+                    decimal sFld_IIDD = ValueConverter.ToDecimal(drChild[StringTable.att(1043495082)]);
+                    decimal dOldPromo = ValueConverter.ToDecimal(pDr[StringTable.att(1043495082)]);
 
                     pSQL.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043489061));
                     pSQL.AddField(StringTable.att(1043514087), sFld_ITMKEY);
                     // A changed line keeps the line number sent by the caller, not pLineNo, even
                     // though the counter still advances.
-                    pSQL.AddField(StringTable.att(1043527925), ValueConverter.bzp(drChild[StringTable.att(1043527925)]));
+                    pSQL.AddField(StringTable.att(1043527925), ValueConverter.ToText(drChild[StringTable.att(1043527925)]));
                     pSQL.AddField(StringTable.att(1043514066), sKey);
-                    pSQL.AddField(StringTable.att(1043522190), ValueConverter.bzp(drChild[StringTable.att(1043522190)])); // ItemRef
-                    pSQL.AddField(StringTable.att(1043521770), ValueConverter.bzr(drChild[StringTable.att(1043521770)]));
-                    pSQL.AddField(StringTable.att(1043579485), ValueConverter.bzr(drChild[StringTable.att(1043579485)]));
-                    pSQL.AddField(StringTable.att(1043522120), ValueConverter.bzp(drChild[StringTable.att(1043522120)]));
-                    pSQL.AddField(StringTable.att(1043522150), ValueConverter.bzr(drChild[StringTable.att(1043522150)]));
-                    pSQL.AddField(StringTable.att(1043522078), ValueConverter.bzr(drChild[StringTable.att(1043522078)]));
-                    pSQL.AddField(StringTable.att(1043579470), ValueConverter.bzr(drChild[StringTable.att(1043579470)]));
-                    pSQL.AddField(StringTable.att(1043579518), ValueConverter.bzr(drChild[StringTable.att(1043579518)]));
-                    pSQL.AddField(StringTable.att(1043579502), ValueConverter.bzr(drChild[StringTable.att(1043579502)]));
-                    pSQL.AddField(StringTable.att(1043516129), ValueConverter.bzr(drChild[StringTable.att(1043516129)]));
-                    pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
+                    pSQL.AddField(StringTable.att(1043522190), ValueConverter.ToText(drChild[StringTable.att(1043522190)])); // ItemRef
+                    pSQL.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]));
+                    pSQL.AddField(StringTable.att(1043579485), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]));
+                    pSQL.AddField(StringTable.att(1043522120), ValueConverter.ToText(drChild[StringTable.att(1043522120)]));
+                    pSQL.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]));
+                    pSQL.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]));
+                    pSQL.AddField(StringTable.att(1043579470), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]));
+                    pSQL.AddField(StringTable.att(1043579518), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]));
+                    pSQL.AddField(StringTable.att(1043579502), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]));
+                    pSQL.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(drChild[StringTable.att(1043516129)]));
+                    pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
                     pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-                    pSQL.AddField(StringTable.att(1043579422), ValueConverter.bzp(drChild[StringTable.att(1043579422)]));
-                    pSQL.AddField(StringTable.att(1043522084), ValueConverter.bzp(drChild[StringTable.att(1043522084)]));
-                    pSQL.AddField(StringTable.att(1043495082), ValueConverter.bzp(drChild[StringTable.att(1043495082)]));
+                    pSQL.AddField(StringTable.att(1043579422), ValueConverter.ToText(drChild[StringTable.att(1043579422)]));
+                    pSQL.AddField(StringTable.att(1043522084), ValueConverter.ToText(drChild[StringTable.att(1043522084)]));
+                    pSQL.AddField(StringTable.att(1043495082), ValueConverter.ToText(drChild[StringTable.att(1043495082)]));
                     pSQL.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), sFld_ITMKEY, string.Empty);
                     pSQL.EndBatch();
 
-                    decimal sFld_Temp0 = ValueConverter.bzr(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
-                    decimal sFld_Temp1 = ValueConverter.bzr(drChild[StringTable.att(1043522063)]);
-                    decimal sFld_Temp2 = ValueConverter.bzr(drChild[StringTable.att(1043579400)]);
-                    decimal sFld_Temp3 = ValueConverter.bzr(drChild[StringTable.att(1043579448)]);
-                    decimal sFld_Temp4 = ValueConverter.bzr(drChild[StringTable.att(1043579432)]);
-                    decimal sFld_Temp5 = ValueConverter.bzr(dr[StringTable.att(1043579144)]);
+                    decimal sFld_Temp0 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
+                    decimal sFld_Temp1 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522063)]);
+                    decimal sFld_Temp2 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579400)]);
+                    decimal sFld_Temp3 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579448)]);
+                    decimal sFld_Temp4 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579432)]);
+                    decimal sFld_Temp5 = ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]);
 
-                    dmo.QueueSaleRecordWithTaxVariant(sFld_ITMKEY, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.bzp(drChild[StringTable.att(1043522239)]),
-                        ValueConverter.bzr(drChild[StringTable.att(1043521770)]), ValueConverter.bzp(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1,
+                    dmo.QueueSaleRecordWithTaxVariant(sFld_ITMKEY, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.ToText(drChild[StringTable.att(1043522239)]),
+                        ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]), ValueConverter.ToText(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1,
                         sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_IIDD, ref pSQL);
                     // Stock moves in one call: the old item and quantity come out as a negative
                     // amount, and the new item and quantity go in.
-                    dmo.QueueFlaggedRecordWithType(sOldRef, sBranch, sOldIID, decimal.MinusOne * dOldQty, dOldPromo, sBranch, sFld_IID, dNewQty, sFld_IIDD, sFld_ST, false, ref pSQL);
+                    dmo.QueueFlaggedDetailRecord(sOldRef, sBranch, sOldIID, decimal.MinusOne * dOldQty, dOldPromo, sBranch, sFld_IID, dNewQty, sFld_IIDD, sFld_ST, false, ref pSQL);
                     // Transfer entries take the old and the new quantity, so only the difference
                     // has an effect.
-                    dmo.QueueTransferEntries(ValueConverter.bzp(pDr[StringTable.att(1043579422)]), sFld_BGSKU, sOldRef, dNewQty, dOldQty, dNewQty, ref pSQL);
+                    dmo.QueueTransferEntries(ValueConverter.ToText(pDr[StringTable.att(1043579422)]), sFld_BGSKU, sOldRef, dNewQty, dOldQty, dNewQty, ref pSQL);
                 }
-                else if (ValueConverter.bzp(drChild[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
+                else if (ValueConverter.ToText(drChild[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
                 {
-                    string pItemRef = ValueConverter.bzp(drChild[StringTable.att(1043522190)]);
-                    string sFld_IID = ValueConverter.bzp(drChild[StringTable.att(1043522120)]);
-                    decimal sFld_QTY = ValueConverter.bzr(drChild[StringTable.att(1043521770)]);
-                    string sFld_BU = ValueConverter.bzp(drChild[StringTable.att(1043521749)]);
-                    decimal sFld_SETL = ValueConverter.bzr(drChild[StringTable.att(1043495082)]);
+                    string pItemRef = ValueConverter.ToText(drChild[StringTable.att(1043522190)]);
+                    string sFld_IID = ValueConverter.ToText(drChild[StringTable.att(1043522120)]);
+                    decimal sFld_QTY = ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]);
+                    string sFld_BU = ValueConverter.ToText(drChild[StringTable.att(1043521749)]);
+                    decimal sFld_SETL = ValueConverter.ToDecimal(drChild[StringTable.att(1043495082)]);
 
                     // New lines in an update use the running line number as the uniqueness suffix
                     // of their key.
@@ -951,32 +952,32 @@ internal sealed class PagedListService
                     pSQL.AddField(StringTable.att(1043514087), sLineKey);
                     pSQL.AddField(StringTable.att(1043527925), pLineNo); // line no
                     pSQL.AddField(StringTable.att(1043514066), sKey);
-                    pSQL.AddField(StringTable.att(1043522190), ValueConverter.bzp(drChild[StringTable.att(1043522190)])); // ItemRef
-                    pSQL.AddField(StringTable.att(1043521770), ValueConverter.bzr(drChild[StringTable.att(1043521770)]));
-                    pSQL.AddField(StringTable.att(1043579485), ValueConverter.bzr(drChild[StringTable.att(1043579485)]));
-                    pSQL.AddField(StringTable.att(1043522120), ValueConverter.bzp(drChild[StringTable.att(1043522120)]));
-                    pSQL.AddField(StringTable.att(1043522150), ValueConverter.bzr(drChild[StringTable.att(1043522150)]));
-                    pSQL.AddField(StringTable.att(1043522078), ValueConverter.bzr(drChild[StringTable.att(1043522078)]));
-                    pSQL.AddField(StringTable.att(1043579470), ValueConverter.bzr(drChild[StringTable.att(1043579470)]));
-                    pSQL.AddField(StringTable.att(1043579518), ValueConverter.bzr(drChild[StringTable.att(1043579518)]));
-                    pSQL.AddField(StringTable.att(1043579502), ValueConverter.bzr(drChild[StringTable.att(1043579502)]));
-                    pSQL.AddField(StringTable.att(1043516129), ValueConverter.bzr(drChild[StringTable.att(1043516129)]));
-                    pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
+                    pSQL.AddField(StringTable.att(1043522190), ValueConverter.ToText(drChild[StringTable.att(1043522190)])); // ItemRef
+                    pSQL.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]));
+                    pSQL.AddField(StringTable.att(1043579485), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]));
+                    pSQL.AddField(StringTable.att(1043522120), ValueConverter.ToText(drChild[StringTable.att(1043522120)]));
+                    pSQL.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]));
+                    pSQL.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]));
+                    pSQL.AddField(StringTable.att(1043579470), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]));
+                    pSQL.AddField(StringTable.att(1043579518), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]));
+                    pSQL.AddField(StringTable.att(1043579502), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]));
+                    pSQL.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(drChild[StringTable.att(1043516129)]));
+                    pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
                     pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-                    pSQL.AddField(StringTable.att(1043579422), ValueConverter.bzp(drChild[StringTable.att(1043579422)]));
-                    pSQL.AddField(StringTable.att(1043522084), ValueConverter.bzp(drChild[StringTable.att(1043522084)]));
+                    pSQL.AddField(StringTable.att(1043579422), ValueConverter.ToText(drChild[StringTable.att(1043579422)]));
+                    pSQL.AddField(StringTable.att(1043522084), ValueConverter.ToText(drChild[StringTable.att(1043522084)]));
                     pSQL.AddField(StringTable.att(1043495082), sFld_SETL);
                     pSQL.EndBatch();
 
-                    decimal sFld_Temp0 = ValueConverter.bzr(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
-                    decimal sFld_Temp1 = ValueConverter.bzr(drChild[StringTable.att(1043522063)]);
-                    decimal sFld_Temp2 = ValueConverter.bzr(drChild[StringTable.att(1043579400)]);
-                    decimal sFld_Temp3 = ValueConverter.bzr(drChild[StringTable.att(1043579448)]);
-                    decimal sFld_Temp4 = ValueConverter.bzr(drChild[StringTable.att(1043579432)]);
-                    decimal sFld_Temp5 = ValueConverter.bzr(dr[StringTable.att(1043579144)]);
+                    decimal sFld_Temp0 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
+                    decimal sFld_Temp1 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522063)]);
+                    decimal sFld_Temp2 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579400)]);
+                    decimal sFld_Temp3 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579448)]);
+                    decimal sFld_Temp4 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579432)]);
+                    decimal sFld_Temp5 = ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]);
 
-                    dmo.QueueSaleRecordWithTax(sLineKey, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.bzp(drChild[StringTable.att(1043522239)]), ValueConverter.bzr(drChild[StringTable.att(1043521770)]),
-                        ValueConverter.bzp(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
+                    dmo.QueueSaleRecordWithTax(sLineKey, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.ToText(drChild[StringTable.att(1043522239)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]),
+                        ValueConverter.ToText(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
                     dmo.QueueFlaggedRecord(pItemRef, sBranch, sFld_IID, sFld_QTY, sFld_SETL, sFld_BU, false, ref pSQL);
                 }
                 else
@@ -989,7 +990,7 @@ internal sealed class PagedListService
                     // The status record is queued only for the first unchanged line.
                     if (bAddStatus)
                     {
-                        dmo.QueueStatusRecord(dtKey, sFld_ITMKEY, sKey, ref pSQL);
+                        dmo.QueueDateUpdate(dtKey, sFld_ITMKEY, sKey, ref pSQL);
                         bAddStatus = false;
                     }
                 }
@@ -1014,15 +1015,15 @@ internal sealed class PagedListService
                 dmo.QueueAddEntry(sKey, sFld_MST1, dtKey, sFld_TXT3, sFld_BAL2, sFld_BAL1, sBranch, StringTable.att(1043579864), ref pSQL);
             }
 
-            pG.ln(sRefKey, ref pSQL);
+            pG.QueueBalanceClear(sRefKey, ref pSQL);
 
             if (sFld_BALE1 - sFld_SETL1 - sFld_BAL2 < sFld_SETL2)
             {
                 sFld_SETL2 = sFld_BALE1 - sFld_SETL1 - sFld_BAL2;
             }
 
-            decimal sFld_PAYCASH = ValueConverter.bzr(dr[StringTable.att(1043521932)]);
-            if (ValueConverter.bzp(dr[StringTable.att(1043521896)]).Equals(StringTable.att(1043578895)) && AppConfig.WarningTitle.Equals(StringTable.att(1043513665)))
+            decimal sFld_PAYCASH = ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]);
+            if (ValueConverter.ToText(dr[StringTable.att(1043521896)]).Equals(StringTable.att(1043578895)) && AppConfig.WarningTitle.Equals(StringTable.att(1043513665)))
             {
                 sFld_PAYCASH = 0;
             }
@@ -1034,16 +1035,16 @@ internal sealed class PagedListService
             hqp.WriteFooter(ref pSQL);
 
             if (AccountLookup.bkr == AccountLookup.hn.xSingleCanteen)
-                processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.bzp(dr[StringTable.att(1043521896)]), ValueConverter.bzr(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
+                processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
             else
-                processAccountLines(pLocSKU2, sKey, StringTable.att(1043495000), StringTable.att(1043513410), ValueConverter.bzp(dr[StringTable.att(1043521896)]), ValueConverter.bzr(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
+                processAccountLines(pLocSKU2, sKey, StringTable.att(1043495000), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
 
-            hqp.WriteAmountLine(sFld_TXT1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043521717)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_TXT1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]), ref pRet, ref pSQL);
             hqp.WriteAmountLine(sFld_MST2, StringTable.att(1043513410), sFld_PAYCASH, ref pRet, ref pSQL);
-            hqp.WriteAmountLine(sFld_MSTID1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579198)]), ref pRet, ref pSQL);
-            hqp.WriteAmountLine(sFld_MST1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579296)]), ref pRet, ref pSQL);
-            hqp.WriteConditionalLines(sFld_MSTID2, sFld_MSTID4, StringTable.att(1043513410), StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579845)]), ValueConverter.bzv(dr[StringTable.att(1043521814)]), ref pRet, ref pSQL);
-            decimal sFld_FRK = ValueConverter.bzr(dr[StringTable.att(1043474062)]);
+            hqp.WriteAmountLine(sFld_MSTID1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579198)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_MST1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]), ref pRet, ref pSQL);
+            hqp.WriteConditionalLines(sFld_MSTID2, sFld_MSTID4, StringTable.att(1043513410), StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579845)]), ValueConverter.ToBoolean(dr[StringTable.att(1043521814)]), ref pRet, ref pSQL);
+            decimal sFld_FRK = ValueConverter.ToDecimal(dr[StringTable.att(1043474062)]);
             hqp.WriteAmountLine(sFld_TXT2, StringTable.att(1043513362), sFld_SETL2, ref pRet, ref pSQL);
             hqp.WriteAmountLine(sFld_MST3, StringTable.att(1043513362), sFld_FRK, ref pRet, ref pSQL);
 
@@ -1094,7 +1095,7 @@ internal sealed class PagedListService
         int iLocType = -1;
         foreach (DataRow drX1 in drP.Rows)
         {
-            iLocType = ValueConverter.bzs(drX1[StringTable.att(1043527120)]);
+            iLocType = ValueConverter.ToInt(drX1[StringTable.att(1043527120)]);
         }
 
         DataTable pDtz1 = pDs.Tables[StringTable.att(1043488832)];    // Master
@@ -1129,7 +1130,7 @@ internal sealed class PagedListService
         AccessChecker pGT = new AccessChecker();
         string iDocKey = string.Empty;
 
-        if (iLocType == ValueConverter.ls)
+        if (iLocType == ValueConverter.AddMode)
         {
             if (!pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xINVMOVID, out iDocKey))
             {
@@ -1138,7 +1139,7 @@ internal sealed class PagedListService
             }
 
             DataRow dr = pDtz1.Rows[0];
-            string sKey = ValueConverter.bzp(dr[StringTable.att(1043516248)]);
+            string sKey = ValueConverter.ToText(dr[StringTable.att(1043516248)]);
 
             if (sKey.Trim().Equals(StringTable.att(1043527165)))
                 sKey = mHx.BuildNumber();
@@ -1151,14 +1152,14 @@ internal sealed class PagedListService
                 return psTmp;
             }
 
-            DateTime dtKey = ValueConverter.bzo(dr[StringTable.att(1043514035)]);
+            DateTime dtKey = ValueConverter.ToDateTime(dr[StringTable.att(1043514035)]);
             // With this extra permission the document date is taken from the server instead of the
             // request.
             if (pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xPCODEID, out iDocKey))
                 dtKey = dmo.ReadServerDate();
 
-            string sBranch = ValueConverter.bzp(dr[StringTable.att(1043529480)]);
-            string sUserDef = ValueConverter.bzp(dr[StringTable.att(1043514025)]);
+            string sBranch = ValueConverter.ToText(dr[StringTable.att(1043529480)]);
+            string sUserDef = ValueConverter.ToText(dr[StringTable.att(1043514025)]);
 
             string sFld_MSTID1 = hp.bkt(StringTable.att(1043578937));
             string sFld_MSTID2 = hp.bkt(StringTable.att(1043578926));
@@ -1166,19 +1167,19 @@ internal sealed class PagedListService
             string sFld_MST1 = hp.bkt(StringTable.att(1043473449));
             string sFld_MST2 = hp.bkt(StringTable.att(1043579386));
             string sFld_MST3 = hp.bkt(StringTable.att(1043579373));
-            string sFld_TXT1 = ValueConverter.bzp(dr[StringTable.att(1043521908)]);
-            string sFld_TXT2 = ValueConverter.bzp(dr[StringTable.att(1043579271)]);
-            decimal sFld_SETL1 = ValueConverter.bzr(dr[StringTable.att(1043521717)]);
-            decimal sFld_SETL2 = ValueConverter.bzr(dr[StringTable.att(1043579319)]);
-            decimal sFld_BALE1 = ValueConverter.bzr(dr[StringTable.att(1043521976)]);
-            string sFld_BAL1 = ValueConverter.bzp(dr[StringTable.att(1043521571)]);
-            decimal sFld_BAL2 = ValueConverter.bzr(dr[StringTable.att(1043579296)]);
+            string sFld_TXT1 = ValueConverter.ToText(dr[StringTable.att(1043521908)]);
+            string sFld_TXT2 = ValueConverter.ToText(dr[StringTable.att(1043579271)]);
+            decimal sFld_SETL1 = ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]);
+            decimal sFld_SETL2 = ValueConverter.ToDecimal(dr[StringTable.att(1043579319)]);
+            decimal sFld_BALE1 = ValueConverter.ToDecimal(dr[StringTable.att(1043521976)]);
+            string sFld_BAL1 = ValueConverter.ToText(dr[StringTable.att(1043521571)]);
+            decimal sFld_BAL2 = ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]);
 
-            string sFld_TXT3 = ValueConverter.bzp(dr[StringTable.att(1043527441)]);
+            string sFld_TXT3 = ValueConverter.ToText(dr[StringTable.att(1043527441)]);
             // These two master values are needed only for the computed records of promotional
             // lines.
-            decimal dMSTLockEditDay = ValueConverter.bzr(dr[StringTable.att(1043521730)]);
-            string sDelInstruct = ValueConverter.bzp(dr[StringTable.att(1043492064)]);
+            decimal dMSTLockEditDay = ValueConverter.ToDecimal(dr[StringTable.att(1043521730)]);
+            string sDelInstruct = ValueConverter.ToText(dr[StringTable.att(1043492064)]);
 
             if (sFld_BAL2 != decimal.Zero && !dmo.HasSufficientBalance(sFld_BAL1, sFld_BAL2, sBranch))
             {
@@ -1186,36 +1187,36 @@ internal sealed class PagedListService
                 return psTmp;
             }
 
-            string CTLM01_2 = ValueConverter.bzp(dr[StringTable.att(1043521749)]);
-            string pLocSKU = ValueConverter.bzp(dr[StringTable.att(1043527082)]);
+            string CTLM01_2 = ValueConverter.ToText(dr[StringTable.att(1043521749)]);
+            string pLocSKU = ValueConverter.ToText(dr[StringTable.att(1043527082)]);
 
             CommandBuilder pSQL = new CommandBuilder();
             pSQL.BeginTransaction();
             pSQL.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043488832));
             pSQL.AddField(StringTable.att(1043514066), sKey);
-            pSQL.AddField(StringTable.att(1043529535), ValueConverter.bzp(dr[StringTable.att(1043529535)]));
-            pSQL.AddField(StringTable.att(1043521627), ValueConverter.bzp(dr[StringTable.att(1043521627)]));
+            pSQL.AddField(StringTable.att(1043529535), ValueConverter.ToText(dr[StringTable.att(1043529535)]));
+            pSQL.AddField(StringTable.att(1043521627), ValueConverter.ToText(dr[StringTable.att(1043521627)]));
             pSQL.AddField(StringTable.att(1043529518), ValueConverter.lu(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
-            pSQL.AddField(StringTable.att(1043521749), ValueConverter.bzp(dr[StringTable.att(1043521749)]));
+            pSQL.AddField(StringTable.att(1043521749), ValueConverter.ToText(dr[StringTable.att(1043521749)]));
             pSQL.AddField(StringTable.att(1043579223), ValueConverter.lu(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
-            pSQL.AddField(StringTable.att(1043521587), ValueConverter.bzp(dr[StringTable.att(1043521587)]));
-            pSQL.AddField(StringTable.att(1043579206), ValueConverter.bzp(dr[StringTable.att(1043579206)]));
-            pSQL.AddField(StringTable.att(1043492064), ValueConverter.bzp(dr[StringTable.att(1043492064)]));
-            pSQL.AddField(StringTable.att(1043521730), ValueConverter.bzr(dr[StringTable.att(1043521730)]));
-            pSQL.AddField(StringTable.att(1043521743), ValueConverter.bzp(dr[StringTable.att(1043521743)]));
-            pSQL.AddField(StringTable.att(1043522003), ValueConverter.bzr(dr[StringTable.att(1043522003)]));
-            pSQL.AddField(StringTable.att(1043579253), ValueConverter.bzr(dr[StringTable.att(1043579253)]));
-            pSQL.AddField(StringTable.att(1043521943), ValueConverter.bzr(dr[StringTable.att(1043521943)]));
-            pSQL.AddField(StringTable.att(1043579240), ValueConverter.bzr(dr[StringTable.att(1043579160)]));
-            pSQL.AddField(StringTable.att(1043579144), ValueConverter.bzr(dr[StringTable.att(1043579144)]));
-            pSQL.AddField(StringTable.att(1043579198), ValueConverter.bzr(dr[StringTable.att(1043579198)]));
+            pSQL.AddField(StringTable.att(1043521587), ValueConverter.ToText(dr[StringTable.att(1043521587)]));
+            pSQL.AddField(StringTable.att(1043579206), ValueConverter.ToText(dr[StringTable.att(1043579206)]));
+            pSQL.AddField(StringTable.att(1043492064), ValueConverter.ToText(dr[StringTable.att(1043492064)]));
+            pSQL.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(dr[StringTable.att(1043521730)]));
+            pSQL.AddField(StringTable.att(1043521743), ValueConverter.ToText(dr[StringTable.att(1043521743)]));
+            pSQL.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(dr[StringTable.att(1043522003)]));
+            pSQL.AddField(StringTable.att(1043579253), ValueConverter.ToDecimal(dr[StringTable.att(1043579253)]));
+            pSQL.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(dr[StringTable.att(1043521943)]));
+            pSQL.AddField(StringTable.att(1043579240), ValueConverter.ToDecimal(dr[StringTable.att(1043579160)]));
+            pSQL.AddField(StringTable.att(1043579144), ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]));
+            pSQL.AddField(StringTable.att(1043579198), ValueConverter.ToDecimal(dr[StringTable.att(1043579198)]));
             pSQL.AddField(StringTable.att(1043521717), sFld_SETL1);
-            pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(dr[StringTable.att(1043521920)]));
-            pSQL.AddField(StringTable.att(1043579603), ValueConverter.bzr(dr[StringTable.att(1043579603)]));
-            pSQL.AddField(StringTable.att(1043521976), ValueConverter.bzr(dr[StringTable.att(1043521976)]));
-            pSQL.AddField(StringTable.att(1043521790), ValueConverter.bzp(dr[StringTable.att(1043521790)]));
+            pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(dr[StringTable.att(1043521920)]));
+            pSQL.AddField(StringTable.att(1043579603), ValueConverter.ToDecimal(dr[StringTable.att(1043579603)]));
+            pSQL.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(dr[StringTable.att(1043521976)]));
+            pSQL.AddField(StringTable.att(1043521790), ValueConverter.ToText(dr[StringTable.att(1043521790)]));
             pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-            pSQL.AddField(StringTable.att(1043521866), ValueConverter.bzr(dr[StringTable.att(1043521866)]));
+            pSQL.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(dr[StringTable.att(1043521866)]));
             pSQL.AddField(StringTable.att(1043579587), sFld_MSTID1);
             pSQL.AddField(StringTable.att(1043579632), sFld_MSTID2);
             pSQL.AddField(StringTable.att(1043579620), sFld_MSTID4);
@@ -1224,33 +1225,33 @@ internal sealed class PagedListService
             pSQL.AddField(StringTable.att(1043579582), sFld_TXT2);
             pSQL.AddField(StringTable.att(1043579566), sFld_MST3);
             pSQL.AddField(StringTable.att(1043521908), sFld_TXT1);
-            pSQL.AddField(StringTable.att(1043579296), ValueConverter.bzr(dr[StringTable.att(1043579296)]));
-            pSQL.AddField(StringTable.att(1043475626), ValueConverter.bzr(dr[StringTable.att(1043475626)]));
-            pSQL.AddField(StringTable.att(1043474062), ValueConverter.bzr(dr[StringTable.att(1043474062)]));
-            pSQL.AddField(StringTable.att(1043521896), ValueConverter.bzp(dr[StringTable.att(1043521896)]));
-            pSQL.AddField(StringTable.att(1043521814), ValueConverter.bzv(dr[StringTable.att(1043521814)]));
+            pSQL.AddField(StringTable.att(1043579296), ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]));
+            pSQL.AddField(StringTable.att(1043475626), ValueConverter.ToDecimal(dr[StringTable.att(1043475626)]));
+            pSQL.AddField(StringTable.att(1043474062), ValueConverter.ToDecimal(dr[StringTable.att(1043474062)]));
+            pSQL.AddField(StringTable.att(1043521896), ValueConverter.ToText(dr[StringTable.att(1043521896)]));
+            pSQL.AddField(StringTable.att(1043521814), ValueConverter.ToBoolean(dr[StringTable.att(1043521814)]));
             pSQL.AddField(StringTable.att(1043527082), pLocSKU);  // Stock Loc SKU
             pSQL.EndBatch();
 
             int pXCount = 0;
             // process items
-            string pItemBGSKU = ValueConverter.bzp(dr[StringTable.att(1043579206)]);
-            string pLocSKU2 = ValueConverter.bzp(dr[StringTable.att(1043527441)]);
+            string pItemBGSKU = ValueConverter.ToText(dr[StringTable.att(1043579206)]);
+            string pLocSKU2 = ValueConverter.ToText(dr[StringTable.att(1043527441)]);
 
             foreach (DataRow drChild in pDtz2.Rows)
             {
                 pXCount++;
-                string pItemRef = ValueConverter.bzp(drChild[StringTable.att(1043522190)]); // ItemRef
-                string sFld_IID = ValueConverter.bzp(drChild[StringTable.att(1043522120)]);
-                decimal sFld_QTY = ValueConverter.bzr(drChild[StringTable.att(1043521770)]);
-                string sFld_BU = ValueConverter.bzp(drChild[StringTable.att(1043521749)]);
-                decimal sFld_SETL = ValueConverter.bzr(drChild[StringTable.att(1043492152)]);
+                string pItemRef = ValueConverter.ToText(drChild[StringTable.att(1043522190)]); // ItemRef
+                string sFld_IID = ValueConverter.ToText(drChild[StringTable.att(1043522120)]);
+                decimal sFld_QTY = ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]);
+                string sFld_BU = ValueConverter.ToText(drChild[StringTable.att(1043521749)]);
+                decimal sFld_SETL = ValueConverter.ToDecimal(drChild[StringTable.att(1043492152)]);
                 // The promo flag keeps its default when the request has no such column; the
                 // exception from the missing column is swallowed on purpose.
                 string oCP_PROMO = StringTable.att(1043513354);
                 try
                 {
-                    oCP_PROMO = ValueConverter.bzp(drChild[StringTable.att(1043582188)]);
+                    oCP_PROMO = ValueConverter.ToText(drChild[StringTable.att(1043582188)]);
                 }
                 catch { }
 
@@ -1260,42 +1261,42 @@ internal sealed class PagedListService
                 pSQL.AddField(StringTable.att(1043514087), sLineKey);
                 pSQL.AddField(StringTable.att(1043527925), pXCount); // line no
                 pSQL.AddField(StringTable.att(1043514066), sKey);
-                pSQL.AddField(StringTable.att(1043522190), ValueConverter.bzp(drChild[StringTable.att(1043522190)])); // ItemRef
-                pSQL.AddField(StringTable.att(1043521770), ValueConverter.bzr(drChild[StringTable.att(1043521770)]));
-                pSQL.AddField(StringTable.att(1043579485), ValueConverter.bzr(drChild[StringTable.att(1043579485)]));
-                pSQL.AddField(StringTable.att(1043522120), ValueConverter.bzp(drChild[StringTable.att(1043522120)]));
-                pSQL.AddField(StringTable.att(1043522150), ValueConverter.bzr(drChild[StringTable.att(1043522150)]));
-                pSQL.AddField(StringTable.att(1043522078), ValueConverter.bzr(drChild[StringTable.att(1043522078)]));
-                pSQL.AddField(StringTable.att(1043579470), ValueConverter.bzr(drChild[StringTable.att(1043579470)]));
-                pSQL.AddField(StringTable.att(1043579518), ValueConverter.bzr(drChild[StringTable.att(1043579518)]));
-                pSQL.AddField(StringTable.att(1043579502), ValueConverter.bzr(drChild[StringTable.att(1043579502)]));
-                pSQL.AddField(StringTable.att(1043516129), ValueConverter.bzr(drChild[StringTable.att(1043516129)]));
-                pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
+                pSQL.AddField(StringTable.att(1043522190), ValueConverter.ToText(drChild[StringTable.att(1043522190)])); // ItemRef
+                pSQL.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]));
+                pSQL.AddField(StringTable.att(1043579485), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]));
+                pSQL.AddField(StringTable.att(1043522120), ValueConverter.ToText(drChild[StringTable.att(1043522120)]));
+                pSQL.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]));
+                pSQL.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]));
+                pSQL.AddField(StringTable.att(1043579470), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]));
+                pSQL.AddField(StringTable.att(1043579518), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]));
+                pSQL.AddField(StringTable.att(1043579502), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]));
+                pSQL.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(drChild[StringTable.att(1043516129)]));
+                pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
                 pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-                pSQL.AddField(StringTable.att(1043579422), ValueConverter.bzp(drChild[StringTable.att(1043579422)]));
-                pSQL.AddField(StringTable.att(1043522084), ValueConverter.bzp(drChild[StringTable.att(1043522084)]));
+                pSQL.AddField(StringTable.att(1043579422), ValueConverter.ToText(drChild[StringTable.att(1043579422)]));
+                pSQL.AddField(StringTable.att(1043522084), ValueConverter.ToText(drChild[StringTable.att(1043522084)]));
                 pSQL.AddField(StringTable.att(1043495082), sFld_SETL);
                 pSQL.EndBatch();
 
-                decimal sFld_Temp0 = ValueConverter.bzr(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
-                decimal sFld_Temp1 = ValueConverter.bzr(drChild[StringTable.att(1043522063)]);
-                decimal sFld_Temp2 = ValueConverter.bzr(drChild[StringTable.att(1043579400)]);
-                decimal sFld_Temp3 = ValueConverter.bzr(drChild[StringTable.att(1043579448)]);
-                decimal sFld_Temp4 = ValueConverter.bzr(drChild[StringTable.att(1043579432)]);
-                decimal sFld_Temp5 = ValueConverter.bzr(dr[StringTable.att(1043579144)]);
+                decimal sFld_Temp0 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
+                decimal sFld_Temp1 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522063)]);
+                decimal sFld_Temp2 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579400)]);
+                decimal sFld_Temp3 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579448)]);
+                decimal sFld_Temp4 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579432)]);
+                decimal sFld_Temp5 = ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]);
 
                 string sFld_SKEY = sLineKey;
-                dmo.QueueSaleRecordWithTax(sFld_SKEY, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.bzp(drChild[StringTable.att(1043522239)]), ValueConverter.bzr(drChild[StringTable.att(1043521770)]),
-                    ValueConverter.bzp(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
+                dmo.QueueSaleRecordWithTax(sFld_SKEY, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.ToText(drChild[StringTable.att(1043522239)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]),
+                    ValueConverter.ToText(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
                 dmo.QueueFlaggedRecord(pItemRef, sBranch, sFld_IID, sFld_QTY, sFld_SETL, sFld_BU, false, ref pSQL);
-                dmo.QueueTransferEntries(ValueConverter.bzp(drChild[StringTable.att(1043579422)]), pItemBGSKU, ValueConverter.bzp(drChild[StringTable.att(1043522190)]), ValueConverter.bzr(drChild[StringTable.att(1043579485)]), decimal.Zero, ValueConverter.bzr(drChild[StringTable.att(1043521770)]), ref pSQL);
+                dmo.QueueTransferEntries(ValueConverter.ToText(drChild[StringTable.att(1043579422)]), pItemBGSKU, ValueConverter.ToText(drChild[StringTable.att(1043522190)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]), decimal.Zero, ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]), ref pSQL);
 
                 // Promotional lines are checked for a warning after the line's other postings have
                 // been queued. A warning still returns before Execute, so nothing queued is
                 // written.
                 if (oCP_PROMO.Equals(StringTable.att(1043513850)))
                 {
-                    string pRetParam = dmo.BuildWarningText(ValueConverter.bzp(drChild[StringTable.att(1043522190)]));
+                    string pRetParam = dmo.BuildWarningText(ValueConverter.ToText(drChild[StringTable.att(1043522190)]));
                     if (pRetParam != string.Empty)
                     {
                         return pRetParam;
@@ -1305,7 +1306,7 @@ internal sealed class PagedListService
                     // The promo mode of the computed record follows a configuration value, not the
                     // request.
                     if (AppConfig.TraceText == StringTable.att(1043582111)) pIsPromo = true;
-                    dmo.QueueComputedRecord(pItemRef, sFld_IID, ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043522078)]), ValueConverter.bzr(drChild[StringTable.att(1043579470)]), ValueConverter.bzr(drChild[StringTable.att(1043579518)]), ValueConverter.bzr(drChild[StringTable.att(1043579502)]), sDelInstruct, dMSTLockEditDay, pIsPromo, ref pSQL);
+                    dmo.QueueComputedRecord(pItemRef, sFld_IID, ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]), sDelInstruct, dMSTLockEditDay, pIsPromo, ref pSQL);
                 }
             }
 
@@ -1324,8 +1325,8 @@ internal sealed class PagedListService
                 sFld_SETL2 = sFld_BALE1 - sFld_SETL1 - sFld_BAL2;
             }
 
-            decimal sFld_PAYCASH = ValueConverter.bzr(dr[StringTable.att(1043521932)]);
-            if (ValueConverter.bzp(dr[StringTable.att(1043521896)]).Equals(StringTable.att(1043578895)) && AppConfig.WarningTitle.Equals(StringTable.att(1043513665)))
+            decimal sFld_PAYCASH = ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]);
+            if (ValueConverter.ToText(dr[StringTable.att(1043521896)]).Equals(StringTable.att(1043578895)) && AppConfig.WarningTitle.Equals(StringTable.att(1043513665)))
             {
                 sFld_PAYCASH = 0;
             }
@@ -1335,16 +1336,16 @@ internal sealed class PagedListService
             hqp.SetFields(sKey, dtKey, sBranch, JournalEntryWriter.SalesJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), sUserDef);
 
             if (AccountLookup.bkr == AccountLookup.hn.xSingleCanteen)
-                processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.bzp(dr[StringTable.att(1043521896)]), ValueConverter.bzr(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
+                processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
             else
-                processAccountLines(pLocSKU2, sKey, StringTable.att(1043495000), StringTable.att(1043513410), ValueConverter.bzp(dr[StringTable.att(1043521896)]), ValueConverter.bzr(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
+                processAccountLines(pLocSKU2, sKey, StringTable.att(1043495000), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
 
-            hqp.WriteAmountLine(sFld_TXT1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043521717)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_TXT1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]), ref pRet, ref pSQL);
             hqp.WriteAmountLine(sFld_MST2, StringTable.att(1043513410), sFld_PAYCASH, ref pRet, ref pSQL);
-            hqp.WriteAmountLine(sFld_MSTID1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579198)]), ref pRet, ref pSQL);
-            hqp.WriteAmountLine(sFld_MST1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579296)]), ref pRet, ref pSQL);
-            hqp.WriteConditionalLines(sFld_MSTID2, sFld_MSTID4, StringTable.att(1043513410), StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579845)]), ValueConverter.bzv(dr[StringTable.att(1043521814)]), ref pRet, ref pSQL);
-            decimal sFld_FRK = ValueConverter.bzr(dr[StringTable.att(1043474062)]);
+            hqp.WriteAmountLine(sFld_MSTID1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579198)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_MST1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]), ref pRet, ref pSQL);
+            hqp.WriteConditionalLines(sFld_MSTID2, sFld_MSTID4, StringTable.att(1043513410), StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579845)]), ValueConverter.ToBoolean(dr[StringTable.att(1043521814)]), ref pRet, ref pSQL);
+            decimal sFld_FRK = ValueConverter.ToDecimal(dr[StringTable.att(1043474062)]);
             hqp.WriteAmountLine(sFld_TXT2, StringTable.att(1043513362), sFld_SETL2, ref pRet, ref pSQL);
             hqp.WriteAmountLine(sFld_MST3, StringTable.att(1043513362), sFld_FRK, ref pRet, ref pSQL);
 
@@ -1363,7 +1364,7 @@ internal sealed class PagedListService
                 psTmp= TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, pPayID);
             }
         }
-        else if (iLocType == ValueConverter.lt)
+        else if (iLocType == ValueConverter.EditMode)
         {
             if (!pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xPOSID, out iDocKey))
             {
@@ -1373,12 +1374,12 @@ internal sealed class PagedListService
 
             JsonQueryService pBS = new JsonQueryService(DatabaseContext.Connection);
             DataRow dr = pDtz1.Rows[0];
-            string sKey = ValueConverter.bzp(dr[StringTable.att(1043516248)]);
-            string sRefKey = ValueConverter.bzp(dr[StringTable.att(1043526991)]);
-            bool bAddStatus = ValueConverter.bzv(dr[StringTable.att(1043495015)]);
-            DateTime dtKey = ValueConverter.bzo(dr[StringTable.att(1043514035)]);
-            string sBranch = ValueConverter.bzp(dr[StringTable.att(1043529480)]);
-            string sUserDef = ValueConverter.bzp(dr[StringTable.att(1043514025)]);
+            string sKey = ValueConverter.ToText(dr[StringTable.att(1043516248)]);
+            string sRefKey = ValueConverter.ToText(dr[StringTable.att(1043526991)]);
+            bool bAddStatus = ValueConverter.ToBoolean(dr[StringTable.att(1043495015)]);
+            DateTime dtKey = ValueConverter.ToDateTime(dr[StringTable.att(1043514035)]);
+            string sBranch = ValueConverter.ToText(dr[StringTable.att(1043529480)]);
+            string sUserDef = ValueConverter.ToText(dr[StringTable.att(1043514025)]);
 
             psTmp = pBS.FindPriorEntry(sRefKey, dtKey);
             if (psTmp != string.Empty)
@@ -1390,17 +1391,17 @@ internal sealed class PagedListService
             string sFld_MST1 = hp.bkt(StringTable.att(1043473449));
             string sFld_MST2 = hp.bkt(StringTable.att(1043579386));
             string sFld_MST3 = hp.bkt(StringTable.att(1043579373));
-            string sFld_TXT1 = ValueConverter.bzp(dr[StringTable.att(1043521908)]);
-            string sFld_TXT2 = ValueConverter.bzp(dr[StringTable.att(1043579271)]);
-            decimal sFld_SETL1 = ValueConverter.bzr(dr[StringTable.att(1043521717)]);
-            decimal sFld_SETL2 = ValueConverter.bzr(dr[StringTable.att(1043579319)]);
-            decimal sFld_BALE1 = ValueConverter.bzr(dr[StringTable.att(1043521976)]);
-            string sFld_BAL1 = ValueConverter.bzp(dr[StringTable.att(1043521571)]);
-            decimal sFld_BAL2 = ValueConverter.bzr(dr[StringTable.att(1043579296)]);
+            string sFld_TXT1 = ValueConverter.ToText(dr[StringTable.att(1043521908)]);
+            string sFld_TXT2 = ValueConverter.ToText(dr[StringTable.att(1043579271)]);
+            decimal sFld_SETL1 = ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]);
+            decimal sFld_SETL2 = ValueConverter.ToDecimal(dr[StringTable.att(1043579319)]);
+            decimal sFld_BALE1 = ValueConverter.ToDecimal(dr[StringTable.att(1043521976)]);
+            string sFld_BAL1 = ValueConverter.ToText(dr[StringTable.att(1043521571)]);
+            decimal sFld_BAL2 = ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]);
 
-            string sFld_TXT3 = ValueConverter.bzp(dr[StringTable.att(1043527441)]);
-            decimal dMSTLockEditDay = ValueConverter.bzr(dr[StringTable.att(1043521730)]);
-            string sDelInstruct = ValueConverter.bzp(dr[StringTable.att(1043492064)]);
+            string sFld_TXT3 = ValueConverter.ToText(dr[StringTable.att(1043527441)]);
+            decimal dMSTLockEditDay = ValueConverter.ToDecimal(dr[StringTable.att(1043521730)]);
+            string sDelInstruct = ValueConverter.ToText(dr[StringTable.att(1043492064)]);
 
             if (sFld_BAL2 != decimal.Zero && !dmo.HasSufficientBalance(sFld_BAL1, sFld_BAL2, sBranch))
             {
@@ -1408,35 +1409,35 @@ internal sealed class PagedListService
                 return psTmp;
             }
 
-            string CTLM01_2 = ValueConverter.bzp(dr[StringTable.att(1043521749)]);
-            string pLocSKU = ValueConverter.bzp(dr[StringTable.att(1043527082)]);
+            string CTLM01_2 = ValueConverter.ToText(dr[StringTable.att(1043521749)]);
+            string pLocSKU = ValueConverter.ToText(dr[StringTable.att(1043527082)]);
 
             CommandBuilder pSQL = new CommandBuilder();
             pSQL.BeginTransaction();
             pSQL.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043488832));
             pSQL.AddField(StringTable.att(1043514066), sKey);
-            pSQL.AddField(StringTable.att(1043529535), ValueConverter.bzp(dr[StringTable.att(1043529535)]));
-            pSQL.AddField(StringTable.att(1043521627), ValueConverter.bzp(dr[StringTable.att(1043521627)]));
+            pSQL.AddField(StringTable.att(1043529535), ValueConverter.ToText(dr[StringTable.att(1043529535)]));
+            pSQL.AddField(StringTable.att(1043521627), ValueConverter.ToText(dr[StringTable.att(1043521627)]));
             pSQL.AddField(StringTable.att(1043529518), ValueConverter.lu(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
-            pSQL.AddField(StringTable.att(1043521749), ValueConverter.bzp(dr[StringTable.att(1043521749)]));
+            pSQL.AddField(StringTable.att(1043521749), ValueConverter.ToText(dr[StringTable.att(1043521749)]));
             pSQL.AddField(StringTable.att(1043579223), ValueConverter.lu(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
-            pSQL.AddField(StringTable.att(1043521587), ValueConverter.bzp(dr[StringTable.att(1043521587)]));
-            pSQL.AddField(StringTable.att(1043579206), ValueConverter.bzp(dr[StringTable.att(1043579206)]));
-            pSQL.AddField(StringTable.att(1043492064), ValueConverter.bzp(dr[StringTable.att(1043492064)]));
-            pSQL.AddField(StringTable.att(1043521730), ValueConverter.bzr(dr[StringTable.att(1043521730)]));
-            pSQL.AddField(StringTable.att(1043521743), ValueConverter.bzp(dr[StringTable.att(1043521743)]));
-            pSQL.AddField(StringTable.att(1043522003), ValueConverter.bzr(dr[StringTable.att(1043522003)]));
-            pSQL.AddField(StringTable.att(1043579253), ValueConverter.bzr(dr[StringTable.att(1043579253)]));
-            pSQL.AddField(StringTable.att(1043521943), ValueConverter.bzr(dr[StringTable.att(1043521943)]));
-            pSQL.AddField(StringTable.att(1043579144), ValueConverter.bzr(dr[StringTable.att(1043579144)]));
-            pSQL.AddField(StringTable.att(1043579198), ValueConverter.bzr(dr[StringTable.att(1043579198)]));
+            pSQL.AddField(StringTable.att(1043521587), ValueConverter.ToText(dr[StringTable.att(1043521587)]));
+            pSQL.AddField(StringTable.att(1043579206), ValueConverter.ToText(dr[StringTable.att(1043579206)]));
+            pSQL.AddField(StringTable.att(1043492064), ValueConverter.ToText(dr[StringTable.att(1043492064)]));
+            pSQL.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(dr[StringTable.att(1043521730)]));
+            pSQL.AddField(StringTable.att(1043521743), ValueConverter.ToText(dr[StringTable.att(1043521743)]));
+            pSQL.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(dr[StringTable.att(1043522003)]));
+            pSQL.AddField(StringTable.att(1043579253), ValueConverter.ToDecimal(dr[StringTable.att(1043579253)]));
+            pSQL.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(dr[StringTable.att(1043521943)]));
+            pSQL.AddField(StringTable.att(1043579144), ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]));
+            pSQL.AddField(StringTable.att(1043579198), ValueConverter.ToDecimal(dr[StringTable.att(1043579198)]));
             pSQL.AddField(StringTable.att(1043521717), sFld_SETL1);
-            pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(dr[StringTable.att(1043521920)]));
-            pSQL.AddField(StringTable.att(1043579603), ValueConverter.bzr(dr[StringTable.att(1043579603)]));
-            pSQL.AddField(StringTable.att(1043521976), ValueConverter.bzr(dr[StringTable.att(1043521976)]));
-            pSQL.AddField(StringTable.att(1043521886), ValueConverter.bzp(dr[StringTable.att(1043521886)]));
+            pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(dr[StringTable.att(1043521920)]));
+            pSQL.AddField(StringTable.att(1043579603), ValueConverter.ToDecimal(dr[StringTable.att(1043579603)]));
+            pSQL.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(dr[StringTable.att(1043521976)]));
+            pSQL.AddField(StringTable.att(1043521886), ValueConverter.ToText(dr[StringTable.att(1043521886)]));
             pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-            pSQL.AddField(StringTable.att(1043521866), ValueConverter.bzr(dr[StringTable.att(1043521866)]));
+            pSQL.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(dr[StringTable.att(1043521866)]));
             pSQL.AddField(StringTable.att(1043579587), sFld_MSTID1);
             pSQL.AddField(StringTable.att(1043579632), sFld_MSTID2);
             pSQL.AddField(StringTable.att(1043579620), sFld_MSTID4);
@@ -1445,16 +1446,16 @@ internal sealed class PagedListService
             pSQL.AddField(StringTable.att(1043579582), sFld_TXT2);
             pSQL.AddField(StringTable.att(1043579566), sFld_MST3);
             pSQL.AddField(StringTable.att(1043521908), sFld_TXT1);
-            pSQL.AddField(StringTable.att(1043579296), ValueConverter.bzr(dr[StringTable.att(1043579296)]));
-            pSQL.AddField(StringTable.att(1043475626), ValueConverter.bzr(dr[StringTable.att(1043475626)]));
-            pSQL.AddField(StringTable.att(1043474062), ValueConverter.bzr(dr[StringTable.att(1043474062)]));
-            pSQL.AddField(StringTable.att(1043521896), ValueConverter.bzp(dr[StringTable.att(1043521896)]));
-            pSQL.AddField(StringTable.att(1043521814), ValueConverter.bzv(dr[StringTable.att(1043521814)]));
+            pSQL.AddField(StringTable.att(1043579296), ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]));
+            pSQL.AddField(StringTable.att(1043475626), ValueConverter.ToDecimal(dr[StringTable.att(1043475626)]));
+            pSQL.AddField(StringTable.att(1043474062), ValueConverter.ToDecimal(dr[StringTable.att(1043474062)]));
+            pSQL.AddField(StringTable.att(1043521896), ValueConverter.ToText(dr[StringTable.att(1043521896)]));
+            pSQL.AddField(StringTable.att(1043521814), ValueConverter.ToBoolean(dr[StringTable.att(1043521814)]));
             pSQL.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), sRefKey, string.Empty);
             pSQL.EndBatch();
 
-            string sFld_BGSKU = ValueConverter.bzp(dr[StringTable.att(1043579206)]);
-            string pLocSKU2 = ValueConverter.bzp(dr[StringTable.att(1043527441)]);
+            string sFld_BGSKU = ValueConverter.ToText(dr[StringTable.att(1043579206)]);
+            string pLocSKU2 = ValueConverter.ToText(dr[StringTable.att(1043527441)]);
 
             Pelvonor.Database.XData xX2 = new Pelvonor.Database.XData(DatabaseContext.Connection);
             xX2.SQLCommand = StringTable.att(1043579793);
@@ -1466,15 +1467,15 @@ internal sealed class PagedListService
             if (pDt != null)
                 foreach (DataRow pdr1 in pDt.Rows)
                 {
-                    string sItem1 = ValueConverter.bzp(pdr1[StringTable.att(1043514087)]);
-                    if (ValueConverter.lu(pDtz2, StringTable.att(1043514087), sItem1) == -1)
+                    string sItem1 = ValueConverter.ToText(pdr1[StringTable.att(1043514087)]);
+                    if (ValueConverter.IndexOfRow(pDtz2, StringTable.att(1043514087), sItem1) == -1)
                     {
-                        DataRow pdr2 = ValueConverter.bzx(pDt, StringTable.att(1043514087), sItem1);
-                        decimal sFB = ValueConverter.bzr(pdr2[StringTable.att(1043521770)]);
-                        string sFB_IID = ValueConverter.bzp(pdr1[StringTable.att(1043521749)]);
-                        decimal sFB_SETL1 = ValueConverter.bzr(pdr1[StringTable.att(1043495082)]);
-                        dmo.QueueTransferEntries(ValueConverter.bzp(pdr2[StringTable.att(1043579422)]), sFld_BGSKU, ValueConverter.bzp(pdr1[StringTable.att(1043522190)]), ValueConverter.bzr(pdr2[StringTable.att(1043579485)]), sFB, decimal.Zero, ref pSQL);
-                        dmo.QueueFlaggedRecord(ValueConverter.bzp(pdr1[StringTable.att(1043522190)]), sBranch, ValueConverter.bzp(pdr1[StringTable.att(1043522120)]), decimal.MinusOne * ValueConverter.bzr(pdr1[StringTable.att(1043521770)]), sFB_SETL1, sFB_IID, false, ref pSQL);
+                        DataRow pdr2 = ValueConverter.FindRow(pDt, StringTable.att(1043514087), sItem1);
+                        decimal sFB = ValueConverter.ToDecimal(pdr2[StringTable.att(1043521770)]);
+                        string sFB_IID = ValueConverter.ToText(pdr1[StringTable.att(1043521749)]);
+                        decimal sFB_SETL1 = ValueConverter.ToDecimal(pdr1[StringTable.att(1043495082)]);
+                        dmo.QueueTransferEntries(ValueConverter.ToText(pdr2[StringTable.att(1043579422)]), sFld_BGSKU, ValueConverter.ToText(pdr1[StringTable.att(1043522190)]), ValueConverter.ToDecimal(pdr2[StringTable.att(1043579485)]), sFB, decimal.Zero, ref pSQL);
+                        dmo.QueueFlaggedRecord(ValueConverter.ToText(pdr1[StringTable.att(1043522190)]), sBranch, ValueConverter.ToText(pdr1[StringTable.att(1043522120)]), decimal.MinusOne * ValueConverter.ToDecimal(pdr1[StringTable.att(1043521770)]), sFB_SETL1, sFB_IID, false, ref pSQL);
                         dmo.QueueRemovalByKind(sItem1, sKey, pLocSKU2, SalesRepository.LookupKind.Line, ref pSQL);
                         // DELETE ITEM
                         pSQL.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043489061));
@@ -1486,68 +1487,68 @@ internal sealed class PagedListService
             int pLineNo = 1;
             foreach (DataRow drChild in pDtz2.Rows)
             {
-                string sFld_ITMKEY = ValueConverter.bzp(drChild[StringTable.att(1043527328)]);
+                string sFld_ITMKEY = ValueConverter.ToText(drChild[StringTable.att(1043527328)]);
 
-                if (ValueConverter.bzp(drChild[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
+                if (ValueConverter.ToText(drChild[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
                 {
-                    DataRow pDr = ValueConverter.bzx(pDt, StringTable.att(1043514087), sFld_ITMKEY);
-                    string sOldRef = ValueConverter.bzp(pDr[StringTable.att(1043522190)]);
-                    string pItemRef = ValueConverter.bzp(drChild[StringTable.att(1043522190)]);
-                    string sOldIID = ValueConverter.bzp(pDr[StringTable.att(1043522120)]);
-                    string sFld_IID = ValueConverter.bzp(drChild[StringTable.att(1043522120)]);
-                    decimal dOldQty = ValueConverter.bzr(pDr[StringTable.att(1043521770)]);
-                    decimal dNewQty = ValueConverter.bzr(drChild[StringTable.att(1043521770)]);
-                    string sFld_ST = ValueConverter.bzp(drChild[StringTable.att(1043521749)]);
-                    decimal sFld_IIDD = ValueConverter.bzr(drChild[StringTable.att(1043495082)]);
-                    decimal dOldPromo = ValueConverter.bzr(pDr[StringTable.att(1043495082)]);
+                    DataRow pDr = ValueConverter.FindRow(pDt, StringTable.att(1043514087), sFld_ITMKEY);
+                    string sOldRef = ValueConverter.ToText(pDr[StringTable.att(1043522190)]);
+                    string pItemRef = ValueConverter.ToText(drChild[StringTable.att(1043522190)]);
+                    string sOldIID = ValueConverter.ToText(pDr[StringTable.att(1043522120)]);
+                    string sFld_IID = ValueConverter.ToText(drChild[StringTable.att(1043522120)]);
+                    decimal dOldQty = ValueConverter.ToDecimal(pDr[StringTable.att(1043521770)]);
+                    decimal dNewQty = ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]);
+                    string sFld_ST = ValueConverter.ToText(drChild[StringTable.att(1043521749)]);
+                    decimal sFld_IIDD = ValueConverter.ToDecimal(drChild[StringTable.att(1043495082)]);
+                    decimal dOldPromo = ValueConverter.ToDecimal(pDr[StringTable.att(1043495082)]);
                     // Lines without the promo column keep the default flag here as well.
                     string oCP_PROMO = StringTable.att(1043513354);
                     try
                     {
-                        oCP_PROMO = ValueConverter.bzp(drChild[StringTable.att(1043582188)]);
+                        oCP_PROMO = ValueConverter.ToText(drChild[StringTable.att(1043582188)]);
                     }
                     catch { }
 
                     pSQL.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043489061));
                     pSQL.AddField(StringTable.att(1043514087), sFld_ITMKEY);
-                    pSQL.AddField(StringTable.att(1043527925), ValueConverter.bzp(drChild[StringTable.att(1043527925)]));
+                    pSQL.AddField(StringTable.att(1043527925), ValueConverter.ToText(drChild[StringTable.att(1043527925)]));
                     pSQL.AddField(StringTable.att(1043514066), sKey);
-                    pSQL.AddField(StringTable.att(1043522190), ValueConverter.bzp(drChild[StringTable.att(1043522190)])); // ItemRef
-                    pSQL.AddField(StringTable.att(1043521770), ValueConverter.bzr(drChild[StringTable.att(1043521770)]));
-                    pSQL.AddField(StringTable.att(1043579485), ValueConverter.bzr(drChild[StringTable.att(1043579485)]));
-                    pSQL.AddField(StringTable.att(1043522120), ValueConverter.bzp(drChild[StringTable.att(1043522120)]));
-                    pSQL.AddField(StringTable.att(1043522150), ValueConverter.bzr(drChild[StringTable.att(1043522150)]));
-                    pSQL.AddField(StringTable.att(1043522078), ValueConverter.bzr(drChild[StringTable.att(1043522078)]));
-                    pSQL.AddField(StringTable.att(1043579470), ValueConverter.bzr(drChild[StringTable.att(1043579470)]));
-                    pSQL.AddField(StringTable.att(1043579518), ValueConverter.bzr(drChild[StringTable.att(1043579518)]));
-                    pSQL.AddField(StringTable.att(1043579502), ValueConverter.bzr(drChild[StringTable.att(1043579502)]));
-                    pSQL.AddField(StringTable.att(1043516129), ValueConverter.bzr(drChild[StringTable.att(1043516129)]));
-                    pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
+                    pSQL.AddField(StringTable.att(1043522190), ValueConverter.ToText(drChild[StringTable.att(1043522190)])); // ItemRef
+                    pSQL.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]));
+                    pSQL.AddField(StringTable.att(1043579485), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]));
+                    pSQL.AddField(StringTable.att(1043522120), ValueConverter.ToText(drChild[StringTable.att(1043522120)]));
+                    pSQL.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]));
+                    pSQL.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]));
+                    pSQL.AddField(StringTable.att(1043579470), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]));
+                    pSQL.AddField(StringTable.att(1043579518), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]));
+                    pSQL.AddField(StringTable.att(1043579502), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]));
+                    pSQL.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(drChild[StringTable.att(1043516129)]));
+                    pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
                     pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-                    pSQL.AddField(StringTable.att(1043579422), ValueConverter.bzp(drChild[StringTable.att(1043579422)]));
-                    pSQL.AddField(StringTable.att(1043522084), ValueConverter.bzp(drChild[StringTable.att(1043522084)]));
-                    pSQL.AddField(StringTable.att(1043495082), ValueConverter.bzr(drChild[StringTable.att(1043495082)]));
+                    pSQL.AddField(StringTable.att(1043579422), ValueConverter.ToText(drChild[StringTable.att(1043579422)]));
+                    pSQL.AddField(StringTable.att(1043522084), ValueConverter.ToText(drChild[StringTable.att(1043522084)]));
+                    pSQL.AddField(StringTable.att(1043495082), ValueConverter.ToDecimal(drChild[StringTable.att(1043495082)]));
                     pSQL.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), sFld_ITMKEY, string.Empty);
                     pSQL.EndBatch();
 
-                    decimal sFld_Temp0 = ValueConverter.bzr(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
-                    decimal sFld_Temp1 = ValueConverter.bzr(drChild[StringTable.att(1043522063)]);
-                    decimal sFld_Temp2 = ValueConverter.bzr(drChild[StringTable.att(1043579400)]);
-                    decimal sFld_Temp3 = ValueConverter.bzr(drChild[StringTable.att(1043579448)]);
-                    decimal sFld_Temp4 = ValueConverter.bzr(drChild[StringTable.att(1043579432)]);
-                    decimal sFld_Temp5 = ValueConverter.bzr(dr[StringTable.att(1043579144)]);
+                    decimal sFld_Temp0 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
+                    decimal sFld_Temp1 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522063)]);
+                    decimal sFld_Temp2 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579400)]);
+                    decimal sFld_Temp3 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579448)]);
+                    decimal sFld_Temp4 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579432)]);
+                    decimal sFld_Temp5 = ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]);
 
-                    dmo.QueueSaleRecordWithTaxVariant(sFld_ITMKEY, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.bzp(drChild[StringTable.att(1043522239)]),
-                        ValueConverter.bzr(drChild[StringTable.att(1043521770)]), ValueConverter.bzp(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1,
+                    dmo.QueueSaleRecordWithTaxVariant(sFld_ITMKEY, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.ToText(drChild[StringTable.att(1043522239)]),
+                        ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]), ValueConverter.ToText(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1,
                         sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_IIDD, ref pSQL);
-                    dmo.QueueFlaggedRecordWithType(sOldRef, sBranch, sOldIID, decimal.MinusOne * dOldQty, dOldPromo, sBranch, sFld_IID, dNewQty, sFld_IIDD, sFld_ST, false, ref pSQL);
-                    dmo.QueueTransferEntries(ValueConverter.bzp(pDr[StringTable.att(1043579422)]), sFld_BGSKU, sOldRef, dNewQty, dOldQty, dNewQty, ref pSQL);
+                    dmo.QueueFlaggedDetailRecord(sOldRef, sBranch, sOldIID, decimal.MinusOne * dOldQty, dOldPromo, sBranch, sFld_IID, dNewQty, sFld_IIDD, sFld_ST, false, ref pSQL);
+                    dmo.QueueTransferEntries(ValueConverter.ToText(pDr[StringTable.att(1043579422)]), sFld_BGSKU, sOldRef, dNewQty, dOldQty, dNewQty, ref pSQL);
 
                     // A warning on a changed promotional line aborts the entire update. Reversals
                     // already queued for removed lines are dropped along with the rest.
                     if (oCP_PROMO.Equals(StringTable.att(1043513850)))
                     {
-                        string pRetParam = dmo.BuildWarningText(ValueConverter.bzp(drChild[StringTable.att(1043522190)]));
+                        string pRetParam = dmo.BuildWarningText(ValueConverter.ToText(drChild[StringTable.att(1043522190)]));
                         if (pRetParam != string.Empty)
                         {
                             return pRetParam;
@@ -1556,20 +1557,20 @@ internal sealed class PagedListService
                         bool pIsPromo = false;
                         if (AppConfig.TraceText == StringTable.att(1043582111))
                             pIsPromo = true;
-                        dmo.QueueComputedRecord(pItemRef, sFld_IID, ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043522078)]), ValueConverter.bzr(drChild[StringTable.att(1043579470)]), ValueConverter.bzr(drChild[StringTable.att(1043579518)]), ValueConverter.bzr(drChild[StringTable.att(1043579502)]), sDelInstruct, dMSTLockEditDay, pIsPromo, ref pSQL);
+                        dmo.QueueComputedRecord(pItemRef, sFld_IID, ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]), sDelInstruct, dMSTLockEditDay, pIsPromo, ref pSQL);
                     }
                 }
-                else if (ValueConverter.bzp(drChild[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
+                else if (ValueConverter.ToText(drChild[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
                 {
-                    string pItemRef = ValueConverter.bzp(drChild[StringTable.att(1043522190)]);
-                    string sFld_IID = ValueConverter.bzp(drChild[StringTable.att(1043522120)]);
-                    decimal sFld_QTY = ValueConverter.bzr(drChild[StringTable.att(1043521770)]);
-                    string sFld_BU = ValueConverter.bzp(drChild[StringTable.att(1043521749)]);
-                    decimal sFld_SETL = ValueConverter.bzr(drChild[StringTable.att(1043495082)]);
+                    string pItemRef = ValueConverter.ToText(drChild[StringTable.att(1043522190)]);
+                    string sFld_IID = ValueConverter.ToText(drChild[StringTable.att(1043522120)]);
+                    decimal sFld_QTY = ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]);
+                    string sFld_BU = ValueConverter.ToText(drChild[StringTable.att(1043521749)]);
+                    decimal sFld_SETL = ValueConverter.ToDecimal(drChild[StringTable.att(1043495082)]);
                     string oCP_PROMO = StringTable.att(1043513354);
                     try
                     {
-                        oCP_PROMO = ValueConverter.bzp(drChild[StringTable.att(1043582188)]);
+                        oCP_PROMO = ValueConverter.ToText(drChild[StringTable.att(1043582188)]);
                     }
                     catch { }
 
@@ -1579,37 +1580,37 @@ internal sealed class PagedListService
                     pSQL.AddField(StringTable.att(1043514087), sLineKey);
                     pSQL.AddField(StringTable.att(1043527925), pLineNo); // line no
                     pSQL.AddField(StringTable.att(1043514066), sKey);
-                    pSQL.AddField(StringTable.att(1043522190), ValueConverter.bzp(drChild[StringTable.att(1043522190)])); // ItemRef
-                    pSQL.AddField(StringTable.att(1043521770), ValueConverter.bzr(drChild[StringTable.att(1043521770)]));
-                    pSQL.AddField(StringTable.att(1043579485), ValueConverter.bzr(drChild[StringTable.att(1043579485)]));
-                    pSQL.AddField(StringTable.att(1043522120), ValueConverter.bzp(drChild[StringTable.att(1043522120)]));
-                    pSQL.AddField(StringTable.att(1043522150), ValueConverter.bzr(drChild[StringTable.att(1043522150)]));
-                    pSQL.AddField(StringTable.att(1043522078), ValueConverter.bzr(drChild[StringTable.att(1043522078)]));
-                    pSQL.AddField(StringTable.att(1043579470), ValueConverter.bzr(drChild[StringTable.att(1043579470)]));
-                    pSQL.AddField(StringTable.att(1043579518), ValueConverter.bzr(drChild[StringTable.att(1043579518)]));
-                    pSQL.AddField(StringTable.att(1043579502), ValueConverter.bzr(drChild[StringTable.att(1043579502)]));
-                    pSQL.AddField(StringTable.att(1043516129), ValueConverter.bzr(drChild[StringTable.att(1043516129)]));
-                    pSQL.AddField(StringTable.att(1043521920), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
+                    pSQL.AddField(StringTable.att(1043522190), ValueConverter.ToText(drChild[StringTable.att(1043522190)])); // ItemRef
+                    pSQL.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]));
+                    pSQL.AddField(StringTable.att(1043579485), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]));
+                    pSQL.AddField(StringTable.att(1043522120), ValueConverter.ToText(drChild[StringTable.att(1043522120)]));
+                    pSQL.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]));
+                    pSQL.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]));
+                    pSQL.AddField(StringTable.att(1043579470), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]));
+                    pSQL.AddField(StringTable.att(1043579518), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]));
+                    pSQL.AddField(StringTable.att(1043579502), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]));
+                    pSQL.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(drChild[StringTable.att(1043516129)]));
+                    pSQL.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
                     pSQL.AddField(StringTable.att(1043526518), DateTime.Now);
-                    pSQL.AddField(StringTable.att(1043579422), ValueConverter.bzp(drChild[StringTable.att(1043579422)]));
-                    pSQL.AddField(StringTable.att(1043522084), ValueConverter.bzp(drChild[StringTable.att(1043522084)]));
+                    pSQL.AddField(StringTable.att(1043579422), ValueConverter.ToText(drChild[StringTable.att(1043579422)]));
+                    pSQL.AddField(StringTable.att(1043522084), ValueConverter.ToText(drChild[StringTable.att(1043522084)]));
                     pSQL.AddField(StringTable.att(1043495082), sFld_SETL);
                     pSQL.EndBatch();
 
-                    decimal sFld_Temp0 = ValueConverter.bzr(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043521920)]));
-                    decimal sFld_Temp1 = ValueConverter.bzr(drChild[StringTable.att(1043522063)]);
-                    decimal sFld_Temp2 = ValueConverter.bzr(drChild[StringTable.att(1043579400)]);
-                    decimal sFld_Temp3 = ValueConverter.bzr(drChild[StringTable.att(1043579448)]);
-                    decimal sFld_Temp4 = ValueConverter.bzr(drChild[StringTable.att(1043579432)]);
-                    decimal sFld_Temp5 = ValueConverter.bzr(dr[StringTable.att(1043579144)]);
+                    decimal sFld_Temp0 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]) - dmo.CalculateNetOfMarkupIfEnabled(ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521920)]));
+                    decimal sFld_Temp1 = ValueConverter.ToDecimal(drChild[StringTable.att(1043522063)]);
+                    decimal sFld_Temp2 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579400)]);
+                    decimal sFld_Temp3 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579448)]);
+                    decimal sFld_Temp4 = ValueConverter.ToDecimal(drChild[StringTable.att(1043579432)]);
+                    decimal sFld_Temp5 = ValueConverter.ToDecimal(dr[StringTable.att(1043579144)]);
 
-                    dmo.QueueSaleRecordWithTax(sLineKey, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.bzp(drChild[StringTable.att(1043522239)]), ValueConverter.bzr(drChild[StringTable.att(1043521770)]),
-                        ValueConverter.bzp(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
+                    dmo.QueueSaleRecordWithTax(sLineKey, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.ToText(drChild[StringTable.att(1043522239)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]),
+                        ValueConverter.ToText(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
                     dmo.QueueFlaggedRecord(pItemRef, sBranch, sFld_IID, sFld_QTY, sFld_SETL, sFld_BU, false, ref pSQL);
 
                     if (oCP_PROMO.Equals(StringTable.att(1043513850)))
                     {
-                        string pRetParam = dmo.BuildWarningText(ValueConverter.bzp(drChild[StringTable.att(1043522190)]));
+                        string pRetParam = dmo.BuildWarningText(ValueConverter.ToText(drChild[StringTable.att(1043522190)]));
                         if (pRetParam != string.Empty)
                         {
                             return pRetParam;
@@ -1618,7 +1619,7 @@ internal sealed class PagedListService
                         bool pIsPromo = false;
                         if (AppConfig.TraceText == StringTable.att(1043582111))
                             pIsPromo = true;
-                        dmo.QueueComputedRecord(pItemRef, sFld_IID, ValueConverter.bzr(drChild[StringTable.att(1043522150)]), ValueConverter.bzr(drChild[StringTable.att(1043522078)]), ValueConverter.bzr(drChild[StringTable.att(1043579470)]), ValueConverter.bzr(drChild[StringTable.att(1043579518)]), ValueConverter.bzr(drChild[StringTable.att(1043579502)]), sDelInstruct, dMSTLockEditDay, pIsPromo, ref pSQL);
+                        dmo.QueueComputedRecord(pItemRef, sFld_IID, ValueConverter.ToDecimal(drChild[StringTable.att(1043522150)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043522078)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579470)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579518)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579502)]), sDelInstruct, dMSTLockEditDay, pIsPromo, ref pSQL);
                     }
                 }
                 else
@@ -1629,7 +1630,7 @@ internal sealed class PagedListService
                     pSQL.EndBatch();
                     if (bAddStatus)
                     {
-                        dmo.QueueStatusRecord(dtKey, sFld_ITMKEY, sKey, ref pSQL);
+                        dmo.QueueDateUpdate(dtKey, sFld_ITMKEY, sKey, ref pSQL);
                         bAddStatus = false;
                     }
                 }
@@ -1650,15 +1651,15 @@ internal sealed class PagedListService
                 dmo.QueueAddEntry(sKey, sFld_MST1, dtKey, sFld_TXT3, sFld_BAL2, sFld_BAL1, sBranch, StringTable.att(1043579864), ref pSQL);
             }
 
-            pG.ln(sRefKey, ref pSQL);
+            pG.QueueBalanceClear(sRefKey, ref pSQL);
 
             if (sFld_BALE1 - sFld_SETL1 - sFld_BAL2 < sFld_SETL2)
             {
                 sFld_SETL2 = sFld_BALE1 - sFld_SETL1 - sFld_BAL2;
             }
 
-            decimal sFld_PAYCASH = ValueConverter.bzr(dr[StringTable.att(1043521932)]);
-            if (ValueConverter.bzp(dr[StringTable.att(1043521896)]).Equals(StringTable.att(1043578895)) && AppConfig.WarningTitle.Equals(StringTable.att(1043513665)))
+            decimal sFld_PAYCASH = ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]);
+            if (ValueConverter.ToText(dr[StringTable.att(1043521896)]).Equals(StringTable.att(1043578895)) && AppConfig.WarningTitle.Equals(StringTable.att(1043513665)))
             {
                 sFld_PAYCASH = 0;
             }
@@ -1669,16 +1670,16 @@ internal sealed class PagedListService
             hqp.WriteFooter(ref pSQL);
 
             if (AccountLookup.bkr == AccountLookup.hn.xSingleCanteen)
-                processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.bzp(dr[StringTable.att(1043521896)]), ValueConverter.bzr(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
+                processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
             else
-                processAccountLines(pLocSKU2, sKey, StringTable.att(1043495000), StringTable.att(1043513410), ValueConverter.bzp(dr[StringTable.att(1043521896)]), ValueConverter.bzr(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
+                processAccountLines(pLocSKU2, sKey, StringTable.att(1043495000), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
 
-            hqp.WriteAmountLine(sFld_TXT1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043521717)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_TXT1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]), ref pRet, ref pSQL);
             hqp.WriteAmountLine(sFld_MST2, StringTable.att(1043513410), sFld_PAYCASH, ref pRet, ref pSQL);
-            hqp.WriteAmountLine(sFld_MSTID1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579198)]), ref pRet, ref pSQL);
-            hqp.WriteAmountLine(sFld_MST1, StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579296)]), ref pRet, ref pSQL);
-            hqp.WriteConditionalLines(sFld_MSTID2, sFld_MSTID4, StringTable.att(1043513410), StringTable.att(1043513362), ValueConverter.bzr(dr[StringTable.att(1043579845)]), ValueConverter.bzv(dr[StringTable.att(1043521814)]), ref pRet, ref pSQL);
-            decimal sFld_FRK = ValueConverter.bzr(dr[StringTable.att(1043474062)]);
+            hqp.WriteAmountLine(sFld_MSTID1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579198)]), ref pRet, ref pSQL);
+            hqp.WriteAmountLine(sFld_MST1, StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579296)]), ref pRet, ref pSQL);
+            hqp.WriteConditionalLines(sFld_MSTID2, sFld_MSTID4, StringTable.att(1043513410), StringTable.att(1043513362), ValueConverter.ToDecimal(dr[StringTable.att(1043579845)]), ValueConverter.ToBoolean(dr[StringTable.att(1043521814)]), ref pRet, ref pSQL);
+            decimal sFld_FRK = ValueConverter.ToDecimal(dr[StringTable.att(1043474062)]);
             hqp.WriteAmountLine(sFld_TXT2, StringTable.att(1043513362), sFld_SETL2, ref pRet, ref pSQL);
             hqp.WriteAmountLine(sFld_MST3, StringTable.att(1043513362), sFld_FRK, ref pRet, ref pSQL);
 
@@ -1726,13 +1727,13 @@ internal sealed class PagedListService
 
         foreach (DataRow dr in pDt.Rows)
         {
-            sItem = ValueConverter.bzp(dr[StringTable.att(1043522239)]);
-            dQty = ValueConverter.bzr(dr[StringTable.att(1043513866)]);
-            decimal dPromo = ValueConverter.bzr(dr[StringTable.att(1043495082)]);
-            dmo.QueueTransferEntries(ValueConverter.bzp(dr[StringTable.att(1043582398)]), ValueConverter.bzp(dr[StringTable.att(1043579021)]), sItem, ValueConverter.bzr(dr[StringTable.att(1043582376)]), dQty, decimal.Zero, ref pSQL);
-            dmo.QueueFlaggedRecord(sItem, ValueConverter.bzp(dr[StringTable.att(1043521608)]), ValueConverter.bzp(dr[StringTable.att(1043522171)]), decimal.MinusOne * dQty, dPromo, ValueConverter.bzp(dr[StringTable.att(1043521749)]), false, ref pSQL);
-            sBGSKU = ValueConverter.bzp(dr[StringTable.att(1043579021)]);
-            dSetl = ValueConverter.bzr(dr[StringTable.att(1043521717)]);
+            sItem = ValueConverter.ToText(dr[StringTable.att(1043522239)]);
+            dQty = ValueConverter.ToDecimal(dr[StringTable.att(1043513866)]);
+            decimal dPromo = ValueConverter.ToDecimal(dr[StringTable.att(1043495082)]);
+            dmo.QueueTransferEntries(ValueConverter.ToText(dr[StringTable.att(1043582398)]), ValueConverter.ToText(dr[StringTable.att(1043579021)]), sItem, ValueConverter.ToDecimal(dr[StringTable.att(1043582376)]), dQty, decimal.Zero, ref pSQL);
+            dmo.QueueFlaggedRecord(sItem, ValueConverter.ToText(dr[StringTable.att(1043521608)]), ValueConverter.ToText(dr[StringTable.att(1043522171)]), decimal.MinusOne * dQty, dPromo, ValueConverter.ToText(dr[StringTable.att(1043521749)]), false, ref pSQL);
+            sBGSKU = ValueConverter.ToText(dr[StringTable.att(1043579021)]);
+            dSetl = ValueConverter.ToDecimal(dr[StringTable.att(1043521717)]);
         }
 
         // A single negated rate record undoes the one posted when the document was saved; a zero
@@ -1776,9 +1777,9 @@ internal sealed class PagedListService
 
         foreach (DataRow drX in pDtDocs.Rows)
         {
-            sKey = ValueConverter.bzp(drX[StringTable.att(1043516248)]);
+            sKey = ValueConverter.ToText(drX[StringTable.att(1043516248)]);
             sUOM = StringTable.att(1043513900);
-            string pLocSKU = ValueConverter.bzp(drX[StringTable.att(1043527082)]);
+            string pLocSKU = ValueConverter.ToText(drX[StringTable.att(1043527082)]);
 
             // A message from either report check returns at once. Documents earlier in the list
             // have already been committed and stay removed.
@@ -1788,7 +1789,7 @@ internal sealed class PagedListService
                 return sResult;
             }
 
-            sResult = dmo.BuildNamedLabel(string.Empty, sKey, sUOM, string.Empty);
+            sResult = dmo.BuildOutstandingMessage(string.Empty, sKey, sUOM, string.Empty);
             if (sResult != string.Empty)
             {
                 return sResult;

@@ -56,11 +56,11 @@ internal sealed class PagedQuery
         // now.
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            search = ValueConverter.bzp(requestRow[StringTable.att(1043517217)]);
-            pageIndex = ValueConverter.bzs(requestRow[StringTable.att(1043515603)]);
-            date = ValueConverter.bzo(requestRow[StringTable.att(1043509897)]);
-            secondFilter = ValueConverter.bzp(requestRow[StringTable.att(1043521896)]);
-            firstFilter = ValueConverter.bzp(requestRow[StringTable.att(1043509949)]);
+            search = ValueConverter.ToText(requestRow[StringTable.att(1043517217)]);
+            pageIndex = ValueConverter.ToInt(requestRow[StringTable.att(1043515603)]);
+            date = ValueConverter.ToDateTime(requestRow[StringTable.att(1043509897)]);
+            secondFilter = ValueConverter.ToText(requestRow[StringTable.att(1043521896)]);
+            firstFilter = ValueConverter.ToText(requestRow[StringTable.att(1043509949)]);
         }
 
         condition = string.Empty;
@@ -198,11 +198,11 @@ internal sealed class PagedQuery
 
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            search = ValueConverter.bzp(requestRow[StringTable.att(1043517217)]);
-            pageIndex = ValueConverter.bzs(requestRow[StringTable.att(1043515603)]);
-            date = ValueConverter.bzo(requestRow[StringTable.att(1043509897)]);
-            secondFilter = ValueConverter.bzp(requestRow[StringTable.att(1043521896)]);
-            firstFilter = ValueConverter.bzp(requestRow[StringTable.att(1043509949)]);
+            search = ValueConverter.ToText(requestRow[StringTable.att(1043517217)]);
+            pageIndex = ValueConverter.ToInt(requestRow[StringTable.att(1043515603)]);
+            date = ValueConverter.ToDateTime(requestRow[StringTable.att(1043509897)]);
+            secondFilter = ValueConverter.ToText(requestRow[StringTable.att(1043521896)]);
+            firstFilter = ValueConverter.ToText(requestRow[StringTable.att(1043509949)]);
         }
 
         condition = string.Empty;

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using gXData = Pelvonor.Database.XData;
@@ -37,8 +38,8 @@ internal sealed class PagedQueryBuilder
             documentNumber = string.Empty;
             foreach (System.Data.DataRow row in parameters.Rows)
             {
-                documentNumber = ValueConverter.bzp(row[StringTable.att(1043517217)]);
-                currentPage = ValueConverter.bzs(row[StringTable.att(1043515603)]);
+                documentNumber = ValueConverter.ToText(row[StringTable.att(1043517217)]);
+                currentPage = ValueConverter.ToInt(row[StringTable.att(1043515603)]);
             }
 
             // get query
@@ -126,8 +127,8 @@ internal sealed class PagedQueryBuilder
             string submitType = string.Empty;
             foreach (System.Data.DataRow row in parameters.Rows)
             {
-                documentNumber = ValueConverter.bzp(row[StringTable.att(1043516248)]);
-                submitType = ValueConverter.bzp(row[StringTable.att(1043504206)]);
+                documentNumber = ValueConverter.ToText(row[StringTable.att(1043516248)]);
+                submitType = ValueConverter.ToText(row[StringTable.att(1043504206)]);
             }
 
             query = StringTable.att(1043471407);
@@ -174,21 +175,21 @@ internal sealed class PagedQueryBuilder
                 data = new gXData(DatabaseContext.Connection);
                 if (mode == StringTable.att(1043495124))
                 {
-                    orderNumber = ValueConverter.bzp(row[StringTable.att(1043522239)]);
+                    orderNumber = ValueConverter.ToText(row[StringTable.att(1043522239)]);
                     query = StringTable.att(1043495196);
                     data.SQLCommand = query;
                     data.AddParameter(StringTable.att(1043503529), orderNumber);
                 }
                 else if (mode == StringTable.att(1043495646))
                 {
-                    journalNumber = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+                    journalNumber = ValueConverter.ToText(row[StringTable.att(1043516248)]);
                     query = StringTable.att(1043472331);
                     data.SQLCommand = query;
                     data.AddParameter(StringTable.att(1043529131), journalNumber);
                 }
                 else if (mode == StringTable.att(1043495111))
                 {
-                    journalNumber = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+                    journalNumber = ValueConverter.ToText(row[StringTable.att(1043516248)]);
                     query = StringTable.att(1043472252);
                     data.SQLCommand = query;
                     data.AddParameter(StringTable.att(1043529131), journalNumber);
@@ -197,7 +198,7 @@ internal sealed class PagedQueryBuilder
                 data.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref statusTable, true);
                 foreach (System.Data.DataRow statusRow in statusTable.Rows)
                 {
-                    if (ValueConverter.bzp(statusRow[StringTable.att(1043497247)]) == StringTable.att(1043513850))
+                    if (ValueConverter.ToText(statusRow[StringTable.att(1043497247)]) == StringTable.att(1043513850))
                     {
                         message = StringTable.att(1043495821) + mode + StringTable.att(1043495865);
                         return message;
@@ -243,7 +244,7 @@ internal sealed class PagedQueryBuilder
             int mode = -1;
             foreach (System.Data.DataRow row in parameters.Rows)
             {
-                mode = ValueConverter.bzs(row[StringTable.att(1043527120)]);
+                mode = ValueConverter.ToInt(row[StringTable.att(1043527120)]);
             }
 
             System.Data.DataTable headerTable = dataSet.Tables[StringTable.att(1043471729)];
@@ -276,7 +277,7 @@ internal sealed class PagedQueryBuilder
             AccessChecker accessChecker = new AccessChecker();
             accessMessage = string.Empty;
 
-            if (mode == ValueConverter.ls)
+            if (mode == ValueConverter.AddMode)
             {
                 if (!accessChecker.biu(StringTable.att(1043470519), AccessChecker.PostingMode.Create, out accessMessage))
                 {
@@ -284,7 +285,7 @@ internal sealed class PagedQueryBuilder
                     return result;
                 }
                 System.Data.DataRow header = headerTable.Rows[0];
-                string docNumber = ValueConverter.bzp(header[StringTable.att(1043516248)]);
+                string docNumber = ValueConverter.ToText(header[StringTable.att(1043516248)]);
                 if (docNumber.Trim().Equals(StringTable.att(1043527165)))
                 {
                     docNumber = numbering.BuildNumber();
@@ -295,17 +296,17 @@ internal sealed class PagedQueryBuilder
                     result = StringTable.att(1043529490) + docNumber + StringTable.att(1043527066);
                     return result;
                 }
-                DateTime docDate = ValueConverter.bzo(header[StringTable.att(1043514035)]);
+                DateTime docDate = ValueConverter.ToDateTime(header[StringTable.att(1043514035)]);
                 if (accessChecker.biu(StringTable.att(1043470519), AccessChecker.PostingMode.ServerDate, out accessMessage))
                 {
                     docDate = repository.ReadServerDate();
                 }
-                string description = ValueConverter.bzp(header[StringTable.att(1043529480)]);
-                string sourceAccount = ValueConverter.bzp(header[StringTable.att(1043495049)]);
-                string targetAccount = ValueConverter.bzp(header[StringTable.att(1043521608)]);
-                string reference = ValueConverter.bzp(header[StringTable.att(1043514025)]);
-                string division = ValueConverter.bzp(header[StringTable.att(1043521749)]);
-                string userName = ValueConverter.bzp(header[StringTable.att(1043527082)]);
+                string description = ValueConverter.ToText(header[StringTable.att(1043529480)]);
+                string sourceAccount = ValueConverter.ToText(header[StringTable.att(1043495049)]);
+                string targetAccount = ValueConverter.ToText(header[StringTable.att(1043521608)]);
+                string reference = ValueConverter.ToText(header[StringTable.att(1043514025)]);
+                string division = ValueConverter.ToText(header[StringTable.att(1043521749)]);
+                string userName = ValueConverter.ToText(header[StringTable.att(1043527082)]);
                 if (AppConfig.HintTitle == StringTable.att(1043517263))
                 {
                     accountCode = accountLookup.bkx(sourceAccount);
@@ -323,13 +324,13 @@ internal sealed class PagedQueryBuilder
                 insertCommand.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043471729));
                 insertCommand.AddField(StringTable.att(1043514066), docNumber);
                 insertCommand.AddField(StringTable.att(1043529535), description);
-                insertCommand.AddField(StringTable.att(1043521627), ValueConverter.bzp(header[StringTable.att(1043521608)]));
-                insertCommand.AddField(StringTable.att(1043495066), ValueConverter.bzp(header[StringTable.att(1043495049)]));
+                insertCommand.AddField(StringTable.att(1043521627), ValueConverter.ToText(header[StringTable.att(1043521608)]));
+                insertCommand.AddField(StringTable.att(1043495066), ValueConverter.ToText(header[StringTable.att(1043495049)]));
                 insertCommand.AddField(StringTable.att(1043529518), docDate);
                 insertCommand.AddField(StringTable.att(1043521749), division);
-                insertCommand.AddField(StringTable.att(1043521743), ValueConverter.bzp(header[StringTable.att(1043514025)]));
-                insertCommand.AddField(StringTable.att(1043522003), ValueConverter.bzr(header[StringTable.att(1043521987)]));
-                insertCommand.AddField(StringTable.att(1043521790), ValueConverter.bzp(header[StringTable.att(1043527881)]));
+                insertCommand.AddField(StringTable.att(1043521743), ValueConverter.ToText(header[StringTable.att(1043514025)]));
+                insertCommand.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(header[StringTable.att(1043521987)]));
+                insertCommand.AddField(StringTable.att(1043521790), ValueConverter.ToText(header[StringTable.att(1043527881)]));
                 insertCommand.AddField(StringTable.att(1043526518), System.DateTime.Now);
                 insertCommand.AddField(StringTable.att(1043470436), false);
                 insertCommand.AddField(StringTable.att(1043470363), null);
@@ -343,22 +344,22 @@ internal sealed class PagedQueryBuilder
                 foreach (System.Data.DataRow detail in detailTable.Rows)
                 {
                     lineNumber++;
-                    decimal rate = ValueConverter.bzr(detail[StringTable.att(1043492152)]);
-                    string lineType = ValueConverter.bzp(detail[StringTable.att(1043527441)]);
+                    decimal rate = ValueConverter.ToDecimal(detail[StringTable.att(1043492152)]);
+                    string lineType = ValueConverter.ToText(detail[StringTable.att(1043527441)]);
                     string lineId = docNumber + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + System.DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + lineNumber.ToString();
                     insertCommand.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043472347));
                     insertCommand.AddField(StringTable.att(1043514087), lineId);
                     insertCommand.AddField(StringTable.att(1043527925), lineNumber);
                     insertCommand.AddField(StringTable.att(1043514066), docNumber);
-                    insertCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(detail[StringTable.att(1043522239)]));
-                    insertCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(detail[StringTable.att(1043513866)]));
-                    insertCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(detail[StringTable.att(1043522171)]));
-                    insertCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(detail[StringTable.att(1043522084)]));
+                    insertCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(detail[StringTable.att(1043522239)]));
+                    insertCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]));
+                    insertCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(detail[StringTable.att(1043522171)]));
+                    insertCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(detail[StringTable.att(1043522084)]));
                     insertCommand.AddField(StringTable.att(1043495082), rate);
                     insertCommand.AddField(StringTable.att(1043527911), System.DateTime.Now);
                     insertCommand.EndBatch();
-                    repository.QueueFlaggedRecordWithType(ValueConverter.bzp(detail[StringTable.att(1043522239)]), sourceAccount, ValueConverter.bzp(detail[StringTable.att(1043522171)]), decimal.MinusOne * ValueConverter.bzr(detail[StringTable.att(1043513866)]), rate, true, targetAccount, ValueConverter.bzp(detail[StringTable.att(1043522171)]), ValueConverter.bzr(detail[StringTable.att(1043513866)]), rate, lineType, false, ref insertCommand);
-                    repository.QueueDatedTypeRecordAlt(lineId, docNumber, docDate, division, lineType, sourceAccount, ValueConverter.bzp(detail[StringTable.att(1043522239)]), ValueConverter.bzr(detail[StringTable.att(1043513866)]), ValueConverter.bzp(detail[StringTable.att(1043522171)]), rate, ref insertCommand);
+                    repository.QueueFlaggedRecordWithType(ValueConverter.ToText(detail[StringTable.att(1043522239)]), sourceAccount, ValueConverter.ToText(detail[StringTable.att(1043522171)]), decimal.MinusOne * ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), rate, true, targetAccount, ValueConverter.ToText(detail[StringTable.att(1043522171)]), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), rate, lineType, false, ref insertCommand);
+                    repository.QueueDatedTypeRecordAlt(lineId, docNumber, docDate, division, lineType, sourceAccount, ValueConverter.ToText(detail[StringTable.att(1043522239)]), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), ValueConverter.ToText(detail[StringTable.att(1043522171)]), rate, ref insertCommand);
                 }
                 QueueLinkedEntries(docNumber, docNumber, string.Empty, ref insertCommand, mode, docDate, division, targetAccount, detailTable, false);
 
@@ -368,7 +369,7 @@ internal sealed class PagedQueryBuilder
                     decimal balance = repository.FetchRateFromTable(docNumber, StringTable.att(1043502856), decimal.One, string.Empty, string.Empty, ref insertCommand);
                     if (balance > decimal.Zero)
                     {
-                        string headerReference = ValueConverter.bzp(header[StringTable.att(1043514025)]);
+                        string headerReference = ValueConverter.ToText(header[StringTable.att(1043514025)]);
                         string creditAccount = partnerAccount;
                         journalWriter.SetFields(docNumber, docDate, description, JournalEntryWriter.PaymentType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), reference);
                         WriteLinkedAmounts(ref insertCommand, headerReference, StringTable.att(1043495000), StringTable.att(1043513362), docDate, docNumber, accountCode, ref entryLine, ref journalWriter);
@@ -391,7 +392,7 @@ internal sealed class PagedQueryBuilder
                     result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, executeError);
                 }
             }
-            else if (mode == ValueConverter.lt)
+            else if (mode == ValueConverter.EditMode)
             {
                 if (!accessChecker.biu(StringTable.att(1043470519), AccessChecker.PostingMode.Edit, out accessMessage))
                 {
@@ -399,12 +400,12 @@ internal sealed class PagedQueryBuilder
                     return result;
                 }
                 System.Data.DataRow header = headerTable.Rows[0];
-                string sourceAccount = ValueConverter.bzp(header[StringTable.att(1043495049)]);
-                string oldSourceAccount = ValueConverter.bzp(header[StringTable.att(1043470810)]);
-                string targetAccount = ValueConverter.bzp(header[StringTable.att(1043521608)]);
-                string oldTargetAccount = ValueConverter.bzp(header[StringTable.att(1043470797)]);
-                string headerReference = ValueConverter.bzp(header[StringTable.att(1043514025)]);
-                bool forceRelink = ValueConverter.bzv(header[StringTable.att(1043495015)]);
+                string sourceAccount = ValueConverter.ToText(header[StringTable.att(1043495049)]);
+                string oldSourceAccount = ValueConverter.ToText(header[StringTable.att(1043470810)]);
+                string targetAccount = ValueConverter.ToText(header[StringTable.att(1043521608)]);
+                string oldTargetAccount = ValueConverter.ToText(header[StringTable.att(1043470797)]);
+                string headerReference = ValueConverter.ToText(header[StringTable.att(1043514025)]);
+                bool forceRelink = ValueConverter.ToBoolean(header[StringTable.att(1043495015)]);
                 if (AppConfig.HintTitle == StringTable.att(1043517263))
                 {
                     accountCode = accountLookup.bkx(sourceAccount);
@@ -416,8 +417,8 @@ internal sealed class PagedQueryBuilder
                         return result;
                     }
                 }
-                string docNumber = ValueConverter.bzp(header[StringTable.att(1043516248)]);
-                string oldDocNumber = ValueConverter.bzp(header[StringTable.att(1043526991)]);
+                string docNumber = ValueConverter.ToText(header[StringTable.att(1043516248)]);
+                string oldDocNumber = ValueConverter.ToText(header[StringTable.att(1043526991)]);
                 if (docNumber.Trim().ToUpper() == StringTable.att(1043470822))
                 {
                     result = string.Format(StringTable.att(1043470739), docNumber);
@@ -440,24 +441,24 @@ internal sealed class PagedQueryBuilder
                         return result;
                     }
                 }
-                DateTime docDate = ValueConverter.bzo(header[StringTable.att(1043514035)]);
-                string description = ValueConverter.bzp(header[StringTable.att(1043529480)]);
-                string reference = ValueConverter.bzp(header[StringTable.att(1043514025)]);
-                string division = ValueConverter.bzp(header[StringTable.att(1043521749)]);
-                string userName = ValueConverter.bzp(header[StringTable.att(1043527082)]);
+                DateTime docDate = ValueConverter.ToDateTime(header[StringTable.att(1043514035)]);
+                string description = ValueConverter.ToText(header[StringTable.att(1043529480)]);
+                string reference = ValueConverter.ToText(header[StringTable.att(1043514025)]);
+                string division = ValueConverter.ToText(header[StringTable.att(1043521749)]);
+                string userName = ValueConverter.ToText(header[StringTable.att(1043527082)]);
 
                 updateCommand = new CommandBuilder();
                 updateCommand.BeginTransaction();
                 updateCommand.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043471729));
                 updateCommand.AddField(StringTable.att(1043514066), docNumber);
                 updateCommand.AddField(StringTable.att(1043529535), description);
-                updateCommand.AddField(StringTable.att(1043521627), ValueConverter.bzp(header[StringTable.att(1043521608)]));
-                updateCommand.AddField(StringTable.att(1043495066), ValueConverter.bzp(header[StringTable.att(1043495049)]));
+                updateCommand.AddField(StringTable.att(1043521627), ValueConverter.ToText(header[StringTable.att(1043521608)]));
+                updateCommand.AddField(StringTable.att(1043495066), ValueConverter.ToText(header[StringTable.att(1043495049)]));
                 updateCommand.AddField(StringTable.att(1043529518), docDate);
                 updateCommand.AddField(StringTable.att(1043521749), division);
-                updateCommand.AddField(StringTable.att(1043521743), ValueConverter.bzp(header[StringTable.att(1043514025)]));
-                updateCommand.AddField(StringTable.att(1043522003), ValueConverter.bzr(header[StringTable.att(1043521987)]));
-                updateCommand.AddField(StringTable.att(1043521886), ValueConverter.bzp(header[StringTable.att(1043527689)]));
+                updateCommand.AddField(StringTable.att(1043521743), ValueConverter.ToText(header[StringTable.att(1043514025)]));
+                updateCommand.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(header[StringTable.att(1043521987)]));
+                updateCommand.AddField(StringTable.att(1043521886), ValueConverter.ToText(header[StringTable.att(1043527689)]));
                 updateCommand.AddField(StringTable.att(1043526518), System.DateTime.Now);
                 updateCommand.AddField(StringTable.att(1043470436), false);
                 updateCommand.AddField(StringTable.att(1043470363), null);
@@ -482,17 +483,17 @@ internal sealed class PagedQueryBuilder
                 {
                     foreach (System.Data.DataRow existing in existingLines.Rows)
                     {
-                        string lineId = ValueConverter.bzp(existing[StringTable.att(1043514087)]);
-                        if (ValueConverter.lu(detailTable, StringTable.att(1043514087), lineId) == -1)
+                        string lineId = ValueConverter.ToText(existing[StringTable.att(1043514087)]);
+                        if (ValueConverter.IndexOfRow(detailTable, StringTable.att(1043514087), lineId) == -1)
                         {
-                            string item = ValueConverter.bzp(existing[StringTable.att(1043522190)]);
-                            string unit = ValueConverter.bzp(existing[StringTable.att(1043522120)]);
-                            decimal quantity = ValueConverter.bzr(existing[StringTable.att(1043521770)]);
-                            string lineDivision = ValueConverter.bzp(existing[StringTable.att(1043521749)]);
-                            decimal rate = ValueConverter.bzr(existing[StringTable.att(1043495082)]);
+                            string item = ValueConverter.ToText(existing[StringTable.att(1043522190)]);
+                            string unit = ValueConverter.ToText(existing[StringTable.att(1043522120)]);
+                            decimal quantity = ValueConverter.ToDecimal(existing[StringTable.att(1043521770)]);
+                            string lineDivision = ValueConverter.ToText(existing[StringTable.att(1043521749)]);
+                            decimal rate = ValueConverter.ToDecimal(existing[StringTable.att(1043495082)]);
                             repository.QueueFlaggedRecordWithType(item, sourceAccount, unit, quantity, rate, false, targetAccount, unit, decimal.MinusOne * quantity, rate, lineDivision, false, ref updateCommand);
-                            repository.QueueStatusRecord(lineId, ValueConverter.bzp(existing[StringTable.att(1043514066)]), item, ref updateCommand);
-                            repository.QueueRemovalByKind(lineId, ValueConverter.bzp(existing[StringTable.att(1043514066)]), division, SalesRepository.LookupKind.Line, ref updateCommand);
+                            repository.QueueStatusRecord(lineId, ValueConverter.ToText(existing[StringTable.att(1043514066)]), item, ref updateCommand);
+                            repository.QueueRemovalByKind(lineId, ValueConverter.ToText(existing[StringTable.att(1043514066)]), division, SalesRepository.LookupKind.Line, ref updateCommand);
                             updateCommand.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043472347));
                             updateCommand.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), lineId, string.Empty);
                             updateCommand.EndBatch();
@@ -505,58 +506,58 @@ internal sealed class PagedQueryBuilder
                 {
                     foreach (System.Data.DataRow detail in detailTable.Rows)
                     {
-                        string lineId = ValueConverter.bzp(detail[StringTable.att(1043527328)]);
-                        if (ValueConverter.bzp(detail[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
+                        string lineId = ValueConverter.ToText(detail[StringTable.att(1043527328)]);
+                        if (ValueConverter.ToText(detail[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260)))
                         {
-                            decimal rate = ValueConverter.bzr(detail[StringTable.att(1043492152)]);
-                            System.Data.DataRow existing = ValueConverter.bzx(existingLines, StringTable.att(1043514087), lineId);
-                            string item = ValueConverter.bzp(detail[StringTable.att(1043522190)]);
-                            string oldUnit = ValueConverter.bzp(existing[StringTable.att(1043522120)]);
-                            string unit = ValueConverter.bzp(detail[StringTable.att(1043522120)]);
-                            decimal oldQuantity = ValueConverter.bzr(existing[StringTable.att(1043521770)]);
-                            decimal quantity = ValueConverter.bzr(detail[StringTable.att(1043521770)]);
-                            string lineDivision = ValueConverter.bzp(detail[StringTable.att(1043521749)]);
-                            decimal oldRate = ValueConverter.bzr(existing[StringTable.att(1043495082)]);
+                            decimal rate = ValueConverter.ToDecimal(detail[StringTable.att(1043492152)]);
+                            System.Data.DataRow existing = ValueConverter.FindRow(existingLines, StringTable.att(1043514087), lineId);
+                            string item = ValueConverter.ToText(detail[StringTable.att(1043522190)]);
+                            string oldUnit = ValueConverter.ToText(existing[StringTable.att(1043522120)]);
+                            string unit = ValueConverter.ToText(detail[StringTable.att(1043522120)]);
+                            decimal oldQuantity = ValueConverter.ToDecimal(existing[StringTable.att(1043521770)]);
+                            decimal quantity = ValueConverter.ToDecimal(detail[StringTable.att(1043521770)]);
+                            string lineDivision = ValueConverter.ToText(detail[StringTable.att(1043521749)]);
+                            decimal oldRate = ValueConverter.ToDecimal(existing[StringTable.att(1043495082)]);
                             updateCommand.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043472347));
                             updateCommand.AddField(StringTable.att(1043514087), lineId);
                             updateCommand.AddField(StringTable.att(1043514066), docNumber);
                             updateCommand.AddField(StringTable.att(1043527925), lineNumber);
-                            updateCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(detail[StringTable.att(1043522190)]));
-                            updateCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(detail[StringTable.att(1043521770)]));
-                            updateCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(detail[StringTable.att(1043522120)]));
+                            updateCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(detail[StringTable.att(1043522190)]));
+                            updateCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(detail[StringTable.att(1043521770)]));
+                            updateCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(detail[StringTable.att(1043522120)]));
                             updateCommand.AddField(StringTable.att(1043526518), System.DateTime.Now);
                             updateCommand.AddField(StringTable.att(1043495082), rate);
-                            updateCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(detail[StringTable.att(1043522084)]));
+                            updateCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(detail[StringTable.att(1043522084)]));
                             updateCommand.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), lineId, string.Empty);
                             updateCommand.EndBatch();
                             repository.QueueFlaggedRecordWithType(item, oldSourceAccount, oldUnit, oldQuantity, oldRate, false, sourceAccount, unit, decimal.MinusOne * quantity, rate, lineDivision, true, ref updateCommand);
                             repository.QueueFlaggedRecordWithType(item, oldTargetAccount, oldUnit, decimal.MinusOne * oldQuantity, oldRate, false, targetAccount, unit, quantity, rate, lineDivision, false, ref updateCommand);
-                            repository.QueueDatedTypeRecordAlt(ValueConverter.bzp(detail[StringTable.att(1043514087)]), docNumber, docDate, division, lineDivision, sourceAccount, ValueConverter.bzp(detail[StringTable.att(1043522190)]), quantity, ValueConverter.bzp(detail[StringTable.att(1043522120)]), rate, ref updateCommand);
+                            repository.QueueDatedTypeRecordAlt(ValueConverter.ToText(detail[StringTable.att(1043514087)]), docNumber, docDate, division, lineDivision, sourceAccount, ValueConverter.ToText(detail[StringTable.att(1043522190)]), quantity, ValueConverter.ToText(detail[StringTable.att(1043522120)]), rate, ref updateCommand);
                         }
-                        else if (ValueConverter.bzp(detail[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
+                        else if (ValueConverter.ToText(detail[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240)))
                         {
                             lineNumber++;
-                            decimal rate = ValueConverter.bzr(detail[StringTable.att(1043492152)]);
-                            string lineType = ValueConverter.bzp(detail[StringTable.att(1043527441)]);
+                            decimal rate = ValueConverter.ToDecimal(detail[StringTable.att(1043492152)]);
+                            string lineType = ValueConverter.ToText(detail[StringTable.att(1043527441)]);
                             string newLineId = docNumber + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + System.DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + lineNumber.ToString();
                             updateCommand.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043472347));
                             updateCommand.AddField(StringTable.att(1043514087), newLineId);
                             updateCommand.AddField(StringTable.att(1043527925), lineNumber);
                             updateCommand.AddField(StringTable.att(1043514066), docNumber);
-                            updateCommand.AddField(StringTable.att(1043522190), ValueConverter.bzp(detail[StringTable.att(1043522239)]));
-                            updateCommand.AddField(StringTable.att(1043521770), ValueConverter.bzr(detail[StringTable.att(1043513866)]));
-                            updateCommand.AddField(StringTable.att(1043522120), ValueConverter.bzp(detail[StringTable.att(1043522171)]));
-                            updateCommand.AddField(StringTable.att(1043522084), ValueConverter.bzp(detail[StringTable.att(1043522084)]));
+                            updateCommand.AddField(StringTable.att(1043522190), ValueConverter.ToText(detail[StringTable.att(1043522239)]));
+                            updateCommand.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]));
+                            updateCommand.AddField(StringTable.att(1043522120), ValueConverter.ToText(detail[StringTable.att(1043522171)]));
+                            updateCommand.AddField(StringTable.att(1043522084), ValueConverter.ToText(detail[StringTable.att(1043522084)]));
                             updateCommand.AddField(StringTable.att(1043495082), rate);
                             updateCommand.AddField(StringTable.att(1043527911), System.DateTime.Now);
                             updateCommand.EndBatch();
-                            repository.QueueFlaggedRecordWithType(ValueConverter.bzp(detail[StringTable.att(1043522239)]), ValueConverter.bzp(detail[StringTable.att(1043495049)]), ValueConverter.bzp(detail[StringTable.att(1043522171)]), decimal.MinusOne * ValueConverter.bzr(detail[StringTable.att(1043513866)]), rate, true, targetAccount, ValueConverter.bzp(detail[StringTable.att(1043522171)]), ValueConverter.bzr(detail[StringTable.att(1043513866)]), rate, lineType, false, ref updateCommand);
-                            repository.QueueDatedTypeRecordAlt(newLineId, docNumber, docDate, division, lineType, sourceAccount, ValueConverter.bzp(detail[StringTable.att(1043522239)]), ValueConverter.bzr(detail[StringTable.att(1043513866)]), ValueConverter.bzp(detail[StringTable.att(1043522171)]), rate, ref updateCommand);
+                            repository.QueueFlaggedRecordWithType(ValueConverter.ToText(detail[StringTable.att(1043522239)]), ValueConverter.ToText(detail[StringTable.att(1043495049)]), ValueConverter.ToText(detail[StringTable.att(1043522171)]), decimal.MinusOne * ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), rate, true, targetAccount, ValueConverter.ToText(detail[StringTable.att(1043522171)]), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), rate, lineType, false, ref updateCommand);
+                            repository.QueueDatedTypeRecordAlt(newLineId, docNumber, docDate, division, lineType, sourceAccount, ValueConverter.ToText(detail[StringTable.att(1043522239)]), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), ValueConverter.ToText(detail[StringTable.att(1043522171)]), rate, ref updateCommand);
                         }
                         else
                         {
-                            string lineDivision = ValueConverter.bzp(detail[StringTable.att(1043521749)]);
-                            decimal rate = ValueConverter.bzr(detail[StringTable.att(1043495082)]);
+                            string lineDivision = ValueConverter.ToText(detail[StringTable.att(1043521749)]);
+                            decimal rate = ValueConverter.ToDecimal(detail[StringTable.att(1043495082)]);
                             updateCommand.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043472347));
                             updateCommand.AddField(StringTable.att(1043514087), lineId);
                             updateCommand.AddField(StringTable.att(1043527925), lineNumber);
@@ -564,7 +565,7 @@ internal sealed class PagedQueryBuilder
                             updateCommand.EndBatch();
                             if (docNumber != oldDocNumber || forceRelink)
                             {
-                                repository.QueueDatedTypeRecordAlt(ValueConverter.bzp(detail[StringTable.att(1043514087)]), docNumber, docDate, division, lineDivision, sourceAccount, ValueConverter.bzp(detail[StringTable.att(1043522190)]), ValueConverter.bzr(detail[StringTable.att(1043521770)]), ValueConverter.bzp(detail[StringTable.att(1043522120)]), rate, ref updateCommand);
+                                repository.QueueDatedTypeRecordAlt(ValueConverter.ToText(detail[StringTable.att(1043514087)]), docNumber, docDate, division, lineDivision, sourceAccount, ValueConverter.ToText(detail[StringTable.att(1043522190)]), ValueConverter.ToDecimal(detail[StringTable.att(1043521770)]), ValueConverter.ToText(detail[StringTable.att(1043522120)]), rate, ref updateCommand);
                             }
                         }
                         lineNumber++;
@@ -624,18 +625,18 @@ internal sealed class PagedQueryBuilder
 
             foreach (System.Data.DataRow link in links.Rows)
             {
-                sourceLine = ValueConverter.bzp(link[StringTable.att(1043471157)]);
-                targetLine = ValueConverter.bzp(link[StringTable.att(1043471146)]);
-                lineId = ValueConverter.bzp(link[StringTable.att(1043527328)]);
-                item = ValueConverter.bzp(link[StringTable.att(1043522239)]);
-                linkedQuantity = ValueConverter.bzr(link[StringTable.att(1043465422)]);
-                quantity = ValueConverter.bzr(link[StringTable.att(1043465468)]);
-                unit = ValueConverter.bzp(link[StringTable.att(1043465363)]);
-                reference = ValueConverter.bzp(link[StringTable.att(1043468958)]);
+                sourceLine = ValueConverter.ToText(link[StringTable.att(1043471157)]);
+                targetLine = ValueConverter.ToText(link[StringTable.att(1043471146)]);
+                lineId = ValueConverter.ToText(link[StringTable.att(1043527328)]);
+                item = ValueConverter.ToText(link[StringTable.att(1043522239)]);
+                linkedQuantity = ValueConverter.ToDecimal(link[StringTable.att(1043465422)]);
+                quantity = ValueConverter.ToDecimal(link[StringTable.att(1043465468)]);
+                unit = ValueConverter.ToText(link[StringTable.att(1043465363)]);
+                reference = ValueConverter.ToText(link[StringTable.att(1043468958)]);
                 scale = repository.FetchScaledValue(item, unit, decimal.One, ref command);
-                if (mode == ValueConverter.ls)
+                if (mode == ValueConverter.AddMode)
                     repository.QueueDatedLineRecord(sourceLine, targetLine, lineId, documentNumber, documentDate, division, account, item, linkedQuantity, unit, quantity, decimal.Zero, decimal.Zero, reference, scale, ref command);
-                else if (mode == ValueConverter.lt)
+                else if (mode == ValueConverter.EditMode)
                 {
                     int status = GetPostingStatus(reference, documentNumber, detailTable);
                     if (status == 1)
@@ -649,7 +650,7 @@ internal sealed class PagedQueryBuilder
                     }
                     if (documentNumber != originalNumber || forceRelink)
                     {
-                        repository.qp(documentDate, lineId, documentNumber, ref command);
+                        repository.QueueDateUpdate(documentDate, lineId, documentNumber, ref command);
                     }
                 }
             }
@@ -666,7 +667,7 @@ internal sealed class PagedQueryBuilder
             status = 0;
             foreach (System.Data.DataRow row in table.Rows)
             {
-                string value = ValueConverter.bzp(row[StringTable.att(1043468940)]);
+                string value = ValueConverter.ToText(row[StringTable.att(1043468940)]);
                 if (value.Equals(StringTable.att(1043527260)))
                 {
                     status = 1;
@@ -729,7 +730,7 @@ internal sealed class PagedQueryBuilder
                 return;
             foreach (System.Data.DataRow row in rows.Rows)
             {
-                lineAccount = ValueConverter.bzp(row[StringTable.att(1043490105)]);
+                lineAccount = ValueConverter.ToText(row[StringTable.att(1043490105)]);
                 if (documentType.Equals(StringTable.att(1043495797)) || documentType.Equals(StringTable.att(1043495000)))
                 {
                     amount = repository.FetchRateFromTable(number, StringTable.att(1043502856), decimal.One, lineAccount, documentType, ref command);
@@ -767,10 +768,10 @@ internal sealed class PagedQueryBuilder
             string encrypted;
             foreach (System.Data.DataRow document in documents.Rows)
             {
-                documentNumber = ValueConverter.bzp(document[StringTable.att(1043516248)]);
+                documentNumber = ValueConverter.ToText(document[StringTable.att(1043516248)]);
                 division = StringTable.att(1043469165);
-                string userName = ValueConverter.bzp(document[StringTable.att(1043527082)]);
-                message = repository.qp(string.Empty, documentNumber, division, string.Empty);
+                string userName = ValueConverter.ToText(document[StringTable.att(1043527082)]);
+                message = repository.BuildOutstandingMessage(string.Empty, documentNumber, division, string.Empty);
                 if (message != string.Empty)
                 {
                     return message;
@@ -830,17 +831,17 @@ internal sealed class PagedQueryBuilder
                 return;
             foreach (System.Data.DataRow line in lines.Rows)
             {
-                string item = ValueConverter.bzp(line[StringTable.att(1043522190)]);
-                unit = ValueConverter.bzp(line[StringTable.att(1043522120)]);
-                quantity = ValueConverter.bzr(line[StringTable.att(1043521770)]);
-                string lineDivision = ValueConverter.bzp(line[StringTable.att(1043521749)]);
-                string account = ValueConverter.bzp(line[StringTable.att(1043465807)]);
-                string sourceAccount = ValueConverter.bzp(line[StringTable.att(1043495049)]);
-                string targetAccount = ValueConverter.bzp(line[StringTable.att(1043521608)]);
-                rate = ValueConverter.bzr(line[StringTable.att(1043495082)]);
-                repository.QueueStatusRecord(ValueConverter.bzp(line[StringTable.att(1043527328)]), documentNumber, ValueConverter.bzp(line[StringTable.att(1043522239)]), ref command);
+                string item = ValueConverter.ToText(line[StringTable.att(1043522190)]);
+                unit = ValueConverter.ToText(line[StringTable.att(1043522120)]);
+                quantity = ValueConverter.ToDecimal(line[StringTable.att(1043521770)]);
+                string lineDivision = ValueConverter.ToText(line[StringTable.att(1043521749)]);
+                string account = ValueConverter.ToText(line[StringTable.att(1043465807)]);
+                string sourceAccount = ValueConverter.ToText(line[StringTable.att(1043495049)]);
+                string targetAccount = ValueConverter.ToText(line[StringTable.att(1043521608)]);
+                rate = ValueConverter.ToDecimal(line[StringTable.att(1043495082)]);
+                repository.QueueStatusRecord(ValueConverter.ToText(line[StringTable.att(1043527328)]), documentNumber, ValueConverter.ToText(line[StringTable.att(1043522239)]), ref command);
                 repository.QueueRemovalByKind(string.Empty, documentNumber, account, SalesRepository.LookupKind.Header, ref command);
-                repository.qp(item, sourceAccount, unit, quantity, rate, targetAccount, unit, decimal.MinusOne * quantity, rate, lineDivision, false, ref command);
+                repository.QueueFlaggedDetailRecord(item, sourceAccount, unit, quantity, rate, targetAccount, unit, decimal.MinusOne * quantity, rate, lineDivision, false, ref command);
             }
         }
     }

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using Newtonsoft.Json;
@@ -23,7 +24,7 @@ internal sealed class PagedQueryHandler
 		key = string.Empty;
 		foreach (DataRow row in parameters.Rows)
 		{
-			key = ValueConverter.bzp(row[StringTable.att(1043516248)]);
+			key = ValueConverter.ToText(row[StringTable.att(1043516248)]);
 		}
 		sql = StringTable.att(1043528987);
 		XData headerData = new XData(DatabaseContext.Connection);
@@ -64,8 +65,8 @@ internal sealed class PagedQueryHandler
 		string searchText = string.Empty;
 		foreach (DataRow row in parameters.Rows)
 		{
-			searchText = ValueConverter.bzp(row[StringTable.att(1043517217)]);
-			currentPage = ValueConverter.bzs(row[StringTable.att(1043515603)]);
+			searchText = ValueConverter.ToText(row[StringTable.att(1043517217)]);
+			currentPage = ValueConverter.ToInt(row[StringTable.att(1043515603)]);
 		}
 		string filter = string.Empty;
 		selectSql = StringTable.att(1043528577) + viewName + StringTable.att(1043522804);
@@ -140,7 +141,7 @@ internal sealed class PagedQueryHandler
 		int operation = -1;
 		foreach (DataRow row in parameters.Rows)
 		{
-			operation = ValueConverter.bzs(row[StringTable.att(1043527120)]);
+			operation = ValueConverter.ToInt(row[StringTable.att(1043527120)]);
 		}
 		DataTable headerTable = source.Tables[StringTable.att(1043529243)];
 		DataTable detailTable = source.Tables[StringTable.att(1043529537)];
@@ -157,7 +158,7 @@ internal sealed class PagedQueryHandler
 		new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
 		AccessChecker access = new AccessChecker();
 		string denialReason = string.Empty;
-		if (operation == ValueConverter.ls)
+		if (operation == ValueConverter.AddMode)
 		{
 			if (!access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.Add, out denialReason))
 			{
@@ -166,8 +167,8 @@ internal sealed class PagedQueryHandler
 			}
 			DataRow header = headerTable.Rows[0];
 			DataRow detail = detailTable.Rows[0];
-			string number = ValueConverter.bzp(header[StringTable.att(1043516248)]);
-			string description = ValueConverter.bzp(header[StringTable.att(1043527082)]);
+			string number = ValueConverter.ToText(header[StringTable.att(1043516248)]);
+			string description = ValueConverter.ToText(header[StringTable.att(1043527082)]);
 			if (number.Trim().Equals(StringTable.att(1043527165)))
 			{
 				number = numbering.BuildNumber();
@@ -178,25 +179,25 @@ internal sealed class PagedQueryHandler
 				result = StringTable.att(1043529490) + number + StringTable.att(1043527066);
 				return result;
 			}
-			DateTime entryDate = ValueConverter.bzo(header[StringTable.att(1043514035)]);
-			string reference = ValueConverter.bzp(header[StringTable.att(1043529480)]);
-			string journalText = ValueConverter.bzp(header[StringTable.att(1043514025)]);
-			string headerAccount = ValueConverter.bzp(header[StringTable.att(1043513944)]);
-			string detailAccount = ValueConverter.bzp(detail[StringTable.att(1043513944)]);
-			decimal amount = ValueConverter.bzr(header[StringTable.att(1043513866)]);
+			DateTime entryDate = ValueConverter.ToDateTime(header[StringTable.att(1043514035)]);
+			string reference = ValueConverter.ToText(header[StringTable.att(1043529480)]);
+			string journalText = ValueConverter.ToText(header[StringTable.att(1043514025)]);
+			string headerAccount = ValueConverter.ToText(header[StringTable.att(1043513944)]);
+			string detailAccount = ValueConverter.ToText(detail[StringTable.att(1043513944)]);
+			decimal amount = ValueConverter.ToDecimal(header[StringTable.att(1043513866)]);
 			CommandBuilder commands = new CommandBuilder();
 			commands.StartNamedBatch(CommandBuilder.CommandKind.Add, StringTable.att(1043529243));
 			commands.AddField(StringTable.att(1043514066), number);
 			commands.AddField(StringTable.att(1043529535), reference);
-			commands.AddField(StringTable.att(1043513944), ValueConverter.bzp(header[StringTable.att(1043513944)]));
+			commands.AddField(StringTable.att(1043513944), ValueConverter.ToText(header[StringTable.att(1043513944)]));
 			commands.AddField(StringTable.att(1043529518), entryDate);
-			commands.AddField(StringTable.att(1043527441), ValueConverter.bzp(header[StringTable.att(1043527441)]));
-			commands.AddField(StringTable.att(1043513930), ValueConverter.bzp(header[StringTable.att(1043513930)]));
-			commands.AddField(StringTable.att(1043513885), ValueConverter.bzr(header[StringTable.att(1043513885)]));
-			commands.AddField(StringTable.att(1043514025), ValueConverter.bzp(header[StringTable.att(1043514025)]));
-			commands.AddField(StringTable.att(1043513866), ValueConverter.bzr(header[StringTable.att(1043513866)]));
-			commands.AddField(StringTable.att(1043527896), ValueConverter.bzr(header[StringTable.att(1043527896)]));
-			commands.AddField(StringTable.att(1043527881), ValueConverter.bzp(header[StringTable.att(1043527881)]));
+			commands.AddField(StringTable.att(1043527441), ValueConverter.ToText(header[StringTable.att(1043527441)]));
+			commands.AddField(StringTable.att(1043513930), ValueConverter.ToText(header[StringTable.att(1043513930)]));
+			commands.AddField(StringTable.att(1043513885), ValueConverter.ToDecimal(header[StringTable.att(1043513885)]));
+			commands.AddField(StringTable.att(1043514025), ValueConverter.ToText(header[StringTable.att(1043514025)]));
+			commands.AddField(StringTable.att(1043513866), ValueConverter.ToDecimal(header[StringTable.att(1043513866)]));
+			commands.AddField(StringTable.att(1043527896), ValueConverter.ToDecimal(header[StringTable.att(1043527896)]));
+			commands.AddField(StringTable.att(1043527881), ValueConverter.ToText(header[StringTable.att(1043527881)]));
 			commands.AddField(StringTable.att(1043526518), DateTime.Now);
 			commands.EndBatch();
 			int lineNumber = 1;
@@ -205,11 +206,11 @@ internal sealed class PagedQueryHandler
 			commands.AddField(StringTable.att(1043514087), detailKey);
 			commands.AddField(StringTable.att(1043527925), lineNumber);
 			commands.AddField(StringTable.att(1043514066), number);
-			commands.AddField(StringTable.att(1043513944), ValueConverter.bzp(detail[StringTable.att(1043513944)]));
-			commands.AddField(StringTable.att(1043513866), ValueConverter.bzr(detail[StringTable.att(1043513866)]));
-			commands.AddField(StringTable.att(1043513930), ValueConverter.bzp(detail[StringTable.att(1043513930)]));
-			commands.AddField(StringTable.att(1043513885), ValueConverter.bzr(detail[StringTable.att(1043513885)]));
-			commands.AddField(StringTable.att(1043514025), ValueConverter.bzp(detail[StringTable.att(1043514025)]));
+			commands.AddField(StringTable.att(1043513944), ValueConverter.ToText(detail[StringTable.att(1043513944)]));
+			commands.AddField(StringTable.att(1043513866), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]));
+			commands.AddField(StringTable.att(1043513930), ValueConverter.ToText(detail[StringTable.att(1043513930)]));
+			commands.AddField(StringTable.att(1043513885), ValueConverter.ToDecimal(detail[StringTable.att(1043513885)]));
+			commands.AddField(StringTable.att(1043514025), ValueConverter.ToText(detail[StringTable.att(1043514025)]));
 			commands.AddField(StringTable.att(1043527911), DateTime.Now);
 			commands.EndBatch();
 			int lineCounter = 1;
@@ -231,7 +232,7 @@ internal sealed class PagedQueryHandler
 				result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, errorText);
 			}
 		}
-		else if (operation == ValueConverter.lt)
+		else if (operation == ValueConverter.EditMode)
 		{
 			if (!access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.Edit, out denialReason))
 			{
@@ -240,29 +241,29 @@ internal sealed class PagedQueryHandler
 			}
 			DataRow header = headerTable.Rows[0];
 			DataRow detail = detailTable.Rows[0];
-			string number = ValueConverter.bzp(header[StringTable.att(1043516248)]);
-			string originalNumber = ValueConverter.bzp(header[StringTable.att(1043526991)]);
-			string description = ValueConverter.bzp(header[StringTable.att(1043527082)]);
-			DateTime entryDate = ValueConverter.bzo(header[StringTable.att(1043514035)]);
-			string reference = ValueConverter.bzp(header[StringTable.att(1043529480)]);
-			string journalText = ValueConverter.bzp(header[StringTable.att(1043514025)]);
-			string detailKey = ValueConverter.bzp(detail[StringTable.att(1043514087)]);
-			string headerAccount = ValueConverter.bzp(header[StringTable.att(1043513944)]);
-			string detailAccount = ValueConverter.bzp(detail[StringTable.att(1043513944)]);
-			decimal amount = ValueConverter.bzr(header[StringTable.att(1043513866)]);
+			string number = ValueConverter.ToText(header[StringTable.att(1043516248)]);
+			string originalNumber = ValueConverter.ToText(header[StringTable.att(1043526991)]);
+			string description = ValueConverter.ToText(header[StringTable.att(1043527082)]);
+			DateTime entryDate = ValueConverter.ToDateTime(header[StringTable.att(1043514035)]);
+			string reference = ValueConverter.ToText(header[StringTable.att(1043529480)]);
+			string journalText = ValueConverter.ToText(header[StringTable.att(1043514025)]);
+			string detailKey = ValueConverter.ToText(detail[StringTable.att(1043514087)]);
+			string headerAccount = ValueConverter.ToText(header[StringTable.att(1043513944)]);
+			string detailAccount = ValueConverter.ToText(detail[StringTable.att(1043513944)]);
+			decimal amount = ValueConverter.ToDecimal(header[StringTable.att(1043513866)]);
 			CommandBuilder commands = new CommandBuilder();
 			commands.StartNamedBatch(CommandBuilder.CommandKind.Edit, StringTable.att(1043529243));
 			commands.AddField(StringTable.att(1043514066), number);
 			commands.AddField(StringTable.att(1043529535), reference);
-			commands.AddField(StringTable.att(1043513944), ValueConverter.bzp(header[StringTable.att(1043513944)]));
+			commands.AddField(StringTable.att(1043513944), ValueConverter.ToText(header[StringTable.att(1043513944)]));
 			commands.AddField(StringTable.att(1043529518), entryDate);
-			commands.AddField(StringTable.att(1043527441), ValueConverter.bzp(header[StringTable.att(1043527441)]));
-			commands.AddField(StringTable.att(1043513930), ValueConverter.bzp(header[StringTable.att(1043513930)]));
-			commands.AddField(StringTable.att(1043513885), ValueConverter.bzr(header[StringTable.att(1043513885)]));
-			commands.AddField(StringTable.att(1043514025), ValueConverter.bzp(header[StringTable.att(1043514025)]));
-			commands.AddField(StringTable.att(1043513866), ValueConverter.bzr(header[StringTable.att(1043513866)]));
-			commands.AddField(StringTable.att(1043527896), ValueConverter.bzr(header[StringTable.att(1043527896)]));
-			commands.AddField(StringTable.att(1043527689), ValueConverter.bzp(header[StringTable.att(1043527689)]));
+			commands.AddField(StringTable.att(1043527441), ValueConverter.ToText(header[StringTable.att(1043527441)]));
+			commands.AddField(StringTable.att(1043513930), ValueConverter.ToText(header[StringTable.att(1043513930)]));
+			commands.AddField(StringTable.att(1043513885), ValueConverter.ToDecimal(header[StringTable.att(1043513885)]));
+			commands.AddField(StringTable.att(1043514025), ValueConverter.ToText(header[StringTable.att(1043514025)]));
+			commands.AddField(StringTable.att(1043513866), ValueConverter.ToDecimal(header[StringTable.att(1043513866)]));
+			commands.AddField(StringTable.att(1043527896), ValueConverter.ToDecimal(header[StringTable.att(1043527896)]));
+			commands.AddField(StringTable.att(1043527689), ValueConverter.ToText(header[StringTable.att(1043527689)]));
 			commands.AddField(StringTable.att(1043526518), DateTime.Now);
 			commands.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), originalNumber, string.Empty);
 			commands.EndBatch();
@@ -270,11 +271,11 @@ internal sealed class PagedQueryHandler
 			commands.AddField(StringTable.att(1043514087), detailKey);
 			commands.AddField(StringTable.att(1043527925), 1);
 			commands.AddField(StringTable.att(1043514066), number);
-			commands.AddField(StringTable.att(1043513944), ValueConverter.bzp(detail[StringTable.att(1043513944)]));
-			commands.AddField(StringTable.att(1043513866), ValueConverter.bzr(detail[StringTable.att(1043513866)]));
-			commands.AddField(StringTable.att(1043513930), ValueConverter.bzp(detail[StringTable.att(1043513930)]));
-			commands.AddField(StringTable.att(1043513885), ValueConverter.bzr(detail[StringTable.att(1043513885)]));
-			commands.AddField(StringTable.att(1043514025), ValueConverter.bzp(detail[StringTable.att(1043514025)]));
+			commands.AddField(StringTable.att(1043513944), ValueConverter.ToText(detail[StringTable.att(1043513944)]));
+			commands.AddField(StringTable.att(1043513866), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]));
+			commands.AddField(StringTable.att(1043513930), ValueConverter.ToText(detail[StringTable.att(1043513930)]));
+			commands.AddField(StringTable.att(1043513885), ValueConverter.ToDecimal(detail[StringTable.att(1043513885)]));
+			commands.AddField(StringTable.att(1043514025), ValueConverter.ToText(detail[StringTable.att(1043514025)]));
 			commands.AddField(StringTable.att(1043527911), DateTime.Now);
 			commands.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), detailKey, string.Empty);
 			commands.EndBatch();
@@ -314,7 +315,7 @@ internal sealed class PagedQueryHandler
 		int operation = -1;
 		foreach (DataRow row in parameters.Rows)
 		{
-			operation = ValueConverter.bzs(row[StringTable.att(1043527120)]);
+			operation = ValueConverter.ToInt(row[StringTable.att(1043527120)]);
 		}
 		DataTable headerTable = source.Tables[StringTable.att(1043529243)];
 		DataTable detailTable = source.Tables[StringTable.att(1043529537)];
@@ -331,7 +332,7 @@ internal sealed class PagedQueryHandler
 		new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
 		AccessChecker access = new AccessChecker();
 		string denialReason = string.Empty;
-		if (operation == ValueConverter.ls)
+		if (operation == ValueConverter.AddMode)
 		{
 			if (!access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.Add, out denialReason))
 			{
@@ -340,8 +341,8 @@ internal sealed class PagedQueryHandler
 			}
 			DataRow header = headerTable.Rows[0];
 			DataRow detail = detailTable.Rows[0];
-			string number = ValueConverter.bzp(header[StringTable.att(1043516248)]);
-			string description = ValueConverter.bzp(header[StringTable.att(1043527082)]);
+			string number = ValueConverter.ToText(header[StringTable.att(1043516248)]);
+			string description = ValueConverter.ToText(header[StringTable.att(1043527082)]);
 			if (number.Trim().Equals(StringTable.att(1043527165)))
 			{
 				number = numbering.BuildNumber();
@@ -352,29 +353,29 @@ internal sealed class PagedQueryHandler
 				result = StringTable.att(1043527146) + number + StringTable.att(1043527066);
 				return result;
 			}
-			DateTime entryDate = ValueConverter.bzo(header[StringTable.att(1043514035)]);
+			DateTime entryDate = ValueConverter.ToDateTime(header[StringTable.att(1043514035)]);
 			if (access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.ServerDate, out denialReason))
 			{
 				entryDate = sales.ReadServerDate();
 			}
-			string reference = ValueConverter.bzp(header[StringTable.att(1043529480)]);
-			string journalText = ValueConverter.bzp(header[StringTable.att(1043514025)]);
-			string headerAccount = ValueConverter.bzp(header[StringTable.att(1043513944)]);
-			string detailAccount = ValueConverter.bzp(detail[StringTable.att(1043513944)]);
-			decimal amount = ValueConverter.bzr(header[StringTable.att(1043513866)]);
+			string reference = ValueConverter.ToText(header[StringTable.att(1043529480)]);
+			string journalText = ValueConverter.ToText(header[StringTable.att(1043514025)]);
+			string headerAccount = ValueConverter.ToText(header[StringTable.att(1043513944)]);
+			string detailAccount = ValueConverter.ToText(detail[StringTable.att(1043513944)]);
+			decimal amount = ValueConverter.ToDecimal(header[StringTable.att(1043513866)]);
 			CommandBuilder commands = new CommandBuilder();
 			commands.StartNamedBatch(CommandBuilder.CommandKind.Add, StringTable.att(1043529243));
 			commands.AddField(StringTable.att(1043514066), number);
 			commands.AddField(StringTable.att(1043529535), reference);
-			commands.AddField(StringTable.att(1043513944), ValueConverter.bzp(header[StringTable.att(1043513944)]));
+			commands.AddField(StringTable.att(1043513944), ValueConverter.ToText(header[StringTable.att(1043513944)]));
 			commands.AddField(StringTable.att(1043529518), entryDate);
-			commands.AddField(StringTable.att(1043527441), ValueConverter.bzp(header[StringTable.att(1043527441)]));
-			commands.AddField(StringTable.att(1043513930), ValueConverter.bzp(header[StringTable.att(1043513930)]));
-			commands.AddField(StringTable.att(1043513885), ValueConverter.bzr(header[StringTable.att(1043513885)]));
-			commands.AddField(StringTable.att(1043514025), ValueConverter.bzp(header[StringTable.att(1043514025)]));
-			commands.AddField(StringTable.att(1043513866), ValueConverter.bzr(header[StringTable.att(1043513866)]));
-			commands.AddField(StringTable.att(1043527896), ValueConverter.bzr(header[StringTable.att(1043527896)]));
-			commands.AddField(StringTable.att(1043527881), ValueConverter.bzp(header[StringTable.att(1043527881)]));
+			commands.AddField(StringTable.att(1043527441), ValueConverter.ToText(header[StringTable.att(1043527441)]));
+			commands.AddField(StringTable.att(1043513930), ValueConverter.ToText(header[StringTable.att(1043513930)]));
+			commands.AddField(StringTable.att(1043513885), ValueConverter.ToDecimal(header[StringTable.att(1043513885)]));
+			commands.AddField(StringTable.att(1043514025), ValueConverter.ToText(header[StringTable.att(1043514025)]));
+			commands.AddField(StringTable.att(1043513866), ValueConverter.ToDecimal(header[StringTable.att(1043513866)]));
+			commands.AddField(StringTable.att(1043527896), ValueConverter.ToDecimal(header[StringTable.att(1043527896)]));
+			commands.AddField(StringTable.att(1043527881), ValueConverter.ToText(header[StringTable.att(1043527881)]));
 			commands.AddField(StringTable.att(1043526518), DateTime.Now);
 			commands.EndBatch();
 			int lineNumber = 1;
@@ -383,11 +384,11 @@ internal sealed class PagedQueryHandler
 			commands.AddField(StringTable.att(1043514087), detailKey);
 			commands.AddField(StringTable.att(1043527925), lineNumber);
 			commands.AddField(StringTable.att(1043514066), number);
-			commands.AddField(StringTable.att(1043513944), ValueConverter.bzp(detail[StringTable.att(1043513944)]));
-			commands.AddField(StringTable.att(1043513866), ValueConverter.bzr(detail[StringTable.att(1043513866)]));
-			commands.AddField(StringTable.att(1043513930), ValueConverter.bzp(detail[StringTable.att(1043513930)]));
-			commands.AddField(StringTable.att(1043513885), ValueConverter.bzr(detail[StringTable.att(1043513885)]));
-			commands.AddField(StringTable.att(1043514025), ValueConverter.bzp(detail[StringTable.att(1043514025)]));
+			commands.AddField(StringTable.att(1043513944), ValueConverter.ToText(detail[StringTable.att(1043513944)]));
+			commands.AddField(StringTable.att(1043513866), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]));
+			commands.AddField(StringTable.att(1043513930), ValueConverter.ToText(detail[StringTable.att(1043513930)]));
+			commands.AddField(StringTable.att(1043513885), ValueConverter.ToDecimal(detail[StringTable.att(1043513885)]));
+			commands.AddField(StringTable.att(1043514025), ValueConverter.ToText(detail[StringTable.att(1043514025)]));
 			commands.AddField(StringTable.att(1043527911), DateTime.Now);
 			commands.EndBatch();
 			int lineCounter = 1;
@@ -409,7 +410,7 @@ internal sealed class PagedQueryHandler
 				result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, errorText);
 			}
 		}
-		else if (operation == ValueConverter.lt)
+		else if (operation == ValueConverter.EditMode)
 		{
 			if (!access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.Edit, out denialReason))
 			{
@@ -418,29 +419,29 @@ internal sealed class PagedQueryHandler
 			}
 			DataRow header = headerTable.Rows[0];
 			DataRow detail = detailTable.Rows[0];
-			string number = ValueConverter.bzp(header[StringTable.att(1043516248)]);
-			string originalNumber = ValueConverter.bzp(header[StringTable.att(1043526991)]);
-			string description = ValueConverter.bzp(header[StringTable.att(1043527082)]);
-			DateTime entryDate = ValueConverter.bzo(header[StringTable.att(1043514035)]);
-			string reference = ValueConverter.bzp(header[StringTable.att(1043529480)]);
-			string journalText = ValueConverter.bzp(header[StringTable.att(1043514025)]);
-			string detailKey = ValueConverter.bzp(detail[StringTable.att(1043514087)]);
-			string headerAccount = ValueConverter.bzp(header[StringTable.att(1043513944)]);
-			string detailAccount = ValueConverter.bzp(detail[StringTable.att(1043513944)]);
-			decimal amount = ValueConverter.bzr(header[StringTable.att(1043513866)]);
+			string number = ValueConverter.ToText(header[StringTable.att(1043516248)]);
+			string originalNumber = ValueConverter.ToText(header[StringTable.att(1043526991)]);
+			string description = ValueConverter.ToText(header[StringTable.att(1043527082)]);
+			DateTime entryDate = ValueConverter.ToDateTime(header[StringTable.att(1043514035)]);
+			string reference = ValueConverter.ToText(header[StringTable.att(1043529480)]);
+			string journalText = ValueConverter.ToText(header[StringTable.att(1043514025)]);
+			string detailKey = ValueConverter.ToText(detail[StringTable.att(1043514087)]);
+			string headerAccount = ValueConverter.ToText(header[StringTable.att(1043513944)]);
+			string detailAccount = ValueConverter.ToText(detail[StringTable.att(1043513944)]);
+			decimal amount = ValueConverter.ToDecimal(header[StringTable.att(1043513866)]);
 			CommandBuilder commands = new CommandBuilder();
 			commands.StartNamedBatch(CommandBuilder.CommandKind.Edit, StringTable.att(1043529243));
 			commands.AddField(StringTable.att(1043514066), number);
 			commands.AddField(StringTable.att(1043529535), reference);
-			commands.AddField(StringTable.att(1043513944), ValueConverter.bzp(header[StringTable.att(1043513944)]));
+			commands.AddField(StringTable.att(1043513944), ValueConverter.ToText(header[StringTable.att(1043513944)]));
 			commands.AddField(StringTable.att(1043529518), entryDate);
-			commands.AddField(StringTable.att(1043527441), ValueConverter.bzp(header[StringTable.att(1043527441)]));
-			commands.AddField(StringTable.att(1043513930), ValueConverter.bzp(header[StringTable.att(1043513930)]));
-			commands.AddField(StringTable.att(1043513885), ValueConverter.bzr(header[StringTable.att(1043513885)]));
-			commands.AddField(StringTable.att(1043514025), ValueConverter.bzp(header[StringTable.att(1043514025)]));
-			commands.AddField(StringTable.att(1043513866), ValueConverter.bzr(header[StringTable.att(1043513866)]));
-			commands.AddField(StringTable.att(1043527896), ValueConverter.bzr(header[StringTable.att(1043527896)]));
-			commands.AddField(StringTable.att(1043527689), ValueConverter.bzp(header[StringTable.att(1043527689)]));
+			commands.AddField(StringTable.att(1043527441), ValueConverter.ToText(header[StringTable.att(1043527441)]));
+			commands.AddField(StringTable.att(1043513930), ValueConverter.ToText(header[StringTable.att(1043513930)]));
+			commands.AddField(StringTable.att(1043513885), ValueConverter.ToDecimal(header[StringTable.att(1043513885)]));
+			commands.AddField(StringTable.att(1043514025), ValueConverter.ToText(header[StringTable.att(1043514025)]));
+			commands.AddField(StringTable.att(1043513866), ValueConverter.ToDecimal(header[StringTable.att(1043513866)]));
+			commands.AddField(StringTable.att(1043527896), ValueConverter.ToDecimal(header[StringTable.att(1043527896)]));
+			commands.AddField(StringTable.att(1043527689), ValueConverter.ToText(header[StringTable.att(1043527689)]));
 			commands.AddField(StringTable.att(1043526518), DateTime.Now);
 			commands.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), originalNumber, string.Empty);
 			commands.EndBatch();
@@ -448,11 +449,11 @@ internal sealed class PagedQueryHandler
 			commands.AddField(StringTable.att(1043514087), detailKey);
 			commands.AddField(StringTable.att(1043527925), 1);
 			commands.AddField(StringTable.att(1043514066), number);
-			commands.AddField(StringTable.att(1043513944), ValueConverter.bzp(detail[StringTable.att(1043513944)]));
-			commands.AddField(StringTable.att(1043513866), ValueConverter.bzr(detail[StringTable.att(1043513866)]));
-			commands.AddField(StringTable.att(1043513930), ValueConverter.bzp(detail[StringTable.att(1043513930)]));
-			commands.AddField(StringTable.att(1043513885), ValueConverter.bzr(detail[StringTable.att(1043513885)]));
-			commands.AddField(StringTable.att(1043514025), ValueConverter.bzp(detail[StringTable.att(1043514025)]));
+			commands.AddField(StringTable.att(1043513944), ValueConverter.ToText(detail[StringTable.att(1043513944)]));
+			commands.AddField(StringTable.att(1043513866), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]));
+			commands.AddField(StringTable.att(1043513930), ValueConverter.ToText(detail[StringTable.att(1043513930)]));
+			commands.AddField(StringTable.att(1043513885), ValueConverter.ToDecimal(detail[StringTable.att(1043513885)]));
+			commands.AddField(StringTable.att(1043514025), ValueConverter.ToText(detail[StringTable.att(1043514025)]));
 			commands.AddField(StringTable.att(1043527911), DateTime.Now);
 			commands.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), detailKey, string.Empty);
 			commands.EndBatch();
@@ -493,8 +494,8 @@ internal sealed class PagedQueryHandler
 		failures.Columns.Add(StringTable.att(1043527210));
 		foreach (DataRow row in entries.Rows)
 		{
-			string number = ValueConverter.bzp(row[StringTable.att(1043516248)]);
-			string description = ValueConverter.bzp(row[StringTable.att(1043527082)]);
+			string number = ValueConverter.ToText(row[StringTable.att(1043516248)]);
+			string description = ValueConverter.ToText(row[StringTable.att(1043527082)]);
 			commands = new CommandBuilder();
 			commands.StartNamedBatch(CommandBuilder.CommandKind.Del, StringTable.att(1043529537));
 			commands.AddCondition(StringTable.att(1043516248), StringTable.att(1043515119), number, string.Empty);

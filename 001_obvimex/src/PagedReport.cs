@@ -1,3 +1,4 @@
+using obvimex;
 using Newtonsoft.Json;
 using System;
 using System.Data;
@@ -241,7 +242,7 @@ internal sealed class PagedReport
                 sqlClsDb.AddField(StringTable.Get(1043514066), ownerId);
                 sqlClsDb.AddField(StringTable.Get(1043521749), stateCode);
                 sqlClsDb.AddField(StringTable.Get(1043529518), periodDate);
-                sqlClsDb.AddField(StringTable.Get(1043527925), ValueConverter.ToInt32(detailRow[StringTable.Get(1043527925)]));
+                sqlClsDb.AddField(StringTable.Get(1043527925), ValueConverter.ToInt(detailRow[StringTable.Get(1043527925)]));
                 sqlClsDb.AddField(StringTable.Get(1043522190), ValueConverter.ToText(detailRow[StringTable.Get(1043522190)]));
                 sqlClsDb.AddField(StringTable.Get(1043529480), ValueConverter.ToText(detailRow[StringTable.Get(1043468947)]));
                 sqlClsDb.AddField(StringTable.Get(1043521770), ValueConverter.ToDecimal(detailRow[StringTable.Get(1043521770)]));
@@ -255,7 +256,7 @@ internal sealed class PagedReport
 
                 // The old quantity is passed negated alongside the new quantity, so the transfer
                 // record carries both the reversal and the replacement.
-                cls_apInWare.QueueTypedTransferRecord(productCode, targetCode, sourceCode, decimal.MinusOne * oldQty, convertedValue,
+                cls_apInWare.QueueFlaggedDetailRecord(productCode, targetCode, sourceCode, decimal.MinusOne * oldQty, convertedValue,
                     storeHourseCode, productProdSpec, quantity, scaledValue, stateValue, false, ref sqlClsDb);
 
                 string saleId = ValueConverter.ToText(detailRow[StringTable.Get(1043469026)]);
@@ -555,7 +556,7 @@ internal sealed class PagedReport
         string supplierId = string.Empty;
 
         // A non-empty validation message stops posting before any transaction begins.
-        strResult = cls_apInWare.ValidatePosting(string.Empty, ownerId, stateCode, string.Empty);
+        strResult = cls_apInWare.BuildOutstandingMessage(string.Empty, ownerId, stateCode, string.Empty);
 
         if (strResult != string.Empty)
         {

@@ -58,8 +58,8 @@ internal sealed class PagedReportService
         // When the request table holds several rows, only the last row's values are used.
         foreach (DataRow d in dtt.Rows)
         {
-            sLastUniqID = ValueConverter.bzp(d[StringTable.att(1043517217)]);
-            _pagina = ValueConverter.bzs(d[StringTable.att(1043515603)]);
+            sLastUniqID = ValueConverter.ToText(d[StringTable.att(1043517217)]);
+            _pagina = ValueConverter.ToInt(d[StringTable.att(1043515603)]);
         }
 
         string sAddNew1 = string.Empty;
@@ -171,7 +171,7 @@ internal sealed class PagedReportService
 
         foreach (DataRow d in dtt.Rows)
         {
-            sTallyLoc = ValueConverter.bzp(d[StringTable.att(1043516248)]);
+            sTallyLoc = ValueConverter.ToText(d[StringTable.att(1043516248)]);
         }
 
         sSQL = StringTable.att(1043523148);
@@ -238,7 +238,7 @@ internal sealed class PagedReportService
 
         foreach (DataRow d in dtt.Rows)
         {
-            iMode = ValueConverter.bzs(d[StringTable.att(1043527120)]);
+            iMode = ValueConverter.ToInt(d[StringTable.att(1043527120)]);
         }
 
         dtHeader = dsReq.Tables[StringTable.att(1043529243)];
@@ -257,10 +257,10 @@ internal sealed class PagedReportService
 
         AccountLookup lookup = new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
 
-        if (iMode == ValueConverter.ls)
+        if (iMode == ValueConverter.AddMode)
         {
             drHeader = dtHeader.Rows[0];
-            sUniqID = ValueConverter.bzp(drHeader[StringTable.att(1043516248)]);
+            sUniqID = ValueConverter.ToText(drHeader[StringTable.att(1043516248)]);
 
             // A placeholder ID is replaced by the next generated number before the duplicate
             // check.
@@ -276,11 +276,11 @@ internal sealed class PagedReportService
                 return StringTable.att(1043527146) + sUniqID + StringTable.att(1043527066);
             }
 
-            DateTime dtVoucher = ValueConverter.bzo(drHeader[StringTable.att(1043514035)]);
-            string sNarration = ValueConverter.bzp(drHeader[StringTable.att(1043529480)]);
-            string sReference = ValueConverter.bzp(drHeader[StringTable.att(1043514025)]);
-            string sLedger = ValueConverter.bzp(drHeader[StringTable.att(1043513944)]);
-            decimal dAmount = ValueConverter.bzr(drHeader[StringTable.att(1043513866)]);
+            DateTime dtVoucher = ValueConverter.ToDateTime(drHeader[StringTable.att(1043514035)]);
+            string sNarration = ValueConverter.ToText(drHeader[StringTable.att(1043529480)]);
+            string sReference = ValueConverter.ToText(drHeader[StringTable.att(1043514025)]);
+            string sLedger = ValueConverter.ToText(drHeader[StringTable.att(1043513944)]);
+            decimal dAmount = ValueConverter.ToDecimal(drHeader[StringTable.att(1043513866)]);
 
             IC = new CommandBuilder();
 
@@ -288,14 +288,14 @@ internal sealed class PagedReportService
             IC.AddField(StringTable.att(1043514066), sUniqID);
             IC.AddField(StringTable.att(1043529535), sNarration);
             IC.AddField(StringTable.att(1043529518), dtVoucher);
-            IC.AddField(StringTable.att(1043521749), ValueConverter.bzp(drHeader[StringTable.att(1043527441)]));
+            IC.AddField(StringTable.att(1043521749), ValueConverter.ToText(drHeader[StringTable.att(1043527441)]));
             IC.AddField(StringTable.att(1043513944), sLedger);
-            IC.AddField(StringTable.att(1043513930), ValueConverter.bzp(drHeader[StringTable.att(1043513930)]));
-            IC.AddField(StringTable.att(1043521730), ValueConverter.bzr(drHeader[StringTable.att(1043513885)]));
-            IC.AddField(StringTable.att(1043521743), ValueConverter.bzp(drHeader[StringTable.att(1043514025)]));
+            IC.AddField(StringTable.att(1043513930), ValueConverter.ToText(drHeader[StringTable.att(1043513930)]));
+            IC.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(drHeader[StringTable.att(1043513885)]));
+            IC.AddField(StringTable.att(1043521743), ValueConverter.ToText(drHeader[StringTable.att(1043514025)]));
             IC.AddField(StringTable.att(1043513866), dAmount);
-            IC.AddField(StringTable.att(1043527896), ValueConverter.bzr(drHeader[StringTable.att(1043527896)]));
-            IC.AddField(StringTable.att(1043521790), ValueConverter.bzp(drHeader[StringTable.att(1043527881)]));
+            IC.AddField(StringTable.att(1043527896), ValueConverter.ToDecimal(drHeader[StringTable.att(1043527896)]));
+            IC.AddField(StringTable.att(1043521790), ValueConverter.ToText(drHeader[StringTable.att(1043527881)]));
             IC.AddField(StringTable.att(1043526518), DateTime.Now);
             IC.EndBatch();
 
@@ -324,15 +324,15 @@ internal sealed class PagedReportService
                 IC.AddField(StringTable.att(1043514087), sLineID);
                 IC.AddField(StringTable.att(1043527925), iSerial);
                 IC.AddField(StringTable.att(1043514066), sUniqID);
-                IC.AddField(StringTable.att(1043513944), ValueConverter.bzp(drDetail[StringTable.att(1043513944)]));
-                IC.AddField(StringTable.att(1043513930), ValueConverter.bzp(drHeader[StringTable.att(1043513930)]));
-                IC.AddField(StringTable.att(1043521730), ValueConverter.bzr(drHeader[StringTable.att(1043513885)]));
-                IC.AddField(StringTable.att(1043521770), ValueConverter.bzr(drDetail[StringTable.att(1043513866)]));
+                IC.AddField(StringTable.att(1043513944), ValueConverter.ToText(drDetail[StringTable.att(1043513944)]));
+                IC.AddField(StringTable.att(1043513930), ValueConverter.ToText(drHeader[StringTable.att(1043513930)]));
+                IC.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(drHeader[StringTable.att(1043513885)]));
+                IC.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drDetail[StringTable.att(1043513866)]));
                 IC.AddField(StringTable.att(1043527911), DateTime.Now);
                 IC.EndBatch();
 
-                entry.WriteAmountLine(ValueConverter.bzp(drDetail[StringTable.att(1043513944)]), StringTable.att(1043513362)
-                    , ValueConverter.bzr(drDetail[StringTable.att(1043513866)]), ref iCountEntry, ref IC);
+                entry.WriteAmountLine(ValueConverter.ToText(drDetail[StringTable.att(1043513944)]), StringTable.att(1043513362)
+                    , ValueConverter.ToDecimal(drDetail[StringTable.att(1043513866)]), ref iCountEntry, ref IC);
             }
 
             RetMsg = string.Empty;
@@ -343,45 +343,45 @@ internal sealed class PagedReportService
             else
                 sResult = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, RetMsg);
         }
-        else if (iMode == ValueConverter.lt)
+        else if (iMode == ValueConverter.EditMode)
         {
             drHeader = dtHeader.Rows[0];
-            sUniqID = ValueConverter.bzp(drHeader[StringTable.att(1043516248)]);
+            sUniqID = ValueConverter.ToText(drHeader[StringTable.att(1043516248)]);
             // Rows are matched by the old ID, which allows the voucher ID itself to be changed.
-            string sOldUniqID = ValueConverter.bzp(drHeader[StringTable.att(1043526991)]);
-            DateTime dtVoucher = ValueConverter.bzo(drHeader[StringTable.att(1043514035)]);
-            string sNarration = ValueConverter.bzp(drHeader[StringTable.att(1043529480)]);
-            string sReference = ValueConverter.bzp(drHeader[StringTable.att(1043514025)]);
+            string sOldUniqID = ValueConverter.ToText(drHeader[StringTable.att(1043526991)]);
+            DateTime dtVoucher = ValueConverter.ToDateTime(drHeader[StringTable.att(1043514035)]);
+            string sNarration = ValueConverter.ToText(drHeader[StringTable.att(1043529480)]);
+            string sReference = ValueConverter.ToText(drHeader[StringTable.att(1043514025)]);
             string sAccount = lookup.bkt(StringTable.att(1043521685));
-            string sContraLedger = ValueConverter.bzp(drHeader[StringTable.att(1043521669)]);
-            decimal dAmount = ValueConverter.bzr(drHeader[StringTable.att(1043521717)]);
+            string sContraLedger = ValueConverter.ToText(drHeader[StringTable.att(1043521669)]);
+            decimal dAmount = ValueConverter.ToDecimal(drHeader[StringTable.att(1043521717)]);
 
             IC = new CommandBuilder();
 
             IC.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043521701));
             IC.AddField(StringTable.att(1043514066), sUniqID);
             IC.AddField(StringTable.att(1043529535), sNarration);
-            IC.AddField(StringTable.att(1043521627), ValueConverter.bzp(drHeader[StringTable.att(1043521608)]));
+            IC.AddField(StringTable.att(1043521627), ValueConverter.ToText(drHeader[StringTable.att(1043521608)]));
             IC.AddField(StringTable.att(1043529518), dtVoucher);
-            IC.AddField(StringTable.att(1043521749), ValueConverter.bzp(drHeader[StringTable.att(1043527441)]));
-            IC.AddField(StringTable.att(1043521661), ValueConverter.bzp(drHeader[StringTable.att(1043521554)]));
-            IC.AddField(StringTable.att(1043521543), ValueConverter.bzp(drHeader[StringTable.att(1043514045)]));
-            IC.AddField(StringTable.att(1043521587), ValueConverter.bzp(drHeader[StringTable.att(1043521571)]));
-            IC.AddField(StringTable.att(1043513930), ValueConverter.bzp(drHeader[StringTable.att(1043513930)]));
-            IC.AddField(StringTable.att(1043521730), ValueConverter.bzr(drHeader[StringTable.att(1043513885)]));
-            IC.AddField(StringTable.att(1043521743), ValueConverter.bzp(drHeader[StringTable.att(1043514025)]));
-            IC.AddField(StringTable.att(1043522003), ValueConverter.bzr(drHeader[StringTable.att(1043521987)]));
-            IC.AddField(StringTable.att(1043522035), ValueConverter.bzr(drHeader[StringTable.att(1043522017)]));
-            IC.AddField(StringTable.att(1043521943), ValueConverter.bzr(drHeader[StringTable.att(1043527896)]));
+            IC.AddField(StringTable.att(1043521749), ValueConverter.ToText(drHeader[StringTable.att(1043527441)]));
+            IC.AddField(StringTable.att(1043521661), ValueConverter.ToText(drHeader[StringTable.att(1043521554)]));
+            IC.AddField(StringTable.att(1043521543), ValueConverter.ToText(drHeader[StringTable.att(1043514045)]));
+            IC.AddField(StringTable.att(1043521587), ValueConverter.ToText(drHeader[StringTable.att(1043521571)]));
+            IC.AddField(StringTable.att(1043513930), ValueConverter.ToText(drHeader[StringTable.att(1043513930)]));
+            IC.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(drHeader[StringTable.att(1043513885)]));
+            IC.AddField(StringTable.att(1043521743), ValueConverter.ToText(drHeader[StringTable.att(1043514025)]));
+            IC.AddField(StringTable.att(1043522003), ValueConverter.ToDecimal(drHeader[StringTable.att(1043521987)]));
+            IC.AddField(StringTable.att(1043522035), ValueConverter.ToDecimal(drHeader[StringTable.att(1043522017)]));
+            IC.AddField(StringTable.att(1043521943), ValueConverter.ToDecimal(drHeader[StringTable.att(1043527896)]));
             IC.AddField(StringTable.att(1043521717), dAmount);
-            IC.AddField(StringTable.att(1043521920), ValueConverter.bzr(drHeader[StringTable.att(1043521932)]));
-            IC.AddField(StringTable.att(1043521976), ValueConverter.bzr(drHeader[StringTable.att(1043521967)]));
-            IC.AddField(StringTable.att(1043521886), ValueConverter.bzp(drHeader[StringTable.att(1043527881)]));
+            IC.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drHeader[StringTable.att(1043521932)]));
+            IC.AddField(StringTable.att(1043521976), ValueConverter.ToDecimal(drHeader[StringTable.att(1043521967)]));
+            IC.AddField(StringTable.att(1043521886), ValueConverter.ToText(drHeader[StringTable.att(1043527881)]));
             IC.AddField(StringTable.att(1043526518), DateTime.Now);
-            IC.AddField(StringTable.att(1043521866), ValueConverter.bzr(drHeader[StringTable.att(1043521866)]));
+            IC.AddField(StringTable.att(1043521866), ValueConverter.ToDecimal(drHeader[StringTable.att(1043521866)]));
             IC.AddField(StringTable.att(1043521908), sAccount);
             IC.AddField(StringTable.att(1043521669), sContraLedger);
-            IC.AddField(StringTable.att(1043521896), ValueConverter.bzp(drHeader[StringTable.att(1043521896)]));
+            IC.AddField(StringTable.att(1043521896), ValueConverter.ToText(drHeader[StringTable.att(1043521896)]));
             IC.AddField(StringTable.att(1043521814), false);
             IC.AddCondition(StringTable.att(1043514066), StringTable.att(1043515119), sOldUniqID, string.Empty);
             IC.EndBatch();
@@ -400,9 +400,9 @@ internal sealed class PagedReportService
             {
                 foreach (DataRow drExisting in dtExisting.Rows)
                 {
-                    string sExistingID = ValueConverter.bzp(drExisting[StringTable.att(1043514087)]);
+                    string sExistingID = ValueConverter.ToText(drExisting[StringTable.att(1043514087)]);
 
-                    if (ValueConverter.lu(dtDetail, StringTable.att(1043514087), sExistingID) == -1)
+                    if (ValueConverter.IndexOfRow(dtDetail, StringTable.att(1043514087), sExistingID) == -1)
                     {
                         IC.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043522200));
                         IC.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), sExistingID, string.Empty);
@@ -415,8 +415,8 @@ internal sealed class PagedReportService
 
             foreach (DataRow drDetail in dtDetail.Rows)
             {
-                string sDetailID = ValueConverter.bzp(drDetail[StringTable.att(1043527328)]);
-                string sStatus = ValueConverter.bzp(drDetail[StringTable.att(1043527249)]);
+                string sDetailID = ValueConverter.ToText(drDetail[StringTable.att(1043527328)]);
+                string sStatus = ValueConverter.ToText(drDetail[StringTable.att(1043527249)]);
 
                 // The status picks between updating the row in place, inserting a new row, or only
                 // renumbering its line position. Every branch advances the line number, so lines
@@ -431,16 +431,16 @@ internal sealed class PagedReportService
                     IC.AddField(StringTable.att(1043514087), sLineID);
                     IC.AddField(StringTable.att(1043514066), sUniqID);
                     IC.AddField(StringTable.att(1043527925), iLine);
-                    IC.AddField(StringTable.att(1043522190), ValueConverter.bzp(drDetail[StringTable.att(1043522239)]));
-                    IC.AddField(StringTable.att(1043521770), ValueConverter.bzr(drDetail[StringTable.att(1043513866)]));
-                    IC.AddField(StringTable.att(1043522216), ValueConverter.bzr(drDetail[StringTable.att(1043522136)]));
-                    IC.AddField(StringTable.att(1043522120), ValueConverter.bzp(drDetail[StringTable.att(1043522171)]));
-                    IC.AddField(StringTable.att(1043522150), ValueConverter.bzr(drDetail[StringTable.att(1043522066)]));
-                    IC.AddField(StringTable.att(1043522078), ValueConverter.bzr(drDetail[StringTable.att(1043522063)]));
-                    IC.AddField(StringTable.att(1043516129), ValueConverter.bzr(drDetail[StringTable.att(1043522104)]));
-                    IC.AddField(StringTable.att(1043521920), ValueConverter.bzr(drDetail[StringTable.att(1043521932)]));
+                    IC.AddField(StringTable.att(1043522190), ValueConverter.ToText(drDetail[StringTable.att(1043522239)]));
+                    IC.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drDetail[StringTable.att(1043513866)]));
+                    IC.AddField(StringTable.att(1043522216), ValueConverter.ToDecimal(drDetail[StringTable.att(1043522136)]));
+                    IC.AddField(StringTable.att(1043522120), ValueConverter.ToText(drDetail[StringTable.att(1043522171)]));
+                    IC.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(drDetail[StringTable.att(1043522066)]));
+                    IC.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(drDetail[StringTable.att(1043522063)]));
+                    IC.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(drDetail[StringTable.att(1043522104)]));
+                    IC.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drDetail[StringTable.att(1043521932)]));
                     IC.AddField(StringTable.att(1043526518), DateTime.Now);
-                    IC.AddField(StringTable.att(1043522084), ValueConverter.bzp(drDetail[StringTable.att(1043522084)]));
+                    IC.AddField(StringTable.att(1043522084), ValueConverter.ToText(drDetail[StringTable.att(1043522084)]));
                     IC.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), sDetailID, string.Empty);
                     IC.EndBatch();
                 }
@@ -454,15 +454,15 @@ internal sealed class PagedReportService
                     IC.AddField(StringTable.att(1043514087), sLineID);
                     IC.AddField(StringTable.att(1043514066), sUniqID);
                     IC.AddField(StringTable.att(1043527925), iLine);
-                    IC.AddField(StringTable.att(1043522190), ValueConverter.bzp(drDetail[StringTable.att(1043522239)]));
-                    IC.AddField(StringTable.att(1043521770), ValueConverter.bzr(drDetail[StringTable.att(1043513866)]));
-                    IC.AddField(StringTable.att(1043522216), ValueConverter.bzr(drDetail[StringTable.att(1043522136)]));
-                    IC.AddField(StringTable.att(1043522120), ValueConverter.bzp(drDetail[StringTable.att(1043522171)]));
-                    IC.AddField(StringTable.att(1043522150), ValueConverter.bzr(drDetail[StringTable.att(1043522066)]));
-                    IC.AddField(StringTable.att(1043522078), ValueConverter.bzr(drDetail[StringTable.att(1043522063)]));
-                    IC.AddField(StringTable.att(1043516129), ValueConverter.bzr(drDetail[StringTable.att(1043522104)]));
-                    IC.AddField(StringTable.att(1043521920), ValueConverter.bzr(drDetail[StringTable.att(1043521932)]));
-                    IC.AddField(StringTable.att(1043522084), ValueConverter.bzp(drDetail[StringTable.att(1043522084)]));
+                    IC.AddField(StringTable.att(1043522190), ValueConverter.ToText(drDetail[StringTable.att(1043522239)]));
+                    IC.AddField(StringTable.att(1043521770), ValueConverter.ToDecimal(drDetail[StringTable.att(1043513866)]));
+                    IC.AddField(StringTable.att(1043522216), ValueConverter.ToDecimal(drDetail[StringTable.att(1043522136)]));
+                    IC.AddField(StringTable.att(1043522120), ValueConverter.ToText(drDetail[StringTable.att(1043522171)]));
+                    IC.AddField(StringTable.att(1043522150), ValueConverter.ToDecimal(drDetail[StringTable.att(1043522066)]));
+                    IC.AddField(StringTable.att(1043522078), ValueConverter.ToDecimal(drDetail[StringTable.att(1043522063)]));
+                    IC.AddField(StringTable.att(1043516129), ValueConverter.ToDecimal(drDetail[StringTable.att(1043522104)]));
+                    IC.AddField(StringTable.att(1043521920), ValueConverter.ToDecimal(drDetail[StringTable.att(1043521932)]));
+                    IC.AddField(StringTable.att(1043522084), ValueConverter.ToText(drDetail[StringTable.att(1043522084)]));
                     IC.AddField(StringTable.att(1043526518), DateTime.Now);
                     IC.EndBatch();
                 }
@@ -523,7 +523,7 @@ internal sealed class PagedReportService
 
         foreach (DataRow d in dtt.Rows)
         {
-            sUniqID = ValueConverter.bzp(d[StringTable.att(1043516248)]);
+            sUniqID = ValueConverter.ToText(d[StringTable.att(1043516248)]);
 
             IC = new CommandBuilder();
 

@@ -1,3 +1,4 @@
+using obvimex;
 internal sealed class PagedSyncHandler {
     private long totalPages;
 
@@ -29,9 +30,9 @@ internal sealed class PagedSyncHandler {
         searchText = string.Empty;
         status = string.Empty;
         foreach (object requestRow in requestTable.Rows) {
-            searchText = ValueConverter.bzp(((System.Data.DataRow)requestRow)[StringTable.att(1043517217)]);
-            status = ValueConverter.bzp(((System.Data.DataRow)requestRow)[StringTable.att(1043513888)]);
-            this.pageIndex = ValueConverter.bzs(((System.Data.DataRow)requestRow)[StringTable.att(1043515603)]);
+            searchText = ValueConverter.ToText(((System.Data.DataRow)requestRow)[StringTable.att(1043517217)]);
+            status = ValueConverter.ToText(((System.Data.DataRow)requestRow)[StringTable.att(1043513888)]);
+            this.pageIndex = ValueConverter.ToInt(((System.Data.DataRow)requestRow)[StringTable.att(1043515603)]);
         }
 
         whereClause = string.Empty;
@@ -116,9 +117,9 @@ internal sealed class PagedSyncHandler {
         searchText = string.Empty;
         status = string.Empty;
         foreach (object requestRow in requestTable.Rows) {
-            searchText = ValueConverter.bzp(((System.Data.DataRow)requestRow)[StringTable.att(1043517217)]);
-            status = ValueConverter.bzp(((System.Data.DataRow)requestRow)[StringTable.att(1043513888)]);
-            this.pageIndex = ValueConverter.bzs(((System.Data.DataRow)requestRow)[StringTable.att(1043515603)]);
+            searchText = ValueConverter.ToText(((System.Data.DataRow)requestRow)[StringTable.att(1043517217)]);
+            status = ValueConverter.ToText(((System.Data.DataRow)requestRow)[StringTable.att(1043513888)]);
+            this.pageIndex = ValueConverter.ToInt(((System.Data.DataRow)requestRow)[StringTable.att(1043515603)]);
         }
 
         whereClause = string.Empty;
@@ -203,7 +204,7 @@ internal sealed class PagedSyncHandler {
         System.Data.DataTable requestTable = requestSet.Tables[StringTable.att(1043516561)];
         recordNumber = string.Empty;
         foreach (object requestRow in requestTable.Rows)
-            recordNumber = ValueConverter.bzp(((System.Data.DataRow)requestRow)[StringTable.att(1043516248)]);
+            recordNumber = ValueConverter.ToText(((System.Data.DataRow)requestRow)[StringTable.att(1043516248)]);
         query = StringTable.att(1043516238);
         Pelvonor.Database.XData data = new Pelvonor.Database.XData(DatabaseContext.Connection);
         result = null;
@@ -261,16 +262,16 @@ internal sealed class PagedSyncHandler {
         System.Data.DataTable requestTable = requestSet.Tables[StringTable.att(1043516561)];
         mode = -1;
         foreach (object requestRow in requestTable.Rows)
-            mode = ValueConverter.bzs(((System.Data.DataRow)requestRow)[StringTable.att(1043527120)]);
+            mode = ValueConverter.ToInt(((System.Data.DataRow)requestRow)[StringTable.att(1043527120)]);
         entries = requestSet.Tables[StringTable.att(1043513662)];
         if (entries.Rows.Count == 0) {
             result = StringTable.att(1043527105);
             return result;
         }
         new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
-        if (mode == ValueConverter.ls) {
+        if (mode == ValueConverter.AddMode) {
             firstRow = entries.Rows[0];
-            entryNumber = ValueConverter.bzp(firstRow[StringTable.att(1043516248)]);
+            entryNumber = ValueConverter.ToText(firstRow[StringTable.att(1043516248)]);
             if (entryNumber.Trim().Equals(StringTable.att(1043527165)))
                 entryNumber = numbering.BuildNumber();
             Pelvonor.Database.XData lookup = new Pelvonor.Database.XData(DatabaseContext.Connection);
@@ -279,22 +280,22 @@ internal sealed class PagedSyncHandler {
                 return result;
             }
             insertBuilder = new CommandBuilder();
-            System.DateTime entryDate = ValueConverter.bzo(firstRow[StringTable.att(1043514035)]);
-            string headerTextA = ValueConverter.bzp(firstRow[StringTable.att(1043514045)]);
-            string headerTextB = ValueConverter.bzp(firstRow[StringTable.att(1043513930)]);
-            string entryStatus = ValueConverter.bzp(firstRow[StringTable.att(1043513987)]);
-            decimal headerAmount = ValueConverter.bzr(firstRow[StringTable.att(1043513885)]);
-            string headerCodeA = ValueConverter.bzp(firstRow[StringTable.att(1043513909)]);
-            string headerCodeB = ValueConverter.bzp(firstRow[StringTable.att(1043513888)]);
-            string auditReference = ValueConverter.bzp(firstRow[StringTable.att(1043527082)]);
+            System.DateTime entryDate = ValueConverter.ToDateTime(firstRow[StringTable.att(1043514035)]);
+            string headerTextA = ValueConverter.ToText(firstRow[StringTable.att(1043514045)]);
+            string headerTextB = ValueConverter.ToText(firstRow[StringTable.att(1043513930)]);
+            string entryStatus = ValueConverter.ToText(firstRow[StringTable.att(1043513987)]);
+            decimal headerAmount = ValueConverter.ToDecimal(firstRow[StringTable.att(1043513885)]);
+            string headerCodeA = ValueConverter.ToText(firstRow[StringTable.att(1043513909)]);
+            string headerCodeB = ValueConverter.ToText(firstRow[StringTable.att(1043513888)]);
+            string auditReference = ValueConverter.ToText(firstRow[StringTable.att(1043527082)]);
             lineNumber = 1;
             foreach (object entryRow in entries.Rows) {
-                string lineCode = ValueConverter.bzp(((System.Data.DataRow)entryRow)[StringTable.att(1043513944)]);
-                decimal lineAmount = ValueConverter.bzr(((System.Data.DataRow)entryRow)[StringTable.att(1043513866)]);
-                string lineText = ValueConverter.bzp(((System.Data.DataRow)entryRow)[StringTable.att(1043514025)]);
+                string lineCode = ValueConverter.ToText(((System.Data.DataRow)entryRow)[StringTable.att(1043513944)]);
+                decimal lineAmount = ValueConverter.ToDecimal(((System.Data.DataRow)entryRow)[StringTable.att(1043513866)]);
+                string lineText = ValueConverter.ToText(((System.Data.DataRow)entryRow)[StringTable.att(1043514025)]);
                 side = string.Empty;
-                debit = ValueConverter.bzr(((System.Data.DataRow)entryRow)[StringTable.att(1043513979)]);
-                credit = ValueConverter.bzr(((System.Data.DataRow)entryRow)[StringTable.att(1043513959)]);
+                debit = ValueConverter.ToDecimal(((System.Data.DataRow)entryRow)[StringTable.att(1043513979)]);
+                credit = ValueConverter.ToDecimal(((System.Data.DataRow)entryRow)[StringTable.att(1043513959)]);
                 if (debit > credit) {
                     side = StringTable.att(1043513410);
                 } else {
@@ -333,19 +334,19 @@ internal sealed class PagedSyncHandler {
             } else {
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, executeError);
             }
-        } else if (mode == ValueConverter.lt) {
+        } else if (mode == ValueConverter.EditMode) {
             System.Data.DataRow headerRow = entries.Rows[0];
             updateBuilder = new CommandBuilder();
-            string sourceNumber = ValueConverter.bzp(headerRow[StringTable.att(1043526991)]);
-            editDate = ValueConverter.bzo(headerRow[StringTable.att(1043514035)]);
-            editHeaderTextA = ValueConverter.bzp(headerRow[StringTable.att(1043514045)]);
-            editHeaderTextB = ValueConverter.bzp(headerRow[StringTable.att(1043513930)]);
-            editStatus = ValueConverter.bzp(headerRow[StringTable.att(1043513987)]);
-            editHeaderAmount = ValueConverter.bzr(headerRow[StringTable.att(1043513885)]);
-            editHeaderCodeA = ValueConverter.bzp(headerRow[StringTable.att(1043513909)]);
-            editHeaderCodeB = ValueConverter.bzp(headerRow[StringTable.att(1043513888)]);
-            editNumber = ValueConverter.bzp(headerRow[StringTable.att(1043516248)]);
-            string editAuditReference = ValueConverter.bzp(headerRow[StringTable.att(1043527082)]);
+            string sourceNumber = ValueConverter.ToText(headerRow[StringTable.att(1043526991)]);
+            editDate = ValueConverter.ToDateTime(headerRow[StringTable.att(1043514035)]);
+            editHeaderTextA = ValueConverter.ToText(headerRow[StringTable.att(1043514045)]);
+            editHeaderTextB = ValueConverter.ToText(headerRow[StringTable.att(1043513930)]);
+            editStatus = ValueConverter.ToText(headerRow[StringTable.att(1043513987)]);
+            editHeaderAmount = ValueConverter.ToDecimal(headerRow[StringTable.att(1043513885)]);
+            editHeaderCodeA = ValueConverter.ToText(headerRow[StringTable.att(1043513909)]);
+            editHeaderCodeB = ValueConverter.ToText(headerRow[StringTable.att(1043513888)]);
+            editNumber = ValueConverter.ToText(headerRow[StringTable.att(1043516248)]);
+            string editAuditReference = ValueConverter.ToText(headerRow[StringTable.att(1043527082)]);
             if (editStatus.Equals(StringTable.att(1043513378))) {
                 result = StringTable.att(1043527009);
                 return result;
@@ -358,8 +359,8 @@ internal sealed class PagedSyncHandler {
                 return TextConstants.ConcatWithSeparator(TextConstants.DefaultKey, errorText);
             if (storedLines != null)
                 foreach (object storedRow in storedLines.Rows) {
-                    storedLineId = ValueConverter.bzp(((System.Data.DataRow)storedRow)[StringTable.att(1043514087)]);
-                    if (ValueConverter.lu(entries, StringTable.att(1043514087), storedLineId) == -1) {
+                    storedLineId = ValueConverter.ToText(((System.Data.DataRow)storedRow)[StringTable.att(1043514087)]);
+                    if (ValueConverter.IndexOfRow(entries, StringTable.att(1043514087), storedLineId) == -1) {
                         updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043513662));
                         updateBuilder.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), (object)storedLineId, string.Empty);
                         updateBuilder.EndBatch();
@@ -367,20 +368,20 @@ internal sealed class PagedSyncHandler {
                 }
             editLineNumber = 1;
             foreach (object editRow in entries.Rows) {
-                editLineId = ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043527328)]);
+                editLineId = ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043527328)]);
                 editSide = string.Empty;
-                editDebit = ValueConverter.bzr(((System.Data.DataRow)editRow)[StringTable.att(1043513979)]);
-                editCredit = ValueConverter.bzr(((System.Data.DataRow)editRow)[StringTable.att(1043513959)]);
+                editDebit = ValueConverter.ToDecimal(((System.Data.DataRow)editRow)[StringTable.att(1043513979)]);
+                editCredit = ValueConverter.ToDecimal(((System.Data.DataRow)editRow)[StringTable.att(1043513959)]);
                 if (editDebit > editCredit) {
                     editSide = StringTable.att(1043513410);
                 } else {
                     editSide = StringTable.att(1043513362);
                 }
 
-                editLineText = ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043514025)]);
-                editLineCode = ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043513944)]);
-                editLineAmount = ValueConverter.bzr(((System.Data.DataRow)editRow)[StringTable.att(1043513866)]);
-                if (ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260))) {
+                editLineText = ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043514025)]);
+                editLineCode = ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043513944)]);
+                editLineAmount = ValueConverter.ToDecimal(((System.Data.DataRow)editRow)[StringTable.att(1043513866)]);
+                if (ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260))) {
                     updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043513662));
                     updateBuilder.AddField(StringTable.att(1043514087), (object)editLineId);
                     updateBuilder.AddField(StringTable.att(1043514000), (object)editLineNumber);
@@ -400,7 +401,7 @@ internal sealed class PagedSyncHandler {
                     updateBuilder.AddField(StringTable.att(1043513888), (object)editHeaderCodeB);
                     updateBuilder.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), (object)editLineId, string.Empty);
                     updateBuilder.EndBatch();
-                } else if (ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240))) {
+                } else if (ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240))) {
                     string newLineId = editNumber + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + System.DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + editLineNumber.ToString();
                     updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043513662));
                     updateBuilder.AddField(StringTable.att(1043514087), (object)newLineId);
@@ -485,7 +486,7 @@ internal sealed class PagedSyncHandler {
         System.Data.DataTable requestTable = requestSet.Tables[StringTable.att(1043516561)];
         mode = -1;
         foreach (object requestRow in requestTable.Rows)
-            mode = ValueConverter.bzs(((System.Data.DataRow)requestRow)[StringTable.att(1043527120)]);
+            mode = ValueConverter.ToInt(((System.Data.DataRow)requestRow)[StringTable.att(1043527120)]);
         entries = requestSet.Tables[StringTable.att(1043513662)];
         if (entries.Rows.Count == 0) {
             result = StringTable.att(1043527105);
@@ -493,13 +494,13 @@ internal sealed class PagedSyncHandler {
         }
         new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
         accessMessage = string.Empty;
-        if (mode == ValueConverter.ls) {
+        if (mode == ValueConverter.AddMode) {
             if (!access.biu(StringTable.att(1043527272), AccessChecker.PostingMode.Add, out accessMessage)) {
                 result = StringTable.att(1043521496) + accessMessage;
                 return result;
             }
             firstRow = entries.Rows[0];
-            entryNumber = ValueConverter.bzp(firstRow[StringTable.att(1043516248)]);
+            entryNumber = ValueConverter.ToText(firstRow[StringTable.att(1043516248)]);
             if (entryNumber.Trim().Equals(StringTable.att(1043527165)))
                 entryNumber = numbering.BuildNumber();
             Pelvonor.Database.XData lookup = new Pelvonor.Database.XData(DatabaseContext.Connection);
@@ -508,24 +509,24 @@ internal sealed class PagedSyncHandler {
                 return result;
             }
             insertBuilder = new CommandBuilder();
-            entryDate = ValueConverter.bzo(firstRow[StringTable.att(1043514035)]);
+            entryDate = ValueConverter.ToDateTime(firstRow[StringTable.att(1043514035)]);
             if (access.biu(StringTable.att(1043527272), AccessChecker.PostingMode.ServerDate, out accessMessage))
                 entryDate = repository.ReadServerDate();
-            string headerTextA = ValueConverter.bzp(firstRow[StringTable.att(1043514045)]);
-            string headerTextB = ValueConverter.bzp(firstRow[StringTable.att(1043513930)]);
-            string entryStatus = ValueConverter.bzp(firstRow[StringTable.att(1043513987)]);
-            decimal headerAmount = ValueConverter.bzr(firstRow[StringTable.att(1043513885)]);
-            string headerCodeA = ValueConverter.bzp(firstRow[StringTable.att(1043513909)]);
-            string headerCodeB = ValueConverter.bzp(firstRow[StringTable.att(1043513888)]);
-            string auditReference = ValueConverter.bzp(firstRow[StringTable.att(1043527082)]);
+            string headerTextA = ValueConverter.ToText(firstRow[StringTable.att(1043514045)]);
+            string headerTextB = ValueConverter.ToText(firstRow[StringTable.att(1043513930)]);
+            string entryStatus = ValueConverter.ToText(firstRow[StringTable.att(1043513987)]);
+            decimal headerAmount = ValueConverter.ToDecimal(firstRow[StringTable.att(1043513885)]);
+            string headerCodeA = ValueConverter.ToText(firstRow[StringTable.att(1043513909)]);
+            string headerCodeB = ValueConverter.ToText(firstRow[StringTable.att(1043513888)]);
+            string auditReference = ValueConverter.ToText(firstRow[StringTable.att(1043527082)]);
             lineNumber = 1;
             foreach (object entryRow in entries.Rows) {
-                string lineCode = ValueConverter.bzp(((System.Data.DataRow)entryRow)[StringTable.att(1043513944)]);
-                decimal lineAmount = ValueConverter.bzr(((System.Data.DataRow)entryRow)[StringTable.att(1043513866)]);
-                string lineText = ValueConverter.bzp(((System.Data.DataRow)entryRow)[StringTable.att(1043514025)]);
+                string lineCode = ValueConverter.ToText(((System.Data.DataRow)entryRow)[StringTable.att(1043513944)]);
+                decimal lineAmount = ValueConverter.ToDecimal(((System.Data.DataRow)entryRow)[StringTable.att(1043513866)]);
+                string lineText = ValueConverter.ToText(((System.Data.DataRow)entryRow)[StringTable.att(1043514025)]);
                 side = string.Empty;
-                debit = ValueConverter.bzr(((System.Data.DataRow)entryRow)[StringTable.att(1043513979)]);
-                credit = ValueConverter.bzr(((System.Data.DataRow)entryRow)[StringTable.att(1043513959)]);
+                debit = ValueConverter.ToDecimal(((System.Data.DataRow)entryRow)[StringTable.att(1043513979)]);
+                credit = ValueConverter.ToDecimal(((System.Data.DataRow)entryRow)[StringTable.att(1043513959)]);
                 if (debit > credit) {
                     side = StringTable.att(1043513410);
                 } else {
@@ -564,23 +565,23 @@ internal sealed class PagedSyncHandler {
             } else {
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, executeError);
             }
-        } else if (mode == ValueConverter.lt) {
+        } else if (mode == ValueConverter.EditMode) {
             if (!access.biu(StringTable.att(1043527272), AccessChecker.PostingMode.Edit, out accessMessage)) {
                 result = StringTable.att(1043521496) + accessMessage;
                 return result;
             }
             System.Data.DataRow headerRow = entries.Rows[0];
             updateBuilder = new CommandBuilder();
-            string sourceNumber = ValueConverter.bzp(headerRow[StringTable.att(1043526991)]);
-            editDate = ValueConverter.bzo(headerRow[StringTable.att(1043514035)]);
-            editHeaderTextA = ValueConverter.bzp(headerRow[StringTable.att(1043514045)]);
-            editHeaderTextB = ValueConverter.bzp(headerRow[StringTable.att(1043513930)]);
-            editStatus = ValueConverter.bzp(headerRow[StringTable.att(1043513987)]);
-            editHeaderAmount = ValueConverter.bzr(headerRow[StringTable.att(1043513885)]);
-            editHeaderCodeA = ValueConverter.bzp(headerRow[StringTable.att(1043513909)]);
-            editHeaderCodeB = ValueConverter.bzp(headerRow[StringTable.att(1043513888)]);
-            editNumber = ValueConverter.bzp(headerRow[StringTable.att(1043516248)]);
-            string editAuditReference = ValueConverter.bzp(headerRow[StringTable.att(1043527082)]);
+            string sourceNumber = ValueConverter.ToText(headerRow[StringTable.att(1043526991)]);
+            editDate = ValueConverter.ToDateTime(headerRow[StringTable.att(1043514035)]);
+            editHeaderTextA = ValueConverter.ToText(headerRow[StringTable.att(1043514045)]);
+            editHeaderTextB = ValueConverter.ToText(headerRow[StringTable.att(1043513930)]);
+            editStatus = ValueConverter.ToText(headerRow[StringTable.att(1043513987)]);
+            editHeaderAmount = ValueConverter.ToDecimal(headerRow[StringTable.att(1043513885)]);
+            editHeaderCodeA = ValueConverter.ToText(headerRow[StringTable.att(1043513909)]);
+            editHeaderCodeB = ValueConverter.ToText(headerRow[StringTable.att(1043513888)]);
+            editNumber = ValueConverter.ToText(headerRow[StringTable.att(1043516248)]);
+            string editAuditReference = ValueConverter.ToText(headerRow[StringTable.att(1043527082)]);
             if (editStatus.Equals(StringTable.att(1043513378))) {
                 result = StringTable.att(1043527009);
                 return result;
@@ -593,8 +594,8 @@ internal sealed class PagedSyncHandler {
                 return TextConstants.ConcatWithSeparator(TextConstants.DefaultKey, errorText);
             if (storedLines != null)
                 foreach (object storedRow in storedLines.Rows) {
-                    storedLineId = ValueConverter.bzp(((System.Data.DataRow)storedRow)[StringTable.att(1043514087)]);
-                    if (ValueConverter.lu(entries, StringTable.att(1043514087), storedLineId) == -1) {
+                    storedLineId = ValueConverter.ToText(((System.Data.DataRow)storedRow)[StringTable.att(1043514087)]);
+                    if (ValueConverter.IndexOfRow(entries, StringTable.att(1043514087), storedLineId) == -1) {
                         updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043513662));
                         updateBuilder.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), (object)storedLineId, string.Empty);
                         updateBuilder.EndBatch();
@@ -602,20 +603,20 @@ internal sealed class PagedSyncHandler {
                 }
             editLineNumber = 1;
             foreach (object editRow in entries.Rows) {
-                editLineId = ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043527328)]);
+                editLineId = ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043527328)]);
                 editSide = string.Empty;
-                editDebit = ValueConverter.bzr(((System.Data.DataRow)editRow)[StringTable.att(1043513979)]);
-                editCredit = ValueConverter.bzr(((System.Data.DataRow)editRow)[StringTable.att(1043513959)]);
+                editDebit = ValueConverter.ToDecimal(((System.Data.DataRow)editRow)[StringTable.att(1043513979)]);
+                editCredit = ValueConverter.ToDecimal(((System.Data.DataRow)editRow)[StringTable.att(1043513959)]);
                 if (editDebit > editCredit) {
                     editSide = StringTable.att(1043513410);
                 } else {
                     editSide = StringTable.att(1043513362);
                 }
 
-                editLineText = ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043514025)]);
-                editLineCode = ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043513944)]);
-                editLineAmount = ValueConverter.bzr(((System.Data.DataRow)editRow)[StringTable.att(1043513866)]);
-                if (ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260))) {
+                editLineText = ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043514025)]);
+                editLineCode = ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043513944)]);
+                editLineAmount = ValueConverter.ToDecimal(((System.Data.DataRow)editRow)[StringTable.att(1043513866)]);
+                if (ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043527249)]).Equals(StringTable.att(1043527260))) {
                     updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043513662));
                     updateBuilder.AddField(StringTable.att(1043514087), (object)editLineId);
                     updateBuilder.AddField(StringTable.att(1043514000), (object)editLineNumber);
@@ -635,7 +636,7 @@ internal sealed class PagedSyncHandler {
                     updateBuilder.AddField(StringTable.att(1043513888), (object)editHeaderCodeB);
                     updateBuilder.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), (object)editLineId, string.Empty);
                     updateBuilder.EndBatch();
-                } else if (ValueConverter.bzp(((System.Data.DataRow)editRow)[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240))) {
+                } else if (ValueConverter.ToText(((System.Data.DataRow)editRow)[StringTable.att(1043527249)]).Equals(StringTable.att(1043527240))) {
                     string newLineId = editNumber + StringTable.att(1043514111) + AppConfig.SystemUserName + StringTable.att(1043514111) + System.DateTime.Now.Ticks.ToString() + StringTable.att(1043514111) + editLineNumber.ToString();
                     updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Insert, StringTable.att(1043513662));
                     updateBuilder.AddField(StringTable.att(1043514087), (object)newLineId);
@@ -696,8 +697,8 @@ internal sealed class PagedSyncHandler {
         failedItems.Columns.Add(StringTable.att(1043527249));
         failedItems.Columns.Add(StringTable.att(1043527210));
         foreach (object itemRow in itemsTable.Rows) {
-            entryNumber = ValueConverter.bzp(((System.Data.DataRow)itemRow)[StringTable.att(1043516248)]);
-            string auditReference = ValueConverter.bzp(((System.Data.DataRow)itemRow)[StringTable.att(1043527082)]);
+            entryNumber = ValueConverter.ToText(((System.Data.DataRow)itemRow)[StringTable.att(1043516248)]);
+            string auditReference = ValueConverter.ToText(((System.Data.DataRow)itemRow)[StringTable.att(1043527082)]);
             errorText = string.Empty;
             if (FindStoredName(entryNumber).Equals(StringTable.att(1043513378))) {
                 errorText = StringTable.att(1043527636);
@@ -741,7 +742,7 @@ internal sealed class PagedSyncHandler {
         if (data.ExecuteSQLQueryToDataTableErrTxt(StringTable.att(1043526704), ref result, out errorText, true) > 0)
             return string.Empty;
         foreach (object row in result.Rows)
-            status = ValueConverter.bzp(((System.Data.DataRow)row)[StringTable.att(1043513987)]);
+            status = ValueConverter.ToText(((System.Data.DataRow)row)[StringTable.att(1043513987)]);
         return status;
     }
 }

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 using System.Xml;
@@ -172,11 +173,11 @@ internal sealed class PeriodReport
         // defaults or the values from a previous call on this instance.
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            this.dateFrom = ValueConverter.bzo(requestRow[StringTable.att(1043522358)]);
-            this.dateTo = ValueConverter.bzo(requestRow[StringTable.att(1043522341)]);
-            this.accountCode = ValueConverter.bzp(requestRow[StringTable.att(1043513944)]);
-            this.netAmounts = ValueConverter.bzv(requestRow[StringTable.att(1043524826)]);
-            this.pageIndex = ValueConverter.bzs(requestRow[StringTable.att(1043515603)]);
+            this.dateFrom = ValueConverter.ToDateTime(requestRow[StringTable.att(1043522358)]);
+            this.dateTo = ValueConverter.ToDateTime(requestRow[StringTable.att(1043522341)]);
+            this.accountCode = ValueConverter.ToText(requestRow[StringTable.att(1043513944)]);
+            this.netAmounts = ValueConverter.ToBoolean(requestRow[StringTable.att(1043524826)]);
+            this.pageIndex = ValueConverter.ToInt(requestRow[StringTable.att(1043515603)]);
         }
 
         if (!this.IsPeriodValid())
@@ -229,9 +230,9 @@ internal sealed class PeriodReport
         // the base and the foreign balance columns.
         foreach (DataRow openingRow in table.Rows)
         {
-            entryType = ValueConverter.bzp(openingRow[StringTable.att(1043516875)]);
-            debit = ValueConverter.bzr(openingRow[StringTable.att(1043522501)]);
-            credit = ValueConverter.bzr(openingRow[StringTable.att(1043522544)]);
+            entryType = ValueConverter.ToText(openingRow[StringTable.att(1043516875)]);
+            debit = ValueConverter.ToDecimal(openingRow[StringTable.att(1043522501)]);
+            credit = ValueConverter.ToDecimal(openingRow[StringTable.att(1043522544)]);
 
             // The sign of the opening balance depends on entry type: debit minus credit for one
             // type, credit minus debit for the other two. A row of any other type keeps the
@@ -249,16 +250,16 @@ internal sealed class PeriodReport
             }
 
             newRow = this.workTable.NewRow();
-            newRow[StringTable.att(1043513944)] = ValueConverter.bzp(openingRow[StringTable.att(1043513944)]);
-            newRow[StringTable.att(1043526468)] = ValueConverter.bzp(openingRow[StringTable.att(1043526468)]);
+            newRow[StringTable.att(1043513944)] = ValueConverter.ToText(openingRow[StringTable.att(1043513944)]);
+            newRow[StringTable.att(1043526468)] = ValueConverter.ToText(openingRow[StringTable.att(1043526468)]);
             // Opening rows get line number 0 and a null date, so they can be told apart from entry
             // rows, which are numbered from 1.
             newRow[StringTable.att(1043514000)] = 0;
             newRow[StringTable.att(1043514035)] = DBNull.Value;
-            newRow[StringTable.att(1043516875)] = ValueConverter.bzp(openingRow[StringTable.att(1043516875)]);
+            newRow[StringTable.att(1043516875)] = ValueConverter.ToText(openingRow[StringTable.att(1043516875)]);
             newRow[StringTable.att(1043514025)] = StringTable.att(1043525537);
-            newRow[StringTable.att(1043513930)] = ValueConverter.bzp(openingRow[StringTable.att(1043513930)]);
-            newRow[StringTable.att(1043513885)] = ValueConverter.bzr(openingRow[StringTable.att(1043513885)]);
+            newRow[StringTable.att(1043513930)] = ValueConverter.ToText(openingRow[StringTable.att(1043513930)]);
+            newRow[StringTable.att(1043513885)] = ValueConverter.ToDecimal(openingRow[StringTable.att(1043513885)]);
             newRow[StringTable.att(1043522501)] = 0;
             newRow[StringTable.att(1043522544)] = 0;
             newRow[StringTable.att(1043522530)] = openingBalance;
@@ -294,16 +295,16 @@ internal sealed class PeriodReport
 
         foreach (DataRow entryRow in table.Rows)
         {
-            entryType = ValueConverter.bzp(entryRow[StringTable.att(1043516875)]);
-            debit = ValueConverter.bzr(entryRow[StringTable.att(1043522501)]);
-            credit = ValueConverter.bzr(entryRow[StringTable.att(1043522544)]);
-            debitFx = ValueConverter.bzr(entryRow[StringTable.att(1043513979)]);
-            creditFx = ValueConverter.bzr(entryRow[StringTable.att(1043513959)]);
-            rate = ValueConverter.bzr(entryRow[StringTable.att(1043513885)]);
-            account = ValueConverter.bzp(entryRow[StringTable.att(1043513944)]);
-            currency = ValueConverter.bzp(entryRow[StringTable.att(1043513930)]);
-            accountCurrency = ValueConverter.bzp(entryRow[StringTable.att(1043524449)]);
-            rateMode = ValueConverter.bzp(entryRow[StringTable.att(1043527441)]);
+            entryType = ValueConverter.ToText(entryRow[StringTable.att(1043516875)]);
+            debit = ValueConverter.ToDecimal(entryRow[StringTable.att(1043522501)]);
+            credit = ValueConverter.ToDecimal(entryRow[StringTable.att(1043522544)]);
+            debitFx = ValueConverter.ToDecimal(entryRow[StringTable.att(1043513979)]);
+            creditFx = ValueConverter.ToDecimal(entryRow[StringTable.att(1043513959)]);
+            rate = ValueConverter.ToDecimal(entryRow[StringTable.att(1043513885)]);
+            account = ValueConverter.ToText(entryRow[StringTable.att(1043513944)]);
+            currency = ValueConverter.ToText(entryRow[StringTable.att(1043513930)]);
+            accountCurrency = ValueConverter.ToText(entryRow[StringTable.att(1043524449)]);
+            rateMode = ValueConverter.ToText(entryRow[StringTable.att(1043527441)]);
 
             // Line numbers restart at 1 for each account. This assumes the query returns each
             // account's entries together. An account that appears in two separate runs would
@@ -325,19 +326,19 @@ internal sealed class PeriodReport
             }
 
             newRow = this.workTable.NewRow();
-            newRow[StringTable.att(1043513944)] = ValueConverter.bzp(entryRow[StringTable.att(1043513944)]);
-            newRow[StringTable.att(1043526468)] = ValueConverter.bzp(entryRow[StringTable.att(1043526468)]);
+            newRow[StringTable.att(1043513944)] = ValueConverter.ToText(entryRow[StringTable.att(1043513944)]);
+            newRow[StringTable.att(1043526468)] = ValueConverter.ToText(entryRow[StringTable.att(1043526468)]);
             newRow[StringTable.att(1043514000)] = lineNo;
-            newRow[StringTable.att(1043516248)] = ValueConverter.bzp(entryRow[StringTable.att(1043516248)]);
+            newRow[StringTable.att(1043516248)] = ValueConverter.ToText(entryRow[StringTable.att(1043516248)]);
             newRow[StringTable.att(1043514035)] = ValueConverter.lu(entryRow[StringTable.att(1043514035)]);
-            newRow[StringTable.att(1043514025)] = ValueConverter.bzp(entryRow[StringTable.att(1043514025)]);
+            newRow[StringTable.att(1043514025)] = ValueConverter.ToText(entryRow[StringTable.att(1043514025)]);
             newRow[StringTable.att(1043513930)] = currency;
             newRow[StringTable.att(1043513885)] = rate;
             newRow[StringTable.att(1043522501)] = debit;
             newRow[StringTable.att(1043522544)] = credit;
             newRow[StringTable.att(1043513979)] = debitFx;
             newRow[StringTable.att(1043513959)] = creditFx;
-            newRow[StringTable.att(1043516875)] = ValueConverter.bzp(entryRow[StringTable.att(1043516875)]);
+            newRow[StringTable.att(1043516875)] = ValueConverter.ToText(entryRow[StringTable.att(1043516875)]);
             this.workTable.Rows.Add(newRow);
         }
 
@@ -351,15 +352,15 @@ internal sealed class PeriodReport
 
         foreach (DataRowView rowView in view)
         {
-            account = ValueConverter.bzp(rowView[StringTable.att(1043513944)]);
-            entryType = ValueConverter.bzp(rowView[StringTable.att(1043516875)]);
-            debit = ValueConverter.bzr(rowView[StringTable.att(1043522501)]);
-            credit = ValueConverter.bzr(rowView[StringTable.att(1043522544)]);
-            debitFx = ValueConverter.bzr(rowView[StringTable.att(1043513979)]);
-            creditFx = ValueConverter.bzr(rowView[StringTable.att(1043513959)]);
-            rate = ValueConverter.bzr(rowView[StringTable.att(1043513885)]);
-            account = ValueConverter.bzp(rowView[StringTable.att(1043513944)]);
-            currency = ValueConverter.bzp(rowView[StringTable.att(1043513930)]);
+            account = ValueConverter.ToText(rowView[StringTable.att(1043513944)]);
+            entryType = ValueConverter.ToText(rowView[StringTable.att(1043516875)]);
+            debit = ValueConverter.ToDecimal(rowView[StringTable.att(1043522501)]);
+            credit = ValueConverter.ToDecimal(rowView[StringTable.att(1043522544)]);
+            debitFx = ValueConverter.ToDecimal(rowView[StringTable.att(1043513979)]);
+            creditFx = ValueConverter.ToDecimal(rowView[StringTable.att(1043513959)]);
+            rate = ValueConverter.ToDecimal(rowView[StringTable.att(1043513885)]);
+            account = ValueConverter.ToText(rowView[StringTable.att(1043513944)]);
+            currency = ValueConverter.ToText(rowView[StringTable.att(1043513930)]);
 
             // Netting keeps only the difference, on the larger side. For example, debit 100 and
             // credit 30 become debit 70 and credit 0. When the two are equal, both become 0.
@@ -397,8 +398,8 @@ internal sealed class PeriodReport
             if (!account.Equals(lastAccount))
             {
                 lastAccount = account;
-                balanceFx = ValueConverter.bzr(rowView[StringTable.att(1043522541)]);
-                balance = ValueConverter.bzr(rowView[StringTable.att(1043522530)]);
+                balanceFx = ValueConverter.ToDecimal(rowView[StringTable.att(1043522541)]);
+                balance = ValueConverter.ToDecimal(rowView[StringTable.att(1043522530)]);
             }
 
             // Each row's amounts are applied to the balance carried from the previous row of the
@@ -409,11 +410,11 @@ internal sealed class PeriodReport
             rowView[StringTable.att(1043522541)] = balanceFx;
             resultRow = this.resultTable.NewRow();
             resultRow[StringTable.att(1043513944)] = account;
-            resultRow[StringTable.att(1043526468)] = ValueConverter.bzp(rowView[StringTable.att(1043526468)]);
-            resultRow[StringTable.att(1043514000)] = ValueConverter.bzs(rowView[StringTable.att(1043514000)]);
-            resultRow[StringTable.att(1043516248)] = ValueConverter.bzp(rowView[StringTable.att(1043516248)]);
+            resultRow[StringTable.att(1043526468)] = ValueConverter.ToText(rowView[StringTable.att(1043526468)]);
+            resultRow[StringTable.att(1043514000)] = ValueConverter.ToInt(rowView[StringTable.att(1043514000)]);
+            resultRow[StringTable.att(1043516248)] = ValueConverter.ToText(rowView[StringTable.att(1043516248)]);
             resultRow[StringTable.att(1043514035)] = ValueConverter.lu(rowView[StringTable.att(1043514035)]);
-            resultRow[StringTable.att(1043514025)] = ValueConverter.bzp(rowView[StringTable.att(1043514025)]);
+            resultRow[StringTable.att(1043514025)] = ValueConverter.ToText(rowView[StringTable.att(1043514025)]);
             resultRow[StringTable.att(1043513930)] = currency;
             resultRow[StringTable.att(1043513885)] = rate;
             resultRow[StringTable.att(1043522501)] = debit;

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 
@@ -36,10 +37,10 @@ internal sealed class PeriodReport2
         resultTable = null;
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            periodText = ValueConverter.bzp(requestRow[StringTable.att(1043522341)]);
-            firstCode = ValueConverter.bzp(requestRow[StringTable.att(1043502192)]);
-            secondCode = ValueConverter.bzp(requestRow[StringTable.att(1043513930)]);
-            levelNumber = ValueConverter.bzs(requestRow[StringTable.att(1043502205)]);
+            periodText = ValueConverter.ToText(requestRow[StringTable.att(1043522341)]);
+            firstCode = ValueConverter.ToText(requestRow[StringTable.att(1043502192)]);
+            secondCode = ValueConverter.ToText(requestRow[StringTable.att(1043513930)]);
+            levelNumber = ValueConverter.ToInt(requestRow[StringTable.att(1043502205)]);
         }
 
         ComputePeriodDates();

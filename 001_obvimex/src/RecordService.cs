@@ -1,3 +1,4 @@
+using obvimex;
 internal sealed class RecordService
 {
     private long _pageCount;
@@ -29,7 +30,7 @@ internal sealed class RecordService
         foreach (System.Data.DataRow requestRow in requestInfo.Rows)
         {
             searchText = ValueConverter.ToText(requestRow[StringTable.Get(1043517217)]);
-            _pageIndex = ValueConverter.ToInt32(requestRow[StringTable.Get(1043515603)]);
+            _pageIndex = ValueConverter.ToInt(requestRow[StringTable.Get(1043515603)]);
         }
 
         filterClause = string.Empty;
@@ -186,7 +187,7 @@ internal sealed class RecordService
         mode = -1;
         foreach (System.Data.DataRow requestRow in requestInfo.Rows)
         {
-            mode = ValueConverter.ToInt32(requestRow[StringTable.Get(1043527120)]);
+            mode = ValueConverter.ToInt(requestRow[StringTable.Get(1043527120)]);
         }
 
         string insertError;
@@ -212,9 +213,9 @@ internal sealed class RecordService
         accessMessage = string.Empty;
         string newUserName;
         string accountCode;
-        if (mode == ValueConverter.ActionNew)
+        if (mode == ValueConverter.AddMode)
         {
-            if (!access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.Add, out accessMessage))
+            if (!access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.Add, out accessMessage))
             {
                 result = StringTable.Get(1043521496) + accessMessage;
                 return result;
@@ -300,9 +301,9 @@ internal sealed class RecordService
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, insertError);
             }
         }
-        else if (mode == ValueConverter.ActionEdit)
+        else if (mode == ValueConverter.EditMode)
         {
-            if (!access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.Edit, out accessMessage))
+            if (!access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.Edit, out accessMessage))
             {
                 result = StringTable.Get(1043521496) + accessMessage;
                 return result;
@@ -354,7 +355,7 @@ internal sealed class RecordService
                 foreach (System.Data.DataRow existingLine in existingLines.Rows)
                 {
                     existingLineId = ValueConverter.ToText(existingLine[StringTable.Get(1043514087)]);
-                    if (ValueConverter.IndexOfValue(lines, StringTable.Get(1043514087), existingLineId) == -1)
+                    if (ValueConverter.IndexOfRow(lines, StringTable.Get(1043514087), existingLineId) == -1)
                     {
                         updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.Get(1043529537));
                         updateBuilder.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), existingLineId, string.Empty);
@@ -477,7 +478,7 @@ internal sealed class RecordService
         mode = -1;
         foreach (System.Data.DataRow requestRow in requestInfo.Rows)
         {
-            mode = ValueConverter.ToInt32(requestRow[StringTable.Get(1043527120)]);
+            mode = ValueConverter.ToInt(requestRow[StringTable.Get(1043527120)]);
         }
 
         string insertError;
@@ -506,9 +507,9 @@ internal sealed class RecordService
         accessMessage = string.Empty;
         string newUserName;
         string accountCode;
-        if (mode == ValueConverter.ActionNew)
+        if (mode == ValueConverter.AddMode)
         {
-            if (!access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.Add, out accessMessage))
+            if (!access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.Add, out accessMessage))
             {
                 result = StringTable.Get(1043521496) + accessMessage;
                 return result;
@@ -530,7 +531,7 @@ internal sealed class RecordService
             }
 
             entryDate = ValueConverter.ToDateTime(newHeader[StringTable.Get(1043514035)]);
-            if (access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.ServerDate, out accessMessage))
+            if (access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.ServerDate, out accessMessage))
             {
                 entryDate = repository.ReadServerDate();
             }
@@ -599,9 +600,9 @@ internal sealed class RecordService
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, insertError);
             }
         }
-        else if (mode == ValueConverter.ActionEdit)
+        else if (mode == ValueConverter.EditMode)
         {
-            if (!access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.Edit, out accessMessage))
+            if (!access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.Edit, out accessMessage))
             {
                 result = StringTable.Get(1043521496) + accessMessage;
                 return result;
@@ -653,7 +654,7 @@ internal sealed class RecordService
                 foreach (System.Data.DataRow existingLine in existingLines.Rows)
                 {
                     existingLineId = ValueConverter.ToText(existingLine[StringTable.Get(1043514087)]);
-                    if (ValueConverter.IndexOfValue(lines, StringTable.Get(1043514087), existingLineId) == -1)
+                    if (ValueConverter.IndexOfRow(lines, StringTable.Get(1043514087), existingLineId) == -1)
                     {
                         updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.Get(1043529537));
                         updateBuilder.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), existingLineId, string.Empty);

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 
@@ -42,8 +43,8 @@ internal sealed class ReportHandler
         cnum = string.Empty;
         foreach (DataRow rc in dtCurrent.Rows)
         {
-            cnum = ValueConverter.bzp(rc["iminnum"]);
-            currentPage = ValueConverter.bzs(rc["Page"]);
+            cnum = ValueConverter.ToText(rc["iminnum"]);
+            currentPage = ValueConverter.ToInt(rc["Page"]);
         }
 
         strqry = string.Empty;
@@ -143,7 +144,7 @@ internal sealed class ReportHandler
         string cnum = string.Empty;
         foreach (DataRow rc in dtCurrent.Rows)
         {
-            cnum = ValueConverter.bzp(rc["itmcnum"]);
+            cnum = ValueConverter.ToText(rc["itmcnum"]);
         }
 
         strsql = "SELECT * FROM Dv_ItemMaster WHERE itmcnum = @cnum;";
@@ -180,7 +181,7 @@ internal sealed class ReportHandler
         flag = -1;
         foreach (DataRow rc in dtCriteria.Rows)
         {
-            flag = ValueConverter.bzs(rc["flag"]);
+            flag = ValueConverter.ToInt(rc["flag"]);
         }
 
         dtDetails = dsCurrent.Tables["itminDet"];
@@ -197,7 +198,7 @@ internal sealed class ReportHandler
         AccessChecker checker = new AccessChecker();
         string strAuth = string.Empty;
 
-        if (flag == ValueConverter.ls)
+        if (flag == ValueConverter.AddMode)
         {
             if (!checker.biu(StringTable.att(1043493799), AccessChecker.PostingMode.Add, out strAuth))
             {
@@ -207,8 +208,8 @@ internal sealed class ReportHandler
 
             dataRow = dtDetails.Rows[0];
 
-            saveCode = ValueConverter.bzp(dataRow["itmcnum"]);
-            string remark = ValueConverter.bzp(dataRow[StringTable.att(1043527082)]);
+            saveCode = ValueConverter.ToText(dataRow["itmcnum"]);
+            string remark = ValueConverter.ToText(dataRow[StringTable.att(1043527082)]);
 
             if (saveCode.Trim().Equals(StringTable.att(1043527165)))
                 saveCode = numberGenerator.BuildNextNumber();
@@ -226,19 +227,19 @@ internal sealed class ReportHandler
 
             sqlins.AddField(StringTable.att(1043521749), StringTable.att(1043493816));
             sqlins.AddField(StringTable.att(1043483128), saveCode);
-            sqlins.AddField(StringTable.att(1043483109), ValueConverter.bzp(dataRow[StringTable.att(1043483026)]));
-            sqlins.AddField(StringTable.att(1043483039), ValueConverter.bzp(dataRow[StringTable.att(1043483018)]));
-            sqlins.AddField(StringTable.att(1043483061), ValueConverter.bzp(dataRow[StringTable.att(1043483042)]));
-            sqlins.AddField(StringTable.att(1043483055), ValueConverter.bzp(dataRow[StringTable.att(1043483055)]));
-            sqlins.AddField(StringTable.att(1043482968), ValueConverter.bzp(dataRow[StringTable.att(1043482968)]));
-            sqlins.AddField(StringTable.att(1043482954), ValueConverter.bzp(dataRow[StringTable.att(1043482954)]));
+            sqlins.AddField(StringTable.att(1043483109), ValueConverter.ToText(dataRow[StringTable.att(1043483026)]));
+            sqlins.AddField(StringTable.att(1043483039), ValueConverter.ToText(dataRow[StringTable.att(1043483018)]));
+            sqlins.AddField(StringTable.att(1043483061), ValueConverter.ToText(dataRow[StringTable.att(1043483042)]));
+            sqlins.AddField(StringTable.att(1043483055), ValueConverter.ToText(dataRow[StringTable.att(1043483055)]));
+            sqlins.AddField(StringTable.att(1043482968), ValueConverter.ToText(dataRow[StringTable.att(1043482968)]));
+            sqlins.AddField(StringTable.att(1043482954), ValueConverter.ToText(dataRow[StringTable.att(1043482954)]));
             sqlins.AddField(StringTable.att(1043513930), StringTable.att(1043502856));
             sqlins.AddField(StringTable.att(1043482997), 0);
             sqlins.AddField(StringTable.att(1043482986), 0);
             sqlins.AddField(StringTable.att(1043482910), 0);
             sqlins.AddField(StringTable.att(1043482941), string.Empty);
             sqlins.AddField(StringTable.att(1043482922), 0);
-            sqlins.AddField(StringTable.att(1043483349), ValueConverter.bzp(dataRow[StringTable.att(1043483349)]));
+            sqlins.AddField(StringTable.att(1043483349), ValueConverter.ToText(dataRow[StringTable.att(1043483349)]));
             sqlins.AddField(StringTable.att(1043483334), 0);
             sqlins.AddField(StringTable.att(1043483381), 0);
             sqlins.EndBatch();
@@ -256,7 +257,7 @@ internal sealed class ReportHandler
                 strRep = StringTable.att(1043500245) + error;
             }
         }
-        else if (flag == ValueConverter.lt)
+        else if (flag == ValueConverter.EditMode)
         {
             if (!checker.biu(StringTable.att(1043493799), AccessChecker.PostingMode.Edit, out strAuth))
             {
@@ -266,22 +267,22 @@ internal sealed class ReportHandler
 
             dataRow = dtDetails.Rows[0];
 
-            saveCode = ValueConverter.bzp(dataRow["itmcnum"]);
-            string oldCode = ValueConverter.bzp(dataRow[StringTable.att(1043483322)]);
-            string remark = ValueConverter.bzp(dataRow[StringTable.att(1043527082)]);
+            saveCode = ValueConverter.ToText(dataRow["itmcnum"]);
+            string oldCode = ValueConverter.ToText(dataRow[StringTable.att(1043483322)]);
+            string remark = ValueConverter.ToText(dataRow[StringTable.att(1043527082)]);
 
             CommandBuilder sqlupd = new CommandBuilder();
             sqlupd.StartNamedBatch(CommandBuilder.CommandKind.Update, "Dv_ItemMaster");
 
             sqlupd.AddField(StringTable.att(1043521749), StringTable.att(1043493816));
             sqlupd.AddField(StringTable.att(1043483128), saveCode);
-            sqlupd.AddField(StringTable.att(1043483109), ValueConverter.bzp(dataRow[StringTable.att(1043483026)]));
-            sqlupd.AddField(StringTable.att(1043483039), ValueConverter.bzp(dataRow[StringTable.att(1043483018)]));
-            sqlupd.AddField(StringTable.att(1043483061), ValueConverter.bzp(dataRow[StringTable.att(1043483042)]));
-            sqlupd.AddField(StringTable.att(1043483055), ValueConverter.bzp(dataRow[StringTable.att(1043483055)]));
-            sqlupd.AddField(StringTable.att(1043482968), ValueConverter.bzp(dataRow[StringTable.att(1043482968)]));
-            sqlupd.AddField(StringTable.att(1043482954), ValueConverter.bzp(dataRow[StringTable.att(1043482954)]));
-            sqlupd.AddField(StringTable.att(1043483349), ValueConverter.bzp(dataRow[StringTable.att(1043483349)]));
+            sqlupd.AddField(StringTable.att(1043483109), ValueConverter.ToText(dataRow[StringTable.att(1043483026)]));
+            sqlupd.AddField(StringTable.att(1043483039), ValueConverter.ToText(dataRow[StringTable.att(1043483018)]));
+            sqlupd.AddField(StringTable.att(1043483061), ValueConverter.ToText(dataRow[StringTable.att(1043483042)]));
+            sqlupd.AddField(StringTable.att(1043483055), ValueConverter.ToText(dataRow[StringTable.att(1043483055)]));
+            sqlupd.AddField(StringTable.att(1043482968), ValueConverter.ToText(dataRow[StringTable.att(1043482968)]));
+            sqlupd.AddField(StringTable.att(1043482954), ValueConverter.ToText(dataRow[StringTable.att(1043482954)]));
+            sqlupd.AddField(StringTable.att(1043483349), ValueConverter.ToText(dataRow[StringTable.att(1043483349)]));
             sqlupd.AddCondition(StringTable.att(1043483128), StringTable.att(1043515119), oldCode, string.Empty);
             sqlupd.EndBatch();
 
@@ -325,8 +326,8 @@ internal sealed class ReportHandler
 
         foreach (DataRow rc in dtCriteria.Rows)
         {
-            cnum = ValueConverter.bzp(rc["itmcnum"]);
-            string remark = ValueConverter.bzp(rc[StringTable.att(1043527082)]);
+            cnum = ValueConverter.ToText(rc["itmcnum"]);
+            string remark = ValueConverter.ToText(rc[StringTable.att(1043527082)]);
 
             CommandBuilder sqldel = new CommandBuilder();
             sqldel.StartNamedBatch(CommandBuilder.CommandKind.Delete, "Dv_ItemMaster");

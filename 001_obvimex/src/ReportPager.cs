@@ -43,13 +43,13 @@ sealed class ReportPager
         // names and pointer as they were.
         foreach (DataRow dr1 in dttable.Rows)
         {
-            CustomerKey = ValueConverter.bzp(dr1["CustomerKey"]);
-            dtFrom = ValueConverter.bzo(dr1["LastRequestDate"]);
+            CustomerKey = ValueConverter.ToText(dr1["CustomerKey"]);
+            dtFrom = ValueConverter.ToDateTime(dr1["LastRequestDate"]);
             // These fields are shared with BuildFilter, which reads them, so they must be set
             // before the filter is built.
-            firstName = ValueConverter.bzp(dr1["INT_InfoFn"]);
-            lastName = ValueConverter.bzp(dr1["INT_InfoLn"]);                
-            pageIndex = ValueConverter.bzs(dr1["DataTruncPagePointer"]);
+            firstName = ValueConverter.ToText(dr1["INT_InfoFn"]);
+            lastName = ValueConverter.ToText(dr1["INT_InfoLn"]);                
+            pageIndex = ValueConverter.ToInt(dr1["DataTruncPagePointer"]);
         }
 
         {
@@ -199,11 +199,11 @@ sealed class ReportPager
         DateTime dtFrom = DateTime.Now;
         foreach (DataRow dr1 in dttable.Rows)
         {
-            CustomerKey = ValueConverter.bzp(dr1["CustomerKey"]);
-            dtFrom = ValueConverter.bzo(dr1["LastRequestDate"]);
-            firstName = ValueConverter.bzp(dr1["INT_InfoFn"]);
-            lastName = ValueConverter.bzp(dr1["INT_InfoLn"]);                
-            pageIndex = ValueConverter.bzs(dr1["DataTruncPagePointer"]);
+            CustomerKey = ValueConverter.ToText(dr1["CustomerKey"]);
+            dtFrom = ValueConverter.ToDateTime(dr1["LastRequestDate"]);
+            firstName = ValueConverter.ToText(dr1["INT_InfoFn"]);
+            lastName = ValueConverter.ToText(dr1["INT_InfoLn"]);                
+            pageIndex = ValueConverter.ToInt(dr1["DataTruncPagePointer"]);
         }
 
         {

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 
 using System.Data;
@@ -41,13 +42,13 @@ internal sealed class ReportPager2
         userRole = string.Empty;
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            groupCode = ValueConverter.bzp(requestRow[StringTable.att(1043516875)]);
-            categoryCode = ValueConverter.bzp(requestRow[StringTable.att(1043527441)]);
-            searchText = ValueConverter.bzp(requestRow[StringTable.att(1043517217)]);
-            pageIndex = ValueConverter.bzs(requestRow[StringTable.att(1043515603)]);
-            firstOption = ValueConverter.bzp(requestRow[StringTable.att(1043527454)]);
-            secondOption = ValueConverter.bzp(requestRow[StringTable.att(1043527437)]);
-            userRole = ValueConverter.bzp(requestRow[StringTable.att(1043527487)]);
+            groupCode = ValueConverter.ToText(requestRow[StringTable.att(1043516875)]);
+            categoryCode = ValueConverter.ToText(requestRow[StringTable.att(1043527441)]);
+            searchText = ValueConverter.ToText(requestRow[StringTable.att(1043517217)]);
+            pageIndex = ValueConverter.ToInt(requestRow[StringTable.att(1043515603)]);
+            firstOption = ValueConverter.ToText(requestRow[StringTable.att(1043527454)]);
+            secondOption = ValueConverter.ToText(requestRow[StringTable.att(1043527437)]);
+            userRole = ValueConverter.ToText(requestRow[StringTable.att(1043527487)]);
         }
         filter = string.Empty;
         selectSql = StringTable.att(1043527465);
@@ -186,14 +187,14 @@ internal sealed class ReportPager2
         restrictToGroup = false;
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            groupCode = ValueConverter.bzp(requestRow[StringTable.att(1043516875)]);
-            categoryCode = ValueConverter.bzp(requestRow[StringTable.att(1043527441)]);
-            searchText = ValueConverter.bzp(requestRow[StringTable.att(1043517217)]);
-            pageIndex = ValueConverter.bzs(requestRow[StringTable.att(1043515603)]);
-            firstOption = ValueConverter.bzp(requestRow[StringTable.att(1043527454)]);
-            secondOption = ValueConverter.bzp(requestRow[StringTable.att(1043527437)]);
-            userRole = ValueConverter.bzp(requestRow[StringTable.att(1043527487)]);
-            restrictToGroup = ValueConverter.bzv(requestRow[StringTable.att(1043526005)]);
+            groupCode = ValueConverter.ToText(requestRow[StringTable.att(1043516875)]);
+            categoryCode = ValueConverter.ToText(requestRow[StringTable.att(1043527441)]);
+            searchText = ValueConverter.ToText(requestRow[StringTable.att(1043517217)]);
+            pageIndex = ValueConverter.ToInt(requestRow[StringTable.att(1043515603)]);
+            firstOption = ValueConverter.ToText(requestRow[StringTable.att(1043527454)]);
+            secondOption = ValueConverter.ToText(requestRow[StringTable.att(1043527437)]);
+            userRole = ValueConverter.ToText(requestRow[StringTable.att(1043527487)]);
+            restrictToGroup = ValueConverter.ToBoolean(requestRow[StringTable.att(1043526005)]);
         }
 
         filter = string.Empty;
@@ -332,9 +333,9 @@ internal sealed class ReportPager2
         string userRole = string.Empty;
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            userRole = ValueConverter.bzp(requestRow[StringTable.att(1043527487)]);
-            searchText = ValueConverter.bzp(requestRow[StringTable.att(1043517217)]);
-            pageIndex = ValueConverter.bzs(requestRow[StringTable.att(1043515603)]);
+            userRole = ValueConverter.ToText(requestRow[StringTable.att(1043527487)]);
+            searchText = ValueConverter.ToText(requestRow[StringTable.att(1043517217)]);
+            pageIndex = ValueConverter.ToInt(requestRow[StringTable.att(1043515603)]);
         }
 
         filter = string.Empty;
@@ -418,7 +419,7 @@ internal sealed class ReportPager2
         string recordId = string.Empty;
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            recordId = ValueConverter.bzp(requestRow[StringTable.att(1043513944)]);
+            recordId = ValueConverter.ToText(requestRow[StringTable.att(1043513944)]);
         }
 
         selectSql = StringTable.att(1043526158);
@@ -455,7 +456,7 @@ internal sealed class ReportPager2
         int action = -1;
         foreach (DataRow requestRow in requestTable.Rows)
         {
-            action = ValueConverter.bzs(requestRow[StringTable.att(1043527120)]);
+            action = ValueConverter.ToInt(requestRow[StringTable.att(1043527120)]);
         }
 
         DataTable recordTable = requestSet.Tables[StringTable.att(1043516429)];
@@ -466,11 +467,11 @@ internal sealed class ReportPager2
         }
 
         new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
-        if (action == ValueConverter.ls)
+        if (action == ValueConverter.AddMode)
         {
             recordRow = recordTable.Rows[0];
-            string recordId = ValueConverter.bzp(recordRow[StringTable.att(1043513944)]);
-            string operatorName = ValueConverter.bzp(recordRow[StringTable.att(1043527082)]);
+            string recordId = ValueConverter.ToText(recordRow[StringTable.att(1043513944)]);
+            string operatorName = ValueConverter.ToText(recordRow[StringTable.att(1043527082)]);
             XData lookupData = new XData(DatabaseContext.Connection);
             if (lookupData.FoundOnTable(StringTable.att(1043516429), StringTable.att(1043513944), recordId) == 1)
             {
@@ -478,19 +479,19 @@ internal sealed class ReportPager2
                 return result;
             }
 
-            ValueConverter.bzp(recordRow[StringTable.att(1043526484)]);
-            ValueConverter.bzp(recordRow[StringTable.att(1043516875)]);
-            ValueConverter.bzp(recordRow[StringTable.att(1043527441)]);
-            ValueConverter.bzp(recordRow[StringTable.att(1043526468)]);
-            ValueConverter.bzp(recordRow[StringTable.att(1043516916)]);
+            ValueConverter.ToText(recordRow[StringTable.att(1043526484)]);
+            ValueConverter.ToText(recordRow[StringTable.att(1043516875)]);
+            ValueConverter.ToText(recordRow[StringTable.att(1043527441)]);
+            ValueConverter.ToText(recordRow[StringTable.att(1043526468)]);
+            ValueConverter.ToText(recordRow[StringTable.att(1043516916)]);
             CommandBuilder command = new CommandBuilder();
             command.StartNamedBatch(CommandBuilder.CommandKind.bqj, StringTable.att(1043516429));
             command.AddField(StringTable.att(1043513944), recordId);
-            command.AddField(StringTable.att(1043526484), ValueConverter.bzp(recordRow[StringTable.att(1043526484)]));
-            command.AddField(StringTable.att(1043516875), ValueConverter.bzp(recordRow[StringTable.att(1043516875)]));
-            command.AddField(StringTable.att(1043527441), ValueConverter.bzp(recordRow[StringTable.att(1043527441)]));
-            command.AddField(StringTable.att(1043526468), ValueConverter.bzp(recordRow[StringTable.att(1043526468)]));
-            command.AddField(StringTable.att(1043516916), ValueConverter.bzp(recordRow[StringTable.att(1043516916)]));
+            command.AddField(StringTable.att(1043526484), ValueConverter.ToText(recordRow[StringTable.att(1043526484)]));
+            command.AddField(StringTable.att(1043516875), ValueConverter.ToText(recordRow[StringTable.att(1043516875)]));
+            command.AddField(StringTable.att(1043527441), ValueConverter.ToText(recordRow[StringTable.att(1043527441)]));
+            command.AddField(StringTable.att(1043526468), ValueConverter.ToText(recordRow[StringTable.att(1043526468)]));
+            command.AddField(StringTable.att(1043516916), ValueConverter.ToText(recordRow[StringTable.att(1043516916)]));
             command.AddField(StringTable.att(1043526518), System.DateTime.Now);
             command.EndBatch();
             string errorText = string.Empty;
@@ -506,17 +507,17 @@ internal sealed class ReportPager2
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, errorText);
             }
         }
-        else if (action == ValueConverter.lt)
+        else if (action == ValueConverter.EditMode)
         {
             DataRow updateRow = recordTable.Rows[0];
-            string recordId = ValueConverter.bzp(updateRow[StringTable.att(1043513944)]);
-            string originalId = ValueConverter.bzp(updateRow[StringTable.att(1043526425)]);
-            string operatorName = ValueConverter.bzp(updateRow[StringTable.att(1043527082)]);
-            string firstValue = ValueConverter.bzp(updateRow[StringTable.att(1043526484)]);
-            string groupCode = ValueConverter.bzp(updateRow[StringTable.att(1043516875)]);
-            string categoryCode = ValueConverter.bzp(updateRow[StringTable.att(1043527441)]);
-            string secondValue = ValueConverter.bzp(updateRow[StringTable.att(1043526468)]);
-            string thirdValue = ValueConverter.bzp(updateRow[StringTable.att(1043516916)]);
+            string recordId = ValueConverter.ToText(updateRow[StringTable.att(1043513944)]);
+            string originalId = ValueConverter.ToText(updateRow[StringTable.att(1043526425)]);
+            string operatorName = ValueConverter.ToText(updateRow[StringTable.att(1043527082)]);
+            string firstValue = ValueConverter.ToText(updateRow[StringTable.att(1043526484)]);
+            string groupCode = ValueConverter.ToText(updateRow[StringTable.att(1043516875)]);
+            string categoryCode = ValueConverter.ToText(updateRow[StringTable.att(1043527441)]);
+            string secondValue = ValueConverter.ToText(updateRow[StringTable.att(1043526468)]);
+            string thirdValue = ValueConverter.ToText(updateRow[StringTable.att(1043516916)]);
             CommandBuilder command = new CommandBuilder();
             command.StartNamedBatch(CommandBuilder.CommandKind.bqk, StringTable.att(1043516429));
             command.AddField(StringTable.att(1043513944), recordId);
@@ -562,8 +563,8 @@ internal sealed class ReportPager2
         string encrypted;
         foreach (DataRow recordRow in recordTable.Rows)
         {
-            recordId = ValueConverter.bzp(recordRow[StringTable.att(1043513944)]);
-            string operatorName = ValueConverter.bzp(recordRow[StringTable.att(1043527082)]);
+            recordId = ValueConverter.ToText(recordRow[StringTable.att(1043513944)]);
+            string operatorName = ValueConverter.ToText(recordRow[StringTable.att(1043527082)]);
             CommandBuilder command = new CommandBuilder();
             command.StartNamedBatch(CommandBuilder.CommandKind.bqm, StringTable.att(1043516429));
             command.AddCondition(StringTable.att(1043513944), StringTable.att(1043515119), recordId, string.Empty);

@@ -38,8 +38,8 @@ internal sealed class ReportService
         // When several parameter rows arrive, the last row's values win.
         foreach (System.Data.DataRow dr in jObject_parametros.Rows)
         {
-            x_document_institution = ValueConverter.bzp(dr[StringTable.att(1043559707)]);
-            x_document_institution_nit = ValueConverter.bzp(dr[StringTable.att(1043529480)]);
+            x_document_institution = ValueConverter.ToText(dr[StringTable.att(1043559707)]);
+            x_document_institution_nit = ValueConverter.ToText(dr[StringTable.att(1043529480)]);
         }
 
         ls_filtro = StringTable.att(1043560075);
@@ -252,7 +252,7 @@ internal sealed class ReportService
         string ls_id = string.Empty;
         foreach (System.Data.DataRow dr in jObject_parametros.Rows)
         {
-            ls_id = ValueConverter.bzp(dr[StringTable.att(1043516248)]);
+            ls_id = ValueConverter.ToText(dr[StringTable.att(1043516248)]);
         }
 
         CommandBuilder lib = new CommandBuilder();
@@ -290,10 +290,10 @@ internal sealed class ReportService
         string x_document_institution = string.Empty;
         foreach (System.Data.DataRow dr in jObject_parametros.Rows)
         {
-            x_document_institution = ValueConverter.bzp(dr[StringTable.att(1043559707)]);
+            x_document_institution = ValueConverter.ToText(dr[StringTable.att(1043559707)]);
             // The page index is zero-based and comes from the last parameter row. It is also kept
             // in the instance field.
-            pageIndex = ValueConverter.bzs(dr[StringTable.att(1043515603)]);
+            pageIndex = ValueConverter.ToInt(dr[StringTable.att(1043515603)]);
         }
 
         ls_sql_datos = StringTable.att(1043561833);

@@ -1,3 +1,4 @@
+using obvimex;
 using System;
 using System.Data;
 
@@ -447,9 +448,9 @@ internal sealed partial class SalesDocumentProcessor
         AccessChecker access = new AccessChecker();
         string accessError = string.Empty;
 
-        if (mode == ValueConverter.NewMode)
+        if (mode == ValueConverter.AddMode)
         {
-            if (!access.HasPermission(StringTable.Get(1043478041), AccessChecker.PostingMode.Create, out accessError))
+            if (!access.biu(StringTable.Get(1043478041), AccessChecker.PostingMode.Create, out accessError))
             {
                 result = StringTable.Get(1043521496) + accessError;
                 return result;
@@ -466,8 +467,8 @@ internal sealed partial class SalesDocumentProcessor
                 result = StringTable.Get(1043529490) + documentNo + StringTable.Get(1043527066);
                 return result;
             }
-            DateTime documentDate = ValueConverter.ToDate(header[StringTable.Get(1043514035)]);
-            if (access.HasPermission(StringTable.Get(1043478041), AccessChecker.PostingMode.UseServerDate, out accessError))
+            DateTime documentDate = ValueConverter.ToDateTime(header[StringTable.Get(1043514035)]);
+            if (access.biu(StringTable.Get(1043478041), AccessChecker.PostingMode.UseServerDate, out accessError))
             {
                 documentDate = repository.ReadServerDate();
             }
@@ -580,7 +581,7 @@ internal sealed partial class SalesDocumentProcessor
             builder.AddField(StringTable.Get(1043547599), ValueConverter.ToText(header[StringTable.Get(1043577680)]));
             builder.AddField(StringTable.Get(1043547647), ValueConverter.ToText(header[StringTable.Get(1043577619)]));
             builder.AddField(StringTable.Get(1043521896), ValueConverter.ToText(header[StringTable.Get(1043521896)]));
-            builder.AddField(StringTable.Get(1043521814), ValueConverter.ToBool(header[StringTable.Get(1043521814)]));
+            builder.AddField(StringTable.Get(1043521814), ValueConverter.ToBoolean(header[StringTable.Get(1043521814)]));
             builder.AddField(StringTable.Get(1043577332), this.chargeAmount1);
             builder.AddField(StringTable.Get(1043527082), reference);
             builder.EndBatch();
@@ -668,7 +669,7 @@ internal sealed partial class SalesDocumentProcessor
             this.lineIndex++;
             journal.WriteAmountLine(account6, StringTable.Get(1043513362), freightAmount, ref this.lineIndex, ref builder);
             this.lineIndex++;
-            journal.WriteConditionalLines(account2, account13, StringTable.Get(1043513362), StringTable.Get(1043513410), paymentAmount, ValueConverter.ToBool(header[StringTable.Get(1043521814)]), ref this.lineIndex, ref builder);
+            journal.WriteConditionalLines(account2, account13, StringTable.Get(1043513362), StringTable.Get(1043513410), paymentAmount, ValueConverter.ToBoolean(header[StringTable.Get(1043521814)]), ref this.lineIndex, ref builder);
             this.lineIndex++;
             journal.WriteAmountLine(account3, StringTable.Get(1043513410), extraAmount, ref this.lineIndex, ref builder);
             this.lineIndex++;
@@ -705,7 +706,7 @@ internal sealed partial class SalesDocumentProcessor
         }
         else if (mode == ValueConverter.EditMode)
         {
-            if (!access.HasPermission(StringTable.Get(1043478041), AccessChecker.PostingMode.Modify, out accessError))
+            if (!access.biu(StringTable.Get(1043478041), AccessChecker.PostingMode.Modify, out accessError))
             {
                 result = StringTable.Get(1043521496) + accessError;
                 return result;
@@ -735,7 +736,7 @@ internal sealed partial class SalesDocumentProcessor
                     return result;
                 }
             }
-            DateTime documentDate = ValueConverter.ToDate(header[StringTable.Get(1043514035)]);
+            DateTime documentDate = ValueConverter.ToDateTime(header[StringTable.Get(1043514035)]);
             string customerCode = ValueConverter.ToText(header[StringTable.Get(1043529480)]);
             string currency = ValueConverter.ToText(header[StringTable.Get(1043514025)]);
             string account1 = accounts.GetAccount(StringTable.Get(1043553719));
@@ -845,7 +846,7 @@ internal sealed partial class SalesDocumentProcessor
             builder.AddField(StringTable.Get(1043547599), ValueConverter.ToText(header[StringTable.Get(1043577680)]));
             builder.AddField(StringTable.Get(1043547647), ValueConverter.ToText(header[StringTable.Get(1043577619)]));
             builder.AddField(StringTable.Get(1043521896), ValueConverter.ToText(header[StringTable.Get(1043521896)]));
-            builder.AddField(StringTable.Get(1043521814), ValueConverter.ToBool(header[StringTable.Get(1043521814)]));
+            builder.AddField(StringTable.Get(1043521814), ValueConverter.ToBoolean(header[StringTable.Get(1043521814)]));
             builder.AddField(StringTable.Get(1043577332), this.chargeAmount1);
             builder.AddCondition(StringTable.Get(1043514066), StringTable.Get(1043515119), originalNo, string.Empty);
             builder.EndBatch();
@@ -866,7 +867,7 @@ internal sealed partial class SalesDocumentProcessor
                     string existingDescription = ValueConverter.ToText(existing[StringTable.Get(1043521749)]);
                     string existingType = ValueConverter.ToText(existing[StringTable.Get(1043521543)]);
                     decimal existingRate = ValueConverter.ToDecimal(existing[StringTable.Get(1043495082)]);
-                    if (ValueConverter.IndexOf(lineTable, StringTable.Get(1043514087), existingKey) == -1)
+                    if (ValueConverter.IndexOfRow(lineTable, StringTable.Get(1043514087), existingKey) == -1)
                     {
                         if (existingType == StringTable.Get(1043547574))
                         {
@@ -932,7 +933,7 @@ internal sealed partial class SalesDocumentProcessor
                         decimal lineValue = ValueConverter.ToDecimal(line[StringTable.Get(1043522063)]);
                         decimal headerValue = ValueConverter.ToDecimal(header[StringTable.Get(1043579160)]);
                         repository.QueueTaxedSaleRecord(lineKey, documentNo, documentDate, description, customerCode, ValueConverter.ToText(line[StringTable.Get(1043522239)]), ValueConverter.ToDecimal(line[StringTable.Get(1043513866)]), ValueConverter.ToText(line[StringTable.Get(1043522171)]), lineNet, lineValue, headerValue, lineRate, ref builder);
-                        repository.QueueLineAdjustment(previousItem, customerCode, previousUnit, decimal.MinusOne * previousQuantity, previousRate, customerCode, unit, quantity, lineRate, lineDescription, false, ref builder);
+                        repository.QueueFlaggedDetailRecord(previousItem, customerCode, previousUnit, decimal.MinusOne * previousQuantity, previousRate, customerCode, unit, quantity, lineRate, lineDescription, false, ref builder);
                     }
                     else if (lineType.Equals(StringTable.Get(1043547581)))
                     {
@@ -1039,7 +1040,7 @@ internal sealed partial class SalesDocumentProcessor
             this.lineIndex++;
             journal.WriteAmountLine(account6, StringTable.Get(1043513362), freightAmount, ref this.lineIndex, ref builder);
             this.lineIndex++;
-            journal.WriteConditionalLines(account2, account13, StringTable.Get(1043513362), StringTable.Get(1043513410), paymentAmount, ValueConverter.ToBool(header[StringTable.Get(1043521814)]), ref this.lineIndex, ref builder);
+            journal.WriteConditionalLines(account2, account13, StringTable.Get(1043513362), StringTable.Get(1043513410), paymentAmount, ValueConverter.ToBoolean(header[StringTable.Get(1043521814)]), ref this.lineIndex, ref builder);
             this.lineIndex++;
             journal.WriteAmountLine(account3, StringTable.Get(1043513410), extraAmount, ref this.lineIndex, ref builder);
             this.lineIndex++;

@@ -655,8 +655,8 @@ internal sealed partial class SalesRepository
         }
         if (tblRec != null && tblRec.Rows.Count > 0)
         {
-            int firstCount = ValueConverter.ToInt32(tblRec.Rows[0][StringTable.Get(1043537109)]);
-            int secondCount = ValueConverter.ToInt32(tblRec.Rows[0][StringTable.Get(1043537095)]);
+            int firstCount = ValueConverter.ToInt(tblRec.Rows[0][StringTable.Get(1043537109)]);
+            int secondCount = ValueConverter.ToInt(tblRec.Rows[0][StringTable.Get(1043537095)]);
             if (firstCount > secondCount)
             {
                 result = 2;

@@ -57,7 +57,7 @@ internal sealed class SequenceNumberGenerator
             suffixFormat = ValueConverter.ToText(dataTable.Rows[0][StringTable.Get(1043476702)]);
             firstSeparator = ValueConverter.ToText(dataTable.Rows[0][StringTable.Get(1043476682)]);
             secondSeparator = ValueConverter.ToText(dataTable.Rows[0][StringTable.Get(1043476727)]);
-            digitCount = ValueConverter.ToInt32(dataTable.Rows[0][StringTable.Get(1043476732)]);
+            digitCount = ValueConverter.ToInt(dataTable.Rows[0][StringTable.Get(1043476732)]);
         }
         dataTable = null;
         dbMan = null;

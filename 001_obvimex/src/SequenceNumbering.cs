@@ -67,17 +67,17 @@ internal sealed class SequenceNumbering
         if (dt.Rows.Count > 0)
         {
             // Get settings
-            SubID = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0128]);
-            DiscID = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0129]);
-            YearSubID = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0130]);
-            MonthSubID = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0131]);
-            DateSubID = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0132]);
-            YearDisc = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0133]);
-            MonthDisc = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0134]);
-            DateDisc = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0135]);
-            SPName = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0136]);
-            Dept = ValueConverter.CheckDBNull(dt.Rows[0][SQLStatements.SQL_0137]);
-            LeadingZeroQty = ValueConverter.CheckDBNullInt(dt.Rows[0][SQLStatements.SQL_0138]);
+            SubID = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0128]);
+            DiscID = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0129]);
+            YearSubID = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0130]);
+            MonthSubID = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0131]);
+            DateSubID = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0132]);
+            YearDisc = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0133]);
+            MonthDisc = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0134]);
+            DateDisc = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0135]);
+            SPName = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0136]);
+            Dept = ValueConverter.ToText(dt.Rows[0][SQLStatements.SQL_0137]);
+            LeadingZeroQty = ValueConverter.ToInt(dt.Rows[0][SQLStatements.SQL_0138]);
         }
 
         dt = null;
@@ -125,7 +125,7 @@ internal sealed class SequenceNumbering
         // With no settings row the counter starts at 0 and is not incremented.
         if (dt.Rows.Count > 0)
         {
-            val = ValueConverter.CheckDBNullLong(dt.Rows[0][SQLStatements.SQL_0141]);
+            val = ValueConverter.ToInt64(dt.Rows[0][SQLStatements.SQL_0141]);
             val++;
         }
 

@@ -38,11 +38,11 @@ internal sealed class SqlJsonExporter
     // no rows, every id stays empty.
     foreach (DataRow dr in dtContextInfo.Rows)
     {
-      sProdID = ValueConverter.ValidateObjectValue(dr[StringTable.Get(1043549651)]);
-      sDEIID = ValueConverter.ValidateObjectValue(dr[StringTable.Get(1043549635)]);
-      sTransID = ValueConverter.ValidateObjectValue(dr[StringTable.Get(1043549685)]);
-      sCDCID = ValueConverter.ValidateObjectValue(dr[StringTable.Get(1043593836)]);
-      sPDID = ValueConverter.ValidateObjectValue(dr[StringTable.Get(1043521571)]);
+      sProdID = ValueConverter.ToText(dr[StringTable.Get(1043549651)]);
+      sDEIID = ValueConverter.ToText(dr[StringTable.Get(1043549635)]);
+      sTransID = ValueConverter.ToText(dr[StringTable.Get(1043549685)]);
+      sCDCID = ValueConverter.ToText(dr[StringTable.Get(1043593836)]);
+      sPDID = ValueConverter.ToText(dr[StringTable.Get(1043521571)]);
     }
     #endregion
 

@@ -10,6 +10,19 @@ internal sealed partial class AppConfig
     public static string SERVICE_NAME = "LicenseService";
 
     /// <summary>
+    /// 업무 DB 세션 설정: 실행 파일 설정(appSettings DbHost, DbPort, DbUser, DbPassword, DbName)이
+    /// 있으면 그 값을 쓴다
+    /// </summary>
+    static AppConfig()
+    {
+        ServerHost = ConfigurationManager.AppSettings["DbHost"] ?? ServerHost;
+        RetryDelay = int.Parse(ConfigurationManager.AppSettings["DbPort"] ?? RetryDelay.ToString());
+        ServerPath = ConfigurationManager.AppSettings["DbUser"] ?? ServerPath;
+        ServerPort = ConfigurationManager.AppSettings["DbPassword"] ?? ServerPort;
+        UserNameText = ConfigurationManager.AppSettings["DbName"] ?? UserNameText;
+    }
+
+    /// <summary>
     /// HTTP 포트: 실행 파일 설정(appSettings "HttpPort"), 없으면 8080
     /// </summary>
     public static int ZALVATEC_LICENSE_SERIVCE_HTTP_PORT = int.Parse(ConfigurationManager.AppSettings["HttpPort"] ?? "8080");

@@ -214,7 +214,7 @@ namespace obvimex
             int chk = ip_.Execute(out ret);
             if (chk != 0)
             {
-                ErrorLog.Write(StringTable.Get(1043540303), ret);
+                FileLogger.AppendLog(StringTable.Get(1043540303), ret);
             }
             return uuid_;
         }
@@ -332,7 +332,7 @@ namespace obvimex
             int chk = ip_.Execute(out ret);
             if (chk != 0)
             {
-                ErrorLog.Write(StringTable.Get(1043540303), ret);
+                FileLogger.AppendLog(StringTable.Get(1043540303), ret);
             }
             return uuid_;
         }
@@ -404,7 +404,7 @@ namespace obvimex
             int chk = ip_.Execute(out ret);
             if (chk != 0)
             {
-                ErrorLog.Write(StringTable.Get(1043540303), ret);
+                FileLogger.AppendLog(StringTable.Get(1043540303), ret);
             }
             return uuid_;
         }
@@ -541,7 +541,7 @@ namespace obvimex
             int chk = ip_.Execute(out ret);
             if (chk != 0)
             {
-                ErrorLog.Write(StringTable.Get(1043540303), ret);
+                FileLogger.AppendLog(StringTable.Get(1043540303), ret);
             }
             return uuid_;
         }

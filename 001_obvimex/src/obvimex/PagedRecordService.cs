@@ -224,9 +224,9 @@ new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
 SequenceNumberGenerator sequence = new SequenceNumberGenerator(DatabaseContext.Connection,StringTable.Get(1043482726));
 AccessChecker checker = new AccessChecker();
 string denial = string.Empty;
-if( action == ValueConverter.ActionInsert )
+if( action == ValueConverter.AddMode )
 {
-if( !checker.CanPost(StringTable.Get(1043482733),AccessChecker.PostingMode.Insert ,out denial) )
+if( !checker.biu(StringTable.Get(1043482733),AccessChecker.PostingMode.Insert ,out denial) )
 {message = StringTable.Get(1043521496)+denial;
 return message;}
 DataRow insertRow = recordTable.Rows[0];
@@ -272,9 +272,9 @@ message = TextConstants.ConcatWithSeparator(TextConstants.SecondaryKey,code);}el
 {
 message = StringTable.Get(1043500245)+error;}}
 else
-if( action == ValueConverter.ActionUpdate )
+if( action == ValueConverter.EditMode )
 {
-if( !checker.CanPost(StringTable.Get(1043482733),AccessChecker.PostingMode.Update ,out denial) )
+if( !checker.biu(StringTable.Get(1043482733),AccessChecker.PostingMode.Update ,out denial) )
 {message = StringTable.Get(1043521496)+denial;
 return message;}
 updateRow = recordTable.Rows[0];

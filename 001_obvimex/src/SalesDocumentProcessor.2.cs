@@ -1,0 +1,7 @@
+internal sealed partial class SalesDocumentProcessor
+{
+    private enum PricingMode
+    {
+        Standard
+    }
+}
