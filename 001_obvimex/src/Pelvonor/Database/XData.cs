@@ -614,7 +614,7 @@ namespace Pelvonor.Database
 
                 // Unique and foreign key violations become friendly messages; any other error
                 // passes the server message on.
-                switch (ex.ErrorCode)
+                switch (ex is Npgsql.PostgresException && int.TryParse(((Npgsql.PostgresException)ex).SqlState, out int sqlState) ? sqlState : ex.ErrorCode)
                 {
                     case (int)PUBCON.ERRDBCODE.UNIQUE_VIOLATION:
                         msgbox = PUBCON.DATA_EXIST;

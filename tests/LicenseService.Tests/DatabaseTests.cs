@@ -1,0 +1,90 @@
+using System;
+using System.Data;
+using Pelvonor.Database;
+using Xunit;
+
+public class DatabaseTests
+{
+    private const string Schema = "CREATE TABLE item (code varchar(10) PRIMARY KEY, name varchar(50), qty integer);"
+        + "CREATE TABLE line (item_code varchar(10) REFERENCES item(code), n integer)";
+
+    private static DataTable Query(XConnection connection, string sql)
+    {
+        XData data = new XData(connection);
+        data.SQLCommand = sql;
+        DataTable table = null;
+        Assert.Equal(0, data.ExecuteSQLQueryToDataTable("result", ref table, true));
+        return table;
+    }
+
+    [Fact]
+    public void ConnectionOpensOnTheServerAndReportsAFailure()
+    {
+        XConnection connection = TestDatabase.Open(TestDatabase.Create());
+        Assert.Equal(ConnectionState.Open, connection.DatabaseConnection.State);
+        connection.CloseDB();
+        Assert.Equal(ConnectionState.Closed, connection.DatabaseConnection.State);
+
+        string message;
+        XConnection missing = new XConnection("no_such_database", TestDatabase.User, TestDatabase.Password, TestDatabase.Host, TestDatabase.Port, false);
+        Assert.Equal((int)DEX.ERR_CODES.EXC_POSTGRES_ERROR, missing.OpenDB(out message));
+        Assert.Contains("no_such_database", message);
+    }
+
+    [Fact]
+    public void FieldListsBuildInsertUpdateDeleteAndParameterisedQueries()
+    {
+        XConnection connection = TestDatabase.Open(TestDatabase.Create(Schema));
+
+        XData insert = new XData(connection);
+        insert.CreateCommand(XData.CommandType.InsertCommand, "item");
+        insert.InsertValue("code", "A1");
+        insert.InsertValue("name", "it's");
+        insert.InsertValue("qty", 3);
+        insert.ExecuteCommand();
+
+        XData update = new XData(connection);
+        update.CreateCommand(XData.CommandType.UpdateCommand, "item");
+        update.UpdateValue("qty", 7);
+        update.UpdateCondition("code", "=", "A1", string.Empty);
+        update.ExecuteCommand();
+
+        XData select = new XData(connection);
+        select.SQLCommand = "SELECT name, qty FROM item WHERE code = @code";
+        select.AddParameter("@code", "A1");
+        DataTable table = null;
+        Assert.Equal(0, select.ExecuteSQLQueryToDataTable("item", ref table, true));
+        Assert.Equal("it's", table.Rows[0]["name"]);
+        Assert.Equal(7, table.Rows[0]["qty"]);
+
+        Assert.Equal((int)PUBCON.DBFIND.FOUND, new XData(connection).FoundOnTable("item", "code", "A1"));
+        Assert.Equal((int)PUBCON.DBFIND.NOT_FOUND, new XData(connection).FoundOnTable("item", "code", "B2"));
+
+        XData delete = new XData(connection);
+        delete.CreateCommand(XData.CommandType.DeleteCommand, "item");
+        delete.UpdateCondition("code", "=", "A1", string.Empty);
+        delete.ExecuteCommand();
+        Assert.Equal(0, Query(connection, "SELECT * FROM item").Rows.Count);
+    }
+
+    [Fact]
+    public void UniqueAndForeignKeyViolationsBecomeTheirMessages()
+    {
+        XConnection connection = TestDatabase.Open(TestDatabase.Create(Schema, "INSERT INTO item VALUES ('A1', 'x', 1)", "INSERT INTO line VALUES ('A1', 1)"));
+
+        XData insert = new XData(connection);
+        insert.CreateCommand(XData.CommandType.InsertCommand, "item");
+        insert.InsertValue("code", "A1");
+        Assert.Equal(PUBCON.DATA_EXIST, Assert.Throws<XDBException>(() => insert.ExecuteCommand()).Message);
+
+        XData delete = new XData(connection);
+        delete.CreateCommand(XData.CommandType.DeleteCommand, "item");
+        delete.UpdateCondition("code", "=", "A1", string.Empty);
+        Assert.Equal(PUBCON.DATA_CANNOT_BE_DELETED, Assert.Throws<XDBException>(() => delete.ExecuteCommand()).Message);
+
+        XData other = new XData(connection);
+        other.CreateCommand(XData.CommandType.InsertCommand, "item");
+        other.InsertValue("no_such_column", 1);
+        Assert.Contains("no_such_column", Assert.Throws<XDBException>(() => other.ExecuteCommand()).Message);
+    }
+}
