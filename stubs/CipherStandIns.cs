@@ -209,8 +209,6 @@ internal sealed class jk : SymmetricAlgorithm
     public jk(SymmetricAlgorithm[] inner)
     {
         this.inner = inner;
-        KeySizeValue = 128;
-        BlockSizeValue = 128;
     }
 
     public int bvv()

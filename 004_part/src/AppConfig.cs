@@ -36,14 +36,11 @@ internal sealed partial class AppConfig
     public static string LicenseSalt = string.Empty;
 
     /// <summary>
-    /// DB 파일 목록: 서비스 DB 폴더 안의 *.db 파일
+    /// 서비스 DB 폴더 준비
     /// </summary>
-    public static string[] DbFieldInfoList = new string[0];
-
     public static void InitDbFieldInfoList()
     {
         Directory.CreateDirectory(GetDbDirectoryPath());
-        DbFieldInfoList = Directory.GetFiles(GetDbDirectoryPath(), "*.db");
     }
 
     /// <summary>
