@@ -56,4 +56,40 @@ public class BusinessTests
         Assert.Equal(90m, NameMapper.ComputeNetAmount(2, 50, 10, 0, -5, 0));
         Assert.Equal(33.33m, NameMapper.ComputeNetAmount(1, 100, 0, 0, 0, 66.666m));
     }
+
+    [Fact]
+    public void CommissionFollowsTheRateModeInsideThePeriod()
+    {
+        TestDatabase.Open(TestDatabase.Create(
+            "CREATE TABLE Dv_ItemMaster (itmcnum varchar(10), itmNum varchar(10))",
+            "CREATE TABLE Dv_EsItem (ITMnum varchar(10), ETaxRate numeric)",
+            "CREATE TABLE Dv_MasterTaxCategory (taxRate varchar(10), taxtype varchar(10), Rate integer)",
+            "INSERT INTO Dv_ItemMaster VALUES ('CLS', 'N1')",
+            "INSERT INTO Dv_EsItem VALUES ('N1', 40)",
+            "INSERT INTO Dv_MasterTaxCategory VALUES ('R1', 'T1', 3), ('R2', 'T1', 5)"));
+        CommissionCalculator calculator = new CommissionCalculator();
+        CommissionCalculator.PeriodStart = new DateTime(2026, 1, 1);
+        CommissionCalculator.PeriodEnd = new DateTime(2026, 1, 31);
+        CommissionCalculator.UnitSize = 100;
+        CommissionCalculator.BonusRate = 1.5m;
+        CommissionCalculator.AllowEmptyCode = false;
+        System.Collections.ArrayList rates = new System.Collections.ArrayList
+        {
+            new CommissionCalculator.RateEntry { ProductCode = "R1", ProductGroup = "T1", RateAmount = 2 },
+            new CommissionCalculator.RateEntry { ProductCode = "R2", ProductGroup = "T1", RateAmount = 10 },
+        };
+        DateTime lastMoment = new DateTime(2026, 1, 31, 23, 59, 0);
+
+        CommissionCalculator.RateMode = 1;
+        Assert.Equal(2m, calculator.CalculateCommission(lastMoment, "CLS", 299, rates));
+        Assert.Equal(0m, calculator.CalculateCommission(new DateTime(2026, 2, 1), "CLS", 299, rates));
+        Assert.Equal(0m, calculator.CalculateCommission(lastMoment, AppConfig.NoteText, 299, rates));
+        CommissionCalculator.RateMode = 2;
+        Assert.Equal(3m, calculator.CalculateCommission(lastMoment, "CLS", 299, rates));
+        CommissionCalculator.RateMode = 3;
+        Assert.Equal(56m, calculator.CalculateCommission(lastMoment, "CLS", 299, rates));
+        CommissionCalculator.RateMode = 4;
+        Assert.Equal(7m, calculator.CalculateCommission(lastMoment, "CLS", 299, rates));
+        DatabaseContext.CloseConnection();
+    }
 }
