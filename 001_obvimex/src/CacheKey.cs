@@ -10,13 +10,11 @@ internal sealed class CacheKey
 {
     private readonly string action;
     private readonly string data;
-    private readonly string token;
 
     public CacheKey(string act, string data, string token)
     {
         this.action = act;
         this.data = data;
-        this.token = token;
     }
 
     public string Format()

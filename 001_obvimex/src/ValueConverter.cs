@@ -112,9 +112,10 @@ internal sealed class ValueConverter
     /// </summary>
     public static int IndexOfRow(System.Data.DataTable table, string column, object value)
     {
+        string text = ToText(value);
         for (int i = 0; i < table.Rows.Count; i++)
         {
-            if (ToText(table.Rows[i][column]) == ToText(value))
+            if (ToText(table.Rows[i][column]) == text)
             {
                 return i;
             }
