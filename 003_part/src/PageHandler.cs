@@ -82,6 +82,7 @@ internal sealed class PageHandler {
 			// point.
 			context.Response.ContentType = MimeRegistry.aek.TryGetValue(System.IO.Path.GetExtension(path), out contentType) ? contentType : StringTable.Get(-1171625407);
 			context.Response.ContentLength64 = stream.Length;
+			context.Response.StatusCode = 200;
 			System.Net.HttpListenerResponse response = context.Response;
 			string dateHeader = StringTable.Get(-1171625312);
 			time = System.DateTime.Now;
@@ -97,7 +98,6 @@ internal sealed class PageHandler {
 			}
 			stream.Close();
 			context.Response.OutputStream.Flush();
-			context.Response.StatusCode = 200;
 		} catch (System.Exception) {
 			context.Response.StatusCode = 500;
 		}

@@ -10,11 +10,12 @@ internal static class ServiceHost
     /// </summary>
     private static void Main(string[] args)
     {
-        if (Environment.UserInteractive || args.Length > 0)
+        if (Environment.UserInteractive || args.Length > 0 || (Type.GetType("Mono.Runtime") != null && Environment.GetCommandLineArgs()[0] == System.Reflection.Assembly.GetExecutingAssembly().Location))
         {
             var parameter = string.Empty;
             if (args.Length == 0)
             {
+                new HttpServer().Run();
                 return;
             }
 

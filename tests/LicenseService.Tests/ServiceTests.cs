@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using Xunit;
 
 public class ServiceTests
@@ -49,6 +50,34 @@ public class ServiceTests
         finally
         {
             service.Stop();
+        }
+    }
+
+    [Fact]
+    public void ConsoleHostServesFilesOfTheProgramFolder()
+    {
+        File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host.txt"), "text");
+        int port = FreePort();
+        AppConfig.ZALVATEC_LICENSE_SERIVCE_HTTP_PORT = port;
+        new Thread(() => new HttpServer().Run()) { IsBackground = true }.Start();
+        using (WebClient client = new WebClient())
+        {
+            string text = null;
+            for (int tries = 0; text == null; tries++)
+            {
+                try
+                {
+                    text = client.DownloadString("http://127.0.0.1:" + port + "/host.txt");
+                }
+                catch (WebException) when (tries < 50)
+                {
+                    Thread.Sleep(100);
+                }
+            }
+            Assert.Equal("text", text);
+            Assert.Equal("text/plain", client.ResponseHeaders[HttpResponseHeader.ContentType]);
+            // A missing file gets the fixed reply.
+            Assert.Equal(StringTable.Get(-1171625261) + StringTable.Get(-1171625349), client.DownloadString("http://127.0.0.1:" + port + "/missing.txt"));
         }
     }
 }
