@@ -477,9 +477,9 @@ sealed partial class CommissionReportService
 				return sRet;
 			}
 
-			// The edit is refused when the stored balance of the document code is larger than the
+			// The edit is refused when the stored balance of the original document code is larger than the
 			// new net amount.
-			if (oMath.GetBalance(sCustCode) > dNetAmt)
+			if (oMath.GetBalance(sOrigNo) > dNetAmt)
 			{
 				sRet = StringTable.Get(1043577278);
 				return sRet;
@@ -601,7 +601,7 @@ sealed partial class CommissionReportService
 			}
 			else
 			{
-				oTX.AddField(StringTable.Get(1043577121), null);
+				oTX.AddField(StringTable.Get(1043577310), null);
 			}
 
 			oTX.AddField(StringTable.Get(1043579296), ValueConverter.ToDecimal(oRow[StringTable.Get(1043579296)]));
@@ -751,6 +751,7 @@ sealed partial class CommissionReportService
 					oTX.AddField(StringTable.Get(1043526518), System.DateTime.Now);
 					oTX.EndBatch();
 
+					oLedgCOA.QueueTransferEntries(ValueConverter.ToText(oDR[StringTable.Get(1043579422)]), sStoreCode, ValueConverter.ToText(oDR[StringTable.Get(1043522239)]), ValueConverter.ToDecimal(oDR[StringTable.Get(1043582376)]), 0m, ValueConverter.ToDecimal(oDR[StringTable.Get(1043513866)]), ref oTX);
 					oLedgCOA.QueueFlaggedRecord(sCode, sDocNo, sDesc, -1m * dQty, dAmount, sLineSBU, false, ref oTX);
 					oLedgCOA.QueueDatedTypeRecord(sSysNoDetail, sCustCode, dValueDate, sLineRef, sLineSBU, sDocNo, ValueConverter.ToText(oDR[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(oDR[StringTable.Get(1043521770)]), ValueConverter.ToText(oDR[StringTable.Get(1043522120)]), dAmount, ref oTX);
 				}
@@ -758,6 +759,7 @@ sealed partial class CommissionReportService
 				{
 					oTX.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043496764));
 					oTX.AddField(StringTable.Get(1043527925), j1);
+					oTX.AddField(StringTable.Get(1043514066), sCustCode);
 					oTX.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), sLineNo, string.Empty);
 					oTX.EndBatch();
 
