@@ -353,7 +353,7 @@ internal sealed partial class CommissionReportService
                 return StringTable.Get(1043578873);
             }
 
-            if (balances.GetBalance(documentNo) > outstanding)
+            if (balances.GetBalance(originalNo) > outstanding)
             {
                 return StringTable.Get(1043577278);
             }
@@ -450,7 +450,7 @@ internal sealed partial class CommissionReportService
             }
             else
             {
-                commands.AddField(StringTable.Get(1043577121), null);
+                commands.AddField(StringTable.Get(1043577310), null);
             }
 
             commands.AddField(StringTable.Get(1043577808), ValueConverter.ToDecimal(row[StringTable.Get(1043577808)]));
@@ -583,6 +583,7 @@ internal sealed partial class CommissionReportService
                     commands.AddField(StringTable.Get(1043526518), DateTime.Now);
                     commands.EndBatch();
 
+                    sales.QueueTransferEntries(ValueConverter.ToText(line[StringTable.Get(1043579422)]), locationCode, ValueConverter.ToText(line[StringTable.Get(1043522239)]), ValueConverter.ToDecimal(line[StringTable.Get(1043582376)]), decimal.Zero, ValueConverter.ToDecimal(line[StringTable.Get(1043513866)]), ref commands);
                     sales.QueueFlaggedRecord(productCode, warehouse, productGroup, decimal.MinusOne * quantity, unitValue, lineRemarks, false, ref commands);
                     sales.QueueDatedTypeRecord(newKey, documentNo, documentDate, lineTypeCode, lineRemarks, warehouse, ValueConverter.ToText(line[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(line[StringTable.Get(1043521770)]), ValueConverter.ToText(line[StringTable.Get(1043522120)]), unitValue, ref commands);
                 }
@@ -590,6 +591,7 @@ internal sealed partial class CommissionReportService
                 {
                     commands.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043496764));
                     commands.AddField(StringTable.Get(1043527925), lineNo);
+                    commands.AddField(StringTable.Get(1043514066), documentNo);
                     commands.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), lineKey, string.Empty);
                     commands.EndBatch();
 
