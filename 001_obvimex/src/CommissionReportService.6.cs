@@ -29,10 +29,11 @@ internal sealed partial class CommissionReportService
         ld.SQLCommand = ls_sql;
         ld.AddParameter(StringTable.att(1043515707), as_QUOTE);
         gd = null;
-        // A positive result is treated as a query failure, and the method returns with nothing
-        // queued. The caller still goes on to execute whatever else it has already queued.
+        // A positive result is treated as a query failure. The builder is cleared to null so the
+        // caller does not execute what it has already queued.
         if (ld.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref gd, true) > 0)
         {
+            ib = null;
             return;
         }
         if (gd == null)
@@ -138,6 +139,15 @@ internal sealed partial class CommissionReportService
             // the order in which the builder receives them.
             ar.QueueRemoveEntries(ls_pbl_vrbls_cmpos_id, ls_dcmnto_tpo_nvel, ref lib);
             ImportRows(ls_pbl_vrbls_cmpos_id, ref lib);
+            if (lib == null)
+            {
+                ldr = gd.NewRow();
+                ldr[StringTable.att(1043516248)] = ls_pbl_vrbls_cmpos_id;
+                ldr[StringTable.att(1043527249)] = (int)1;
+                ldr[StringTable.att(1043527210)] = "Import rows could not be read.";
+                gd.Rows.Add(ldr);
+                continue;
+            }
 
             lib.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043496764));
             lib.AddCondition(StringTable.att(1043516248), StringTable.att(1043515119), ls_pbl_vrbls_cmpos_id, string.Empty);
