@@ -762,7 +762,16 @@ internal sealed class DocumentSyncService {
             batch = new CommandBuilder();
             // Reversals must be queued before the line delete, because they read the stored lines
             // to know what to restore.
-            QueueLineReversals(documentNo, ref batch);
+            try {
+                QueueLineReversals(documentNo, ref batch);
+            } catch (InvalidOperationException ex) {
+                failure = failures.NewRow();
+                failure[StringTable.att(1043516248)] = documentNo;
+                failure[StringTable.att(1043527249)] = 1;
+                failure[StringTable.att(1043527210)] = ex.Message;
+                failures.Rows.Add(failure);
+                continue;
+            }
             batch.StartNamedBatch(CommandBuilder.CommandKind.DeleteCurrent, StringTable.att(1043496764));
             batch.AddCondition(StringTable.att(1043516248), StringTable.att(1043515119), documentNo, string.Empty);
             batch.EndBatch();
@@ -805,8 +814,9 @@ internal sealed class DocumentSyncService {
         };
         data.AddParameter(StringTable.att(1043515707), documentNo);
         lines = null;
-        if (data.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref lines, true) > 0) {
-            return;
+        string queryError = string.Empty;
+        if (data.ExecuteSQLQueryToDataTableErrTxt(StringTable.att(1043527350), ref lines, out queryError, true) > 0) {
+            throw new InvalidOperationException(queryError);
         }
 
         if (lines == null) {
