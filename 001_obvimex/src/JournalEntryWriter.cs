@@ -239,8 +239,8 @@ internal sealed class JournalEntryWriter
             if (SingleEntry)
                 return;
 
-            // The debit or credit side of the second line comes from ContraFrom, while the marker
-            // stored on that row is still From.
+            // The debit or credit side of the second line comes from ContraFrom, and the marker
+            // stored on that row is ContraFrom as well.
             if (ContraFrom.Equals(StringTable.att(1043513410)))
             {
                 dramt = Amt;
@@ -253,7 +253,7 @@ internal sealed class JournalEntryWriter
             }
 
             AddOneLevelEntry(iCountEntry, _voucher, StringTable.att(1043513378)
-                , _dt, _reftype, _nameoftb, ContraLedger, From
+                , _dt, _reftype, _nameoftb, ContraLedger, ContraFrom
                 , dramt, cramt, _narration, _cashledger, _fromvalue, _description, ref IC);
             iCountEntry++;
         }
