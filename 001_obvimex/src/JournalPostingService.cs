@@ -1297,7 +1297,7 @@ internal sealed class JournalPostingService
       else
       {
         failureRow = failureTable.NewRow();
-        failureRow[StringTable.att(1043516248)] = code + executeError;
+        failureRow[StringTable.att(1043516248)] = code;
         failureRow[StringTable.att(1043527249)] = 1;
         failureRow[StringTable.att(1043527210)] = executeError;
         failureTable.Rows.Add(failureRow);
