@@ -1020,7 +1020,10 @@ internal sealed class JsonQueryService
         clsQry.AddParameter(StringTable.att(1043502566), strSQL);
 
         DataTable DtTbl = null;
-        clsQry.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref DtTbl, true);
+        if (clsQry.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref DtTbl, true) > 0)
+        {
+            strErrTxt = StringTable.att(1043516722);
+        }
 
         return strErrTxt;
     }
