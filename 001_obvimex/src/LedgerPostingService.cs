@@ -203,7 +203,19 @@ internal sealed class LedgerPostingService
 
             var command = new CommandBuilder();
             sales.QueueRemoveEntries(documentId, systemKind, ref command);
-            ReverseDetailBalances(documentId, ref command);
+            try
+            {
+                ReverseDetailBalances(documentId, ref command);
+            }
+            catch (InvalidOperationException ex)
+            {
+                var drSkipped = dtFailed.NewRow();
+                drSkipped[StringTable.Get(1043516248)] = documentId;
+                drSkipped[StringTable.Get(1043527249)] = 1;
+                drSkipped[StringTable.Get(1043527210)] = ex.Message;
+                dtFailed.Rows.Add(drSkipped);
+                continue;
+            }
 
             command.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.Get(1043588947));
             command.AddCondition(StringTable.Get(1043516248), StringTable.Get(1043515119), documentId, string.Empty);
@@ -520,9 +532,8 @@ internal sealed class LedgerPostingService
 
                     var drPrevious = ValueConverter.FindRow(dtStored, StringTable.Get(1043514087), recordId);
                     accounts.PostJournalLine(lineReference, debit, credit, StringTable.Get(1043513394), status, ref command, ref postingIndex, ref journal);
-                    credit -= ValueConverter.ToDecimal(drPrevious[StringTable.Get(1043474121)]);
-                    debit -= ValueConverter.ToDecimal(drPrevious[StringTable.Get(1043474175)]);
-                    balances.Accumulate(ValueConverter.ToText(drPrevious[StringTable.Get(1043474157)]), ValueConverter.ToText(drPrevious[StringTable.Get(1043521749)]), debit, credit, ref command);
+                    balances.Accumulate(ValueConverter.ToText(drPrevious[StringTable.Get(1043474157)]), ValueConverter.ToText(drPrevious[StringTable.Get(1043521749)]), ValueConverter.ToDecimal(drPrevious[StringTable.Get(1043474175)]) * decimal.MinusOne, ValueConverter.ToDecimal(drPrevious[StringTable.Get(1043474121)]) * decimal.MinusOne, ref command);
+                    balances.Accumulate(ValueConverter.ToText(drDetail[StringTable.Get(1043474157)]), ValueConverter.ToText(drDetail[StringTable.Get(1043521749)]), debit, credit, ref command);
                 }
                 else if (recordState.Equals(StringTable.Get(1043527240)))
                 {
@@ -552,7 +563,7 @@ internal sealed class LedgerPostingService
                 PostLinkedPayments(originalId, ref command, ref journal);
             }
 
-            sales.QueueRemoveEntries(documentId, entryKind, ref command);
+            sales.QueueRemoveEntries(originalId, entryKind, ref command);
             if (IsPaidStatus(status, extendedRules) && amount != decimal.Zero)
             {
                 sales.QueueAddEntry(documentId, paymentAccount, documentDate, entryKind, amount, balanceKey, reference, StringTable.Get(1043587401), ref command);
@@ -627,9 +638,10 @@ internal sealed class LedgerPostingService
         xdLines.AddParameter(StringTable.Get(1043515707), documentId);
 
         DataTable dtLines = null;
-        if (xdLines.ExecuteSQLQueryToDataTable(StringTable.Get(1043588947), ref dtLines, true) > 0)
+        var lastMessage = string.Empty;
+        if (xdLines.ExecuteSQLQueryToDataTableErrTxt(StringTable.Get(1043588947), ref dtLines, out lastMessage, true) > 0)
         {
-            return;
+            throw new InvalidOperationException(lastMessage);
         }
 
         if (dtLines == null)
