@@ -429,9 +429,8 @@ internal sealed class LedgerReportService
                     haber = ValueConverter.ToDecimal(filaAnterior[StringTable.Get(1043474175)]);
                     cuenta = ValueConverter.ToText(filaAnterior[StringTable.Get(1043474157)]);
                     centroCosto = ValueConverter.ToText(filaAnterior[StringTable.Get(1043521749)]);
-                    debe = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]) - debe;
-                    haber = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]) - haber;
-                    saldos.Accumulate(cuenta, centroCosto, haber, debe, ref cmd);
+                    saldos.Accumulate(cuenta, centroCosto, haber * decimal.MinusOne, debe * decimal.MinusOne, ref cmd);
+                    saldos.Accumulate(ValueConverter.ToText(detalle[StringTable.Get(1043474157)]), ValueConverter.ToText(detalle[StringTable.Get(1043521749)]), ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]), ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]), ref cmd);
                     debe = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]);
                     haber = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]);
                     string cuentaContable = ValueConverter.ToText(detalle[StringTable.Get(1043474094)]);
@@ -478,7 +477,7 @@ internal sealed class LedgerReportService
                     PostLinkedEntries(fecha, idOriginal, ValueConverter.ToText(cabecera[StringTable.Get(1043514025)]), ref cmd, ref diario);
                 }
             }
-            ventas.QueueRemoveEntries(idDocumento, centro, ref cmd);
+            ventas.QueueRemoveEntries(idOriginal, centro, ref cmd);
             if (formaPago.Equals(StringTable.Get(1043473889)) && montoPago != 0) {
                 ventas.QueueAddEntry(idDocumento, cuentaPendiente, fecha, centro, montoPago, codigoPago, entidad, StringTable.Get(1043473993), ref cmd);
             }
@@ -757,9 +756,8 @@ internal sealed class LedgerReportService
                     haber = ValueConverter.ToDecimal(filaAnterior[StringTable.Get(1043474175)]);
                     cuenta = ValueConverter.ToText(filaAnterior[StringTable.Get(1043474157)]);
                     centroCosto = ValueConverter.ToText(filaAnterior[StringTable.Get(1043521749)]);
-                    debe = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]) - debe;
-                    haber = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]) - haber;
-                    saldos.Accumulate(cuenta, centroCosto, haber, debe, ref cmd);
+                    saldos.Accumulate(cuenta, centroCosto, haber * decimal.MinusOne, debe * decimal.MinusOne, ref cmd);
+                    saldos.Accumulate(ValueConverter.ToText(detalle[StringTable.Get(1043474157)]), ValueConverter.ToText(detalle[StringTable.Get(1043521749)]), ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]), ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]), ref cmd);
                     debe = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]);
                     haber = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]);
                     string cuentaContable = ValueConverter.ToText(detalle[StringTable.Get(1043474094)]);
@@ -806,7 +804,7 @@ internal sealed class LedgerReportService
                     PostLinkedEntries(fecha, idOriginal, ValueConverter.ToText(cabecera[StringTable.Get(1043514025)]), ref cmd, ref diario);
                 }
             }
-            ventas.QueueRemoveEntries(idDocumento, centro, ref cmd);
+            ventas.QueueRemoveEntries(idOriginal, centro, ref cmd);
             if (formaPago.Equals(StringTable.Get(1043473889)) || formaPago.Equals(StringTable.Get(1043474334))) {
                 if (montoPago != 0) {
                     ventas.QueueAddEntry(idDocumento, cuentaPendiente, fecha, centro, montoPago, codigoPago, entidad, StringTable.Get(1043473993), ref cmd);
@@ -843,6 +841,16 @@ internal sealed class LedgerReportService
             string centroCosto = StringTable.Get(1043473435);
             string maquina = ValueConverter.ToText(documento[StringTable.Get(1043527082)]);
             CommandBuilder cmd = new CommandBuilder();
+            try {
+                ReverseDetailBalances(idDocumento, ref cmd);
+            } catch (InvalidOperationException ex) {
+                DataRow DR_Omitido = dtErrores.NewRow();
+                DR_Omitido[StringTable.Get(1043516248)] = idDocumento;
+                DR_Omitido[StringTable.Get(1043527249)] = 1;
+                DR_Omitido[StringTable.Get(1043527210)] = ex.Message;
+                dtErrores.Rows.Add(DR_Omitido);
+                continue;
+            }
             cmd.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.Get(1043479360));
             cmd.AddCondition(StringTable.Get(1043516248), StringTable.Get(1043515119), idDocumento, string.Empty);
             cmd.EndBatch();
@@ -888,7 +896,16 @@ internal sealed class LedgerReportService
             string centroCosto = StringTable.Get(1043473435);
             string maquina = ValueConverter.ToText(documento[StringTable.Get(1043527082)]);
             CommandBuilder cmd = new CommandBuilder();
-            ReverseDetailBalances(idDocumento, ref cmd);
+            try {
+                ReverseDetailBalances(idDocumento, ref cmd);
+            } catch (InvalidOperationException ex) {
+                DataRow DR_Omitido = dtErrores.NewRow();
+                DR_Omitido[StringTable.Get(1043516248)] = idDocumento;
+                DR_Omitido[StringTable.Get(1043527249)] = 1;
+                DR_Omitido[StringTable.Get(1043527210)] = ex.Message;
+                dtErrores.Rows.Add(DR_Omitido);
+                continue;
+            }
             cmd.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.Get(1043479360));
             cmd.AddCondition(StringTable.Get(1043516248), StringTable.Get(1043515119), idDocumento, string.Empty);
             cmd.EndBatch();
@@ -971,8 +988,9 @@ internal sealed class LedgerReportService
         xdDetalle.SQLCommand = StringTable.Get(1043473977);
         xdDetalle.AddParameter(StringTable.Get(1043515707), idDocumento);
         dtDetalle = null;
-        if (xdDetalle.ExecuteSQLQueryToDataTable(StringTable.Get(1043479360), ref dtDetalle, true) > 0) {
-            return;
+        string errConsulta = string.Empty;
+        if (xdDetalle.ExecuteSQLQueryToDataTableErrTxt(StringTable.Get(1043479360), ref dtDetalle, out errConsulta, true) > 0) {
+            throw new InvalidOperationException(errConsulta);
         }
         if (dtDetalle == null) {
             return;
