@@ -491,7 +491,10 @@ internal sealed class PagedDataService
             kind = ValueConverter.ToText(resultRow[StringTable.Get(1043497138)]);
         }
         DataTable childTable = this.LoadChildTable(kind, code);
-        resultSet.Tables.Add(childTable);
+        if (childTable != null)
+        {
+            resultSet.Tables.Add(childTable);
+        }
         json = JsonConvert.SerializeObject(resultSet, Formatting.Indented);
         string encrypted = invoker.EncryptText(json, true);
         return ((StringTable.Get(1043516894) + encrypted));
