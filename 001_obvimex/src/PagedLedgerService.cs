@@ -626,8 +626,9 @@ internal sealed class PagedLedgerService
         query.AddParameter(StringTable.Get(1043469878), documentId);
 
         lines = null;
-        if (query.ExecuteSQLQueryToDataTable(StringTable.Get(1043527350), ref lines, true) > 0)
-            return message;
+        var errorText = string.Empty;
+        if (query.ExecuteSQLQueryToDataTableErrTxt(StringTable.Get(1043527350), ref lines, out errorText, true) > 0)
+            return StringTable.Get(1043516449) + errorText;
         if (lines == null)
             return message;
 
