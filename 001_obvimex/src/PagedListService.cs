@@ -236,6 +236,7 @@ internal sealed class PagedListService
 
         // The custom table is added before the related query runs, so table order in the reply is
         // master, custom, related, details.
+        if (pDtCustom == null) pDtCustom = new DataTable();
         pDs.Tables.Add(pDtCustom);
         psSQL = StringTable.att(1043579068);
         pDt = null;
@@ -336,9 +337,8 @@ internal sealed class PagedListService
         pSQL.StartBatch(CommandBuilder.CommandKind.Select);
         pSQL.SetFilter(psFld2);
         pSQL.AddField(StringTable.att(1043514066), psFld1);
-        // A failed lookup returns quietly with no lines written. The caller still goes on to write
-        // its remaining journal lines.
-        if (pSQL.GetResult(ref pDtX) > 0) return;
+        // A failed lookup throws, so the caller never executes its pending transaction.
+        if (pSQL.GetResult(ref pDtX) > 0) throw new InvalidOperationException();
 
         foreach (DataRow drX in pDtX.Rows)
         {
@@ -978,13 +978,15 @@ internal sealed class PagedListService
 
                     dmo.QueueSaleRecordWithTax(sLineKey, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.ToText(drChild[StringTable.att(1043522239)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]),
                         ValueConverter.ToText(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
+                    dmo.QueueTransferEntries(ValueConverter.ToText(drChild[StringTable.att(1043579422)]), sFld_BGSKU, ValueConverter.ToText(drChild[StringTable.att(1043522190)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]), decimal.Zero, ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]), ref pSQL);
                     dmo.QueueFlaggedRecord(pItemRef, sBranch, sFld_IID, sFld_QTY, sFld_SETL, sFld_BU, false, ref pSQL);
                 }
                 else
                 {
-                    // An unchanged line only gets its line number rewritten.
+                    // An unchanged line gets its line number and its document key rewritten.
                     pSQL.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043489061));
                     pSQL.AddField(StringTable.att(1043527925), pLineNo);
+                    pSQL.AddField(StringTable.att(1043514066), sKey);
                     pSQL.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), sFld_ITMKEY, string.Empty);
                     pSQL.EndBatch();
                     // The status record is queued only for the first unchanged line.
@@ -1606,6 +1608,7 @@ internal sealed class PagedListService
 
                     dmo.QueueSaleRecordWithTax(sLineKey, sKey, dtKey, pLocSKU2, sBranch, ValueConverter.ToText(drChild[StringTable.att(1043522239)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]),
                         ValueConverter.ToText(drChild[StringTable.att(1043522120)]), sFld_Temp0, sFld_Temp1, sFld_Temp2, sFld_Temp3, sFld_Temp4, sFld_Temp5, sFld_SETL, ref pSQL);
+                    dmo.QueueTransferEntries(ValueConverter.ToText(drChild[StringTable.att(1043579422)]), sFld_BGSKU, ValueConverter.ToText(drChild[StringTable.att(1043522190)]), ValueConverter.ToDecimal(drChild[StringTable.att(1043579485)]), decimal.Zero, ValueConverter.ToDecimal(drChild[StringTable.att(1043521770)]), ref pSQL);
                     dmo.QueueFlaggedRecord(pItemRef, sBranch, sFld_IID, sFld_QTY, sFld_SETL, sFld_BU, false, ref pSQL);
 
                     if (oCP_PROMO.Equals(StringTable.att(1043513850)))
@@ -1626,6 +1629,7 @@ internal sealed class PagedListService
                 {
                     pSQL.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043489061));
                     pSQL.AddField(StringTable.att(1043527925), pLineNo);
+                    pSQL.AddField(StringTable.att(1043514066), sKey);
                     pSQL.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), sFld_ITMKEY, string.Empty);
                     pSQL.EndBatch();
                     if (bAddStatus)
@@ -1704,7 +1708,7 @@ internal sealed class PagedListService
 
     /// <summary>
     /// Queues the reversal of a document's stored lines: transfers out, and stock taken back as a
-    /// negative quantity. A failed query or a null table queues nothing. The rate reversal uses the
+    /// negative quantity. A failed query throws with its error text; a null table queues nothing. The rate reversal uses the
     /// settlement and code from the last row only.
     /// </summary>
     private void reverseDocumentLines(string iKey, ref CommandBuilder pSQL)
@@ -1720,9 +1724,10 @@ internal sealed class PagedListService
         xX1.SQLCommand = StringTable.att(1043582094);
         xX1.AddParameter(StringTable.att(1043515707), iKey);
         pDt = null;
-        // A nonzero return means the query failed. The method then leaves pSQL untouched, and the
-        // caller still deletes the document.
-        if (xX1.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref pDt, true) > 0) return;
+        // A nonzero return means the query failed. The method then throws with the error text, so
+        // the caller does not delete the document.
+        string sErr = string.Empty;
+        if (xX1.ExecuteSQLQueryToDataTableErrTxt(StringTable.att(1043527350), ref pDt, out sErr, true) > 0) throw new InvalidOperationException(sErr);
         if (pDt == null) return;
 
         foreach (DataRow dr in pDt.Rows)
@@ -1800,7 +1805,19 @@ internal sealed class PagedListService
             // Balance entries and line reversals are queued before the deletes, because
             // reverseDocumentLines reads the stored lines from the database while queuing.
             dmo.QueueRemoveEntries(sKey, sUOM, ref pSQL);
-            reverseDocumentLines(sKey, ref pSQL);
+            try
+            {
+                reverseDocumentLines(sKey, ref pSQL);
+            }
+            catch (InvalidOperationException ex)
+            {
+                drR = pDtRet.NewRow();
+                drR[StringTable.att(1043516248)] = sKey;
+                drR[StringTable.att(1043527249)] = 1;
+                drR[StringTable.att(1043527210)] = ex.Message;
+                pDtRet.Rows.Add(drR);
+                continue;
+            }
             dmo.QueueRemovalByKind(string.Empty, sKey, sUOM, SalesRepository.LookupKind.Document, ref pSQL);
             // Detail rows are deleted before the master row.
             pSQL.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043489061));
