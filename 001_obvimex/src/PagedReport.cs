@@ -243,7 +243,7 @@ internal sealed class PagedReport
                 sqlClsDb.AddField(StringTable.Get(1043521749), stateCode);
                 sqlClsDb.AddField(StringTable.Get(1043529518), periodDate);
                 sqlClsDb.AddField(StringTable.Get(1043527925), ValueConverter.ToInt(detailRow[StringTable.Get(1043527925)]));
-                sqlClsDb.AddField(StringTable.Get(1043522190), ValueConverter.ToText(detailRow[StringTable.Get(1043522190)]));
+                sqlClsDb.AddField(StringTable.Get(1043522239), ValueConverter.ToText(detailRow[StringTable.Get(1043522190)]));
                 sqlClsDb.AddField(StringTable.Get(1043529480), ValueConverter.ToText(detailRow[StringTable.Get(1043468947)]));
                 sqlClsDb.AddField(StringTable.Get(1043521770), ValueConverter.ToDecimal(detailRow[StringTable.Get(1043521770)]));
                 sqlClsDb.AddField(StringTable.Get(1043522120), ValueConverter.ToText(detailRow[StringTable.Get(1043522120)]));
@@ -304,6 +304,7 @@ internal sealed class PagedReport
             }
             else if (action.Equals(StringTable.Get(1043468899)))
             {
+                recordId = ValueConverter.ToText(detailRow[StringTable.Get(1043469026)]);
                 string productCode = ValueConverter.ToText(detailRow[StringTable.Get(1043522190)]);
                 string productProdSpec = ValueConverter.ToText(detailRow[StringTable.Get(1043522120)]);
                 string storeHourseCode = ValueConverter.ToText(detailRow[StringTable.Get(1043468947)]);
@@ -442,7 +443,11 @@ internal sealed class PagedReport
 
         dtSheetBase = dsBaseData.Tables[StringTable.Get(1043469011)];
 
-        CheckForDuplicate(dtSheetBase, StringTable.Get(1043469270));
+        string checkMessage = CheckForDuplicate(dtSheetBase, StringTable.Get(1043469270));
+        if (checkMessage != string.Empty)
+        {
+            return checkMessage;
+        }
         sqlClsDb = new CommandBuilder();
         sqlClsDb.BeginTransaction();
 
