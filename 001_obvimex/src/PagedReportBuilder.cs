@@ -253,7 +253,7 @@ tglAwal = dtr["tgl_awal"].getDateTime();
 tglAkhir = dtr["tgl_akhir"].getDateTime();
 
 // In detail mode, c_kode and c_reff hold the origin and destination codes. getSRTDetail tests
-// c_asal and c_tujuan instead, and the code never assigns those.
+// these two fields for the origin and destination filter.
 c_kode = dtr["c_kode_asal"].getString();
 c_reff = dtr["c_kode_tujuan"].getString();
 d_username = dtr["d_username"].getString();
@@ -610,7 +610,7 @@ private String getSRTDetail()
 String resSRT = string.Empty;
 
 // Always begins with " and", so callers must place it after an existing condition.
-if (!c_asal.Trim().Equals(string.Empty) && !c_tujuan.Trim().Equals(string.Empty))
+if (!c_kode.Trim().Equals(string.Empty) && !c_reff.Trim().Equals(string.Empty))
 {
 resSRT += " and a.sumber between :p7 and :p8";
 }
