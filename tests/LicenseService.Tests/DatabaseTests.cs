@@ -57,6 +57,13 @@ public class DatabaseTests
         Assert.Equal("it's", table.Rows[0]["name"]);
         Assert.Equal(7, table.Rows[0]["qty"]);
 
+        XData dated = new XData(connection);
+        dated.SQLCommand = "SELECT @d + interval '1 day' AS d";
+        dated.AddParameterDateTime("@d", new DateTime(2026, 1, 2));
+        table = null;
+        Assert.Equal(0, dated.ExecuteSQLQueryToDataTable("dated", ref table, true));
+        Assert.Equal(new DateTime(2026, 1, 3), table.Rows[0]["d"]);
+
         Assert.Equal((int)PUBCON.DBFIND.FOUND, new XData(connection).FoundOnTable("item", "code", "A1"));
         Assert.Equal((int)PUBCON.DBFIND.NOT_FOUND, new XData(connection).FoundOnTable("item", "code", "B2"));
 

@@ -121,8 +121,8 @@ namespace Pelvonor.Database
         public void AddParameterDateTime(string paramname, DateTime value)
         {
             Npgsql.NpgsqlParameter _param = new Npgsql.NpgsqlParameter();
-            // The DateTime value is sent with its DbType declared as String.
-            _param.DbType = System.Data.DbType.String;
+            // The DateTime value is sent with its DbType declared as DateTime.
+            _param.DbType = System.Data.DbType.DateTime;
             _param.ParameterName = paramname;
             _param.Value = value;
             _Command.Parameters.Add(_param);
