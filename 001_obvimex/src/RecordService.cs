@@ -405,6 +405,7 @@ internal sealed class RecordService
                 {
                     updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043529537));
                     updateBuilder.AddField(StringTable.Get(1043527925), editLineNumber);
+                    updateBuilder.AddField(StringTable.Get(1043514066), editId);
                     updateBuilder.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), lineId, string.Empty);
                     updateBuilder.EndBatch();
                 }
@@ -704,6 +705,7 @@ internal sealed class RecordService
                 {
                     updateBuilder.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043529537));
                     updateBuilder.AddField(StringTable.Get(1043527925), editLineNumber);
+                    updateBuilder.AddField(StringTable.Get(1043514066), editId);
                     updateBuilder.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), lineId, string.Empty);
                     updateBuilder.EndBatch();
                 }
