@@ -500,7 +500,7 @@ internal sealed partial class SalesDocumentProcessor
             decimal creditAmount = ValueConverter.ToDecimal(header[StringTable.Get(1043573501)]);
             string warehouse = ValueConverter.ToText(header[StringTable.Get(1043521571)]);
             totalsService.AccumulateTotals(this.chargeKey1, this.chargeKey2, this.chargeKey3, this.chargeKey4, ref this.chargeRate1, ref this.chargeRate2, ref this.chargeRate3, ref this.chargeRate4, ref this.chargeMode1, ref this.chargeMode2, ref this.chargeMode3, ref this.chargeMode4, ref this.chargeBasis1, ref this.chargeBasis2, ref this.chargeBasis3, ref this.chargeBasis4);
-            this.CalculateCharges(headerTable, ValueConverter.ToDecimal(header[StringTable.Get(1043521967)]));
+            this.CalculateCharges(lineTable, ValueConverter.ToDecimal(header[StringTable.Get(1043521967)]));
 
             CommandBuilder builder = new CommandBuilder();
             builder.BeginTransaction();
@@ -679,7 +679,9 @@ internal sealed partial class SalesDocumentProcessor
             this.lineIndex++;
             journal.WriteAmountLine(account4, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043573501)]), ref this.lineIndex, ref builder);
             this.lineIndex++;
-            journal.WriteAmountLine(account12, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043577808)]), ref this.lineIndex, ref builder);
+            journal.WriteAmountLine(account10, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043577750)]), ref this.lineIndex, ref builder);
+            this.lineIndex++;
+            journal.WriteAmountLine(account11, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043577735)]), ref this.lineIndex, ref builder);
             this.lineIndex++;
             journal.WriteAmountLine(account12, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043577808)]), ref this.lineIndex, ref builder);
             this.lineIndex++;
@@ -765,7 +767,7 @@ internal sealed partial class SalesDocumentProcessor
             decimal creditAmount = ValueConverter.ToDecimal(header[StringTable.Get(1043573501)]);
             string warehouse = ValueConverter.ToText(header[StringTable.Get(1043521571)]);
             totalsService.AccumulateTotals(this.chargeKey1, this.chargeKey2, this.chargeKey3, this.chargeKey4, ref this.chargeRate1, ref this.chargeRate2, ref this.chargeRate3, ref this.chargeRate4, ref this.chargeMode1, ref this.chargeMode2, ref this.chargeMode3, ref this.chargeMode4, ref this.chargeBasis1, ref this.chargeBasis2, ref this.chargeBasis3, ref this.chargeBasis4);
-            this.CalculateCharges(headerTable, ValueConverter.ToDecimal(header[StringTable.Get(1043521967)]));
+            this.CalculateCharges(lineTable, ValueConverter.ToDecimal(header[StringTable.Get(1043521967)]));
 
             CommandBuilder builder = new CommandBuilder();
             builder.BeginTransaction();
@@ -990,6 +992,7 @@ internal sealed partial class SalesDocumentProcessor
                 {
                     builder.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043552914));
                     builder.AddField(StringTable.Get(1043527925), lineNo);
+                    builder.AddField(StringTable.Get(1043514066), documentNo);
                     builder.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), lineKey, string.Empty);
                     builder.EndBatch();
                     if (lineType.Equals(StringTable.Get(1043547574)))
@@ -1050,7 +1053,9 @@ internal sealed partial class SalesDocumentProcessor
             this.lineIndex++;
             journal.WriteAmountLine(account4, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043573501)]), ref this.lineIndex, ref builder);
             this.lineIndex++;
-            journal.WriteAmountLine(account12, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043577808)]), ref this.lineIndex, ref builder);
+            journal.WriteAmountLine(account10, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043577750)]), ref this.lineIndex, ref builder);
+            this.lineIndex++;
+            journal.WriteAmountLine(account11, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043577735)]), ref this.lineIndex, ref builder);
             this.lineIndex++;
             journal.WriteAmountLine(account12, StringTable.Get(1043513410), ValueConverter.ToDecimal(header[StringTable.Get(1043577808)]), ref this.lineIndex, ref builder);
             this.lineIndex++;
