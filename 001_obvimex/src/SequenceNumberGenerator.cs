@@ -113,7 +113,7 @@ internal sealed class SequenceNumberGenerator
         }
         catch (Exception)
         {
-
+            throw;
         }
         dbMan = null;
 
