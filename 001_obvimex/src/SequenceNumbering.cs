@@ -137,14 +137,16 @@ internal sealed class SequenceNumbering
         appData.UpdateCondition(VariableStatement.sqlModuleCode, VariableStatement.sqlNumberic, XModCode, VariableStatement.sqlAnd);
         appData.UpdateCondition(VariableStatement.sqlCompanyCode, VariableStatement.sqlNumberic, AppConfig.SystemUserName, string.Empty);
 
-        // A failed counter update is swallowed, so the same value can be issued again on the next
-        // build.
+        // A failed counter update is passed on to the caller, so the value is not issued without
+        // being stored.
         try
         {
             appData.ExecuteCommand();
         }
         catch (Exception)
         {
+            appData = null;
+            throw;
         }
 
         appData = null;

@@ -46,6 +46,13 @@ public class BusinessTests
         data.ExecuteSQLQueryToDataTable("docno_setting", ref row, true);
         Assert.Equal(42L, row.Rows[0]["next_no"]);
         Assert.Equal(number, row.Rows[0]["last_no"]);
+
+        // A counter update that the database refuses issues no number, as the next build would
+        // read the old counter and issue the same one again.
+        Pelvonor.Database.XData limit = new Pelvonor.Database.XData(DatabaseContext.Connection);
+        limit.SQLCommand = "ALTER TABLE docno_setting ADD CHECK (next_no <= 42)";
+        limit.ExecuteSQLNonQuery();
+        Assert.Throws<Pelvonor.Database.XDBException>(() => new SequenceNumbering("SO").BuildNumber());
         DatabaseContext.CloseConnection();
     }
 
