@@ -43,7 +43,7 @@ namespace obvimex {
 			this.SetTag(v_.GetTag());
 			switch (v_.GetKind()) {
 				case 9:
-					SetValue(Convert.ToChar(((BoolVariant)v_).GetFlag()));
+					SetValue((char) Convert.ToInt32(((BoolVariant)v_).GetFlag()));
 					break;
 				case 20:
 					// These casts are unchecked and keep the low 16 bits. For example, 65601
