@@ -70,7 +70,7 @@ end = System.DateTime.Now;
 startMonth = 0;endMonth = 0;month = date.Month;year = date.Year;fromMonth =0;fromYear = 0;toYear = 0;
 GetCurrentAndNextMonth(out startMonth,out endMonth );
 if ( month == startMonth || month ==12)
-{ fromMonth = startMonth; fromYear = year; toYear = year; } 
+{ fromMonth = startMonth; fromYear = year; toYear = endMonth < startMonth ? year + 1 : year; } 
 else if ( month== endMonth ) { fromMonth = startMonth; fromYear =year-1 ; toYear = year; } 
 else if ( month < startMonth && month < endMonth ) { fromMonth = startMonth; fromYear = year-1;  toYear = year; } 
 else if ( month > startMonth && month <=12 ) { fromMonth = startMonth; fromYear =year;  toYear = year; } 
