@@ -119,7 +119,7 @@ namespace obvimex.Utils
         private void job_dataset_assign_row()
         {
             DataTable dt = dataset.Tables[_tabelname];
-            if ( _listvalue.Count > 0 )
+            if ( _listvalue != null && _listvalue.Count > 0 )
             {
                 DataRow dr = dt.NewRow();
                 
