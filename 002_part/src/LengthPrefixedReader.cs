@@ -62,8 +62,8 @@ internal sealed class LengthPrefixedReader : ByteSource
     }
 
     /// <summary>
-    /// A null count fills to the end of the buffer. The loop stops when Read returns 0, leaving any
-    /// unfilled bytes zero.
+    /// A null count fills to the end of the buffer. The loop stops when Read returns 0, and an
+    /// exception is thrown if any bytes are still unfilled.
     /// </summary>
     private static void ReadFully(ReadableSource source, byte[] buffer, int offset, int? count)
     {
@@ -73,6 +73,10 @@ internal sealed class LengthPrefixedReader : ByteSource
         {
             offset += read;
             remaining -= read;
+        }
+        if (remaining > 0)
+        {
+            throw new EndOfStreamException("Unexpected end of stream");
         }
     }
 }
