@@ -30,7 +30,9 @@ internal static class XxteaCipher {
 
         // A key shorter than 16 bytes leaves the higher key words zero.
         uint[] k = new uint[4];
-        ToUInt32Array(key, 0, key.Length, k, 0);
+        byte[] paddedKey = new byte[16];
+        Array.Copy(key, paddedKey, key.Length);
+        ToUInt32Array(paddedKey, 0, paddedKey.Length, k, 0);
 
         EncryptBlock(v, k);
         ToByteArray(v, 0, v.Length, buffer, offset);
