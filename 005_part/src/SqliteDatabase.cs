@@ -214,8 +214,8 @@ internal sealed class SqliteDatabase
     }
 
     /// <summary>
-    /// Starts one statement of a batch. Call ResetBuffers first: EndBatch and ExecuteBatch set the
-    /// condition lists to null, and only ResetBuffers recreates them.
+    /// Starts one statement of a batch. Call ResetBuffers first. The column and condition lists are
+    /// recreated here for each statement.
     /// </summary>
     public void BeginBatch(BatchKind kind, string table)
     {
@@ -226,6 +226,10 @@ internal sealed class SqliteDatabase
         this.batchKind = kind;
         this.columnNames = new ArrayList();
         this.columnValues = new ArrayList();
+        this.conditionColumns = new ArrayList();
+        this.conditionValues = new ArrayList();
+        this.conditionOperators = new ArrayList();
+        this.conditionJoins = new ArrayList();
         this.tableName = table;
     }
 
