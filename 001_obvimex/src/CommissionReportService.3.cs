@@ -419,7 +419,7 @@ internal sealed partial class CommissionReportService
             }
             // An update is refused when the document's outstanding amount exceeds the received
             // advance.
-            if (balances.GetBalance(documentNo) > advanceAmount)
+            if (balances.GetBalance(originalDocumentNo) > advanceAmount)
             {
                 JSONResult = StringTable.Get(1043577278);
                 return JSONResult;
@@ -698,6 +698,7 @@ internal sealed partial class CommissionReportService
                     command.AddField(StringTable.Get(1043495082), lineCost);
                     command.AddField(StringTable.Get(1043526518), DateTime.Now);
                     command.EndBatch();
+                    sales.QueueTransferEntries(ValueConverter.ToText(detail[StringTable.Get(1043579422)]), locationCode, ValueConverter.ToText(detail[StringTable.Get(1043522239)]), ValueConverter.ToDecimal(detail[StringTable.Get(1043582376)]), decimal.Zero, ValueConverter.ToDecimal(detail[StringTable.Get(1043513866)]), ref command);
                     sales.QueueFlaggedRecord(itemCode, branchCode, unitCode, decimal.MinusOne * quantity, lineCost, lineReference, false, ref command);
                     sales.QueueDatedTypeRecord(newLineId, documentNo, documentDate, documentType, lineReference, branchCode, ValueConverter.ToText(detail[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(detail[StringTable.Get(1043521770)]), ValueConverter.ToText(detail[StringTable.Get(1043522120)]), lineCost, ref command);
                 }
@@ -705,6 +706,7 @@ internal sealed partial class CommissionReportService
                 {
                     command.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043496764));
                     command.AddField(StringTable.Get(1043527925), lineNo);
+                    command.AddField(StringTable.Get(1043514066), documentNo);
                     command.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), lineId, string.Empty);
                     command.EndBatch();
                     // An untouched line only has its line number updated. Its dated record is

@@ -411,7 +411,7 @@ internal sealed partial class CommissionReportService
       }
       // An update is refused when the amount already settled against the original document is more
       // than the new paid amount.
-      if (balances.GetBalance(documentNo) > paidAmount)
+      if (balances.GetBalance(originalNo) > paidAmount)
       {
         result = StringTable.Get(1043577278);
         return result;
@@ -682,8 +682,9 @@ internal sealed partial class CommissionReportService
           command.AddField(StringTable.Get(1043526518), DateTime.Now);
           command.EndBatch();
 
-          // An added line moves stock out by its negated quantity, as on insert, but it queues no
-          // transfer entries.
+          // An added line queues its transfer entries and moves stock out by its negated quantity,
+          // as on insert.
+          sales.QueueTransferEntries(ValueConverter.ToText(line[StringTable.Get(1043579422)]), stockAccount, ValueConverter.ToText(line[StringTable.Get(1043522239)]), ValueConverter.ToDecimal(line[StringTable.Get(1043582376)]), decimal.Zero, ValueConverter.ToDecimal(line[StringTable.Get(1043513866)]), ref command);
           sales.QueueFlaggedRecord(productCode, warehouse, productGroup, decimal.MinusOne * quantity, unitValue, lineSalesman, false, ref command);
           sales.QueueDatedTypeRecord(newLineId, documentNo, documentDate, branchCode, lineSalesman, warehouse,
                                      ValueConverter.ToText(line[StringTable.Get(1043522190)]),
@@ -693,9 +694,10 @@ internal sealed partial class CommissionReportService
         }
         else
         {
-          // unchanged line only gets its new position
+          // unchanged line gets its new position and the document number
           command.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043496764));
           command.AddField(StringTable.Get(1043527925), lineNo);
+          command.AddField(StringTable.Get(1043514066), documentNo);
           command.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), lineId, string.Empty);
           command.EndBatch();
           // Unchanged lines keep their stored dated record unless the document number changed or

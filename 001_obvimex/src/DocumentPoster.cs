@@ -741,9 +741,10 @@ sealed class DocumentPoster {
      _clak.QueueFlaggedRecord(_goodGroup, _partnerCode, _unit, _qty, _rate, _lineAuditKey, false, ref _iParam);
     }
     else {
-     //unchanged line, only the line number is renewed
+     //unchanged line, the line number and the document number are renewed
      _iParam.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043489061));
      _iParam.AddField(StringTable.att(1043527925), _lineCount);
+     _iParam.AddField(StringTable.att(1043514066), _strDocNo);
      _iParam.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), _lineKey, string.Empty);
      _iParam.EndBatch();
      if (_statusPending) {

@@ -1259,6 +1259,7 @@ internal sealed class LedgerService
                 {
                     ipLedEdit.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043489061));
                     ipLedEdit.AddField(StringTable.Get(1043527925), maxDTLIndex);
+                    ipLedEdit.AddField(StringTable.Get(1043514066), edit_reference_number);
                     ipLedEdit.AddCondition(StringTable.Get(1043514087), StringTable.Get(1043515119), str22, string.Empty);
                     ipLedEdit.EndBatch();
                 }
@@ -1274,7 +1275,7 @@ internal sealed class LedgerService
                 PostDistributedDetails(ref ipLedEdit, edit_reference_number, tbl_lines, this.m_tbAccntDtlsOriginal, decimal.Zero, ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521866)]), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521896)]));
             }
 
-            objSales.QueueRemoveEntries(edit_reference_number, str_tsnc_type, ref ipLedEdit);
+            objSales.QueueRemoveEntries(str_old_reference, str_tsnc_type, ref ipLedEdit);
             if (dec_paid_amt != decimal.Zero)
             {
                 objSales.QueueAddEntry(edit_reference_number, strAccnt4, dtEntryDate, str_tsnc_type, dec_paid_amt, str_pay_accnt, str_party_code, StringTable.Get(1043593719), ref ipLedEdit);

@@ -470,6 +470,7 @@ internal sealed class PagedReportService
                 {
                     IC.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.att(1043522200));
                     IC.AddField(StringTable.att(1043527925), iLine);
+                    IC.AddField(StringTable.att(1043514066), sUniqID);
                     IC.AddCondition(StringTable.att(1043514087), StringTable.att(1043515119), sDetailID, string.Empty);
                     IC.EndBatch();
                 }
