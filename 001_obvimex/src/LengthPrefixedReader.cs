@@ -59,5 +59,9 @@ internal sealed class LengthPrefixedReader : LayeredCipher
             offset += read;
             remaining -= read;
         }
+        if (remaining > 0)
+        {
+            throw new EndOfStreamException("Unexpected end of stream");
+        }
     }
 }
