@@ -143,7 +143,7 @@ internal sealed partial class CommissionReportService
             {
                 ldr = gd.NewRow();
                 ldr[StringTable.att(1043516248)] = ls_pbl_vrbls_cmpos_id;
-                ldr[StringTable.att(1043527249)] = (int)1;
+                ldr[StringTable.att(1043527249)] = 1;
                 ldr[StringTable.att(1043527210)] = "Import rows could not be read.";
                 gd.Rows.Add(ldr);
                 continue;
@@ -177,7 +177,7 @@ internal sealed partial class CommissionReportService
             {
                 ldr = gd.NewRow();
                 ldr[StringTable.att(1043516248)] = ls_pbl_vrbls_cmpos_id;
-                ldr[StringTable.att(1043527249)] = (int)1;
+                ldr[StringTable.att(1043527249)] = 1;
                 ldr[StringTable.att(1043527210)] = ls_resultado_proceso;
                 gd.Rows.Add(ldr);
                 continue;

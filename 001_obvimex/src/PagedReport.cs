@@ -236,7 +236,6 @@ internal sealed class PagedReport
                 decimal quantity = ValueConverter.ToDecimal(detailRow[StringTable.Get(1043521770)]);
                 string stateValue = ValueConverter.ToText(detailRow[StringTable.Get(1043521749)]);
                 decimal scaledValue = cls_apInWare.FetchScaledValue(productCode, productProdSpec, decimal.One, ref sqlClsDb);
-                decimal convertedValue = ValueConverter.ToDecimal(scaledValue);
 
                 sqlClsDb.StartNamedBatch(CommandBuilder.CommandKind.Update, mainTableName);
                 sqlClsDb.AddField(StringTable.Get(1043514066), ownerId);
@@ -256,7 +255,7 @@ internal sealed class PagedReport
 
                 // The old quantity is passed negated alongside the new quantity, so the transfer
                 // record carries both the reversal and the replacement.
-                cls_apInWare.QueueFlaggedDetailRecord(productCode, targetCode, sourceCode, decimal.MinusOne * oldQty, convertedValue,
+                cls_apInWare.QueueFlaggedDetailRecord(productCode, targetCode, sourceCode, decimal.MinusOne * oldQty, scaledValue,
                     storeHourseCode, productProdSpec, quantity, scaledValue, stateValue, false, ref sqlClsDb);
 
                 string saleId = ValueConverter.ToText(detailRow[StringTable.Get(1043469026)]);
