@@ -30,7 +30,7 @@ internal sealed class AccessChecker {
         xINVMOVID,
         xPCODEID,
     }
-    public bool biu(string module, AccessChecker.PostingMode mode, out string message) {
+    public bool HasAccess(string module, AccessChecker.PostingMode mode, out string message) {
         object[] args = new object[4];
         args[0] = this;
         args[1] = module;

@@ -109,7 +109,7 @@ internal sealed partial class CommissionReportService
         // Any action value other than insert or update falls through and returns the empty result.
         if (action == ValueConverter.AddMode)
         {
-            if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Create, out accessMessage))
+            if (!access.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.Create, out accessMessage))
             {
                 JSONResult = StringTable.Get(1043521496) + accessMessage;
                 return JSONResult;
@@ -144,7 +144,7 @@ internal sealed partial class CommissionReportService
             DateTime documentDate = ValueConverter.ToDateTime(header[StringTable.Get(1043514035)]);
             // Holding this right replaces the client's date with the server date. The replaced
             // date is the one used for the header, stock records and journal.
-            if (access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.UseServerDate, out accessMessage))
+            if (access.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.UseServerDate, out accessMessage))
             {
                 documentDate = sales.ReadServerDate();
             }
@@ -398,7 +398,7 @@ internal sealed partial class CommissionReportService
         }
         else if (action == ValueConverter.EditMode)
         {
-            if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessMessage))
+            if (!access.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessMessage))
             {
                 JSONResult = StringTable.Get(1043521496) + accessMessage;
                 return JSONResult;

@@ -90,7 +90,7 @@ internal sealed partial class CommissionReportService
 
         if (transactionType == ValueConverter.AddMode)
         {
-            if (!access.biu(StringTable.Get(1043572181), AccessChecker.PostingMode.Add, out accessError))
+            if (!access.HasAccess(StringTable.Get(1043572181), AccessChecker.PostingMode.Add, out accessError))
             {
                 return StringTable.Get(1043521496) + accessError;
             }
@@ -120,7 +120,7 @@ internal sealed partial class CommissionReportService
 
             DateTime documentDate = ValueConverter.ToDateTime(row[StringTable.Get(1043514035)]);
 
-            if (access.biu(StringTable.Get(1043572181), AccessChecker.PostingMode.ServerDate, out accessError))
+            if (access.HasAccess(StringTable.Get(1043572181), AccessChecker.PostingMode.ServerDate, out accessError))
             {
                 // Set to server time
                 documentDate = sales.ReadServerDate();
@@ -331,7 +331,7 @@ internal sealed partial class CommissionReportService
         }
         else if (transactionType == ValueConverter.EditMode)
         {
-            if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessError))
+            if (!access.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessError))
             {
                 return StringTable.Get(1043521496) + accessError;
             }

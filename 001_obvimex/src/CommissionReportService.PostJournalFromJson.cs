@@ -174,7 +174,7 @@ sealed partial class CommissionReportService
 		if (iDocType == ValueConverter.AddMode)
 		{
 			// Insert
-			if (iSU.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Create, out sErr) == false)
+			if (iSU.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.Create, out sErr) == false)
 			{
 				sRet = StringTable.Get(1043521496) + sErr;
 				return sRet;
@@ -455,7 +455,7 @@ sealed partial class CommissionReportService
 		}
 		else if (iDocType == ValueConverter.EditMode)
 		{
-			if (iSU.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Modify, out sErr) == false)
+			if (iSU.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.Modify, out sErr) == false)
 			{
 				sRet = StringTable.Get(1043521496) + sErr;
 				return sRet;

@@ -112,7 +112,7 @@ internal sealed partial class CommissionReportService
     if (action == ValueConverter.AddMode)
     {
       // new document
-      if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Add, out accessError))
+      if (!access.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.Add, out accessError))
       {
         result = StringTable.Get(1043521496) + accessError;
         return result;
@@ -386,7 +386,7 @@ internal sealed partial class CommissionReportService
     else if (action == ValueConverter.EditMode)
     {
       // changed document
-      if (!access.biu(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessError))
+      if (!access.HasAccess(StringTable.Get(1043478466), AccessChecker.PostingMode.Edit, out accessError))
       {
         result = StringTable.Get(1043521496) + accessError;
         return result;

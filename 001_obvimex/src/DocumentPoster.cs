@@ -524,7 +524,7 @@ sealed class DocumentPoster {
 
   if (_reqMode == ValueConverter.AddMode) {
    //new document
-   if (!_access.biu(StringTable.att(1043492115), AccessChecker.PostingMode.Create, out _accessMsg)) {
+   if (!_access.HasAccess(StringTable.att(1043492115), AccessChecker.PostingMode.Create, out _accessMsg)) {
     _ret = StringTable.att(1043521496) + _accessMsg;
     return _ret;
    }
@@ -539,7 +539,7 @@ sealed class DocumentPoster {
     return _ret;
    }
    DateTime _docDate = ValueConverter.ToDateTime(_drHead[StringTable.att(1043514035)]);
-   if (_access.biu(StringTable.att(1043492115), AccessChecker.PostingMode.ServerDate, out _accessMsg)) {
+   if (_access.HasAccess(StringTable.att(1043492115), AccessChecker.PostingMode.ServerDate, out _accessMsg)) {
     _docDate = _clak.ReadServerDate();
    }
    string _partnerCode = ValueConverter.ToText(_drHead[StringTable.att(1043529480)]);
@@ -555,7 +555,7 @@ sealed class DocumentPoster {
    _iParam.AddField(StringTable.att(1043514066), _strDocNo);
    _iParam.AddField(StringTable.att(1043529535), ValueConverter.ToText(_drHead[StringTable.att(1043529535)]));
    _iParam.AddField(StringTable.att(1043521627), ValueConverter.ToText(_drHead[StringTable.att(1043521627)]));
-   _iParam.AddField(StringTable.att(1043529518), ValueConverter.lu(_drHead[StringTable.att(1043529518)], StringTable.att(1043492098)));
+   _iParam.AddField(StringTable.att(1043529518), ValueConverter.ValueOrDefault(_drHead[StringTable.att(1043529518)], StringTable.att(1043492098)));
    _iParam.AddField(StringTable.att(1043521749), ValueConverter.ToText(_drHead[StringTable.att(1043521749)]));
    _iParam.AddField(StringTable.att(1043492064), ValueConverter.ToText(_drHead[StringTable.att(1043492064)]));
    _iParam.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521730)]));
@@ -618,7 +618,7 @@ sealed class DocumentPoster {
   }
   else if (_reqMode == ValueConverter.EditMode) {
    //changed document
-   if (!_access.biu(StringTable.att(1043492115), AccessChecker.PostingMode.Edit, out _accessMsg)) {
+   if (!_access.HasAccess(StringTable.att(1043492115), AccessChecker.PostingMode.Edit, out _accessMsg)) {
     _ret = StringTable.att(1043521496) + _accessMsg;
     return _ret;
    }
@@ -645,7 +645,7 @@ sealed class DocumentPoster {
    _iParam.AddField(StringTable.att(1043514066), _strDocNo);
    _iParam.AddField(StringTable.att(1043529535), ValueConverter.ToText(_drHead[StringTable.att(1043529535)]));
    _iParam.AddField(StringTable.att(1043521627), ValueConverter.ToText(_drHead[StringTable.att(1043521627)]));
-   _iParam.AddField(StringTable.att(1043529518), ValueConverter.lu(_drHead[StringTable.att(1043529518)], StringTable.att(1043492098)));
+   _iParam.AddField(StringTable.att(1043529518), ValueConverter.ValueOrDefault(_drHead[StringTable.att(1043529518)], StringTable.att(1043492098)));
    _iParam.AddField(StringTable.att(1043521749), ValueConverter.ToText(_drHead[StringTable.att(1043521749)]));
    _iParam.AddField(StringTable.att(1043492064), ValueConverter.ToText(_drHead[StringTable.att(1043492064)]));
    _iParam.AddField(StringTable.att(1043521730), ValueConverter.ToDecimal(_drHead[StringTable.att(1043521730)]));

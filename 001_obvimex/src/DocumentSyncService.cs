@@ -296,7 +296,7 @@ internal sealed class DocumentSyncService {
         accessChecker = new AccessChecker();
         accessError = string.Empty;
         if (action == ValueConverter.AddMode) {
-            if (!accessChecker.biu(StringTable.att(1043495157), AccessChecker.PostingMode.NewInvoice, out accessError)) {
+            if (!accessChecker.HasAccess(StringTable.att(1043495157), AccessChecker.PostingMode.NewInvoice, out accessError)) {
                 result = StringTable.att(1043521496) + accessError;
                 return result;
             }
@@ -319,7 +319,7 @@ internal sealed class DocumentSyncService {
 
             documentDate = ValueConverter.ToDateTime(newHeader[StringTable.att(1043514035)]);
             // When this permission is granted, the client's date is replaced by the server date.
-            if (accessChecker.biu(StringTable.att(1043495157), AccessChecker.PostingMode.Peritaan, out accessError)) {
+            if (accessChecker.HasAccess(StringTable.att(1043495157), AccessChecker.PostingMode.Peritaan, out accessError)) {
                 documentDate = repository.ReadServerDate();
             }
 
@@ -413,7 +413,7 @@ internal sealed class DocumentSyncService {
         // change. Lines missing from the request are reversed and deleted first, then each request
         // line is applied according to its status.
         if (action == ValueConverter.EditMode) {
-            if (!accessChecker.biu(StringTable.att(1043495157), AccessChecker.PostingMode.InvoiceEdit, out accessError)) {
+            if (!accessChecker.HasAccess(StringTable.att(1043495157), AccessChecker.PostingMode.InvoiceEdit, out accessError)) {
                 result = StringTable.att(1043521496) + accessError;
                 return result;
             }

@@ -537,7 +537,7 @@ internal sealed class JournalPostingService
     accessMessage = string.Empty;
     if (transactionType == ValueConverter.AddMode)
     {
-      if (!accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.Insert, out accessMessage))
+      if (!accessChecker.HasAccess(StringTable.att(1043478122), AccessChecker.PostingMode.Insert, out accessMessage))
       {
         result = string.Concat(StringTable.att(1043521496), accessMessage);
         return result;
@@ -646,7 +646,7 @@ internal sealed class JournalPostingService
     }
     else if (transactionType == ValueConverter.EditMode)
     {
-      if (!accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.Update, out accessMessage))
+      if (!accessChecker.HasAccess(StringTable.att(1043478122), AccessChecker.PostingMode.Update, out accessMessage))
       {
         result = string.Concat(StringTable.att(1043521496), accessMessage);
         return result;
@@ -896,7 +896,7 @@ internal sealed class JournalPostingService
     accessMessage = string.Empty;
     if (transactionType == ValueConverter.AddMode)
     {
-      if (!accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.Insert, out accessMessage))
+      if (!accessChecker.HasAccess(StringTable.att(1043478122), AccessChecker.PostingMode.Insert, out accessMessage))
       {
         result = string.Concat(StringTable.att(1043521496), accessMessage);
         return result;
@@ -914,7 +914,7 @@ internal sealed class JournalPostingService
         return result;
       }
       recordDate = ValueConverter.ToDateTime(addRow[StringTable.att(1043514035)]);
-      if (accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.UseServerDate, out accessMessage))
+      if (accessChecker.HasAccess(StringTable.att(1043478122), AccessChecker.PostingMode.UseServerDate, out accessMessage))
       {
         recordDate = salesRepository.ReadServerDate();
       }
@@ -1009,7 +1009,7 @@ internal sealed class JournalPostingService
     }
     else if (transactionType == ValueConverter.EditMode)
     {
-      if (!accessChecker.biu(StringTable.att(1043478122), AccessChecker.PostingMode.Update, out accessMessage))
+      if (!accessChecker.HasAccess(StringTable.att(1043478122), AccessChecker.PostingMode.Update, out accessMessage))
       {
         result = string.Concat(StringTable.att(1043521496), accessMessage);
         return result;

@@ -363,7 +363,7 @@ internal sealed class LedgerPostingService
 
         if (formStamp == ValueConverter.AddMode)
         {
-            if (!access.biu(accessKey, AccessChecker.PostingMode.Add, out accessMessage))
+            if (!access.HasAccess(accessKey, AccessChecker.PostingMode.Add, out accessMessage))
             {
                 return StringTable.Get(1043521496) + accessMessage;
             }
@@ -382,7 +382,7 @@ internal sealed class LedgerPostingService
             }
 
             var documentDate = ValueConverter.ToDateTime(drHeader[StringTable.Get(1043514035)]);
-            if (extendedRules && access.biu(accessKey, AccessChecker.PostingMode.ServerDate, out accessMessage))
+            if (extendedRules && access.HasAccess(accessKey, AccessChecker.PostingMode.ServerDate, out accessMessage))
             {
                 documentDate = sales.ReadServerDate();
             }
@@ -450,7 +450,7 @@ internal sealed class LedgerPostingService
         }
         else if (formStamp == ValueConverter.EditMode)
         {
-            if (!access.biu(accessKey, AccessChecker.PostingMode.Edit, out accessMessage))
+            if (!access.HasAccess(accessKey, AccessChecker.PostingMode.Edit, out accessMessage))
             {
                 return StringTable.Get(1043521496) + accessMessage;
             }

@@ -228,7 +228,7 @@ internal sealed class LedgerReportService
         if (operacion == ValueConverter.AddMode) {
             // ---------------------------------
             // NUEVO DOCUMENTO
-            if (!acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.Create, out errAcceso)) {
+            if (!acceso.HasAccess(StringTable.Get(1043478525), AccessChecker.PostingMode.Create, out errAcceso)) {
                 result = StringTable.Get(1043521496) + errAcceso;
                 return result;
             }
@@ -330,7 +330,7 @@ internal sealed class LedgerReportService
         } else if (operacion == ValueConverter.EditMode) {
             // ---------------------------------
             // MODIFICAR DOCUMENTO
-            if (!acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.Edit, out errAcceso)) {
+            if (!acceso.HasAccess(StringTable.Get(1043478525), AccessChecker.PostingMode.Edit, out errAcceso)) {
                 result = StringTable.Get(1043521496) + errAcceso;
                 return result;
             }
@@ -546,7 +546,7 @@ internal sealed class LedgerReportService
         if (operacion == ValueConverter.AddMode) {
             // ---------------------------------
             // NUEVO DOCUMENTO
-            if (!acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.Create, out errAcceso)) {
+            if (!acceso.HasAccess(StringTable.Get(1043478525), AccessChecker.PostingMode.Create, out errAcceso)) {
                 result = StringTable.Get(1043521496) + errAcceso;
                 return result;
             }
@@ -561,7 +561,7 @@ internal sealed class LedgerReportService
                 return result;
             }
             DateTime fecha = ValueConverter.ToDateTime(cabecera[StringTable.Get(1043514035)]);
-            if (acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.ServerDate, out errAcceso)) {
+            if (acceso.HasAccess(StringTable.Get(1043478525), AccessChecker.PostingMode.ServerDate, out errAcceso)) {
                 fecha = ventas.ReadServerDate();
             }
             string entidad = ValueConverter.ToText(cabecera[StringTable.Get(1043529480)]);
@@ -655,7 +655,7 @@ internal sealed class LedgerReportService
         } else if (operacion == ValueConverter.EditMode) {
             // ---------------------------------
             // MODIFICAR DOCUMENTO
-            if (!acceso.biu(StringTable.Get(1043478525), AccessChecker.PostingMode.Edit, out errAcceso)) {
+            if (!acceso.HasAccess(StringTable.Get(1043478525), AccessChecker.PostingMode.Edit, out errAcceso)) {
                 result = StringTable.Get(1043521496) + errAcceso;
                 return result;
             }

@@ -852,7 +852,7 @@ internal sealed class LedgerService
 
         if (edittagcg == ValueConverter.AddMode)
         {
-            if (!objLoVoucher.biu(StringTable.Get(1043478074), AccessChecker.PostingMode.Create, out localErrMsg))
+            if (!objLoVoucher.HasAccess(StringTable.Get(1043478074), AccessChecker.PostingMode.Create, out localErrMsg))
             {
                 displayMsg = StringTable.Get(1043521496) + localErrMsg;
                 return displayMsg;
@@ -1046,7 +1046,7 @@ internal sealed class LedgerService
         }
         else if (edittagcg == ValueConverter.EditMode)
         {
-            if (!objLoVoucher.biu(StringTable.Get(1043478074), AccessChecker.PostingMode.Modify, out localErrMsg))
+            if (!objLoVoucher.HasAccess(StringTable.Get(1043478074), AccessChecker.PostingMode.Modify, out localErrMsg))
             {
                 displayMsg = StringTable.Get(1043521496) + localErrMsg;
                 return displayMsg;

@@ -211,7 +211,7 @@ sealed class PageQueryService2
 
 		if( mode == ValueConverter.AddMode )
 		{
-			if( !access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.Add, out accessMessage ) )
+			if( !access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.Add, out accessMessage ) )
 			{
 				return StringTable.Get(1043521496) + accessMessage;
 			}
@@ -301,7 +301,7 @@ sealed class PageQueryService2
 		}
 		else if( mode == ValueConverter.EditMode )
 		{
-			if( !access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.Edit, out accessMessage ) )
+			if( !access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.Edit, out accessMessage ) )
 			{
 				return StringTable.Get(1043521496) + accessMessage;
 			}
@@ -472,7 +472,7 @@ sealed class PageQueryService2
 
 		if( mode == ValueConverter.AddMode )
 		{
-			if( !access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.Add, out accessMessage ) )
+			if( !access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.Add, out accessMessage ) )
 			{
 				return StringTable.Get(1043521496) + accessMessage;
 			}
@@ -492,7 +492,7 @@ sealed class PageQueryService2
 			}
 
 			DateTime entryDate = ValueConverter.ToDateTime( head[StringTable.Get(1043514035)] );
-			if( access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.UseServerDate, out accessMessage ) )
+			if( access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.UseServerDate, out accessMessage ) )
 			{
 				entryDate = repository.ReadServerDate();
 			}
@@ -566,7 +566,7 @@ sealed class PageQueryService2
 		}
 		else if( mode == ValueConverter.EditMode )
 		{
-			if( !access.biu( StringTable.Get(1043528392), AccessChecker.PostingMode.Edit, out accessMessage ) )
+			if( !access.HasAccess( StringTable.Get(1043528392), AccessChecker.PostingMode.Edit, out accessMessage ) )
 			{
 				return StringTable.Get(1043521496) + accessMessage;
 			}

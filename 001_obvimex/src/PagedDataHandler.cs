@@ -229,7 +229,7 @@ sealed class PagedDataHandler
 			System.Data.DataRow scadaRow;
 			if (operationMode == ValueConverter.AddMode)
 			{
-				if (!set.biu(StringTable.Get(1043494904), AccessChecker.PostingMode.Insert, out  msgx))
+				if (!set.HasAccess(StringTable.Get(1043494904), AccessChecker.PostingMode.Insert, out  msgx))
 				{
 					strJSON = StringTable.Get(1043521496) + msgx;
 					return strJSON;
@@ -292,7 +292,7 @@ sealed class PagedDataHandler
 			}
 			else if (operationMode == ValueConverter.EditMode)
 			{
-				if (!set.biu(StringTable.Get(1043494904), AccessChecker.PostingMode.Update, out  msgx))
+				if (!set.HasAccess(StringTable.Get(1043494904), AccessChecker.PostingMode.Update, out  msgx))
 				{
 					strJSON = StringTable.Get(1043521496) + msgx;
 					return strJSON;

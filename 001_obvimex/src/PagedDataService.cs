@@ -250,8 +250,8 @@ internal sealed class PagedDataService
 
         string permissionMessage = string.Empty;
         extraColumns = string.Empty;
-        canViewAll = this.accessChecker.biu(StringTable.Get(1043503710), AccessChecker.PostingMode.View, out permissionMessage);
-        canViewOwn = this.accessChecker.biu(StringTable.Get(1043503694), AccessChecker.PostingMode.View, out permissionMessage);
+        canViewAll = this.accessChecker.HasAccess(StringTable.Get(1043503710), AccessChecker.PostingMode.View, out permissionMessage);
+        canViewOwn = this.accessChecker.HasAccess(StringTable.Get(1043503694), AccessChecker.PostingMode.View, out permissionMessage);
         if (restricted)
         {
             extraColumns = StringTable.Get(1043503712);
@@ -573,7 +573,7 @@ internal sealed class PagedDataService
         string permissionMessage = string.Empty;
         if (mode == ValueConverter.AddMode)
         {
-            if (!checker.biu(StringTable.Get(1043497354), AccessChecker.PostingMode.Add, out permissionMessage))
+            if (!checker.HasAccess(StringTable.Get(1043497354), AccessChecker.PostingMode.Add, out permissionMessage))
             {
                 message = (StringTable.Get(1043521496) + permissionMessage);
                 return message;
@@ -652,7 +652,7 @@ internal sealed class PagedDataService
         {
             return message;
         }
-        if (!checker.biu(StringTable.Get(1043497354), AccessChecker.PostingMode.Edit, out permissionMessage))
+        if (!checker.HasAccess(StringTable.Get(1043497354), AccessChecker.PostingMode.Edit, out permissionMessage))
         {
             message = StringTable.Get(1043521496) + permissionMessage;
             return message;
@@ -754,7 +754,7 @@ internal sealed class PagedDataService
         string permissionMessage = string.Empty;
         if (mode == ValueConverter.AddMode)
         {
-            if (!checker.biu(StringTable.Get(1043497354), AccessChecker.PostingMode.Add, out permissionMessage))
+            if (!checker.HasAccess(StringTable.Get(1043497354), AccessChecker.PostingMode.Add, out permissionMessage))
             {
                 message = StringTable.Get(1043521496) + permissionMessage;
                 return message;
@@ -834,7 +834,7 @@ internal sealed class PagedDataService
         {
             return message;
         }
-        if (!checker.biu(StringTable.Get(1043497354), AccessChecker.PostingMode.Edit, out permissionMessage))
+        if (!checker.HasAccess(StringTable.Get(1043497354), AccessChecker.PostingMode.Edit, out permissionMessage))
         {
             message = StringTable.Get(1043521496) + permissionMessage;
             return message;

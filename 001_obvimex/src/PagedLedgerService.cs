@@ -518,7 +518,7 @@ internal sealed class PagedLedgerService
             var permissionText = string.Empty;
             // The replacement happens before dateLabel and entryDate are derived, so the label,
             // the stored date and the journal date all follow the server's date.
-            if (checker.biu(StringTable.Get(1043470067), AccessChecker.PostingMode.UseServerDate, out permissionText))
+            if (checker.HasAccess(StringTable.Get(1043470067), AccessChecker.PostingMode.UseServerDate, out permissionText))
                 recordDate = sales.ReadServerDate();
 
             dateLabel = StringTable.Get(1043469312) + recordDate.ToString(StringTable.Get(1043469362));

@@ -508,7 +508,7 @@ internal sealed class PagedListService
         // is returned behind the prefix.
         if (iLocType == ValueConverter.AddMode)
         {
-            if (!pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xINVMOVID, out iDocKey))
+            if (!pGT.HasAccess(StringTable.att(1043478030), AccessChecker.PostingMode.xINVMOVID, out iDocKey))
             {
                 psTmp = StringTable.att(1043521496) + iDocKey;
                 return psTmp;
@@ -571,9 +571,9 @@ internal sealed class PagedListService
             pSQL.AddField(StringTable.att(1043514066), sKey);
             pSQL.AddField(StringTable.att(1043529535), ValueConverter.ToText(dr[StringTable.att(1043529535)]));
             pSQL.AddField(StringTable.att(1043521627), ValueConverter.ToText(dr[StringTable.att(1043521627)]));
-            pSQL.AddField(StringTable.att(1043529518), ValueConverter.lu(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
+            pSQL.AddField(StringTable.att(1043529518), ValueConverter.ValueOrDefault(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
             pSQL.AddField(StringTable.att(1043521749), ValueConverter.ToText(dr[StringTable.att(1043521749)]));
-            pSQL.AddField(StringTable.att(1043579223), ValueConverter.lu(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
+            pSQL.AddField(StringTable.att(1043579223), ValueConverter.ValueOrDefault(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
             pSQL.AddField(StringTable.att(1043521587), ValueConverter.ToText(dr[StringTable.att(1043521587)]));
             pSQL.AddField(StringTable.att(1043579206), ValueConverter.ToText(dr[StringTable.att(1043579206)]));
             pSQL.AddField(StringTable.att(1043492064), ValueConverter.ToText(dr[StringTable.att(1043492064)]));
@@ -746,7 +746,7 @@ internal sealed class PagedListService
         }
         else if (iLocType == ValueConverter.EditMode)
         {
-            if (!pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xPOSID, out iDocKey))
+            if (!pGT.HasAccess(StringTable.att(1043478030), AccessChecker.PostingMode.xPOSID, out iDocKey))
             {
                 psTmp = StringTable.att(1043521496) + iDocKey;
                 return psTmp;
@@ -800,9 +800,9 @@ internal sealed class PagedListService
             pSQL.AddField(StringTable.att(1043514066), sKey);
             pSQL.AddField(StringTable.att(1043529535), ValueConverter.ToText(dr[StringTable.att(1043529535)]));
             pSQL.AddField(StringTable.att(1043521627), ValueConverter.ToText(dr[StringTable.att(1043521627)]));
-            pSQL.AddField(StringTable.att(1043529518), ValueConverter.lu(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
+            pSQL.AddField(StringTable.att(1043529518), ValueConverter.ValueOrDefault(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
             pSQL.AddField(StringTable.att(1043521749), ValueConverter.ToText(dr[StringTable.att(1043521749)]));
-            pSQL.AddField(StringTable.att(1043579223), ValueConverter.lu(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
+            pSQL.AddField(StringTable.att(1043579223), ValueConverter.ValueOrDefault(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
             pSQL.AddField(StringTable.att(1043521587), ValueConverter.ToText(dr[StringTable.att(1043521587)]));
             pSQL.AddField(StringTable.att(1043579206), ValueConverter.ToText(dr[StringTable.att(1043579206)]));
             pSQL.AddField(StringTable.att(1043492064), ValueConverter.ToText(dr[StringTable.att(1043492064)]));
@@ -1134,7 +1134,7 @@ internal sealed class PagedListService
 
         if (iLocType == ValueConverter.AddMode)
         {
-            if (!pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xINVMOVID, out iDocKey))
+            if (!pGT.HasAccess(StringTable.att(1043478030), AccessChecker.PostingMode.xINVMOVID, out iDocKey))
             {
                 psTmp = StringTable.att(1043521496) + iDocKey;
                 return psTmp;
@@ -1157,7 +1157,7 @@ internal sealed class PagedListService
             DateTime dtKey = ValueConverter.ToDateTime(dr[StringTable.att(1043514035)]);
             // With this extra permission the document date is taken from the server instead of the
             // request.
-            if (pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xPCODEID, out iDocKey))
+            if (pGT.HasAccess(StringTable.att(1043478030), AccessChecker.PostingMode.xPCODEID, out iDocKey))
                 dtKey = dmo.ReadServerDate();
 
             string sBranch = ValueConverter.ToText(dr[StringTable.att(1043529480)]);
@@ -1198,9 +1198,9 @@ internal sealed class PagedListService
             pSQL.AddField(StringTable.att(1043514066), sKey);
             pSQL.AddField(StringTable.att(1043529535), ValueConverter.ToText(dr[StringTable.att(1043529535)]));
             pSQL.AddField(StringTable.att(1043521627), ValueConverter.ToText(dr[StringTable.att(1043521627)]));
-            pSQL.AddField(StringTable.att(1043529518), ValueConverter.lu(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
+            pSQL.AddField(StringTable.att(1043529518), ValueConverter.ValueOrDefault(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
             pSQL.AddField(StringTable.att(1043521749), ValueConverter.ToText(dr[StringTable.att(1043521749)]));
-            pSQL.AddField(StringTable.att(1043579223), ValueConverter.lu(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
+            pSQL.AddField(StringTable.att(1043579223), ValueConverter.ValueOrDefault(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
             pSQL.AddField(StringTable.att(1043521587), ValueConverter.ToText(dr[StringTable.att(1043521587)]));
             pSQL.AddField(StringTable.att(1043579206), ValueConverter.ToText(dr[StringTable.att(1043579206)]));
             pSQL.AddField(StringTable.att(1043492064), ValueConverter.ToText(dr[StringTable.att(1043492064)]));
@@ -1368,7 +1368,7 @@ internal sealed class PagedListService
         }
         else if (iLocType == ValueConverter.EditMode)
         {
-            if (!pGT.biu(StringTable.att(1043478030), AccessChecker.PostingMode.xPOSID, out iDocKey))
+            if (!pGT.HasAccess(StringTable.att(1043478030), AccessChecker.PostingMode.xPOSID, out iDocKey))
             {
                 psTmp = StringTable.att(1043521496) + iDocKey;
                 return psTmp;
@@ -1420,9 +1420,9 @@ internal sealed class PagedListService
             pSQL.AddField(StringTable.att(1043514066), sKey);
             pSQL.AddField(StringTable.att(1043529535), ValueConverter.ToText(dr[StringTable.att(1043529535)]));
             pSQL.AddField(StringTable.att(1043521627), ValueConverter.ToText(dr[StringTable.att(1043521627)]));
-            pSQL.AddField(StringTable.att(1043529518), ValueConverter.lu(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
+            pSQL.AddField(StringTable.att(1043529518), ValueConverter.ValueOrDefault(dr[StringTable.att(1043529518)], StringTable.att(1043492098)));
             pSQL.AddField(StringTable.att(1043521749), ValueConverter.ToText(dr[StringTable.att(1043521749)]));
-            pSQL.AddField(StringTable.att(1043579223), ValueConverter.lu(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
+            pSQL.AddField(StringTable.att(1043579223), ValueConverter.ValueOrDefault(dr[StringTable.att(1043579223)], StringTable.att(1043492098)));
             pSQL.AddField(StringTable.att(1043521587), ValueConverter.ToText(dr[StringTable.att(1043521587)]));
             pSQL.AddField(StringTable.att(1043579206), ValueConverter.ToText(dr[StringTable.att(1043579206)]));
             pSQL.AddField(StringTable.att(1043492064), ValueConverter.ToText(dr[StringTable.att(1043492064)]));

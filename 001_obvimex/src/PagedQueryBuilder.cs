@@ -279,7 +279,7 @@ internal sealed class PagedQueryBuilder
 
             if (mode == ValueConverter.AddMode)
             {
-                if (!accessChecker.biu(StringTable.att(1043470519), AccessChecker.PostingMode.Create, out accessMessage))
+                if (!accessChecker.HasAccess(StringTable.att(1043470519), AccessChecker.PostingMode.Create, out accessMessage))
                 {
                     result = StringTable.att(1043521496) + accessMessage;
                     return result;
@@ -297,7 +297,7 @@ internal sealed class PagedQueryBuilder
                     return result;
                 }
                 DateTime docDate = ValueConverter.ToDateTime(header[StringTable.att(1043514035)]);
-                if (accessChecker.biu(StringTable.att(1043470519), AccessChecker.PostingMode.ServerDate, out accessMessage))
+                if (accessChecker.HasAccess(StringTable.att(1043470519), AccessChecker.PostingMode.ServerDate, out accessMessage))
                 {
                     docDate = repository.ReadServerDate();
                 }
@@ -394,7 +394,7 @@ internal sealed class PagedQueryBuilder
             }
             else if (mode == ValueConverter.EditMode)
             {
-                if (!accessChecker.biu(StringTable.att(1043470519), AccessChecker.PostingMode.Edit, out accessMessage))
+                if (!accessChecker.HasAccess(StringTable.att(1043470519), AccessChecker.PostingMode.Edit, out accessMessage))
                 {
                     result = StringTable.att(1043521496) + accessMessage;
                     return result;

@@ -160,7 +160,7 @@ internal sealed class PagedQueryHandler
 		string denialReason = string.Empty;
 		if (operation == ValueConverter.AddMode)
 		{
-			if (!access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.Add, out denialReason))
+			if (!access.HasAccess(StringTable.att(1043522617), AccessChecker.PostingMode.Add, out denialReason))
 			{
 				result = StringTable.att(1043521496) + denialReason;
 				return result;
@@ -234,7 +234,7 @@ internal sealed class PagedQueryHandler
 		}
 		else if (operation == ValueConverter.EditMode)
 		{
-			if (!access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.Edit, out denialReason))
+			if (!access.HasAccess(StringTable.att(1043522617), AccessChecker.PostingMode.Edit, out denialReason))
 			{
 				result = StringTable.att(1043521496) + denialReason;
 				return result;
@@ -334,7 +334,7 @@ internal sealed class PagedQueryHandler
 		string denialReason = string.Empty;
 		if (operation == ValueConverter.AddMode)
 		{
-			if (!access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.Add, out denialReason))
+			if (!access.HasAccess(StringTable.att(1043522617), AccessChecker.PostingMode.Add, out denialReason))
 			{
 				result = StringTable.att(1043521496) + denialReason;
 				return result;
@@ -354,7 +354,7 @@ internal sealed class PagedQueryHandler
 				return result;
 			}
 			DateTime entryDate = ValueConverter.ToDateTime(header[StringTable.att(1043514035)]);
-			if (access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.ServerDate, out denialReason))
+			if (access.HasAccess(StringTable.att(1043522617), AccessChecker.PostingMode.ServerDate, out denialReason))
 			{
 				entryDate = sales.ReadServerDate();
 			}
@@ -412,7 +412,7 @@ internal sealed class PagedQueryHandler
 		}
 		else if (operation == ValueConverter.EditMode)
 		{
-			if (!access.biu(StringTable.att(1043522617), AccessChecker.PostingMode.Edit, out denialReason))
+			if (!access.HasAccess(StringTable.att(1043522617), AccessChecker.PostingMode.Edit, out denialReason))
 			{
 				result = StringTable.att(1043521496) + denialReason;
 				return result;

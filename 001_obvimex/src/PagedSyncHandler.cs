@@ -495,7 +495,7 @@ internal sealed class PagedSyncHandler {
         new AccountLookup(DatabaseContext.Connection, AppConfig.SystemUserName);
         accessMessage = string.Empty;
         if (mode == ValueConverter.AddMode) {
-            if (!access.biu(StringTable.att(1043527272), AccessChecker.PostingMode.Add, out accessMessage)) {
+            if (!access.HasAccess(StringTable.att(1043527272), AccessChecker.PostingMode.Add, out accessMessage)) {
                 result = StringTable.att(1043521496) + accessMessage;
                 return result;
             }
@@ -510,7 +510,7 @@ internal sealed class PagedSyncHandler {
             }
             insertBuilder = new CommandBuilder();
             entryDate = ValueConverter.ToDateTime(firstRow[StringTable.att(1043514035)]);
-            if (access.biu(StringTable.att(1043527272), AccessChecker.PostingMode.ServerDate, out accessMessage))
+            if (access.HasAccess(StringTable.att(1043527272), AccessChecker.PostingMode.ServerDate, out accessMessage))
                 entryDate = repository.ReadServerDate();
             string headerTextA = ValueConverter.ToText(firstRow[StringTable.att(1043514045)]);
             string headerTextB = ValueConverter.ToText(firstRow[StringTable.att(1043513930)]);
@@ -566,7 +566,7 @@ internal sealed class PagedSyncHandler {
                 result = TextConstants.ConcatWithSeparator(TextConstants.TertiaryKey, executeError);
             }
         } else if (mode == ValueConverter.EditMode) {
-            if (!access.biu(StringTable.att(1043527272), AccessChecker.PostingMode.Edit, out accessMessage)) {
+            if (!access.HasAccess(StringTable.att(1043527272), AccessChecker.PostingMode.Edit, out accessMessage)) {
                 result = StringTable.att(1043521496) + accessMessage;
                 return result;
             }
@@ -684,7 +684,7 @@ internal sealed class PagedSyncHandler {
         RemoteInvoker invoker;
         string errorText;
         string accessMessage = string.Empty;
-        if (!access.biu(StringTable.att(1043527272), AccessChecker.PostingMode.Add, out accessMessage))
+        if (!access.HasAccess(StringTable.att(1043527272), AccessChecker.PostingMode.Add, out accessMessage))
             return StringTable.att(1043521496) + accessMessage;
         json = string.Empty;
         executeResult = -1;

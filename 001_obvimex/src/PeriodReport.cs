@@ -330,7 +330,7 @@ internal sealed class PeriodReport
             newRow[StringTable.att(1043526468)] = ValueConverter.ToText(entryRow[StringTable.att(1043526468)]);
             newRow[StringTable.att(1043514000)] = lineNo;
             newRow[StringTable.att(1043516248)] = ValueConverter.ToText(entryRow[StringTable.att(1043516248)]);
-            newRow[StringTable.att(1043514035)] = ValueConverter.lu(entryRow[StringTable.att(1043514035)]);
+            newRow[StringTable.att(1043514035)] = ValueConverter.ValueOrDefault(entryRow[StringTable.att(1043514035)]);
             newRow[StringTable.att(1043514025)] = ValueConverter.ToText(entryRow[StringTable.att(1043514025)]);
             newRow[StringTable.att(1043513930)] = currency;
             newRow[StringTable.att(1043513885)] = rate;
@@ -413,7 +413,7 @@ internal sealed class PeriodReport
             resultRow[StringTable.att(1043526468)] = ValueConverter.ToText(rowView[StringTable.att(1043526468)]);
             resultRow[StringTable.att(1043514000)] = ValueConverter.ToInt(rowView[StringTable.att(1043514000)]);
             resultRow[StringTable.att(1043516248)] = ValueConverter.ToText(rowView[StringTable.att(1043516248)]);
-            resultRow[StringTable.att(1043514035)] = ValueConverter.lu(rowView[StringTable.att(1043514035)]);
+            resultRow[StringTable.att(1043514035)] = ValueConverter.ValueOrDefault(rowView[StringTable.att(1043514035)]);
             resultRow[StringTable.att(1043514025)] = ValueConverter.ToText(rowView[StringTable.att(1043514025)]);
             resultRow[StringTable.att(1043513930)] = currency;
             resultRow[StringTable.att(1043513885)] = rate;

@@ -215,7 +215,7 @@ internal sealed class RecordService
         string accountCode;
         if (mode == ValueConverter.AddMode)
         {
-            if (!access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.Add, out accessMessage))
+            if (!access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.Add, out accessMessage))
             {
                 result = StringTable.Get(1043521496) + accessMessage;
                 return result;
@@ -303,7 +303,7 @@ internal sealed class RecordService
         }
         else if (mode == ValueConverter.EditMode)
         {
-            if (!access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.Edit, out accessMessage))
+            if (!access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.Edit, out accessMessage))
             {
                 result = StringTable.Get(1043521496) + accessMessage;
                 return result;
@@ -510,7 +510,7 @@ internal sealed class RecordService
         string accountCode;
         if (mode == ValueConverter.AddMode)
         {
-            if (!access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.Add, out accessMessage))
+            if (!access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.Add, out accessMessage))
             {
                 result = StringTable.Get(1043521496) + accessMessage;
                 return result;
@@ -532,7 +532,7 @@ internal sealed class RecordService
             }
 
             entryDate = ValueConverter.ToDateTime(newHeader[StringTable.Get(1043514035)]);
-            if (access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.ServerDate, out accessMessage))
+            if (access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.ServerDate, out accessMessage))
             {
                 entryDate = repository.ReadServerDate();
             }
@@ -603,7 +603,7 @@ internal sealed class RecordService
         }
         else if (mode == ValueConverter.EditMode)
         {
-            if (!access.biu(StringTable.Get(1043529571), AccessChecker.PostingMode.Edit, out accessMessage))
+            if (!access.HasAccess(StringTable.Get(1043529571), AccessChecker.PostingMode.Edit, out accessMessage))
             {
                 result = StringTable.Get(1043521496) + accessMessage;
                 return result;

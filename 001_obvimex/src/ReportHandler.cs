@@ -200,7 +200,7 @@ internal sealed class ReportHandler
 
         if (flag == ValueConverter.AddMode)
         {
-            if (!checker.biu(StringTable.att(1043493799), AccessChecker.PostingMode.Add, out strAuth))
+            if (!checker.HasAccess(StringTable.att(1043493799), AccessChecker.PostingMode.Add, out strAuth))
             {
                 strRep = "Unauthorized Edit: " + strAuth;
                 return strRep;
@@ -259,7 +259,7 @@ internal sealed class ReportHandler
         }
         else if (flag == ValueConverter.EditMode)
         {
-            if (!checker.biu(StringTable.att(1043493799), AccessChecker.PostingMode.Edit, out strAuth))
+            if (!checker.HasAccess(StringTable.att(1043493799), AccessChecker.PostingMode.Edit, out strAuth))
             {
                 strRep = "Unauthorized Edit: " + strAuth;
                 return strRep;

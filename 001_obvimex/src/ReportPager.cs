@@ -166,7 +166,7 @@ sealed class ReportPager
 
                 string asj = invoker.EncryptText(json, true);
 
-                return TextConstants.bpv + asj;
+                return TextConstants.SuccessPrefix + asj;
             }
         }
     }
@@ -302,7 +302,7 @@ sealed class ReportPager
 
                 string asj = invoker.EncryptText(json, true);
 
-                return TextConstants.bpv + asj;
+                return TextConstants.SuccessPrefix + asj;
             }
         }
     }

@@ -450,7 +450,7 @@ internal sealed partial class SalesDocumentProcessor
 
         if (mode == ValueConverter.AddMode)
         {
-            if (!access.biu(StringTable.Get(1043478041), AccessChecker.PostingMode.Create, out accessError))
+            if (!access.HasAccess(StringTable.Get(1043478041), AccessChecker.PostingMode.Create, out accessError))
             {
                 result = StringTable.Get(1043521496) + accessError;
                 return result;
@@ -468,7 +468,7 @@ internal sealed partial class SalesDocumentProcessor
                 return result;
             }
             DateTime documentDate = ValueConverter.ToDateTime(header[StringTable.Get(1043514035)]);
-            if (access.biu(StringTable.Get(1043478041), AccessChecker.PostingMode.UseServerDate, out accessError))
+            if (access.HasAccess(StringTable.Get(1043478041), AccessChecker.PostingMode.UseServerDate, out accessError))
             {
                 documentDate = repository.ReadServerDate();
             }
@@ -708,7 +708,7 @@ internal sealed partial class SalesDocumentProcessor
         }
         else if (mode == ValueConverter.EditMode)
         {
-            if (!access.biu(StringTable.Get(1043478041), AccessChecker.PostingMode.Modify, out accessError))
+            if (!access.HasAccess(StringTable.Get(1043478041), AccessChecker.PostingMode.Modify, out accessError))
             {
                 result = StringTable.Get(1043521496) + accessError;
                 return result;

@@ -94,7 +94,7 @@ internal sealed class ValueConverter
     /// <summary>
     /// The value, or DBNull when it is empty.
     /// </summary>
-    public static object lu(object value)
+    public static object ValueOrDefault(object value)
     {
         return IsEmpty(value) ? System.DBNull.Value : value;
     }
@@ -102,7 +102,7 @@ internal sealed class ValueConverter
     /// <summary>
     /// The value, or the fallback when it is empty.
     /// </summary>
-    public static object lu(object value, string fallback)
+    public static object ValueOrDefault(object value, string fallback)
     {
         return IsEmpty(value) ? fallback : value;
     }

@@ -156,7 +156,7 @@ internal sealed class TextConstants {
     /// <summary>
     /// Prefix of a successful reply.
     /// </summary>
-    public static readonly string bpv = "00";
+    public static readonly string SuccessPrefix = "00";
     public static readonly string DefaultKey = StringTable.att(1043388101);
     public static readonly string SecondaryKey = StringTable.att(1043388135);
     public static readonly string TertiaryKey = StringTable.att(1043388061);

@@ -12,7 +12,7 @@ internal sealed class PageHandler {
 		if (IsWithinBaseDirectory(path) && System.IO.File.Exists(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, path))) {
 			handled = false;
 			// The extension match is ordinal and case-sensitive.
-			foreach (string pageExtension in MimeRegistry.aei) {
+			foreach (string pageExtension in MimeRegistry.PageExtensions) {
 				if (pageExtension.Equals(extension)) {
 					handled = true;
 					result = RunPage(request);
@@ -40,7 +40,7 @@ internal sealed class PageHandler {
 		string extension = System.IO.Path.GetExtension(path);
 		if (IsWithinBaseDirectory(path) && System.IO.File.Exists(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, path))) {
 			bool handled = false;
-			foreach (string pageExtension in MimeRegistry.aei) {
+			foreach (string pageExtension in MimeRegistry.PageExtensions) {
 				if (pageExtension.Equals(extension)) {
 					handled = true;
 					SendPageResult(ref context, path);
@@ -80,7 +80,7 @@ internal sealed class PageHandler {
 			string contentType;
 			// Headers are set before the first body write, because the response sends them at that
 			// point.
-			context.Response.ContentType = MimeRegistry.aek.TryGetValue(System.IO.Path.GetExtension(path), out contentType) ? contentType : StringTable.Get(-1171625407);
+			context.Response.ContentType = MimeRegistry.MimeTypes.TryGetValue(System.IO.Path.GetExtension(path), out contentType) ? contentType : StringTable.Get(-1171625407);
 			context.Response.ContentLength64 = stream.Length;
 			context.Response.StatusCode = 200;
 			System.Net.HttpListenerResponse response = context.Response;

@@ -10,9 +10,9 @@ internal static class MimeRegistry
     /// <summary>
     /// mainpage 로 처리하는 페이지 확장자
     /// </summary>
-    public static string[] aei = { ".aspx" };
+    public static string[] PageExtensions = { ".aspx" };
 
-    public static Dictionary<string, string> aek = new Dictionary<string, string>
+    public static Dictionary<string, string> MimeTypes = new Dictionary<string, string>
     {
         { ".htm", "text/html" },
         { ".html", "text/html" },

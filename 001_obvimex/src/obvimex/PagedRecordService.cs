@@ -226,7 +226,7 @@ AccessChecker checker = new AccessChecker();
 string denial = string.Empty;
 if( action == ValueConverter.AddMode )
 {
-if( !checker.biu(StringTable.Get(1043482733),AccessChecker.PostingMode.Insert ,out denial) )
+if( !checker.HasAccess(StringTable.Get(1043482733),AccessChecker.PostingMode.Insert ,out denial) )
 {message = StringTable.Get(1043521496)+denial;
 return message;}
 DataRow insertRow = recordTable.Rows[0];
@@ -274,7 +274,7 @@ message = StringTable.Get(1043500245)+error;}}
 else
 if( action == ValueConverter.EditMode )
 {
-if( !checker.biu(StringTable.Get(1043482733),AccessChecker.PostingMode.Update ,out denial) )
+if( !checker.HasAccess(StringTable.Get(1043482733),AccessChecker.PostingMode.Update ,out denial) )
 {message = StringTable.Get(1043521496)+denial;
 return message;}
 updateRow = recordTable.Rows[0];
