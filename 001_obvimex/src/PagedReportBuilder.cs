@@ -20,8 +20,6 @@ private String c_reff = string.Empty;
 private String d_username = string.Empty;
 private String d_password = string.Empty;
 private String reportMode = "ALL";
-private String c_asal = string.Empty;
-private String c_tujuan = string.Empty;
 private String c_terminal = string.Empty;
 private String c_unit = string.Empty;
 
