@@ -430,9 +430,9 @@ internal sealed class LedgerReportService
                     cuenta = ValueConverter.ToText(filaAnterior[StringTable.Get(1043474157)]);
                     centroCosto = ValueConverter.ToText(filaAnterior[StringTable.Get(1043521749)]);
                     saldos.Accumulate(cuenta, centroCosto, haber * decimal.MinusOne, debe * decimal.MinusOne, ref cmd);
-                    saldos.Accumulate(ValueConverter.ToText(detalle[StringTable.Get(1043474157)]), ValueConverter.ToText(detalle[StringTable.Get(1043521749)]), ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]), ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]), ref cmd);
                     debe = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]);
                     haber = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]);
+                    saldos.Accumulate(ValueConverter.ToText(detalle[StringTable.Get(1043474157)]), ValueConverter.ToText(detalle[StringTable.Get(1043521749)]), haber, debe, ref cmd);
                     string cuentaContable = ValueConverter.ToText(detalle[StringTable.Get(1043474094)]);
                     cuentas.AddAccountEntry(cuentaContable, haber, debe, StringTable.Get(1043513442), ValueConverter.ToText(cabecera[StringTable.Get(1043473858)]), ref cmd, ref lineaDiario, ref diario);
                 } else if (ValueConverter.ToText(detalle[StringTable.Get(1043527249)]).Equals(StringTable.Get(1043527240))) {
@@ -757,9 +757,9 @@ internal sealed class LedgerReportService
                     cuenta = ValueConverter.ToText(filaAnterior[StringTable.Get(1043474157)]);
                     centroCosto = ValueConverter.ToText(filaAnterior[StringTable.Get(1043521749)]);
                     saldos.Accumulate(cuenta, centroCosto, haber * decimal.MinusOne, debe * decimal.MinusOne, ref cmd);
-                    saldos.Accumulate(ValueConverter.ToText(detalle[StringTable.Get(1043474157)]), ValueConverter.ToText(detalle[StringTable.Get(1043521749)]), ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]), ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]), ref cmd);
                     debe = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474121)]);
                     haber = ValueConverter.ToDecimal(detalle[StringTable.Get(1043474175)]);
+                    saldos.Accumulate(ValueConverter.ToText(detalle[StringTable.Get(1043474157)]), ValueConverter.ToText(detalle[StringTable.Get(1043521749)]), haber, debe, ref cmd);
                     string cuentaContable = ValueConverter.ToText(detalle[StringTable.Get(1043474094)]);
                     cuentas.AddAccountEntry(cuentaContable, haber, debe, StringTable.Get(1043513442), ValueConverter.ToText(cabecera[StringTable.Get(1043473858)]), ref cmd, ref lineaDiario, ref diario);
                 } else if (ValueConverter.ToText(detalle[StringTable.Get(1043527249)]).Equals(StringTable.Get(1043527240))) {
