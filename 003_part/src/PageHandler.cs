@@ -48,7 +48,7 @@ internal sealed class PageHandler {
 				}
 			}
 			if (!handled) {
-				SendFile(ref context, path);
+				SendFile(ref context, System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, path));
 				return;
 			}
 		} else {

@@ -60,24 +60,34 @@ public class ServiceTests
         int port = FreePort();
         AppConfig.ZALVATEC_LICENSE_SERIVCE_HTTP_PORT = port;
         new Thread(() => new HttpServer().Run()) { IsBackground = true }.Start();
-        using (WebClient client = new WebClient())
+        // The file is found in the program's folder whatever the working folder is.
+        string workingFolder = Environment.CurrentDirectory;
+        Environment.CurrentDirectory = Path.GetTempPath();
+        try
         {
-            string text = null;
-            for (int tries = 0; text == null; tries++)
+            using (WebClient client = new WebClient())
             {
-                try
+                string text = null;
+                for (int tries = 0; text == null; tries++)
                 {
-                    text = client.DownloadString("http://127.0.0.1:" + port + "/host.txt");
+                    try
+                    {
+                        text = client.DownloadString("http://127.0.0.1:" + port + "/host.txt");
+                    }
+                    catch (WebException) when (tries < 50)
+                    {
+                        Thread.Sleep(100);
+                    }
                 }
-                catch (WebException) when (tries < 50)
-                {
-                    Thread.Sleep(100);
-                }
+                Assert.Equal("text", text);
+                Assert.Equal("text/plain", client.ResponseHeaders[HttpResponseHeader.ContentType]);
+                // A missing file gets the fixed reply.
+                Assert.Equal(StringTable.Get(-1171625261) + StringTable.Get(-1171625349), client.DownloadString("http://127.0.0.1:" + port + "/missing.txt"));
             }
-            Assert.Equal("text", text);
-            Assert.Equal("text/plain", client.ResponseHeaders[HttpResponseHeader.ContentType]);
-            // A missing file gets the fixed reply.
-            Assert.Equal(StringTable.Get(-1171625261) + StringTable.Get(-1171625349), client.DownloadString("http://127.0.0.1:" + port + "/missing.txt"));
+        }
+        finally
+        {
+            Environment.CurrentDirectory = workingFolder;
         }
     }
 }
