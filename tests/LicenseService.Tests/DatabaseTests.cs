@@ -29,6 +29,14 @@ public class DatabaseTests
         XConnection missing = new XConnection("no_such_database", TestDatabase.User, TestDatabase.Password, TestDatabase.Host, TestDatabase.Port, false);
         Assert.Equal((int)DEX.ERR_CODES.EXC_POSTGRES_ERROR, missing.OpenDB(out message));
         Assert.Contains("no_such_database", message);
+
+        // A connection string that is set is the one read back and opened.
+        string text = "Host=" + TestDatabase.Host + ";Port=" + TestDatabase.Port + ";Username=" + TestDatabase.User + ";Password=" + TestDatabase.Password + ";Database=postgres";
+        XConnection custom = new XConnection();
+        custom.ConnectionString = text;
+        Assert.Equal(text, custom.ConnectionString);
+        Assert.Equal(0, custom.OpenDB());
+        custom.CloseDB();
     }
 
     [Fact]

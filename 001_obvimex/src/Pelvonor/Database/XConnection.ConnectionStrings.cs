@@ -4,6 +4,5 @@ namespace Pelvonor.Database
     {
         // {0} host, {1} user, {2} password, {3} database, {4} port
         private const string ConnectionStringDefaultFormatNpgsql = "Host={0};Username={1};Password={2};Database={3};Port={4}";
-        private const string ConnectionStringFormatNpgsql = "Server={0};User Id={1};Password={2};Database={3};Port={4}";
     }
 }

@@ -108,9 +108,6 @@ namespace Pelvonor.Database
         public string ConnectionString
         {
             get {
-                // The getter rebuilds _Conn from the stored parts with the other format, which
-                // discards any string assigned through the setter.
-                _Conn = string.Format(ConnectionStringFormatNpgsql, _host, _user, _pass, _dbname, _port);
                 return _Conn;
             }
 
@@ -136,8 +133,8 @@ namespace Pelvonor.Database
             {
                 _conn.Close();
             }
-            // Uses the string as last stored, so a ConnectionString get or set before this call
-            // changes which string gets opened.
+            // Uses the string as last stored, so a ConnectionString set before this call changes
+            // which string gets opened.
             string _validQuery = _Conn;
             try
             {
