@@ -397,8 +397,8 @@ internal sealed partial class CommandBuilder {
         }
         if (transactionState == CommandBuilder.TransactionMode.Direct) {
             if (connection.State != System.Data.ConnectionState.Open) {
-                int openResult = DatabaseContext.Connection.OpenDB();
-                connection = DatabaseContext.Connection.DatabaseConnection;
+                int openResult = xConnection.OpenDB();
+                connection = xConnection.DatabaseConnection;
                 if (openResult != 0) {
                     message = text;
                     return result;
@@ -591,7 +591,7 @@ internal sealed partial class CommandBuilder {
         count = fieldNames.Count;
         for (fieldIndex = 0; fieldIndex < count; fieldIndex++) {
             placeholder = StringTable.att(1043520264) + fieldNames[fieldIndex].ToString();
-            sql = sql.Replace(placeholder, placeholder + StringTable.att(1043515123) + batchIndex.ToString());
+            sql = System.Text.RegularExpressions.Regex.Replace(sql, System.Text.RegularExpressions.Regex.Escape(placeholder) + @"(?!\w)", match => placeholder + StringTable.att(1043515123) + batchIndex.ToString());
         }
         if (transactionState == CommandBuilder.TransactionMode.Transaction) {
             ClearParameters();
@@ -631,7 +631,7 @@ internal sealed partial class CommandBuilder {
         count = fieldNames.Count;
         for (fieldIndex = 0; fieldIndex < count; fieldIndex++) {
             placeholder = StringTable.att(1043520264) + fieldNames[fieldIndex].ToString();
-            sql = sql.Replace(placeholder, placeholder + StringTable.att(1043515123) + batchIndex.ToString());
+            sql = System.Text.RegularExpressions.Regex.Replace(sql, System.Text.RegularExpressions.Regex.Escape(placeholder) + @"(?!\w)", match => placeholder + StringTable.att(1043515123) + batchIndex.ToString());
         }
         ClearParameters();
         count = fieldValues.Count;

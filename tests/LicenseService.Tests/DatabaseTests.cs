@@ -83,6 +83,31 @@ public class DatabaseTests
     }
 
     [Fact]
+    public void CommandBuilderRunsItsStatementOnItsOwnConnectionWithEachFieldAsAParameter()
+    {
+        TestDatabase.Open(TestDatabase.Create());
+        string name = TestDatabase.Create("CREATE TABLE pair (code varchar(10), code_item varchar(10))");
+        XConnection own = new XConnection(name, TestDatabase.User, TestDatabase.Password, TestDatabase.Host, TestDatabase.Port, false);
+        Assert.Equal(0, own.OpenDB());
+        CommandBuilder builder = new CommandBuilder(own);
+        own.CloseDB();
+
+        // A field named like the start of another keeps the other's placeholder whole.
+        string mark = "@" + StringTable.att(1043520264);
+        builder.StartNamedBatch(CommandBuilder.CommandKind.Execute, "pair");
+        builder.SetFilter("INSERT INTO pair VALUES (" + mark + "code, " + mark + "code_item) --");
+        builder.AddField("code", "A");
+        builder.AddField("code_item", "B");
+        builder.EndBatch();
+        string message;
+        Assert.Equal(0, builder.Execute(out message));
+        DataTable table = Query(own, "SELECT code, code_item FROM pair");
+        Assert.Equal("A", table.Rows[0]["code"]);
+        Assert.Equal("B", table.Rows[0]["code_item"]);
+        DatabaseContext.CloseConnection();
+    }
+
+    [Fact]
     public void UniqueAndForeignKeyViolationsBecomeTheirMessages()
     {
         XConnection connection = TestDatabase.Open(TestDatabase.Create(Schema, "INSERT INTO item VALUES ('A1', 'x', 1)", "INSERT INTO line VALUES ('A1', 1)"));
