@@ -383,7 +383,7 @@ sealed class DocumentPoster {
     _iParam.EndBatch();
     decimal _price = ValueConverter.ToDecimal(_drd[StringTable.att(1043522150)]);
     _clak.QueueSaleRecord(_lineKey, _strDocNo, _docDate, _customerCode, _partnerCode, ValueConverter.ToText(_drd[StringTable.att(1043522239)]), ValueConverter.ToDecimal(_drd[StringTable.att(1043521770)]), ValueConverter.ToText(_drd[StringTable.att(1043522120)]), _price, decimal.Zero, decimal.Zero, _rate, ref _iParam);
-    _clak.QueueFlaggedRecord(_goodGroup, _partnerCode, _unit, _rate, _qty, _lineAuditKey, false, ref _iParam);
+    _clak.QueueFlaggedRecord(_goodGroup, _partnerCode, _unit, _qty, _rate, _lineAuditKey, false, ref _iParam);
    }
 
    int _lineNo = 1;

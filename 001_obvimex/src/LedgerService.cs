@@ -1229,16 +1229,16 @@ internal sealed class LedgerService
                     ipLedEdit.AddField(StringTable.Get(1043514087), str_new_key);
                     ipLedEdit.AddField(StringTable.Get(1043527925), maxDTLIndex);
                     ipLedEdit.AddField(StringTable.Get(1043514066), edit_reference_number);
-                    ipLedEdit.AddField(StringTable.Get(1043522190), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522190)]));
-                    ipLedEdit.AddField(StringTable.Get(1043521770), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521770)]));
-                    ipLedEdit.AddField(StringTable.Get(1043579485), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043579485)]));
-                    ipLedEdit.AddField(StringTable.Get(1043522120), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522120)]));
-                    ipLedEdit.AddField(StringTable.Get(1043522150), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043522150)]));
-                    ipLedEdit.AddField(StringTable.Get(1043522078), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043522078)]));
-                    ipLedEdit.AddField(StringTable.Get(1043516129), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043516129)]));
-                    ipLedEdit.AddField(StringTable.Get(1043521920), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521920)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522190), ValueConverter.ToText(dr2[StringTable.Get(1043522190)]));
+                    ipLedEdit.AddField(StringTable.Get(1043521770), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]));
+                    ipLedEdit.AddField(StringTable.Get(1043579485), ValueConverter.ToDecimal(dr2[StringTable.Get(1043579485)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522120), ValueConverter.ToText(dr2[StringTable.Get(1043522120)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522150), ValueConverter.ToDecimal(dr2[StringTable.Get(1043522150)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522078), ValueConverter.ToDecimal(dr2[StringTable.Get(1043522078)]));
+                    ipLedEdit.AddField(StringTable.Get(1043516129), ValueConverter.ToDecimal(dr2[StringTable.Get(1043516129)]));
+                    ipLedEdit.AddField(StringTable.Get(1043521920), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521920)]));
                     ipLedEdit.AddField(StringTable.Get(1043526518), DateTime.Now);
-                    ipLedEdit.AddField(StringTable.Get(1043522084), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522084)]));
+                    ipLedEdit.AddField(StringTable.Get(1043522084), ValueConverter.ToText(dr2[StringTable.Get(1043522084)]));
                     ipLedEdit.EndBatch();
 
                     objSales.QueueFlaggedRecord(str_line_accnt, str_party_code, str_line_side, decimal.MinusOne * dec_line_amt, dec_line_rate, str_line_type, false, ref ipLedEdit);
@@ -1248,7 +1248,7 @@ internal sealed class LedgerService
                     }
                     if (str_dist_mode == StringTable.Get(1043513754))
                     {
-                        objSales.QueueDatedTypeRecord(str_new_key, edit_reference_number, dtEntryDate, str_tsnc_type, str_line_type, str_party_code, ValueConverter.ToText(drEditHeader[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(drEditHeader[StringTable.Get(1043521770)]), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
+                        objSales.QueueDatedTypeRecord(str_new_key, edit_reference_number, dtEntryDate, str_tsnc_type, str_line_type, str_party_code, ValueConverter.ToText(dr2[StringTable.Get(1043522190)]), ValueConverter.ToDecimal(dr2[StringTable.Get(1043521770)]), ValueConverter.ToText(dr2[StringTable.Get(1043522120)]), dec_line_rate, ref ipLedEdit);
                     }
                     else
                     {

@@ -781,7 +781,19 @@ internal sealed class PagedQueryBuilder
                 {
                     journalWriter.WriteRecordHeader(documentNumber, ref command);
                 }
-                QueueReversalEntries(documentNumber, ref command);
+                try
+                {
+                    QueueReversalEntries(documentNumber, ref command);
+                }
+                catch (InvalidOperationException ex)
+                {
+                    statusRow = statusTable.NewRow();
+                    statusRow[StringTable.att(1043516248)] = documentNumber;
+                    statusRow[StringTable.att(1043527249)] = 1;
+                    statusRow[StringTable.att(1043527210)] = ex.Message;
+                    statusTable.Rows.Add(statusRow);
+                    continue;
+                }
                 command.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043472347));
                 command.AddCondition(StringTable.att(1043516248), StringTable.att(1043515119), documentNumber, string.Empty);
                 command.EndBatch();
@@ -825,8 +837,9 @@ internal sealed class PagedQueryBuilder
             gXData data = new gXData(DatabaseContext.Connection) { SQLCommand = query };
             data.AddParameter(StringTable.att(1043515707), documentNumber);
             lines = null;
-            if (data.ExecuteSQLQueryToDataTable(StringTable.att(1043527350), ref lines, true) > 0)
-                return;
+            string queryError = string.Empty;
+            if (data.ExecuteSQLQueryToDataTableErrTxt(StringTable.att(1043527350), ref lines, out queryError, true) > 0)
+                throw new InvalidOperationException(queryError);
             if (lines == null)
                 return;
             foreach (System.Data.DataRow line in lines.Rows)

@@ -49,6 +49,11 @@ internal sealed class PagedReport
         RemoteInvoker invoker = new RemoteInvoker(AppConfig.ServiceUrl);
         string countSql = StringTable.Get(1043468525);
         string summarySql = StringTable.Get(1043468755);
+        DataTable requestTable = JsonConvert.DeserializeObject<DataSet>(invoker.DecryptText(strJsonData, true)).Tables[StringTable.Get(1043516561)];
+        foreach (DataRow requestRow in requestTable.Rows)
+        {
+            pageIndex = ValueConverter.ToInt(requestRow[StringTable.Get(1043515603)]);
+        }
 
         //总记录数
         XData countData = new XData(DatabaseContext.Connection);

@@ -262,8 +262,8 @@ p_page = dtr["page"].getInteger();
 }
 
 // Four sources are joined with union all, so a shipment number present in more than one source
-// shows up once for each. Only the first three take the date range and filters; the last branch
-// takes every return row where posting is null.
+// shows up once for each. All four take the filters; the last branch takes the return rows still
+// unposted from before the range, as the third already holds those created inside it.
 strSQL = "select * from (";
 strSQL += "select a.no_resi, a.berat, a.tarif_asuransi, d.nama from vs_temp_harian a, cabang d where d.kode = a.idunit and (a.created_date between :p1 and :p2) ";
 strSQL += getSRTDetail();
@@ -280,7 +280,9 @@ strSQL += getSRTDetail();
 strSQL += " union all ";
 strSQL += "select a.no_resi, a.berat, a.tarif_asuransi, d.nama from vs_temp_retur a, cabang d";
 strSQL += " where d.kode = a.idunit";
-strSQL += " and a.posting is null) x";
+strSQL += " and a.posting is null and a.created_date < :p1";
+strSQL += getSRTDetail();
+strSQL += ") x";
 // The header here uses its own columns (jml_berat, jml_tarif) rather than getHeaderTable, so
 // clients read different names for detail totals.
 strSQL_COUNT = "select count(*) as n_count, coalesce(sum(y.berat), 0) as sum_berat, coalesce(sum(y.tarif_asuransi), 0) as sum_tarif from (" + strSQL + ") y";

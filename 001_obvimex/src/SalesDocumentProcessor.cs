@@ -1339,6 +1339,10 @@ internal sealed partial class SalesDocumentProcessor
             {
                 return TextConstants.ConcatWithSeparator(TextConstants.DefaultKey, queryError);
             }
+            foreach (DataRow resultRow in resultTable.Rows)
+            {
+                openAmount = ValueConverter.ToDecimal(resultRow[StringTable.Get(1043522017)]);
+            }
             builder = new CommandBuilder();
             repository.QueueRemoveEntries(documentNo, documentType, ref builder);
             this.ReverseLines(documentNo, ref builder);
