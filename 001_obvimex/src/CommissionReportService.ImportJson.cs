@@ -743,9 +743,9 @@ internal sealed partial class CommissionReportService
 
             int journalLine = 1;
             journal.SetFields(documentNo, documentDate, branchCode, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), description);
-            // The update writes the journal footer before the level lines. The insert branch does
-            // not call this.
-            journal.WriteFooter(ref command);
+            // The update deletes the original number's postings before the level lines. The insert
+            // branch does not call this.
+            journal.WriteTwoFieldRecord(originalDocumentNo, branchCode, ref command);
             ProcessCommissionLevel(documentNo, StringTable.Get(1043495000), StringTable.Get(1043513362), ValueConverter.ToText(header[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(header[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(header[StringTable.Get(1043579160)]), ref journalLine, ref journal, ref command);
             ProcessCommissionLevel(documentNo, StringTable.Get(1043495797), StringTable.Get(1043513410), ValueConverter.ToText(header[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(header[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(header[StringTable.Get(1043579160)]), ref journalLine, ref journal, ref command);
             ProcessCommissionLevel(documentNo, StringTable.Get(1043490045), StringTable.Get(1043513362), ValueConverter.ToText(header[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(header[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(header[StringTable.Get(1043579160)]), ref journalLine, ref journal, ref command);

@@ -622,7 +622,7 @@ internal sealed partial class CommissionReportService
             int lineCounter = 1;
 
             journal.SetFields(documentNo, documentDate, warehouse, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), reference);
-            journal.WriteFooter(ref commands);
+            journal.WriteTwoFieldRecord(originalNo, warehouse, ref commands);
 
             ProcessCommissionLevel(documentNo, StringTable.Get(1043495000), StringTable.Get(1043513362), ValueConverter.ToText(row[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(row[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(row[StringTable.Get(1043579160)]), ref lineCounter, ref journal, ref commands);
             ProcessCommissionLevel(documentNo, StringTable.Get(1043495797), StringTable.Get(1043513410), ValueConverter.ToText(row[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(row[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(row[StringTable.Get(1043579160)]), ref lineCounter, ref journal, ref commands);

@@ -803,9 +803,9 @@ sealed partial class CommissionReportService
 
 			int iLevel = 1;
 			oCOA.SetFields(sCustCode, dValueDate, sDocNo, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, 1m, StringTable.Get(1043513673), sRemarks);
-			// Only edit mode writes the footer before the commission levels, which clears or
-			// closes the earlier journal before the new lines are posted.
-			oCOA.WriteFooter(ref oTX);
+			// Only edit mode deletes the original number's postings before the commission levels,
+			// which clears the earlier journal before the new lines are posted.
+			oCOA.WriteTwoFieldRecord(sOrigNo, sDocNo, ref oTX);
 			ProcessCommissionLevel(sCustCode, StringTable.Get(1043495000), StringTable.Get(1043513362), ValueConverter.ToText(oRow[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(oRow[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(oRow[StringTable.Get(1043579160)]), ref iLevel, ref oCOA, ref oTX);
 			ProcessCommissionLevel(sCustCode, StringTable.Get(1043495797), StringTable.Get(1043513410), ValueConverter.ToText(oRow[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(oRow[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(oRow[StringTable.Get(1043579160)]), ref iLevel, ref oCOA, ref oTX);
 			ProcessCommissionLevel(sCustCode, StringTable.Get(1043490045), StringTable.Get(1043513362), ValueConverter.ToText(oRow[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(oRow[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(oRow[StringTable.Get(1043579160)]), ref iLevel, ref oCOA, ref oTX);

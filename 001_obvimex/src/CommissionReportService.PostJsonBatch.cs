@@ -730,9 +730,9 @@ internal sealed partial class CommissionReportService
       // journal entries of the changed document
       int entryLine = 1;
       journal.SetFields(documentNo, documentDate, warehouse, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), reference);
-      // The footer is written before the new entry lines, inside the same command, so the old
-      // entries and the new ones commit or fail together.
-      journal.WriteFooter(ref command);
+      // The original number's postings are deleted before the new entry lines, inside the same
+      // command, so the old entries and the new ones commit or fail together.
+      journal.WriteTwoFieldRecord(originalNo, warehouse, ref command);
       ProcessCommissionLevel(documentNo, StringTable.Get(1043495000), StringTable.Get(1043513362), ValueConverter.ToText(head[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(head[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(head[StringTable.Get(1043579160)]), ref entryLine, ref journal, ref command);
       ProcessCommissionLevel(documentNo, StringTable.Get(1043495797), StringTable.Get(1043513410), ValueConverter.ToText(head[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(head[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(head[StringTable.Get(1043579160)]), ref entryLine, ref journal, ref command);
       ProcessCommissionLevel(documentNo, StringTable.Get(1043490045), StringTable.Get(1043513362), ValueConverter.ToText(head[StringTable.Get(1043521896)]), ValueConverter.ToDecimal(head[StringTable.Get(1043521932)]), ValueConverter.ToDecimal(head[StringTable.Get(1043579160)]), ref entryLine, ref journal, ref command);

@@ -757,7 +757,7 @@ sealed class DocumentPoster {
 
    int _lineNo = 1;
    _cldn.SetFields(_strDocNo, _docDate, _partnerCode, JournalEntryWriter.PaymentType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), _memo);
-   _cldn.WriteFooter(ref _iParam);
+   _cldn.WriteTwoFieldRecord(_orgDocNo, _partnerCode, ref _iParam);
    if (Convert.ToDecimal(_fAmount) > decimal.Zero) {
     WriteTypeAmountLines(_customerCode, _strDocNo, StringTable.att(1043495000), StringTable.att(1043513410), ref _lineNo, ref _cldn, ref _iParam);
     _cldn.WriteAmountLine(_account, StringTable.att(1043513362), _fAmount, ref _lineNo, ref _iParam);

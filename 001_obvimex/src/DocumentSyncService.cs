@@ -558,8 +558,8 @@ internal sealed class DocumentSyncService {
             {
                 int journalLine = 1;
                 journal.SetFields(editDocumentNo, editDate, editAccount, JournalEntryWriter.PaymentType, AppConfig.ErrorTitle, 1, StringTable.att(1043513673), editMemo);
-                // The footer is queued before the new total and tax lines are written.
-                journal.WriteFooter(ref editBatch);
+                // The original number's postings are deleted before the new total and tax lines.
+                journal.WriteTwoFieldRecord(originalDocumentNo, editAccount, ref editBatch);
                 editTotal = repository.FetchPayloadName(editDocumentNo, StringTable.att(1043502856), 1, string.Empty, string.Empty, ref editBatch);
                 if (editTotal > 0) {
                     QueueTaxLines(editDocumentNo, StringTable.att(1043495000), StringTable.att(1043513362), ref journalLine, ref journal, ref editBatch);

@@ -785,7 +785,7 @@ internal sealed class JournalPostingService
       }
       int editJournalCounter = 1;
       journalWriter.SetFields(editCode, editDate, editCustomer, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), editReference);
-      journalWriter.WriteFooter(ref updateCommand);
+      journalWriter.WriteTwoFieldRecord(originalCode, editCustomer, ref updateCommand);
       if (editGrandTotal > decimal.Zero)
       {
         journalWriter.WriteAmountLines(editDescription, editServerTime, editGrandTotal, ref editJournalCounter, ref updateCommand);
@@ -1148,7 +1148,7 @@ internal sealed class JournalPostingService
       }
       int editJournalCounter = 1;
       journalWriter.SetFields(editCode, editDate, editCustomer, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), editReference);
-      journalWriter.WriteFooter(ref updateCommand);
+      journalWriter.WriteTwoFieldRecord(originalCode, editCustomer, ref updateCommand);
       if (editGrandTotal > decimal.Zero)
       {
         journalWriter.WriteAmountLines(editDescription, editServerTime, editGrandTotal, ref editJournalCounter, ref updateCommand);

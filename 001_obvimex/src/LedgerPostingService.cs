@@ -510,7 +510,7 @@ internal sealed class LedgerPostingService
             }
 
             journal.SetFields(documentId, documentDate, reference, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), remark);
-            journal.WriteFooter(ref command);
+            journal.WriteTwoFieldRecord(originalId, reference, ref command);
 
             var lineNumber = 1;
             var postingIndex = 0;

@@ -401,7 +401,7 @@ internal sealed class LedgerReportService
                 }
             }
             diario.SetFields(idDocumento, fecha, entidad, JournalEntryWriter.SalesJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), descripcion);
-            diario.WriteFooter(ref cmd);
+            diario.WriteTwoFieldRecord(idOriginal, entidad, ref cmd);
             // ---------------------------------
             // DETALLE
             int linea = 1;
@@ -728,7 +728,7 @@ internal sealed class LedgerReportService
                 }
             }
             diario.SetFields(idDocumento, fecha, entidad, JournalEntryWriter.SalesJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), descripcion);
-            diario.WriteFooter(ref cmd);
+            diario.WriteTwoFieldRecord(idOriginal, entidad, ref cmd);
             // ---------------------------------
             // DETALLE
             int linea = 1;

@@ -1283,7 +1283,7 @@ internal sealed class LedgerService
 
             int journal_line = 1;
             objJournal.SetFields(edit_reference_number, dtEntryDate, str_party_code, JournalEntryWriter.SalesJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), str_remarks);
-            objJournal.WriteFooter(ref ipLedEdit);
+            objJournal.WriteTwoFieldRecord(str_old_reference, str_party_code, ref ipLedEdit);
             if (AccountLookup.CurrentMode == AccountLookup.LookupMode.Combined)
             {
                 WriteCategoryJournalLines(str_tsnc_type, edit_reference_number, StringTable.Get(1043489494), StringTable.Get(1043513410), ValueConverter.ToText(drEditHeader[StringTable.Get(1043521896)]), dec_deduct_amt, ref journal_line, ref objJournal, ref ipLedEdit);

@@ -336,7 +336,7 @@ sealed class PageQueryService2
 
 			int lineNo = 1;
 			journal.SetFields( recordNo, entryDate, reference, JournalEntryWriter.GeneralJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), memo );
-			journal.WriteFooter( ref command );
+			journal.WriteTwoFieldRecord( originalNo, reference, ref command );
 			if( amount > decimal.Zero )
 			{
 				journal.WriteAmountLinesWithTag( account, StringTable.Get(1043513410), amount, memo, ref lineNo, ref command );
@@ -601,7 +601,7 @@ sealed class PageQueryService2
 
 			int lineNo = 1;
 			journal.SetFields( recordNo, entryDate, reference, JournalEntryWriter.GeneralJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), memo );
-			journal.WriteFooter( ref command );
+			journal.WriteTwoFieldRecord( originalNo, reference, ref command );
 			if( amount > decimal.Zero )
 			{
 				journal.WriteAmountLinesWithTag( account, StringTable.Get(1043513410), amount, memo, ref lineNo, ref command );

@@ -1033,8 +1033,8 @@ internal sealed class PagedListService
             int pRet = 1;
 
             hqp.SetFields(sKey, dtKey, sBranch, JournalEntryWriter.SalesJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), sUserDef);
-            // A footer is written only on update, before the journal lines are regenerated.
-            hqp.WriteFooter(ref pSQL);
+            // Only an update deletes the original key's postings, before the journal lines are rewritten.
+            hqp.WriteTwoFieldRecord(sRefKey, sBranch, ref pSQL);
 
             if (AccountLookup.bkr == AccountLookup.hn.xSingleCanteen)
                 processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);
@@ -1671,7 +1671,7 @@ internal sealed class PagedListService
             int pRet = 1;
 
             hqp.SetFields(sKey, dtKey, sBranch, JournalEntryWriter.SalesJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), sUserDef);
-            hqp.WriteFooter(ref pSQL);
+            hqp.WriteTwoFieldRecord(sRefKey, sBranch, ref pSQL);
 
             if (AccountLookup.bkr == AccountLookup.hn.xSingleCanteen)
                 processAccountLines(pLocSKU2, sKey, StringTable.att(1043489494), StringTable.att(1043513410), ValueConverter.ToText(dr[StringTable.att(1043521896)]), ValueConverter.ToDecimal(dr[StringTable.att(1043521932)]), ref pRet, ref hqp, ref pSQL);

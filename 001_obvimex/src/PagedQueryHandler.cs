@@ -281,7 +281,7 @@ internal sealed class PagedQueryHandler
 			commands.EndBatch();
 			int lineCounter = 1;
 			journal.SetFields(number, entryDate, reference, JournalEntryWriter.GeneralJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), journalText);
-			journal.WriteFooter(ref commands);
+			journal.WriteTwoFieldRecord(originalNumber, reference, ref commands);
 			if (amount > decimal.Zero)
 			{
 				journal.WriteAmountLine(headerAccount, StringTable.att(1043513362), amount, ref lineCounter, ref commands);
@@ -459,7 +459,7 @@ internal sealed class PagedQueryHandler
 			commands.EndBatch();
 			int lineCounter = 1;
 			journal.SetFields(number, entryDate, reference, JournalEntryWriter.GeneralJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), journalText);
-			journal.WriteFooter(ref commands);
+			journal.WriteTwoFieldRecord(originalNumber, reference, ref commands);
 			if (amount > decimal.Zero)
 			{
 				journal.WriteAmountLine(headerAccount, StringTable.att(1043513362), amount, ref lineCounter, ref commands);

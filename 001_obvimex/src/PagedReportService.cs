@@ -483,7 +483,7 @@ internal sealed class PagedReportService
             entry.SetFields(sUniqID, dtVoucher, sNarration, JournalEntryWriter.SalesJournalType, AppConfig.ErrorTitle, decimal.One, StringTable.att(1043513673), sReference);
             // Deleting the old postings has to be queued before the new pair is written. Otherwise
             // the delete conditions would also match the fresh rows.
-            entry.WriteFooter(ref IC);
+            entry.WriteTwoFieldRecord(sOldUniqID, sNarration, ref IC);
             entry.WriteAmountLines(sAccount, sContraLedger, dAmount, ref iCountEntry, ref IC);
 
             RetMsg = string.Empty;

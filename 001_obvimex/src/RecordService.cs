@@ -336,7 +336,7 @@ internal sealed class RecordService
             updateBuilder.EndBatch();
             int journalLine = 1;
             journal.SetFields(editId, editDate, editDescription, JournalEntryWriter.GeneralJournalType, AppConfig.ErrorTitle, 1m, StringTable.Get(1043513673), editRemark);
-            journal.WriteFooter(ref updateBuilder);
+            journal.WriteTwoFieldRecord(originalId, editDescription, ref updateBuilder);
             if (editHeaderAmount > 0m)
             {
                 journal.WriteAmountLinesWithTag(editAccountCode, StringTable.Get(1043513362), editHeaderAmount, editRemark, ref journalLine, ref updateBuilder);
@@ -636,7 +636,7 @@ internal sealed class RecordService
             updateBuilder.EndBatch();
             int journalLine = 1;
             journal.SetFields(editId, editDate, editDescription, JournalEntryWriter.GeneralJournalType, AppConfig.ErrorTitle, 1m, StringTable.Get(1043513673), editRemark);
-            journal.WriteFooter(ref updateBuilder);
+            journal.WriteTwoFieldRecord(originalId, editDescription, ref updateBuilder);
             if (editHeaderAmount > 0m)
             {
                 journal.WriteAmountLinesWithTag(editAccountCode, StringTable.Get(1043513362), editHeaderAmount, editRemark, ref journalLine, ref updateBuilder);

@@ -1027,7 +1027,7 @@ internal sealed partial class SalesDocumentProcessor
             decimal postedTax = default(decimal);
             int depositLine = 1;
             journal.SetFields(documentNo, documentDate, customerCode, JournalEntryWriter.ReceivableType, AppConfig.ErrorTitle, decimal.One, StringTable.Get(1043513673), currency);
-            journal.WriteFooter(ref builder);
+            journal.WriteTwoFieldRecord(originalNo, customerCode, ref builder);
             this.PostTaxLines(documentNo, ref builder, StringTable.Get(1043495000), taxCode, taxAmount, ref journal, customerCode, out postedTax);
             this.PostChargeLines(documentNo, ref builder, StringTable.Get(1043495000), taxCode, taxAmount, freightAmount, StringTable.Get(1043513362), ref journal, customerCode, decimal.Zero);
             this.PostChargeLines(documentNo, ref builder, StringTable.Get(1043495797), taxCode, taxAmount, freightAmount, StringTable.Get(1043513410), ref journal, customerCode, decimal.Zero);
