@@ -38,7 +38,8 @@ internal sealed class PageHandler {
 	}
 	public void ServeFile(ref System.Net.HttpListenerContext context, string path) {
 		string extension = System.IO.Path.GetExtension(path);
-		if (IsWithinBaseDirectory(path) && System.IO.File.Exists(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, path))) {
+		string file = System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, path);
+		if (IsWithinBaseDirectory(path) && System.IO.File.Exists(file)) {
 			bool handled = false;
 			foreach (string pageExtension in MimeRegistry.PageExtensions) {
 				if (pageExtension.Equals(extension)) {
@@ -48,7 +49,7 @@ internal sealed class PageHandler {
 				}
 			}
 			if (!handled) {
-				SendFile(ref context, System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, path));
+				SendFile(ref context, file);
 				return;
 			}
 		} else {
