@@ -74,7 +74,7 @@ internal sealed class PageHandler {
 	}
 	private void SendFile(ref System.Net.HttpListenerContext context, string path) {
 		try {
-			System.IO.Stream stream = new System.IO.FileStream(path, System.IO.FileMode.Open);
+			System.IO.Stream stream = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read);
 			byte[] buffer;
 			int read;
 			System.DateTime time;

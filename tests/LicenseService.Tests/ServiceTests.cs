@@ -57,6 +57,8 @@ public class ServiceTests
     public void ConsoleHostServesFilesOfTheProgramFolder()
     {
         File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host.txt"), "text");
+        // The file is only read, so a reader that shares reading alone does not block it.
+        FileStream reader = new FileStream(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "host.txt"), FileMode.Open, FileAccess.Read, FileShare.Read);
         int port = FreePort();
         AppConfig.ZALVATEC_LICENSE_SERIVCE_HTTP_PORT = port;
         new Thread(() => new HttpServer().Run()) { IsBackground = true }.Start();
@@ -88,6 +90,7 @@ public class ServiceTests
         finally
         {
             Environment.CurrentDirectory = workingFolder;
+            reader.Close();
         }
     }
 }
