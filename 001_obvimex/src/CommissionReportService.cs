@@ -809,9 +809,10 @@ internal sealed partial class CommissionReportService
         command.StartBatch(CommandBuilder.CommandKind.Select);
         command.SetFilter(sqlText);
         command.AddField(StringTable.att(1043514066), sourceCode);
+        // A failed select throws, so the caller never executes its pending transaction.
         if (command.GetResult(ref levelTable) > 0)
         {
-            return;
+            throw new InvalidOperationException();
         }
         foreach (DataRow row in levelTable.Rows)
         {

@@ -256,8 +256,9 @@ sealed class DocumentPoster {
   iParam.StartBatch(CommandBuilder.CommandKind.Select);
   iParam.SetFilter(_strQry);
   iParam.AddField(StringTable.att(1043514066), _docNo);
+  // A failed select throws, so the caller never executes its pending transaction.
   if (iParam.GetResult(ref _dt) > 0) {
-   return;
+   throw new InvalidOperationException();
   }
 
   foreach (DataRow _dr in _dt.Rows) {

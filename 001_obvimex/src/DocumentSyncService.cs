@@ -690,9 +690,9 @@ internal sealed class DocumentSyncService {
         batch.StartBatch(CommandBuilder.CommandKind.PopulateDataTable);
         batch.SetFilter(query);
         batch.AddField(StringTable.att(1043514066), docNo);
-        // If the read fails, tax lines are skipped without an error, and the caller still commits.
+        // A failed read throws, so the caller never executes its pending transaction.
         if (batch.GetResult(ref lines) > 0) {
-            return;
+            throw new InvalidOperationException();
         }
 
         foreach (DataRow line in lines.Rows) {

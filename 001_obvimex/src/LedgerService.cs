@@ -191,8 +191,16 @@ internal sealed class LedgerService
         objXDS.SQLCommand = StringTable.Get(1043593104);
         objXDS.AddParameter(StringTable.Get(1043469878), p_strAcctNum);
         DataTable tb = null;
+        string errText;
 
-        if (objXDS.ExecuteSQLQueryToDataTable(StringTable.Get(1043527350), ref tb, true) > 0)
+        // A failed query throws with its error text; an account without a row has no balance.
+        if (objXDS.ExecuteSQLQueryToDataTableErrTxt(StringTable.Get(1043527350), ref tb, out errText, true) > 0)
+        {
+            throw new InvalidOperationException(errText);
+        }
+        p_dBalAmt = decimal.Zero;
+        p_strBalType = string.Empty;
+        if (tb.Rows.Count == 0)
         {
             return;
         }
@@ -478,9 +486,9 @@ internal sealed class LedgerService
             }
             else
             {
-                gnLed.Accumulate(str_accnt_number, StringTable.Get(1043513900), memb_amts, decimal.Zero, ref p_ipLed);
+                gnLed.Accumulate(str_accnt_number, StringTable.Get(1043513900), memb_amts - dec_old_amt, decimal.Zero, ref p_ipLed);
                 p_ipLed.StartNamedBatch(CommandBuilder.CommandKind.Update, StringTable.Get(1043595248));
-                p_ipLed.AddField(StringTable.Get(1043594783), dec_old_amt + memb_amts);
+                p_ipLed.AddField(StringTable.Get(1043594783), memb_amts);
                 p_ipLed.AddCondition(StringTable.Get(1043595206), StringTable.Get(1043515119), str_ref_number, StringTable.Get(1043514048));
                 p_ipLed.AddCondition(StringTable.Get(1043592748), StringTable.Get(1043515119), str_accnt_number, string.Empty);
                 p_ipLed.EndBatch();
@@ -657,9 +665,10 @@ internal sealed class LedgerService
         p_ipLed.StartBatch(CommandBuilder.CommandKind.Query);
         p_ipLed.SetFilter(str_query);
         p_ipLed.AddField(StringTable.Get(1043514066), str_ref_number);
+        // A failed select throws, so the caller never executes its pending transaction.
         if (p_ipLed.GetResult(ref dtbl) > 0)
         {
-            return;
+            throw new InvalidOperationException();
         }
 
         foreach (DataRow dr in dtbl.Rows)
@@ -1149,7 +1158,7 @@ internal sealed class LedgerService
                         QueueLineReversal(ValueConverter.ToText(dr1[StringTable.Get(1043514087)]), str_old_reference, ref ipLedEdit);
                         if (str_dist_mode == StringTable.Get(1043513754))
                         {
-                            objSales.QueueZeroedStatusRecord(str_line_key, ValueConverter.ToText(drEditHeader[StringTable.Get(1043514066)]), ValueConverter.ToText(drEditHeader[StringTable.Get(1043522190)]), ref ipLedEdit);
+                            objSales.QueueZeroedStatusRecord(str_line_key, ValueConverter.ToText(dr1[StringTable.Get(1043514066)]), ValueConverter.ToText(dr1[StringTable.Get(1043522190)]), ref ipLedEdit);
                         }
                         else
                         {

@@ -176,9 +176,10 @@ internal sealed class PagedLedgerService
         commands.StartBatch(CommandBuilder.CommandKind.Select);
         commands.SetFilter(sql);
         commands.AddField(StringTable.Get(1043514066), documentId);
-        // A nonzero result means the read failed, and nothing is written to the journal.
+        // A nonzero result means the read failed. It throws, so the caller never executes its
+        // pending transaction.
         if (commands.GetResult(ref lines) > 0)
-            return;
+            throw new InvalidOperationException();
 
         if (movementType.Equals(StringTable.Get(1043491515)))
         {

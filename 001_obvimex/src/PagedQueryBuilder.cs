@@ -491,7 +491,7 @@ internal sealed class PagedQueryBuilder
                             decimal quantity = ValueConverter.ToDecimal(existing[StringTable.att(1043521770)]);
                             string lineDivision = ValueConverter.ToText(existing[StringTable.att(1043521749)]);
                             decimal rate = ValueConverter.ToDecimal(existing[StringTable.att(1043495082)]);
-                            repository.QueueFlaggedRecordWithType(item, sourceAccount, unit, quantity, rate, false, targetAccount, unit, decimal.MinusOne * quantity, rate, lineDivision, false, ref updateCommand);
+                            repository.QueueFlaggedRecordWithType(item, oldSourceAccount, unit, quantity, rate, false, oldTargetAccount, unit, decimal.MinusOne * quantity, rate, lineDivision, false, ref updateCommand);
                             repository.QueueStatusRecord(lineId, ValueConverter.ToText(existing[StringTable.att(1043514066)]), item, ref updateCommand);
                             repository.QueueRemovalByKind(lineId, ValueConverter.ToText(existing[StringTable.att(1043514066)]), division, SalesRepository.LookupKind.Line, ref updateCommand);
                             updateCommand.StartNamedBatch(CommandBuilder.CommandKind.Delete, StringTable.att(1043472347));
@@ -551,7 +551,7 @@ internal sealed class PagedQueryBuilder
                             updateCommand.AddField(StringTable.att(1043495082), rate);
                             updateCommand.AddField(StringTable.att(1043527911), System.DateTime.Now);
                             updateCommand.EndBatch();
-                            repository.QueueFlaggedRecordWithType(ValueConverter.ToText(detail[StringTable.att(1043522239)]), ValueConverter.ToText(detail[StringTable.att(1043495049)]), ValueConverter.ToText(detail[StringTable.att(1043522171)]), decimal.MinusOne * ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), rate, true, targetAccount, ValueConverter.ToText(detail[StringTable.att(1043522171)]), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), rate, lineType, false, ref updateCommand);
+                            repository.QueueFlaggedRecordWithType(ValueConverter.ToText(detail[StringTable.att(1043522239)]), sourceAccount, ValueConverter.ToText(detail[StringTable.att(1043522171)]), decimal.MinusOne * ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), rate, true, targetAccount, ValueConverter.ToText(detail[StringTable.att(1043522171)]), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), rate, lineType, false, ref updateCommand);
                             repository.QueueDatedTypeRecordAlt(newLineId, docNumber, docDate, division, lineType, sourceAccount, ValueConverter.ToText(detail[StringTable.att(1043522239)]), ValueConverter.ToDecimal(detail[StringTable.att(1043513866)]), ValueConverter.ToText(detail[StringTable.att(1043522171)]), rate, ref updateCommand);
                         }
                         else

@@ -1100,9 +1100,10 @@ internal sealed partial class SalesDocumentProcessor
         builder.StartBatch(CommandBuilder.CommandKind.Select);
         builder.SetFilter(query);
         builder.AddField(StringTable.Get(1043514066), documentNo);
+        // A failed select throws, so the caller never executes its pending transaction.
         if (builder.GetResult(ref dataTable) > 0)
         {
-            return;
+            throw new InvalidOperationException();
         }
         foreach (DataRow dataRow in dataTable.Rows)
         {
@@ -1173,9 +1174,10 @@ internal sealed partial class SalesDocumentProcessor
         builder.StartBatch(CommandBuilder.CommandKind.Select);
         builder.SetFilter(query);
         builder.AddField(StringTable.Get(1043514066), documentNo);
+        // A failed select throws, so the caller never executes its pending transaction.
         if (builder.GetResult(ref dataTable) > 0)
         {
-            return;
+            throw new InvalidOperationException();
         }
         foreach (DataRow dataRow in dataTable.Rows)
         {
